@@ -1,0 +1,84 @@
+using System;
+using System.Text;
+using System.Media;
+using System.Web;
+using System.Net;
+using System.Net.NetworkInformation;
+
+namespace VELLENO.Helper
+{
+    /// <summary>
+    /// Small static helpers for sound, network address, URL encoding and port lookup.
+    /// </summary>
+    class SystemUtil
+    {
+        public static void playAudio(String audiopath)
+        {
+
+            SoundPlayer player = new SoundPlayer(audiopath);
+            // Play is asynchronous; the sound continues after this method returns.
+            player.Play();
+        }
+
+        public static String GetLocalIpv4()
+        {
+            String name = Dns.GetHostName();
+            IPHostEntry localhost = Dns.GetHostByName(name);
+            // Takes the first resolved address, which is not guaranteed to be IPv4 or the
+            // outward-facing interface.
+            IPAddress addrIp2 = localhost.AddressList[0];
+            return addrIp2.ToString();
+        }
+        public static string encodeUrl(string url) {
+        
+            Encoding utf8 = Encoding.UTF8;
+            byte[] bytedatas = utf8.GetBytes(url);
+
+            // URL-safe characters are not used, so + / and = still need the URL encoding below;
+            // "a?b" becomes "YT9i".
+            string encodeurl = Convert.ToBase64String(bytedatas,0,bytedatas.Length);
+
+            string outUrl =  HttpUtility.UrlEncode(encodeurl);
+            return outUrl;
+        }
+
+        /// <summary>
+        /// Returns the first port at or above startport with no active TCP listener, e.g. 8080 and
+        /// 8081 taken gives 8082.
+        /// </summary>
+        public static int getAvaliablePort(int startport)
+        {
+            int port = startport;
+            IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
+
+            // The listener list is a snapshot, so the port may be taken before the caller binds
+            // it.
+            IPEndPoint[] ipEndPoints = properties.GetActiveTcpListeners();
+            bool isexist = true;
+            while (isexist)
+            {
+                bool has = false;
+                foreach (var endPoint in ipEndPoints)
+                {
+
+                    if (endPoint.Port == port)
+                    {
+                        has = true;
+                        break;
+                    }
+                }
+                if (has)
+                {
+                    port++;
+                }
+                else
+                {
+                    isexist = false;
+                }
+
+            }
+            return port;
+        }
+
+    }
+}

@@ -1,0 +1,2035 @@
+using VELLENO.DAL;
+using VELLENO.Manager;
+using VELLENO.Model;
+using VELLENO.Properties;
+using ZALLELIXProtocol;
+using ZALLELIXProtocol.Helper;
+using ZALLELIXProtocol.txl;
+using ZALLELIXUtility;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Globalization;
+using System.Net;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using ThoughtWorks.QRCode.Codec;
+
+namespace VELLENO
+{
+	// Token: 0x02000008 RID: 8
+	public class Login : Form
+	{
+		[DllImport("user32.dll ", EntryPoint = "SetWindowLong")]
+		public static extern int SetWindowLong(IntPtr hWnd, int nIndex, int wndproc);
+
+		[DllImport("user32.dll ", EntryPoint = "GetWindowLong")]
+		public static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+
+		public LoginReq LoginReqInfo { get; set; }
+
+		public string Mobile { get; set; }
+
+		// Token: 0x0600004F RID: 79 RVA: 0x00005484 File Offset: 0x00003684
+		public Login()
+		{
+			this.InitializeComponent();
+			this.txtLoad();
+			this.pbLoadImg.Visible = false;
+			this.lblLoadtxt.Visible = false;
+			this.label_error.Font = new Font("微软雅黑", 10f);
+			this.label_error.Visible = false;
+			this.pictureBox9.Visible = false;
+			this.EntStatus = 0;
+			this.loginInfo = LoginDAL.GetFirstByLoginTime();
+			this.login = LoginDAL.GetFirstAPPBaseInfo();
+			bool flag = this.loginInfo.Count > 0 && this.login.Count > 0;
+			if (flag)
+			{
+				bool flag2 = this.loginInfo[0].BelongContact == this.login[0].BelongContact;
+				if (flag2)
+				{
+					bool flag3 = this.loginInfo[0].RbStatus == "1";
+					if (flag3)
+					{
+						this.UserName = this.loginInfo[0].Mobile;
+						this.PassWord = this.loginInfo[0].PasswordMD5;
+						this.RbStatus = this.loginInfo[0].RbStatus;
+						this.cbRemember.Checked = true;
+					}
+					else
+					{
+						this.UserName = this.loginInfo[0].Mobile;
+						this.PassWord = "     密码";
+						this.txtPassword.UseSystemPasswordChar = false;
+					}
+				}
+				else
+				{
+					this.UserName = this.login[0].Mobile;
+					this.PassWord = "     密码";
+					this.txtPassword.UseSystemPasswordChar = false;
+				}
+			}
+			bool flag4 = this.login.Count > 0 && this.loginInfo.Count <= 0;
+			if (flag4)
+			{
+				this.UserName = this.login[0].Mobile;
+				this.PassWord = "     密码";
+				this.txtPassword.UseSystemPasswordChar = false;
+			}
+			bool flag5 = this.login.Count <= 0;
+			if (flag5)
+			{
+				this.UserName = "     用户名";
+				this.PassWord = "     密码";
+				this.txtPassword.UseSystemPasswordChar = false;
+			}
+			this.txtUserName.GotFocus += this.textUserNameBox_GotFocus;
+			this.txtPassword.GotFocus += this.textPasswordBox_GotFocus;
+			this.txtPassword.LostFocus += this.textPasswordBox_LostFocus;
+			this.txtUserName.LostFocus += this.textUserNameBox_LostFocus;
+			this.Logins = false;
+		}
+
+		// Token: 0x06000050 RID: 80 RVA: 0x00005830 File Offset: 0x00003A30
+		public void txtLoad()
+		{
+			this.txtUserName.BorderStyle = BorderStyle.None;
+			this.txtUserName.Name = "txtUserName";
+			this.txtUserName.TabIndex = 35;
+			this.txtUserName.MouseDown += this.txtUserName_MouseDown;
+			this.txtUserName.Size = new Size(120, 22);
+			this.txtUserName.AutoSize = false;
+			this.txtUserName.Multiline = false;
+			this.txtUserName.ForeColor = Color.FromArgb(3, 3, 3);
+			this.txtUserName.BackColor = Color.FromArgb(215, 215, 215);
+			this.pnlTop.Controls.Add(this.txtUserName);
+			this.pnlTop.Controls.Add(this.txtPassword);
+			this.txtPassword.BorderStyle = BorderStyle.None;
+			this.txtPassword.Name = "txtPassword";
+			this.txtPassword.TabIndex = 36;
+			this.txtPassword.UseSystemPasswordChar = true;
+			this.txtPassword.MouseDown += this.txtPassword_MouseDown;
+			this.txtPassword.Size = new Size(191, 22);
+			this.txtPassword.AutoSize = false;
+			this.txtPassword.ForeColor = Color.FromArgb(3, 3, 3);
+			this.txtPassword.BackColor = Color.FromArgb(215, 215, 215);
+		}
+
+		// Token: 0x06000051 RID: 81 RVA: 0x000059A4 File Offset: 0x00003BA4
+		public Login(string json)
+		{
+			bool flag = json != "3#";
+			if (flag)
+			{
+				this.InitializeComponent();
+				this.pbLoadImg.Visible = false;
+				this.lblLoadtxt.Visible = false;
+				this.txtLoad();
+				this.label_error.Font = new Font("微软雅黑", 10f);
+				this.label_error.Visible = false;
+				this.pictureBox9.Visible = false;
+				dynamic json2 = JsonConvert.DeserializeObject(json);
+				this.UserName = json2.Mobile;
+				this.PassWord = json2.PasswordMD5;
+				TxlConstants.EntId = json2.EntId;
+				TxlConstants.UserName = json2.UserName;
+				TxlConstants.EntName = json2.EntName;
+				TxlConstants.EntShortName = json2.EntShortName;
+				this.EntStatus = 1;
+				this.txtUserName.GotFocus += this.textUserNameBox_GotFocus;
+				this.txtPassword.GotFocus += this.textPasswordBox_GotFocus;
+				this.txtPassword.LostFocus += this.textPasswordBox_LostFocus;
+				this.txtUserName.LostFocus += this.textUserNameBox_LostFocus;
+				Closed += this.LogOn_Closed;
+				this.loginType = "qyqh";
+				this.Logins = false;
+			}
+			else
+			{
+				LoginDAL.UpdateRememberByMobile(new LoginInfo
+				{
+					IsAutoLogin = "0",
+					BelongContact = TxlConstants.ContactId
+				});
+				this.InitializeComponent();
+				this.txtLoad();
+				this.pbLoadImg.Visible = false;
+				this.lblLoadtxt.Visible = false;
+				this.label_error.Font = new Font("微软雅黑", 10f);
+				this.label_error.Visible = false;
+				this.pictureBox9.Visible = false;
+				this.EntStatus = 0;
+				this.loginInfo = LoginDAL.GetFirstByLoginTime();
+				this.login = LoginDAL.GetFirstAPPBaseInfo();
+				bool flag2 = this.loginInfo.Count > 0 && this.login.Count > 0;
+				if (flag2)
+				{
+					bool flag3 = this.loginInfo[0].BelongContact == this.login[0].BelongContact;
+					if (flag3)
+					{
+						bool flag4 = this.loginInfo[0].RbStatus == "1";
+						if (flag4)
+						{
+							this.UserName = this.loginInfo[0].Mobile;
+							this.PassWord = this.loginInfo[0].PasswordMD5;
+							this.RbStatus = this.loginInfo[0].RbStatus;
+							this.cbRemember.Checked = true;
+						}
+						else
+						{
+							this.UserName = this.loginInfo[0].Mobile;
+							this.PassWord = "     密码";
+							this.txtPassword.UseSystemPasswordChar = false;
+						}
+					}
+					else
+					{
+						this.UserName = this.login[0].Mobile;
+						this.PassWord = "     密码";
+						this.txtPassword.UseSystemPasswordChar = false;
+					}
+				}
+				bool flag5 = this.login.Count > 0 && this.loginInfo.Count <= 0;
+				if (flag5)
+				{
+					this.UserName = this.login[0].Mobile;
+					this.PassWord = "     密码";
+					this.txtPassword.UseSystemPasswordChar = false;
+				}
+				bool flag6 = this.login.Count <= 0;
+				if (flag6)
+				{
+					this.UserName = "     用户名";
+					this.PassWord = "     密码";
+					this.txtPassword.UseSystemPasswordChar = false;
+				}
+				this.txtUserName.GotFocus += this.textUserNameBox_GotFocus;
+				this.txtPassword.GotFocus += this.textPasswordBox_GotFocus;
+				this.txtPassword.LostFocus += this.textPasswordBox_LostFocus;
+				this.txtUserName.LostFocus += this.textUserNameBox_LostFocus;
+				this.Logins = false;
+			}
+		}
+
+		// Token: 0x1700000F RID: 15
+		// (get) Token: 0x06000052 RID: 82 RVA: 0x00005DD8 File Offset: 0x00003FD8
+		// (set) Token: 0x06000053 RID: 83 RVA: 0x00005DF0 File Offset: 0x00003FF0
+		public int EntId { get; set; }
+
+		// Token: 0x06000054 RID: 84 RVA: 0x00005DF9 File Offset: 0x00003FF9
+		private void LogOn_Closed(object sender, EventArgs e)
+		{
+		}
+
+		// Token: 0x06000055 RID: 85 RVA: 0x00005DFC File Offset: 0x00003FFC
+		private void textUserNameBox_GotFocus(object sender, EventArgs e)
+		{
+			bool flag = this.txtUserName.Focused && this.txtUserName.Text.Equals("     用户名");
+			if (flag)
+			{
+				this.txtUserName.Text = "";
+			}
+		}
+
+		// Token: 0x06000056 RID: 86 RVA: 0x00005E48 File Offset: 0x00004048
+		private void textPasswordBox_GotFocus(object sender, EventArgs e)
+		{
+			try
+			{
+				bool focused = this.txtPassword.Focused;
+				if (focused)
+				{
+					bool flag = this.txtPassword.Text.Equals("     密码");
+					if (flag)
+					{
+						this.txtPassword.UseSystemPasswordChar = true;
+						this.txtPassword.Text = "";
+					}
+					bool flag2 = this.txtPassword.Text.Equals("     验证码");
+					if (flag2)
+					{
+						this.txtPassword.Text = "";
+						this.txtPassword.UseSystemPasswordChar = false;
+					}
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		// Token: 0x06000057 RID: 87 RVA: 0x00005EF0 File Offset: 0x000040F0
+		private void textPasswordBox_LostFocus(object sender, EventArgs e)
+		{
+			bool visible = this.label4.Visible;
+			if (visible)
+			{
+				bool flag = this.txtPassword.Text.Trim().Equals("");
+				if (flag)
+				{
+					this.txtPassword.Text = "     验证码";
+					this.txtPassword.UseSystemPasswordChar = false;
+				}
+			}
+			else
+			{
+				bool flag2 = this.txtPassword.Text.Trim().Equals("");
+				if (flag2)
+				{
+					this.txtPassword.Text = "     密码";
+					this.txtPassword.UseSystemPasswordChar = false;
+				}
+			}
+		}
+
+		// Token: 0x06000058 RID: 88 RVA: 0x00005F98 File Offset: 0x00004198
+		private void textUserNameBox_LostFocus(object sender, EventArgs e)
+		{
+			bool flag = this.txtUserName.Text.Trim().Equals("");
+			if (flag)
+			{
+				this.txtUserName.Text = "     用户名";
+			}
+		}
+
+		// Token: 0x06000059 RID: 89 RVA: 0x00005FD8 File Offset: 0x000041D8
+		private void pictureBox4_Click(object sender, EventArgs e)
+		{
+			Process currentProcess = Process.GetCurrentProcess();
+			bool flag = currentProcess != null;
+			if (flag)
+			{
+				currentProcess.Kill();
+			}
+		}
+
+		// Token: 0x0600005A RID: 90 RVA: 0x00005FFC File Offset: 0x000041FC
+		private void doReturn(string txt)
+		{
+			bool isHandleCreated = base.IsHandleCreated;
+			if (isHandleCreated)
+			{
+				this.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+				{
+					TxlConstants.EntId = 0L;
+					this.txtPassword.Visible = true;
+					this.txtPassword.Text = "";
+					this.txtUserName.Visible = true;
+					bool flag = !this.label4.Visible;
+					if (flag)
+					{
+						this.cbAutoLogin.Visible = true;
+						this.cbRemember.Visible = true;
+					}
+					this.label1.Enabled = true;
+					this.label4.Enabled = true;
+					this.label6.Enabled = true;
+					this.pbLoadImg.Visible = false;
+					this.lblLoadtxt.Visible = false;
+					this.pictureBox6.Visible = true;
+					this.pictureBox7.Visible = true;
+					this.pictureBox1.Visible = true;
+					this.pictureBox2.Visible = true;
+					this.pictureBox4.Visible = true;
+					this.label6.Visible = true;
+					this.btnLogin.BackgroundImage = (Image)Resources.ResourceManager.GetObject("denglu1");
+					this.pnlTop.BackgroundImage = Resources.ResourceManager.GetObject("密码bg") as Image;
+					this.label_error.Visible = true;
+					this.pictureBox9.Visible = true;
+					this.label_error.Text = "        " + txt;
+				}));
+			}
+		}
+
+		// Token: 0x0600005B RID: 91 RVA: 0x00006028 File Offset: 0x00004228
+		private void btnLogin_Click(object sender, EventArgs e)
+		{
+			bool flag = this.login.Count > 0;
+			if (flag)
+			{
+				LoginDAL.UpdateLoginTime(this.txtUserName.Text);
+			}
+			this.label_error.ForeColor = Color.FromArgb(255, 120, 120);
+			this.pictureBox9.Image = Resources.错误提示;
+			this.pictureBox1.Visible = false;
+			this.pictureBox2.Visible = false;
+			this.pictureBox4.Visible = false;
+			this.label1.Enabled = false;
+			this.label4.Enabled = false;
+			this.label6.Visible = false;
+			this.label6.Enabled = false;
+			this.label5.Visible = false;
+			this.pictureBox3.Enabled = false;
+			this.pictureBox5.Enabled = false;
+			string text = this.txtUserName.Text.Trim();
+			string text2 = this.txtPassword.Text.Trim();
+			this.Mobile = text;
+			this.label_error.Visible = false;
+			this.pictureBox9.Visible = false;
+			bool visible = this.txtPassword.Visible;
+			if (visible)
+			{
+				this.btnLogin.Enabled = false;
+				bool visible2 = this.label4.Visible;
+				if (visible2)
+				{
+					bool flag2 = string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2) || text.Equals("用户名") || text2.Equals("验证码");
+					if (flag2)
+					{
+						this.btnLogin.Enabled = true;
+						this.label_error.Visible = true;
+						this.pictureBox9.Visible = true;
+						this.label_error.Text = "        用户名或验证码不能为空";
+						this.label1.Enabled = true;
+						this.label4.Enabled = true;
+						this.pictureBox3.Enabled = true;
+						this.pictureBox5.Enabled = true;
+						this.label5.Visible = true;
+						this.pictureBox1.Visible = true;
+						this.pictureBox2.Visible = true;
+						this.pictureBox4.Visible = true;
+						return;
+					}
+				}
+				else
+				{
+					bool flag3 = string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2) || text.Equals("用户名") || text2.Equals("密码");
+					if (flag3)
+					{
+						this.btnLogin.Enabled = true;
+						this.label_error.Visible = true;
+						this.pictureBox9.Visible = true;
+						this.label_error.Text = "        用户名或密码不能为空";
+						this.label1.Enabled = true;
+						this.pictureBox3.Enabled = true;
+						this.pictureBox5.Enabled = true;
+						this.pictureBox1.Visible = true;
+						this.pictureBox2.Visible = true;
+						this.pictureBox4.Visible = true;
+						this.label6.Visible = true;
+						this.label6.Enabled = true;
+						return;
+					}
+				}
+				this.servicer = SetUpDAL.GetAllServicer();
+				ThreadStart start = new ThreadStart(this.Validate_Thread);
+				new Thread(start)
+				{
+					IsBackground = true
+				}.Start();
+			}
+			else
+			{
+				this.label1.Enabled = true;
+				this.label4.Enabled = true;
+				this.pictureBox3.Enabled = true;
+				this.pictureBox5.Enabled = true;
+				LoginDAL.UpdateIsAutoLogin(new LoginInfo
+				{
+					Mobile = this.txtUserName.Text,
+					IsAutoLogin = "0"
+				}.Mobile);
+				Application.Exit();
+				Process.Start(Assembly.GetExecutingAssembly().Location);
+				Process currentProcess = Process.GetCurrentProcess();
+				bool flag4 = currentProcess != null;
+				if (flag4)
+				{
+					currentProcess.Kill();
+				}
+			}
+		}
+
+		// Token: 0x0600005C RID: 92 RVA: 0x000024C1 File Offset: 0x000006C1
+		private void Validate_Thread()
+		{
+			base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+			{
+				this.txtPassword.Visible = false;
+				this.txtUserName.Visible = false;
+				this.cbAutoLogin.Visible = false;
+				this.cbRemember.Visible = false;
+				this.pictureBox6.Visible = false;
+				this.pictureBox7.Visible = false;
+				this.pbLoadImg.Visible = true;
+				this.lblLoadtxt.Visible = true;
+				this.btnLogin.Enabled = true;
+				this.btnLogin.BackgroundImage = (Image)Resources.ResourceManager.GetObject("cancel");
+				this.pnlTop.BackgroundImage = (Image)Resources.ResourceManager.GetObject("denglu");
+			}));
+			string text = "";
+			int port = 0;
+			bool flag = this.servicer == null || this.servicer.Count == 0;
+			if (flag)
+			{
+				text = ConfigurationSettings.AppSettings["Server"];
+				port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
+			}
+			else
+			{
+				text = this.servicer[0].Address;
+				port = Convert.ToInt32(this.servicer[0].Port);
+			}
+			IPAddress address;
+			bool flag2 = IPAddress.TryParse(text, out address);
+			if (!flag2)
+			{
+				try
+				{
+					IPAddress[] addresses = Dns.GetHostAddresses(text);
+					text = addresses[0].ToString();
+				}
+				catch (Exception ex)
+				{
+					LogHelper.ErrorLog(ex.ToString());
+				}
+			}
+			int code = -1;
+			List<LoginInfo> remembered = LoginDAL.GetRememberUserByMobile();
+			string type = ConfigurationSettings.AppSettings["type"];
+			bool flag3 = !this.label4.Visible && type != "1";
+			if (flag3)
+			{
+				bool flag4 = remembered.Count <= 0 || (remembered[0].PasswordMD5 != this.txtPassword.Text && TxlConstants.EntId == 0L);
+				if (flag4)
+				{
+					MD5 md5 = new MD5CryptoServiceProvider();
+					byte[] bytes = Encoding.Default.GetBytes(this.txtPassword.Text);
+					byte[] hash = md5.ComputeHash(bytes);
+					string hex = NetBits.byteToHexpwd(hash);
+					this.txtPassword.Text = hex;
+				}
+			}
+			else if (type == "1")
+			{
+				this.config.AppSettings.Settings["type"].Value = "0";
+				this.config.Save();
+				ConfigurationManager.RefreshSection("appSettings");
+			}
+			bool entFromRemembered = false;
+			bool flag5 = remembered.Count > 0 && TxlConstants.EntId == 0L && string.IsNullOrEmpty(TxlConstants.EntName) && string.IsNullOrEmpty(TxlConstants.UserName);
+			if (flag5)
+			{
+				bool flag6 = remembered[0].Mobile == this.txtUserName.Text.Trim() && remembered[0].RbStatus == "1" && remembered[0].EntId != 0L && !string.IsNullOrEmpty(remembered[0].EntName) && !string.IsNullOrEmpty(remembered[0].UserName) && !string.IsNullOrEmpty(remembered[0].EntShortName);
+				if (flag6)
+				{
+					TxlConstants.EntId = remembered[0].EntId;
+					TxlConstants.EntName = remembered[0].EntName;
+					TxlConstants.UserName = remembered[0].UserName;
+					TxlConstants.EntShortName = remembered[0].EntShortName;
+					entFromRemembered = true;
+				}
+			}
+			bool flag7 = !entFromRemembered && !(TxlConstants.EntId != 0L && !string.IsNullOrEmpty(TxlConstants.UserName) && !string.IsNullOrEmpty(TxlConstants.EntName));
+			if (flag7)
+			{
+				bool flag8 = !this.label4.Visible;
+				if (flag8)
+				{
+					code = TxlNetManager.getInstance().EntIdManager(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text, "0", this, this.cbRemember.Checked);
+				}
+				else
+				{
+					code = TxlNetManager.getInstance().EntIdManager(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text.ToLower(), "1", this, this.cbRemember.Checked);
+				}
+				bool flag9 = code != 1 && code != 3;
+				if (flag9)
+				{
+					this.doReturn(EnumHelper.GetDescription((LoginEnum)code));
+					TxlNetManager.getInstance().closeConnection();
+					bool visible = this.label4.Visible;
+					if (visible)
+					{
+						this.label5.Visible = true;
+					}
+					this.label1.Enabled = true;
+					this.pictureBox3.Enabled = true;
+					this.pictureBox5.Enabled = true;
+					return;
+				}
+				this.Logins = true;
+			}
+			while (TxlConstants.EntId == 0L)
+			{
+				Thread.Sleep(1000);
+			}
+			bool visible2 = this.label4.Visible;
+			if (visible2)
+			{
+				code = TxlNetManager.getInstance().loginCode(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text);
+			}
+			else
+			{
+				code = TxlNetManager.getInstance().login(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text);
+			}
+			LoginInfo infoss = LoginDAL.GetBaseInfoByMobile(TxlConstants.ContactId);
+			bool flag10 = infoss.SyncFlag_Con == 1;
+			if (flag10)
+			{
+				ContactDAL.DeleteContact(infoss.BelongContact);
+			}
+			bool flag11 = infoss.SyncFlag_Dept == 1;
+			if (flag11)
+			{
+				DepartmentDAL.DeleteDepartments(infoss.BelongContact);
+			}
+			bool flag12 = infoss.SyncFlag_DeptCon == 1;
+			if (flag12)
+			{
+				DeptsWithConDAL.DeleteDepartmentCons(infoss.BelongContact);
+			}
+			bool flag13 = code == 1 || code == 3 || code == 0;
+			if (flag13)
+			{
+				this.Logins = true;
+			}
+			else
+			{
+				this.doReturn(EnumHelper.GetDescription((LoginEnum)code));
+				TxlNetManager.getInstance().closeConnection();
+				bool visible3 = this.label4.Visible;
+				if (visible3)
+				{
+					this.label5.Visible = true;
+				}
+				this.label1.Enabled = true;
+				this.pictureBox3.Enabled = true;
+				this.pictureBox5.Enabled = true;
+				return;
+			}
+			CommonTxlManager cm = new CommonTxlManager(TxlNetManager.getInstance());
+			bool flag14 = !cm.InitMsgToken();
+			if (flag14)
+			{
+				this.doReturn("获取服务器地址失败");
+				TxlNetManager.getInstance().closeConnection();
+				this.label1.Enabled = true;
+				this.pictureBox3.Enabled = true;
+				this.pictureBox5.Enabled = true;
+				return;
+			}
+			bool flag15 = !cm.SyncEntInfo();
+			if (flag15)
+			{
+				this.doReturn("获取企业信息失败");
+				TxlNetManager.getInstance().closeConnection();
+				this.label1.Enabled = true;
+				this.pictureBox3.Enabled = true;
+				this.pictureBox5.Enabled = true;
+				return;
+			}
+			LoginManager loginManager = new LoginManager();
+			LoginReq loginReq = new LoginReq();
+			LoginReq codeLoginReq = new LoginReq();
+			bool rememberExists = LoginDAL.IsExitsByMobile(TxlConstants.ContactId);
+			bool baseInfoExists = LoginDAL.IsExistBaseInfo(TxlConstants.ContactId);
+			LoginInfo one = new LoginInfo();
+			bool visible4 = this.label4.Visible;
+			if (visible4)
+			{
+				codeLoginReq = loginManager.GetCodeLoginInfo(this.txtUserName.Text.Trim(), this.txtPassword.Text, TxlConstants.ContactId);
+				bool logins = this.Logins;
+				if (logins)
+				{
+					one.ProtocolVersion = codeLoginReq.ver;
+					string version = Application.ProductVersion.ToString();
+					version = version.Replace(".", "");
+					version = version.Substring(0, 2) + "0" + version.Substring(2, 1);
+					int versionValue = int.Parse(version, NumberStyles.HexNumber);
+					short clientVersion = (short)versionValue;
+					loginReq.clientVersion = clientVersion;
+					one.ClientVersion = codeLoginReq.clientVersion;
+					one.LoginTime = DateTime.Now;
+					one.PersonGroupVer = Convert.ToUInt64(codeLoginReq.personGroupVer);
+					one.PersonVer = Convert.ToUInt64(codeLoginReq.personVer);
+					one.DepartmentVersion = Convert.ToUInt64(codeLoginReq.entDeptVer);
+					one.ContactVersion = Convert.ToUInt64(codeLoginReq.entVer);
+					one.PasswordMD5 = TxlConstants.MD5PassWord;
+					one.Mobile = this.txtUserName.Text.Trim();
+					one.BelongContact = TxlConstants.ContactId;
+					one.EntId = TxlConstants.EntId;
+				}
+			}
+			else
+			{
+				loginReq = loginManager.GetLoginInfo(this.txtUserName.Text.Trim(), this.txtPassword.Text, TxlConstants.ContactId);
+				bool logins2 = this.Logins;
+				if (logins2)
+				{
+					one.LoginTime = DateTime.Now;
+					one.ProtocolVersion = loginReq.ver;
+					string version2 = Application.ProductVersion.ToString();
+					version2 = version2.Replace(".", "");
+					version2 = version2.Substring(0, 2) + "0" + version2.Substring(2, 1);
+					int versionValue2 = int.Parse(version2, NumberStyles.HexNumber);
+					short clientVersion2 = (short)versionValue2;
+					loginReq.clientVersion = clientVersion2;
+					one.ClientVersion = loginReq.clientVersion;
+					one.PersonGroupVer = Convert.ToUInt64(loginReq.personGroupVer);
+					one.PersonVer = Convert.ToUInt64(loginReq.personVer);
+					one.DepartmentVersion = Convert.ToUInt64(loginReq.entDeptVer);
+					one.ContactVersion = Convert.ToUInt64(loginReq.entVer);
+					one.PasswordMD5 = this.txtPassword.Text;
+					one.Mobile = this.txtUserName.Text.Trim();
+					one.BelongContact = TxlConstants.ContactId;
+					one.EntId = TxlConstants.EntId;
+				}
+			}
+			bool logins3 = this.Logins;
+			if (logins3)
+			{
+				if (baseInfoExists)
+				{
+					LoginDAL.UpdateBaseInfo(one);
+				}
+				else
+				{
+					LoginDAL.AddBaseInfo(one);
+				}
+				bool flag16 = !this.label4.Visible;
+				if (flag16)
+				{
+					bool flag17 = this.cbRemember.Checked && !this.cbAutoLogin.Checked;
+					if (flag17)
+					{
+						one.RbStatus = "1";
+						one.IsAutoLogin = "0";
+						if (!rememberExists)
+						{
+							LoginDAL.AddRbUser(one, TxlConstants.EntName, TxlConstants.EntId, TxlConstants.UserName, TxlConstants.EntShortName);
+						}
+						else
+						{
+							LoginDAL.UpdateRbUser(one, TxlConstants.EntName, TxlConstants.EntId, TxlConstants.UserName, TxlConstants.EntShortName);
+						}
+					}
+					else if (!this.cbRemember.Checked)
+					{
+						one.RbStatus = "0";
+						one.IsAutoLogin = "0";
+						if (rememberExists)
+						{
+							LoginDAL.UpdateRbUser(one, TxlConstants.EntName, TxlConstants.EntId, TxlConstants.UserName, TxlConstants.EntShortName);
+						}
+					}
+					else if (this.cbRemember.Checked && this.cbAutoLogin.Checked)
+					{
+						one.RbStatus = "1";
+						one.IsAutoLogin = "1";
+						if (!rememberExists)
+						{
+							LoginDAL.AddRbUser(one, TxlConstants.EntName, TxlConstants.EntId, TxlConstants.UserName, TxlConstants.EntShortName);
+						}
+						else
+						{
+							LoginDAL.UpdateRbUser(one, TxlConstants.EntName, TxlConstants.EntId, TxlConstants.UserName, TxlConstants.EntShortName);
+						}
+					}
+				}
+				cm.CheckIsUpdate(this);
+				base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+				{
+					this.Visible = true;
+				}));
+				ContactManager contactM = new ContactManager(TxlNetManager.getInstance());
+				contactM.SyncContact();
+				bool flag18 = infoss.IsCloseAudio == null;
+				if (flag18)
+				{
+					infoss.IsCloseAudio = "1";
+				}
+				bool flag19 = infoss.IsCloseNoticeAudio == null;
+				if (flag19)
+				{
+					infoss.IsCloseNoticeAudio = "1";
+				}
+				bool flag20 = infoss.Reminder == null;
+				if (flag20)
+				{
+					infoss.Reminder = "1,1,1,1,1,1,1";
+				}
+				bool flag21 = this.login.Count == 0 && this.loginType != "qyqh";
+				if (flag21)
+				{
+					this.NoviceTips = true;
+				}
+				this.peeling = infoss.peeling;
+				TxlConstants.Version = LoginDAL.GetVersion();
+				LoginDAL.UpdateLoginTime(TxlConstants.ContactId);
+				base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+				{
+					MainForm formM = new MainForm(contactM, cm, infoss.IsCloseAudio, infoss.IsCloseNoticeAudio, infoss.Reminder, this);
+					formM.Show();
+					this.formM = formM;
+					new Thread(new ThreadStart(this.showMainForm))
+					{
+						IsBackground = true
+					}.Start();
+				}));
+			}
+		}
+
+		public void showMainForm()
+		{
+			while (this.formM.JZover == 0)
+			{
+				Thread.Sleep(1000);
+			}
+			base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+			{
+				this.formM.Opacity = 1.0;
+			}));
+			base.Hide();
+		}
+
+		// Token: 0x0600005D RID: 93 RVA: 0x00006424 File Offset: 0x00004624
+		private void Login_Load(object sender, EventArgs e)
+		{
+			try
+			{
+				this.txtUserName.Text = this.UserName;
+				this.txtPassword.Text = this.PassWord;
+				this.txtUserName.Font = new Font("微软雅黑", 10f);
+				this.txtPassword.Font = new Font("微软雅黑", 10f);
+				List<LoginInfo> list = LoginDAL.GetFirstByLoginTime();
+				bool flag = list.Count != 0 && list[0].IsAutoLogin == "1";
+				if (flag)
+				{
+					this.cbAutoLogin.Checked = true;
+					this.cbRemember.Checked = true;
+					this.btnLogin_Click(null, null);
+				}
+				bool flag2 = this.EntStatus == 1 && !string.IsNullOrEmpty(this.PassWord);
+				if (flag2)
+				{
+					this.cbRemember.Checked = true;
+					this.btnLogin_Click(null, null);
+				}
+				string text = ConfigurationSettings.AppSettings["type"];
+				bool flag3 = text == "1";
+				if (flag3)
+				{
+					this.txtPassword.Text = ConfigurationSettings.AppSettings["PassWord"];
+					TxlConstants.EntId = Convert.ToInt64(ConfigurationSettings.AppSettings["EntId"]);
+					TxlConstants.EntName = ConfigurationSettings.AppSettings["EntName"];
+					TxlConstants.EntShortName = ConfigurationSettings.AppSettings["EntShortName"];
+					TxlConstants.UserName = ConfigurationSettings.AppSettings["UserName"];
+					this.btnLogin_Click(null, null);
+				}
+			}
+			catch (Exception)
+			{
+			}
+		}
+
+		// Token: 0x0600005E RID: 94 RVA: 0x000066A4 File Offset: 0x000048A4
+		private void pnlTop_MouseDown(object sender, MouseEventArgs e)
+		{
+			this.mPoint = new Point(e.X, e.Y);
+			this.label_error.Visible = false;
+			this.pictureBox9.Visible = false;
+			this.label_error.ForeColor = Color.FromArgb(255, 120, 120);
+			this.pictureBox9.Image = Resources.错误提示;
+		}
+
+		// Token: 0x0600005F RID: 95 RVA: 0x00006714 File Offset: 0x00004914
+		private void pnlTop_MouseMove(object sender, MouseEventArgs e)
+		{
+			bool flag = e.Button == MouseButtons.Left;
+			if (flag)
+			{
+				this.Location = new Point(this.Location.X + e.X - this.mPoint.X, this.Location.Y + e.Y - this.mPoint.Y);
+			}
+		}
+
+		// Token: 0x06000060 RID: 96 RVA: 0x00006788 File Offset: 0x00004988
+		private void pictureBox4_MouseEnter(object sender, EventArgs e)
+		{
+			PictureBox pictureBox = (PictureBox)sender;
+			pictureBox.BackgroundImage = Resources.关闭5;
+		}
+
+		// Token: 0x06000061 RID: 97 RVA: 0x000067B0 File Offset: 0x000049B0
+		private void pictureBox4_MouseLeave(object sender, EventArgs e)
+		{
+			PictureBox pictureBox = (PictureBox)sender;
+			pictureBox.BackgroundImage = Resources.关闭33;
+		}
+
+		// Token: 0x06000062 RID: 98 RVA: 0x000067D8 File Offset: 0x000049D8
+		private void pictureBox1_MouseEnter(object sender, EventArgs e)
+		{
+			PictureBox pictureBox = (PictureBox)sender;
+			pictureBox.BackgroundImage = Resources.最小化5;
+		}
+
+		// Token: 0x06000063 RID: 99 RVA: 0x00006800 File Offset: 0x00004A00
+		private void pictureBox1_MouseLeave(object sender, EventArgs e)
+		{
+			PictureBox pictureBox = (PictureBox)sender;
+			pictureBox.BackgroundImage = Resources.最小化33;
+		}
+
+		// Token: 0x06000064 RID: 100 RVA: 0x00006828 File Offset: 0x00004A28
+		private void pictureBox2_MouseEnter(object sender, EventArgs e)
+		{
+			PictureBox pictureBox = (PictureBox)sender;
+			pictureBox.BackgroundImage = Resources.设置5;
+		}
+
+		// Token: 0x06000065 RID: 101 RVA: 0x00006850 File Offset: 0x00004A50
+		private void pictureBox2_MouseLeave(object sender, EventArgs e)
+		{
+			PictureBox pictureBox = (PictureBox)sender;
+			pictureBox.BackgroundImage = Resources.设置33;
+		}
+
+		// Token: 0x06000067 RID: 103 RVA: 0x00003C10 File Offset: 0x00001E10
+		public ulong generateFactor()
+		{
+			return 8896391982563141749UL;
+		}
+
+		// Token: 0x06000068 RID: 104 RVA: 0x00006888 File Offset: 0x00004A88
+		private void Set_Load(object sender, EventArgs e)
+		{
+			new SetUp
+			{
+				login = this
+			}.ShowDialog();
+		}
+
+		// Token: 0x06000069 RID: 105 RVA: 0x000068B2 File Offset: 0x00004AB2
+		private void pictureBox1_Click(object sender, EventArgs e)
+		{
+			base.WindowState = FormWindowState.Minimized;
+		}
+
+		// Token: 0x0600006A RID: 106 RVA: 0x000068BC File Offset: 0x00004ABC
+		private void cbAutoLogin_click(object sender, EventArgs e)
+		{
+			bool @checked = this.cbAutoLogin.Checked;
+			if (@checked)
+			{
+				this.cbRemember.Checked = true;
+			}
+		}
+
+		// Token: 0x0600006B RID: 107 RVA: 0x000068E5 File Offset: 0x00004AE5
+		private void cbRemember_click(object sender, EventArgs e)
+		{
+			bool flag = !this.cbRemember.Checked;
+			if (flag)
+			{
+				this.cbAutoLogin.Checked = false;
+			}
+		}
+
+		// Token: 0x0600006C RID: 108 RVA: 0x00006904 File Offset: 0x00004B04
+		private void label1_Click(object sender, EventArgs e)
+		{
+			this.label5.Visible = true;
+			this.label4.Visible = true;
+			this.label1.Visible = false;
+			bool focused = this.txtPassword.Focused;
+			if (!focused)
+			{
+				this.txtPassword.Text = "     验证码";
+				this.txtPassword.UseSystemPasswordChar = false;
+			}
+		}
+
+		// Token: 0x0600006D RID: 109 RVA: 0x00006964 File Offset: 0x00004B64
+		private void label4_Click(object sender, EventArgs e)
+		{
+			this.label4.Enabled = true;
+			this.label6.Visible = true;
+			this.pnlTop.BackgroundImage = (Image)Resources.ResourceManager.GetObject("密码bg");
+			this.pictureBox6.Image = (Image)Resources.ResourceManager.GetObject("账号0");
+			this.pictureBox7.Image = (Image)Resources.ResourceManager.GetObject("密码0");
+			this.pictureBox3.Visible = true;
+			this.pictureBox5.Visible = true;
+			this.label5.Visible = false;
+			this.label4.Visible = false;
+			this.label1.Visible = true;
+			this.txtPassword.Visible = true;
+			this.txtUserName.Visible = true;
+			this.cbAutoLogin.Visible = true;
+			this.cbRemember.Visible = true;
+			this.pictureBox6.Visible = true;
+			this.pictureBox7.Visible = true;
+			this.btnLogin.Visible = true;
+			this.label2.Visible = false;
+			this.label2.Text = "";
+			this.pictureBox8.Visible = false;
+			this.label_error.Visible = false;
+			this.pictureBox9.Visible = false;
+			List<LoginInfo> list = LoginDAL.GetFirstByLoginTime();
+			bool flag = list.Count == 0;
+			if (flag)
+			{
+				bool focused = this.txtPassword.Focused;
+				if (focused)
+				{
+					bool flag2 = this.txtPassword.Text.Trim() == "";
+					if (flag2)
+					{
+						this.label6.Focus();
+					}
+					else
+					{
+						this.txtPassword.UseSystemPasswordChar = true;
+						this.txtPassword.Text = "";
+					}
+				}
+				else
+				{
+					this.txtPassword.Text = "     密码";
+					this.txtPassword.UseSystemPasswordChar = false;
+				}
+			}
+			else
+			{
+				bool flag3 = list[0].RbStatus == "1";
+				if (flag3)
+				{
+					this.txtUserName.Text = list[0].Mobile;
+					this.txtPassword.Text = list[0].PasswordMD5;
+					this.RbStatus = list[0].RbStatus;
+					this.cbRemember.Checked = true;
+					this.txtPassword.UseSystemPasswordChar = true;
+				}
+				else
+				{
+					this.txtUserName.Text = list[0].Mobile;
+					this.txtPassword.Text = "     密码";
+					this.txtPassword.UseSystemPasswordChar = false;
+				}
+			}
+		}
+
+		// Token: 0x0600006E RID: 110 RVA: 0x00006CC0 File Offset: 0x00004EC0
+		public static void SetControlEnabled(Control c, bool enabled)
+		{
+			bool flag = enabled;
+			if (flag)
+			{
+				Login.SetWindowLong(c.Handle, -16, ~Login.WS_DISABLED & Login.GetWindowLong(c.Handle, -16));
+			}
+			else
+			{
+				Login.SetWindowLong(c.Handle, -16, Login.WS_DISABLED + Login.GetWindowLong(c.Handle, -16));
+			}
+		}
+
+		// Token: 0x0600006F RID: 111 RVA: 0x00006D14 File Offset: 0x00004F14
+		public void Interval()
+		{
+			while (this.mm > 0)
+			{
+				Thread.Sleep(1000);
+				this.mm--;
+				this.label5.Text = this.mm.ToString() + "s后重新获取";
+				bool flag = this.label_error.Text == "        填写手机号有误！";
+				if (flag)
+				{
+					this.mm = -1;
+				}
+			}
+			Login.SetControlEnabled(this.label5, true);
+			this.label5.Text = "获取动态码";
+			this.label5.Enabled = true;
+			this.label5.ForeColor = SystemColors.Highlight;
+			this.mm = 120;
+		}
+
+		// Token: 0x06000070 RID: 112 RVA: 0x00006DD4 File Offset: 0x00004FD4
+		public void Threadp(string msg)
+		{
+			Login.setText method = new Login.setText(this.ResMethod);
+			base.BeginInvoke(method, new object[]
+			{
+				msg
+			});
+		}
+
+		// Token: 0x06000071 RID: 113 RVA: 0x00006E08 File Offset: 0x00005008
+		public void ResMethod(string msg)
+		{
+			bool flag = msg == "验证码成功发送！";
+			if (flag)
+			{
+				this.pictureBox9.Image = Resources.正确提示;
+				this.label_error.ForeColor = Color.FromArgb(13, 231, 142);
+			}
+			this.label_error.Visible = true;
+			this.pictureBox9.Visible = true;
+			this.label_error.Text = "        " + msg;
+		}
+
+		// Token: 0x06000072 RID: 114 RVA: 0x00006E78 File Offset: 0x00005078
+		private void label6_Click(object sender, EventArgs e)
+		{
+			try
+			{
+				string appSetting = ConfigurationSettings.AppSettings["Url"];
+				Process.Start("http://" + appSetting + "/ZALTENIA/findPwdStep1.action");
+			}
+			catch
+			{
+				MessageBox.Show("请设置默认浏览器");
+			}
+		}
+
+		// Token: 0x06000073 RID: 115 RVA: 0x00006EC4 File Offset: 0x000050C4
+		private void label1_Click_1(object sender, EventArgs e)
+		{
+			this.label_error.Visible = false;
+			this.pictureBox9.Visible = false;
+			this.label4.Enabled = true;
+			this.label6.Visible = false;
+			this.pnlTop.BackgroundImage = (Image)Resources.ResourceManager.GetObject("密码bg");
+			this.pictureBox6.Image = (Image)Resources.ResourceManager.GetObject("手机号");
+			this.pictureBox7.Image = (Image)Resources.ResourceManager.GetObject("验证码");
+			this.pictureBox3.Visible = false;
+			this.pictureBox5.Visible = false;
+			this.label5.Visible = true;
+			this.label4.Visible = true;
+			this.label1.Visible = false;
+			this.cbAutoLogin.Visible = false;
+			this.cbRemember.Visible = false;
+			bool focused = this.txtPassword.Focused;
+			if (focused)
+			{
+				this.txtPassword.Text = "";
+				this.txtPassword.UseSystemPasswordChar = false;
+			}
+			else
+			{
+				this.txtPassword.Text = "     验证码";
+				this.txtPassword.UseSystemPasswordChar = false;
+			}
+		}
+
+		// Token: 0x06000074 RID: 116 RVA: 0x00007000 File Offset: 0x00005200
+		private void pictureBox5_Click(object sender, EventArgs e)
+		{
+			try
+			{
+				base.TopMost = false;
+				string appSetting = ConfigurationSettings.AppSettings["Url"];
+				Process.Start("http://" + appSetting + "/ZALTENIA/toReg.action");
+			}
+			catch
+			{
+				MessageBox.Show("请设置默认浏览器");
+			}
+		}
+
+		// Token: 0x06000075 RID: 117 RVA: 0x0000704C File Offset: 0x0000524C
+		private void label5_Click_1(object sender, EventArgs e)
+		{
+			bool flag = string.IsNullOrEmpty(this.txtUserName.Text) || this.txtUserName.Text.Equals("用户名");
+			if (flag)
+			{
+				this.label_error.Visible = true;
+				this.pictureBox9.Visible = true;
+				this.label_error.Text = "        手机号码不能为空！";
+			}
+			else
+			{
+				Login.SetControlEnabled(this.label5, false);
+				this.label5.ForeColor = Color.Black;
+				ThreadStart start = new ThreadStart(this.Interval);
+				new Thread(start)
+				{
+					IsBackground = true
+				}.Start();
+				this.servicer = SetUpDAL.GetAllServicer();
+				string text = "";
+				int port = 0;
+				bool flag2 = this.servicer == null || this.servicer.Count == 0;
+				if (flag2)
+				{
+					text = ConfigurationSettings.AppSettings["Server"];
+					port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
+				}
+				else
+				{
+					text = this.servicer[0].Address;
+					port = Convert.ToInt32(this.servicer[0].Port);
+				}
+				TxlNetManager.getInstance().Code(text, port);
+				new ContactManager(TxlNetManager.getInstance(), this)
+				{
+					loginForm = this
+				}.getCode(this.txtUserName.Text);
+			}
+		}
+
+		// Token: 0x06000076 RID: 118 RVA: 0x000071C4 File Offset: 0x000053C4
+		private void pictureBox3_Click(object sender, EventArgs e)
+		{
+			this.label4.Enabled = true;
+			this.pnlTop.BackgroundImage = (Image)Resources.ResourceManager.GetObject("code");
+			this.txtPassword.Visible = false;
+			this.txtUserName.Visible = false;
+			this.cbAutoLogin.Visible = false;
+			this.cbRemember.Visible = false;
+			this.pictureBox6.Visible = false;
+			this.pictureBox7.Visible = false;
+			this.pictureBox3.Visible = false;
+			this.pictureBox5.Visible = false;
+			this.label1.Visible = false;
+			this.btnLogin.Visible = false;
+			this.label6.Visible = false;
+			this.label4.Visible = true;
+			this.label2.Visible = true;
+			this.label_error.Visible = false;
+			this.pictureBox9.Visible = false;
+			new Thread(new ThreadStart(this.ThreadTwoCode))
+			{
+				IsBackground = true
+			}.Start();
+		}
+
+		// Token: 0x06000077 RID: 119 RVA: 0x000072D4 File Offset: 0x000054D4
+		public void ThreadTwoCode()
+		{
+			this.servicer = SetUpDAL.GetAllServicer();
+			string text = "";
+			int port = 0;
+			bool flag = this.servicer == null || this.servicer.Count == 0;
+			if (flag)
+			{
+				text = ConfigurationSettings.AppSettings["Server"];
+				port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
+			}
+			else
+			{
+				text = this.servicer[0].Address;
+				port = Convert.ToInt32(this.servicer[0].Port);
+			}
+			TxlNetManager instance = TxlNetManager.getInstance1();
+			instance.Code(text, port);
+			CommonTxlManager commonTxlManager = new CommonTxlManager(instance);
+			string twoCode = commonTxlManager.getTwoCode(this, text, port);
+			this.dataCode = twoCode;
+			bool flag2 = twoCode == "";
+			if (flag2)
+			{
+				base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+				{
+					this.failCode();
+				}));
+			}
+			else
+			{
+				QRCodeEncoder qrcodeEncoder = new QRCodeEncoder
+				{
+					QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.L
+				};
+				Image pic = qrcodeEncoder.Encode(twoCode);
+				base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+				{
+					this.Getpic(pic);
+				}));
+				int num = instance.loginTwoCode(text, port, twoCode);
+				bool flag3 = num == 0 || num == 1 || num == 3;
+				if (flag3)
+				{
+					bool flag4 = !this.btnLogin.Visible;
+					if (flag4)
+					{
+						base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+						{
+							this.loginThread();
+						}));
+						this.Logins = true;
+						CommonTxlManager commonTxlManager2 = new CommonTxlManager(instance);
+						bool flag5 = !commonTxlManager2.InitMsgToken();
+						if (flag5)
+						{
+							this.doReturn("获取服务器地址失败");
+							instance.closeConnection();
+						}
+						else
+						{
+							bool flag6 = !commonTxlManager2.SyncEntInfo();
+							if (flag6)
+							{
+								this.doReturn("获取企业信息失败");
+								instance.closeConnection();
+							}
+							else
+							{
+								LoginManager loginManager = new LoginManager();
+								LoginTwoCodeReq loginTwoCodeReq = new LoginTwoCodeReq();
+								LoginDAL.IsExitsByMobile(TxlConstants.ContactId);
+								bool baseInfoExists = LoginDAL.IsExistBaseInfo(TxlConstants.ContactId);
+								LoginInfo one = new LoginInfo();
+								loginTwoCodeReq = loginManager.GetTwoCodeLoginInfo(twoCode);
+								bool flag7 = this.Logins;
+								if (flag7)
+								{
+									one.ProtocolVersion = loginTwoCodeReq.ver;
+									string text2 = Application.ProductVersion.ToString();
+									text2 = text2.Replace(".", "");
+									text2 = text2.Substring(0, 2) + "0" + text2.Substring(2, 1);
+									int num2 = int.Parse(text2, NumberStyles.HexNumber);
+									short num3 = (short)num2;
+									loginTwoCodeReq.clientVersion = num3;
+									one.ClientVersion = loginTwoCodeReq.clientVersion;
+									one.LoginTime = DateTime.Now;
+									one.PersonGroupVer = Convert.ToUInt64(loginTwoCodeReq.personGroupVer);
+									one.PersonVer = Convert.ToUInt64(loginTwoCodeReq.personVer);
+									one.DepartmentVersion = Convert.ToUInt64(loginTwoCodeReq.entDeptVer);
+									one.ContactVersion = Convert.ToUInt64(loginTwoCodeReq.entVer);
+									one.PasswordMD5 = TxlConstants.MD5PassWord;
+									one.Mobile = TxlConstants.Mobile;
+									one.BelongContact = TxlConstants.ContactId;
+									one.EntId = (long)this.EntId;
+								}
+								bool logins = this.Logins;
+								if (logins)
+								{
+									if (baseInfoExists)
+									{
+										LoginDAL.UpdateBaseInfo(one);
+									}
+									else
+									{
+										LoginDAL.AddBaseInfo(one);
+									}
+									commonTxlManager2.CheckIsUpdate(this);
+									this.Visible = true;
+									LoginInfo infoss = LoginDAL.GetBaseInfoByMobile(TxlConstants.ContactId);
+									bool flag9 = infoss.SyncFlag_Con == 1;
+									if (flag9)
+									{
+										ContactDAL.DeleteContact(infoss.BelongContact);
+									}
+									bool flag10 = infoss.SyncFlag_Dept == 1;
+									if (flag10)
+									{
+										DepartmentDAL.DeleteDepartments(infoss.BelongContact);
+									}
+									bool flag11 = infoss.SyncFlag_DeptCon == 1;
+									if (flag11)
+									{
+										DeptsWithConDAL.DeleteDepartmentCons(infoss.BelongContact);
+									}
+									ContactManager contactM = new ContactManager(TxlNetManager.getInstance());
+									contactM.SyncContact();
+									bool flag12 = infoss.IsCloseAudio == null;
+									if (flag12)
+									{
+										infoss.IsCloseAudio = "1";
+									}
+									bool flag13 = infoss.IsCloseNoticeAudio == null;
+									if (flag13)
+									{
+										infoss.IsCloseNoticeAudio = "1";
+									}
+									bool flag14 = infoss.Reminder == null;
+									if (flag14)
+									{
+										infoss.Reminder = "1,1,1,1,1,1,1";
+									}
+									base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+									{
+										MainForm formM = new MainForm(contactM, commonTxlManager2, infoss.IsCloseAudio, infoss.IsCloseNoticeAudio, infoss.Reminder, this);
+										formM.Show();
+										this.formM = formM;
+										new Thread(new ThreadStart(this.showMainForm))
+										{
+											IsBackground = true
+										}.Start();
+									}));
+								}
+							}
+						}
+						return;
+					}
+				}
+				bool flag15 = num == 107 || num == 108;
+				if (flag15)
+				{
+					base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+					{
+						this.loginFailCode(num);
+					}));
+				}
+				else
+				{
+					bool flag17 = num != -100;
+					if (flag17)
+					{
+						base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+						{
+							this.loginFailCode();
+						}));
+					}
+				}
+				instance.closeConnection();
+			}
+		}
+
+		// Token: 0x06000078 RID: 120 RVA: 0x00007808 File Offset: 0x00005A08
+		public void Getpic(Image image)
+		{
+			bool flag = !this.btnLogin.Visible;
+			if (flag)
+			{
+				this.pictureBox8.Image = image;
+				this.pictureBox8.Visible = true;
+				this.label2.Text = "使用手机版艾办，扫描二维码";
+			}
+		}
+
+		// Token: 0x06000079 RID: 121 RVA: 0x00007850 File Offset: 0x00005A50
+		public void failCode()
+		{
+			bool flag = !this.btnLogin.Visible;
+			if (flag)
+			{
+				this.pictureBox8.Image = (Resources.ResourceManager.GetObject("感叹") as Image);
+				this.pictureBox8.Visible = true;
+				this.label2.Text = "二维码生成失败！";
+			}
+		}
+
+		// Token: 0x0600007A RID: 122 RVA: 0x000078B0 File Offset: 0x00005AB0
+		public void loginFailCode(int type)
+		{
+			bool flag = !this.btnLogin.Visible;
+			if (flag)
+			{
+				this.pictureBox8.Image = (Resources.ResourceManager.GetObject("感叹") as Image);
+				this.pictureBox8.Visible = true;
+				bool flag2 = type == 107;
+				if (flag2)
+				{
+					this.label2.Text = "无效的二维码,请点击重新获取！";
+				}
+				bool flag3 = type == 108;
+				if (flag3)
+				{
+					this.label2.Text = "二维码过期,请点击重新获取！";
+				}
+			}
+		}
+
+		// Token: 0x0600007B RID: 123 RVA: 0x00007944 File Offset: 0x00005B44
+		public void loginFailCode()
+		{
+			bool flag = !this.btnLogin.Visible;
+			if (flag)
+			{
+				this.pictureBox8.Image = (Resources.ResourceManager.GetObject("感叹") as Image);
+				this.pictureBox8.Visible = true;
+				this.label2.Text = "二维码登录失败,请重新获取登录";
+			}
+		}
+
+		// Token: 0x0600007C RID: 124 RVA: 0x000079A4 File Offset: 0x00005BA4
+		public void loginThread()
+		{
+			this.label4.Visible = false;
+			this.txtPassword.Visible = false;
+			this.txtUserName.Visible = false;
+			this.cbAutoLogin.Visible = false;
+			this.cbRemember.Visible = false;
+			this.pictureBox6.Visible = false;
+			this.pictureBox7.Visible = false;
+			this.label5.Visible = false;
+			this.pbLoadImg.Visible = true;
+			this.lblLoadtxt.Visible = true;
+			this.btnLogin.BackgroundImage = (Image)Resources.ResourceManager.GetObject("cancel");
+			this.pnlTop.BackgroundImage = (Image)Resources.ResourceManager.GetObject("denglu");
+			this.btnLogin.Enabled = true;
+			this.pictureBox8.Visible = false;
+			this.label2.Visible = false;
+			this.label4.Visible = false;
+		}
+
+		// Token: 0x0600007D RID: 125 RVA: 0x00007AC0 File Offset: 0x00005CC0
+		private void pictureBox8_Click(object sender, EventArgs e)
+		{
+			bool flag = this.label2.Text.Trim() == "二维码过期,请点击重新获取！" || this.label2.Text.Trim() == "无效的二维码,请点击重新获取！";
+			if (flag)
+			{
+				new Thread(new ThreadStart(this.ThreadTwoCode))
+				{
+					IsBackground = true
+				}.Start();
+			}
+		}
+
+		// Token: 0x0600007E RID: 126 RVA: 0x00007B33 File Offset: 0x00005D33
+		private void txtPassword_MouseDown(object sender, MouseEventArgs e)
+		{
+			this.label_error.Visible = false;
+			this.pictureBox9.Visible = false;
+		}
+
+		// Token: 0x0600007F RID: 127 RVA: 0x00007B33 File Offset: 0x00005D33
+		private void txtUserName_MouseDown(object sender, MouseEventArgs e)
+		{
+			this.label_error.Visible = false;
+			this.pictureBox9.Visible = false;
+		}
+
+		// Token: 0x06000080 RID: 128 RVA: 0x00007B50 File Offset: 0x00005D50
+		public void SetWindowRegion()
+		{
+			GraphicsPath graphicsPath = new GraphicsPath();
+			Rectangle rect = new Rectangle(0, 0, base.Width, base.Height);
+			graphicsPath = this.GetRoundedRectPath(rect, 10);
+			base.Region = new Region(graphicsPath);
+		}
+
+		// Token: 0x06000081 RID: 129 RVA: 0x00007B88 File Offset: 0x00005D88
+		private GraphicsPath GetRoundedRectPath(Rectangle rect, int radius)
+		{
+			int num = radius;
+			Rectangle rect2 = new Rectangle(rect.Location, new Size(num, num));
+			GraphicsPath graphicsPath = new GraphicsPath();
+			graphicsPath.AddArc(rect2, 180f, 90f);
+			rect2.X = rect.Right - num;
+			graphicsPath.AddArc(rect2, 270f, 90f);
+			rect2.Y = rect.Bottom - num;
+			graphicsPath.AddArc(rect2, 0f, 90f);
+			rect2.X = rect.Left;
+			graphicsPath.AddArc(rect2, 90f, 90f);
+			graphicsPath.CloseFigure();
+			return graphicsPath;
+		}
+
+		// Token: 0x06000082 RID: 130 RVA: 0x00007C4E File Offset: 0x00005E4E
+		private void Login_Resize(object sender, EventArgs e)
+		{
+			bool flag = base.WindowState == FormWindowState.Normal;
+			if (flag)
+			{
+				this.SetWindowRegion();
+			}
+			else
+			{
+				base.Region = null;
+			}
+		}
+
+		// Token: 0x06000083 RID: 131 RVA: 0x00007C76 File Offset: 0x00005E76
+		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+		{
+			bool flag = keyData == Keys.Return;
+			if (flag)
+			{
+				this.btnLogin_Click(null, null);
+			}
+			return base.ProcessCmdKey(ref msg, keyData);
+		}
+
+		// Token: 0x06000084 RID: 132 RVA: 0x00007CA0 File Offset: 0x00005EA0
+		protected override void WndProc(ref Message e)
+		{
+			bool flag = e.Msg == 74;
+			if (flag)
+			{
+				Login.CopyDataStruct copyDataStruct = (Login.CopyDataStruct)e.GetLParam(typeof(Login.CopyDataStruct));
+				this.waitType = 1;
+			}
+			base.WndProc(ref e);
+		}
+
+		// Token: 0x06000085 RID: 133 RVA: 0x00007CF0 File Offset: 0x00005EF0
+		protected override void Dispose(bool disposing)
+		{
+			bool flag = disposing && this.components != null;
+			if (flag)
+			{
+				this.components.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+
+		// Token: 0x06000086 RID: 134 RVA: 0x00007D28 File Offset: 0x00005F28
+		private void InitializeComponent()
+		{
+			ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof(Login));
+			this.pnlTop = new Panel();
+			this.btnLogin = new Button();
+			this.pictureBox9 = new PictureBox();
+			this.txtPassword = new TextBox();
+			this.txtUserName = new TextBox();
+			this.label2 = new Label();
+			this.pictureBox8 = new PictureBox();
+			this.pictureBox7 = new PictureBox();
+			this.pictureBox6 = new PictureBox();
+			this.label5 = new Label();
+			this.pictureBox5 = new PictureBox();
+			this.pictureBox3 = new PictureBox();
+			this.label1 = new PictureBox();
+			this.label6 = new Label();
+			this.label4 = new Label();
+			this.lblLoadtxt = new Label();
+			this.pbLoadImg = new PictureBox();
+			this.label_error = new Label();
+			this.pictureBox4 = new PictureBox();
+			this.cbAutoLogin = new CheckBox();
+			this.pictureBox2 = new PictureBox();
+			this.cbRemember = new CheckBox();
+			this.pictureBox1 = new PictureBox();
+			this.pnlTop.SuspendLayout();
+			((ISupportInitialize)this.pictureBox9).BeginInit();
+			((ISupportInitialize)this.pictureBox8).BeginInit();
+			((ISupportInitialize)this.pictureBox7).BeginInit();
+			((ISupportInitialize)this.pictureBox6).BeginInit();
+			((ISupportInitialize)this.pictureBox5).BeginInit();
+			((ISupportInitialize)this.pictureBox3).BeginInit();
+			((ISupportInitialize)this.label1).BeginInit();
+			((ISupportInitialize)this.pbLoadImg).BeginInit();
+			((ISupportInitialize)this.pictureBox4).BeginInit();
+			((ISupportInitialize)this.pictureBox2).BeginInit();
+			((ISupportInitialize)this.pictureBox1).BeginInit();
+			base.SuspendLayout();
+			this.pnlTop.BackColor = Color.Transparent;
+			this.pnlTop.BackgroundImage = (Image)componentResourceManager.GetObject("pnlTop.BackgroundImage");
+			this.pnlTop.BackgroundImageLayout = ImageLayout.Stretch;
+			this.pnlTop.Controls.Add(this.btnLogin);
+			this.pnlTop.Controls.Add(this.pictureBox9);
+			this.pnlTop.Controls.Add(this.txtPassword);
+			this.pnlTop.Controls.Add(this.txtUserName);
+			this.pnlTop.Controls.Add(this.label2);
+			this.pnlTop.Controls.Add(this.pictureBox8);
+			this.pnlTop.Controls.Add(this.pictureBox7);
+			this.pnlTop.Controls.Add(this.pictureBox6);
+			this.pnlTop.Controls.Add(this.label5);
+			this.pnlTop.Controls.Add(this.pictureBox5);
+			this.pnlTop.Controls.Add(this.pictureBox3);
+			this.pnlTop.Controls.Add(this.label1);
+			this.pnlTop.Controls.Add(this.label6);
+			this.pnlTop.Controls.Add(this.label4);
+			this.pnlTop.Controls.Add(this.lblLoadtxt);
+			this.pnlTop.Controls.Add(this.pbLoadImg);
+			this.pnlTop.Controls.Add(this.label_error);
+			this.pnlTop.Controls.Add(this.pictureBox4);
+			this.pnlTop.Controls.Add(this.cbAutoLogin);
+			this.pnlTop.Controls.Add(this.pictureBox2);
+			this.pnlTop.Controls.Add(this.cbRemember);
+			this.pnlTop.Controls.Add(this.pictureBox1);
+			this.pnlTop.Dock = DockStyle.Top;
+			this.pnlTop.ImeMode = ImeMode.NoControl;
+			this.pnlTop.Location = new Point(0, 0);
+			this.pnlTop.Margin = new Padding(0);
+			this.pnlTop.Name = "pnlTop";
+			this.pnlTop.Size = new Size(316, 518);
+			this.pnlTop.TabIndex = 0;
+			this.pnlTop.MouseDown += this.pnlTop_MouseDown;
+			this.pnlTop.MouseMove += this.pnlTop_MouseMove;
+			this.btnLogin.BackgroundImage = (Image)componentResourceManager.GetObject("btnLogin.BackgroundImage");
+			this.btnLogin.BackgroundImageLayout = ImageLayout.Stretch;
+			this.btnLogin.Cursor = Cursors.Hand;
+			this.btnLogin.FlatAppearance.BorderSize = 0;
+			this.btnLogin.FlatStyle = FlatStyle.Flat;
+			this.btnLogin.Location = new Point(33, 321);
+			this.btnLogin.Margin = new Padding(0);
+			this.btnLogin.Name = "btnLogin";
+			this.btnLogin.Size = new Size(250, 38);
+			this.btnLogin.TabIndex = 45;
+			this.btnLogin.TabStop = false;
+			this.btnLogin.UseVisualStyleBackColor = true;
+			this.btnLogin.Click += this.btnLogin_Click;
+			this.pictureBox9.Location = new Point(45, 132);
+			this.pictureBox9.Name = "pictureBox9";
+			this.pictureBox9.Size = new Size(13, 13);
+			this.pictureBox9.TabIndex = 44;
+			this.pictureBox9.TabStop = false;
+			this.txtPassword.Location = new Point(64, 216);
+			this.txtPassword.Name = "txtPassword";
+			this.txtPassword.Size = new Size(100, 21);
+			this.txtPassword.TabIndex = 43;
+			this.txtUserName.Location = new Point(64, 169);
+			this.txtUserName.Name = "txtUserName";
+			this.txtUserName.Size = new Size(100, 21);
+			this.txtUserName.TabIndex = 42;
+			this.label2.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.label2.ForeColor = Color.FromArgb(255, 120, 120);
+			this.label2.Location = new Point(63, 129);
+			this.label2.Name = "label2";
+			this.label2.Size = new Size(188, 17);
+			this.label2.TabIndex = 41;
+			this.label2.TextAlign = ContentAlignment.MiddleCenter;
+			this.label2.Visible = false;
+			this.pictureBox8.BackgroundImageLayout = ImageLayout.Stretch;
+			this.pictureBox8.Cursor = Cursors.Hand;
+			this.pictureBox8.Location = new Point(91, 191);
+			this.pictureBox8.Name = "pictureBox8";
+			this.pictureBox8.Size = new Size(140, 140);
+			this.pictureBox8.SizeMode = PictureBoxSizeMode.StretchImage;
+			this.pictureBox8.TabIndex = 40;
+			this.pictureBox8.TabStop = false;
+			this.pictureBox8.Visible = false;
+			this.pictureBox8.Click += this.pictureBox8_Click;
+			this.pictureBox7.Image = (Image)componentResourceManager.GetObject("pictureBox7.Image");
+			this.pictureBox7.Location = new Point(41, 215);
+			this.pictureBox7.Name = "pictureBox7";
+			this.pictureBox7.Size = new Size(20, 23);
+			this.pictureBox7.TabIndex = 39;
+			this.pictureBox7.TabStop = false;
+			this.pictureBox6.Image = (Image)componentResourceManager.GetObject("pictureBox6.Image");
+			this.pictureBox6.Location = new Point(41, 167);
+			this.pictureBox6.Name = "pictureBox6";
+			this.pictureBox6.Size = new Size(20, 23);
+			this.pictureBox6.TabIndex = 38;
+			this.pictureBox6.TabStop = false;
+			this.label5.Cursor = Cursors.Hand;
+			this.label5.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.label5.ForeColor = SystemColors.Highlight;
+			this.label5.Location = new Point(188, 172);
+			this.label5.Name = "label5";
+			this.label5.Size = new Size(100, 17);
+			this.label5.TabIndex = 37;
+			this.label5.Text = "获取验证码";
+			this.label5.Visible = false;
+			this.label5.Click += this.label5_Click_1;
+			this.pictureBox5.BackgroundImage = (Image)componentResourceManager.GetObject("pictureBox5.BackgroundImage");
+			this.pictureBox5.BackgroundImageLayout = ImageLayout.Stretch;
+			this.pictureBox5.Cursor = Cursors.Hand;
+			this.pictureBox5.Location = new Point(215, 429);
+			this.pictureBox5.Name = "pictureBox5";
+			this.pictureBox5.Size = new Size(65, 71);
+			this.pictureBox5.TabIndex = 34;
+			this.pictureBox5.TabStop = false;
+			this.pictureBox5.Click += this.pictureBox5_Click;
+			this.pictureBox3.BackgroundImage = (Image)componentResourceManager.GetObject("pictureBox3.BackgroundImage");
+			this.pictureBox3.BackgroundImageLayout = ImageLayout.Stretch;
+			this.pictureBox3.Cursor = Cursors.Hand;
+			this.pictureBox3.Location = new Point(124, 429);
+			this.pictureBox3.Name = "pictureBox3";
+			this.pictureBox3.Size = new Size(65, 71);
+			this.pictureBox3.TabIndex = 33;
+			this.pictureBox3.TabStop = false;
+			this.pictureBox3.Click += this.pictureBox3_Click;
+			this.label1.BackgroundImage = (Image)componentResourceManager.GetObject("label1.BackgroundImage");
+			this.label1.BackgroundImageLayout = ImageLayout.Stretch;
+			this.label1.Cursor = Cursors.Hand;
+			this.label1.Location = new Point(33, 429);
+			this.label1.Name = "label1";
+			this.label1.Size = new Size(65, 71);
+			this.label1.TabIndex = 32;
+			this.label1.TabStop = false;
+			this.label1.Click += this.label1_Click_1;
+			this.label6.AutoSize = true;
+			this.label6.BackColor = Color.Transparent;
+			this.label6.Cursor = Cursors.Hand;
+			this.label6.Font = new Font("微软雅黑", 10.5f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.label6.ForeColor = SystemColors.Highlight;
+			this.label6.Location = new Point(215, 272);
+			this.label6.Name = "label6";
+			this.label6.Size = new Size(65, 20);
+			this.label6.TabIndex = 31;
+			this.label6.Text = "找回密码";
+			this.label6.Click += this.label6_Click;
+			this.label4.AutoSize = true;
+			this.label4.BackColor = Color.Transparent;
+			this.label4.Cursor = Cursors.Hand;
+			this.label4.Font = new Font("微软雅黑", 10.5f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.label4.ForeColor = Color.White;
+			this.label4.Location = new Point(112, 476);
+			this.label4.Name = "label4";
+			this.label4.Size = new Size(93, 20);
+			this.label4.TabIndex = 30;
+			this.label4.Text = "返回密码登录";
+			this.label4.Visible = false;
+			this.label4.Click += this.label4_Click;
+			this.lblLoadtxt.AutoSize = true;
+			this.lblLoadtxt.BackColor = Color.Transparent;
+			this.lblLoadtxt.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.lblLoadtxt.ForeColor = SystemColors.ControlDarkDark;
+			this.lblLoadtxt.Location = new Point(125, 128);
+			this.lblLoadtxt.Name = "lblLoadtxt";
+			this.lblLoadtxt.Size = new Size(65, 17);
+			this.lblLoadtxt.TabIndex = 26;
+			this.lblLoadtxt.Text = "正在登录...";
+			this.pbLoadImg.BackColor = Color.Transparent;
+			this.pbLoadImg.Image = Resources.load;
+			this.pbLoadImg.Location = new Point(112, 153);
+			this.pbLoadImg.Name = "pbLoadImg";
+			this.pbLoadImg.Size = new Size(99, 10);
+			this.pbLoadImg.TabIndex = 17;
+			this.pbLoadImg.TabStop = false;
+			this.label_error.BackColor = Color.Transparent;
+			this.label_error.ForeColor = Color.FromArgb(250, 120, 120);
+			this.label_error.Location = new Point(33, 121);
+			this.label_error.Name = "label_error";
+			this.label_error.Size = new Size(252, 34);
+			this.label_error.TabIndex = 25;
+			this.label_error.TextAlign = ContentAlignment.MiddleLeft;
+			this.pictureBox4.BackColor = Color.Transparent;
+			this.pictureBox4.BackgroundImage = (Image)componentResourceManager.GetObject("pictureBox4.BackgroundImage");
+			this.pictureBox4.BackgroundImageLayout = ImageLayout.Stretch;
+			this.pictureBox4.Cursor = Cursors.Hand;
+			this.pictureBox4.Location = new Point(287, 0);
+			this.pictureBox4.Name = "pictureBox4";
+			this.pictureBox4.Size = new Size(24, 30);
+			this.pictureBox4.SizeMode = PictureBoxSizeMode.CenterImage;
+			this.pictureBox4.TabIndex = 0;
+			this.pictureBox4.TabStop = false;
+			this.pictureBox4.Click += this.pictureBox4_Click;
+			this.pictureBox4.MouseEnter += this.pictureBox4_MouseEnter;
+			this.pictureBox4.MouseLeave += this.pictureBox4_MouseLeave;
+			this.cbAutoLogin.AutoSize = true;
+			this.cbAutoLogin.BackColor = Color.Transparent;
+			this.cbAutoLogin.Font = new Font("微软雅黑", 10.5f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.cbAutoLogin.ForeColor = Color.DimGray;
+			this.cbAutoLogin.Location = new Point(31, 272);
+			this.cbAutoLogin.Name = "cbAutoLogin";
+			this.cbAutoLogin.Size = new Size(84, 24);
+			this.cbAutoLogin.TabIndex = 19;
+			this.cbAutoLogin.Text = "自动登录";
+			this.cbAutoLogin.UseVisualStyleBackColor = false;
+			this.cbAutoLogin.Click += this.cbAutoLogin_click;
+			this.pictureBox2.BackColor = Color.Transparent;
+			this.pictureBox2.BackgroundImage = (Image)componentResourceManager.GetObject("pictureBox2.BackgroundImage");
+			this.pictureBox2.BackgroundImageLayout = ImageLayout.Stretch;
+			this.pictureBox2.Cursor = Cursors.Hand;
+			this.pictureBox2.Location = new Point(228, 0);
+			this.pictureBox2.Name = "pictureBox2";
+			this.pictureBox2.Size = new Size(24, 30);
+			this.pictureBox2.SizeMode = PictureBoxSizeMode.CenterImage;
+			this.pictureBox2.TabIndex = 0;
+			this.pictureBox2.TabStop = false;
+			this.pictureBox2.Click += this.Set_Load;
+			this.pictureBox2.MouseEnter += this.pictureBox2_MouseEnter;
+			this.pictureBox2.MouseLeave += this.pictureBox2_MouseLeave;
+			this.cbRemember.AutoSize = true;
+			this.cbRemember.BackColor = Color.Transparent;
+			this.cbRemember.Font = new Font("微软雅黑", 10.5f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.cbRemember.ForeColor = Color.DimGray;
+			this.cbRemember.Location = new Point(123, 272);
+			this.cbRemember.Name = "cbRemember";
+			this.cbRemember.Size = new Size(84, 24);
+			this.cbRemember.TabIndex = 18;
+			this.cbRemember.Text = "记住密码";
+			this.cbRemember.UseVisualStyleBackColor = false;
+			this.cbRemember.Click += this.cbRemember_click;
+			this.pictureBox1.BackColor = Color.Transparent;
+			this.pictureBox1.BackgroundImage = (Image)componentResourceManager.GetObject("pictureBox1.BackgroundImage");
+			this.pictureBox1.BackgroundImageLayout = ImageLayout.Stretch;
+			this.pictureBox1.Cursor = Cursors.Hand;
+			this.pictureBox1.Location = new Point(258, 0);
+			this.pictureBox1.Name = "pictureBox1";
+			this.pictureBox1.Size = new Size(24, 30);
+			this.pictureBox1.SizeMode = PictureBoxSizeMode.CenterImage;
+			this.pictureBox1.TabIndex = 0;
+			this.pictureBox1.TabStop = false;
+			this.pictureBox1.Click += this.pictureBox1_Click;
+			this.pictureBox1.MouseEnter += this.pictureBox1_MouseEnter;
+			this.pictureBox1.MouseLeave += this.pictureBox1_MouseLeave;
+			base.AutoScaleDimensions = new SizeF(6f, 12f);
+			base.AutoScaleMode = AutoScaleMode.Font;
+			this.BackColor = Color.FromArgb(46, 56, 72);
+			base.ClientSize = new Size(316, 518);
+			base.ControlBox = false;
+			base.Controls.Add(this.pnlTop);
+			this.DoubleBuffered = true;
+			base.FormBorderStyle = FormBorderStyle.None;
+			base.Icon = (Icon)componentResourceManager.GetObject("$this.Icon");
+			base.MaximizeBox = false;
+			base.Name = "Login";
+			base.StartPosition = FormStartPosition.CenterScreen;
+			this.Text = "艾办登录";
+			base.TopMost = true;
+			base.Load += this.Login_Load;
+			base.Resize += this.Login_Resize;
+			this.pnlTop.ResumeLayout(false);
+			this.pnlTop.PerformLayout();
+			((ISupportInitialize)this.pictureBox9).EndInit();
+			((ISupportInitialize)this.pictureBox8).EndInit();
+			((ISupportInitialize)this.pictureBox7).EndInit();
+			((ISupportInitialize)this.pictureBox6).EndInit();
+			((ISupportInitialize)this.pictureBox5).EndInit();
+			((ISupportInitialize)this.pictureBox3).EndInit();
+			((ISupportInitialize)this.label1).EndInit();
+			((ISupportInitialize)this.pbLoadImg).EndInit();
+			((ISupportInitialize)this.pictureBox4).EndInit();
+			((ISupportInitialize)this.pictureBox2).EndInit();
+			((ISupportInitialize)this.pictureBox1).EndInit();
+			base.ResumeLayout(false);
+		}
+
+		// Token: 0x0400006E RID: 110
+		public const int GWL_STYLE = -16;
+
+		public const int WS_DISABLED = 134217728;
+
+		// Token: 0x0400006F RID: 111
+		private const int WM_COPYDATA = 74;
+
+		// Token: 0x0400007F RID: 127
+		public int mm = 120;
+
+		// Token: 0x0400008A RID: 138
+		public int num;
+
+		// Token: 0x0400008B RID: 139
+		public bool result;
+
+		// Token: 0x0400008C RID: 140
+		public bool Logins = false;
+
+		// Token: 0x0400008D RID: 141
+		public int isMD5;
+
+		// Token: 0x0400008E RID: 142
+		public int waitType;
+
+		// Token: 0x0400008F RID: 143
+		private List<Servicer> servicer = new List<Servicer>();
+
+		// Token: 0x040000AD RID: 173
+		public string loginType;
+
+		// Token: 0x040000AE RID: 174
+		private Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+
+		// Token: 0x040000AF RID: 175
+		public string peeling;
+
+		// Token: 0x040000B0 RID: 176
+		public bool NoviceTips = false;
+
+		// Token: 0x040000C2 RID: 194
+		public MainForm formM;
+
+		// Token: 0x040000C3 RID: 195
+		public int EntStatus;
+
+		// Token: 0x040000C4 RID: 196
+		private string UserName = string.Empty;
+
+		// Token: 0x040000C5 RID: 197
+		private string PassWord = string.Empty;
+
+		// Token: 0x040000C6 RID: 198
+		private string RbStatus = string.Empty;
+
+		// Token: 0x040000C7 RID: 199
+		private List<LoginInfo> loginInfo = new List<LoginInfo>();
+
+		// Token: 0x040000C8 RID: 200
+		private List<LoginInfo> login = new List<LoginInfo>();
+
+		// Token: 0x040000CC RID: 204
+		private Point mPoint;
+
+		// Token: 0x040000D1 RID: 209
+		public PictureBox picTwoCode;
+
+		// Token: 0x040000D5 RID: 213
+		public string dataCode;
+
+		// Token: 0x040000E0 RID: 224
+		private IContainer components = null;
+
+		// Token: 0x040000E1 RID: 225
+		private Panel pnlTop;
+
+		// Token: 0x040000E2 RID: 226
+		private PictureBox pictureBox4;
+
+		// Token: 0x040000E3 RID: 227
+		private PictureBox pictureBox2;
+
+		// Token: 0x040000E4 RID: 228
+		private PictureBox pictureBox1;
+
+		// Token: 0x040000E5 RID: 229
+		private CheckBox cbAutoLogin;
+
+		// Token: 0x040000E6 RID: 230
+		private CheckBox cbRemember;
+
+		// Token: 0x040000E7 RID: 231
+		private Label label_error;
+
+		// Token: 0x040000EA RID: 234
+		public TextBox txtPassword;
+
+		// Token: 0x040000EB RID: 235
+		public TextBox txtUserName;
+
+		// Token: 0x040000F9 RID: 249
+		private PictureBox pbLoadImg;
+
+		// Token: 0x040000FA RID: 250
+		private Label lblLoadtxt;
+
+		// Token: 0x040000FB RID: 251
+		private Label label4;
+
+		// Token: 0x040000FC RID: 252
+		public Label label6;
+
+		// Token: 0x040000FD RID: 253
+		private PictureBox label1;
+
+		// Token: 0x040000FE RID: 254
+		private PictureBox pictureBox5;
+
+		// Token: 0x040000FF RID: 255
+		private PictureBox pictureBox3;
+
+		// Token: 0x04000100 RID: 256
+		private PictureBox pictureBox7;
+
+		// Token: 0x04000101 RID: 257
+		private PictureBox pictureBox6;
+
+		// Token: 0x04000102 RID: 258
+		private Label label5;
+
+		// Token: 0x04000103 RID: 259
+		private Label label2;
+
+		// Token: 0x04000104 RID: 260
+		private PictureBox pictureBox8;
+
+		// Token: 0x04000105 RID: 261
+		private PictureBox pictureBox9;
+
+		// Token: 0x04000106 RID: 262
+		private Button btnLogin;
+
+		// Token: 0x0200000A RID: 10
+		public struct CopyDataStruct
+		{
+			// Token: 0x0400010F RID: 271
+			public IntPtr dwData;
+
+			// Token: 0x04000110 RID: 272
+			public int cbData;
+
+			// Token: 0x04000111 RID: 273
+			[MarshalAs(UnmanagedType.LPStr)]
+			public string lpData;
+		}
+
+		// Token: 0x0200000B RID: 11
+		// (Invoke) Token: 0x0600008A RID: 138
+		private delegate void setText(string msg);
+	}
+}

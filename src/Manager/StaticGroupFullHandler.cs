@@ -1,0 +1,139 @@
+using VELLENO.DAL;
+using VELLENO.Helper;
+using VELLENO.Model;
+using IPIProtocol;
+using IPIProtocol.msg;
+using IPIProtocol.txl;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+using Utility;
+namespace VELLENO.Manager
+{
+    /// <summary>
+    /// Replaces the local group chats with the server's list, removes conversations for groups no
+    /// longer listed, and rebuilds the group and member tables.
+    /// </summary>
+    class StaticGroupFullHandler : DeliverHandler
+    {
+        private List<StaticGroupMsg> listM;
+
+        /// <summary>
+        /// 收到,完成群列表的接受工作
+        /// </summary>
+        /// param name="gspany"></param>
+        public void doProcess(MessageInfo msgRsp)
+        {
+            try
+            {
+                StaticGroupSyncRsp gspany = msgRsp.Mbody as StaticGroupSyncRsp;
+
+                List<TempGroupMsg> lst = gspany.TempGroupMsg;
+                List<VELLENO.Model.StaticGroupMsg> listStaticGroupMsg = new List<VELLENO.Model.StaticGroupMsg>();
+                TxlConstants.MsgServerToken.ToString();
+                #region 全量
+
+                // The chat contact rows are cleared only when the server sends at least one group,
+                // so an empty reply leaves them as they were.
+                if (gspany != null && gspany.TempGroupMsg.Count > 0)
+                {
+                    VELLENO.DAL.ChatContactsDAL.DeleteChatContactsTemp(TxlConstants.ContactId);
+                    List<VELLENO.Model.ChatContacts> listC = new List<VELLENO.Model.ChatContacts>();
+                    for (int i = 0; i < gspany.TempGroupMsg.Count; i++)
+                    {
+                        VELLENO.Model.StaticGroupMsg static1 = new VELLENO.Model.StaticGroupMsg();
+                        static1.groupId = lst[i].groupId;
+                        static1.groupName = lst[i].groupName;
+                        static1.managerId = lst[i].managerId;
+                        // createTime must be exactly 14 digits in the form yyyyMMddHHmmss, e.g.
+                        // "20240131093000"; any other format throws and the remaining steps are
+                        // skipped.
+                        static1.createTime = DateTime.ParseExact(lst[i].createTime, "yyyyMMddHHmmss", CultureInfo.CurrentCulture);
+                        List<long> b = lst[i].TempMembers;
+                        static1.tar = new long[lst[i].TempMembers.Count];
+                        for (int j = 0; j < lst[i].TempMembers.Count; j++)
+                        {
+                            static1.members = static1.members + b[j].ToString() + ",";
+                            static1.tar[j] = b[j];
+
+                        }
+                        // Removes the trailing comma. A group with no members would make the
+                        // string null here and abort the whole sync.
+                        static1.members = static1.members.Substring(0, static1.members.Length - 1);
+                        listStaticGroupMsg.Add(static1);
+                        //向C_ChatContacts表添加群聊数据
+                        List<VELLENO.Model.Contract> listC_1 = ContactDAL.GetAllById(TxlConstants.ContactId, static1.members);
+
+                        getPYHelper getPH = new getPYHelper();
+                        string chatNamePyFirst = getPH.GetChineseSpell(static1.groupName);//群聊首姓名简拼 
+                        string chatNamePyFull = getPH.Convert(static1.groupName);//群聊名字简拼全拼
+                        // One chat contact row is written for each group member found locally;
+                        // members missing from the contact table get no row.
+                        for (int b_ = 0; b_ < listC_1.Count; b_++)
+                        {
+                            VELLENO.Model.ChatContacts c = new VELLENO.Model.ChatContacts();
+                            c.BelongContact = TxlConstants.ContactId;
+                            c.ConversationId = static1.groupId.ToString();
+                            c.ContactId = listC_1[b_].ContactId.ToString();
+                            c.NamePyFirst = listC_1[b_].FirstNamePy;
+                            c.NamePyFull = listC_1[b_].FullNamePy;
+                            c.ChatPyFirstName = chatNamePyFirst;
+                            c.ChatPyFullName = chatNamePyFull;
+                            c.Type = "2";
+                            c.ChineseName = listC_1[b_].Name;
+                            c.ChineseGroupName = static1.groupName;
+                            listC.Add(c);
+                        }
+                    }
+                    ChatContactsDAL.AddChatContacts(listC);
+                }
+
+                List<StaticGroupFullMsg> gourpListNow = new List<StaticGroupFullMsg>();
+                List<StaticGroupFullMsg> gourpListSource = new List<StaticGroupFullMsg>();
+
+                gourpListNow = MsgChatDAL.GetMembersGroupList(TxlConstants.ContactId);
+                // Both names refer to the same list, so removing an item also shortens the list
+                // being scanned and the next element is skipped.
+                gourpListSource = gourpListNow;
+                for (int i = 0; i < listStaticGroupMsg.Count; i++)
+                {
+                    for (int k = 0; k < gourpListNow.Count; k++)
+                    {
+                        if (listStaticGroupMsg[i].groupId.ToString() == gourpListNow[k].ConversationId)//匹配上 不删除
+                        {
+                            gourpListSource.Remove(gourpListNow[k]);
+                        }
+                    }
+
+                }
+                // Whatever was not matched to a received group is a conversation the user no
+                // longer belongs to, and its chat is deleted.
+                if (gourpListSource.Count > 0)
+                {
+                    MsgChatDAL.DeleteMsgChat(gourpListSource, TxlConstants.ContactId);
+                }
+                //更新MsgList中昵称 对应的groupId，groupName
+                MsgChatDAL.UpdateTempChatName(listStaticGroupMsg, TxlConstants.ContactId);
+                #region
+                //将群聊数据存入群聊表
+
+                GroupDAL.DeleteGroupSql(TxlConstants.ContactId);//清空原有的群聊数据
+                // The group and member tables are cleared and refilled, so they end up holding
+                // exactly the received groups.
+                GroupDAL.FullGroupSql(listStaticGroupMsg, TxlConstants.ContactId);
+
+                //将群聊成员数据存入群聊成员表
+                GroupDAL.DeleteGroupPeoSql(TxlConstants.ContactId);
+                GroupDAL.FullGroupPeoSql(listStaticGroupMsg, TxlConstants.ContactId);
+                #endregion
+
+                #endregion
+            }
+            catch (Exception ex)
+            {
+                LogHelper.ErrorLog(ex.ToString());
+            }
+        }
+    }
+}

@@ -1,0 +1,131 @@
+using ZALLELIXProtocol.msg;
+using System;
+using VELLENO.DAL;
+using VELLENO.Manager.websocket;
+using ZALTENIA;
+using VELLENO.Model;
+using System.Threading;
+using ZALLELIXLib.Controls;
+using System.Text;
+
+namespace VELLENO.Manager.msgmanager
+{
+    /// <summary>
+    /// Handles the server notice that a temporary group became permanent: rewrites local records
+    /// from the temporary id to the new group, adds members and acknowledges.
+    /// </summary>
+    class GropOnTemReq : BaseMsgDeliver
+    {
+        public GropOnTemReq(MainForm form, WSManager ws, CommonTxlManager ctm, Contract user) : base(form, ws, ctm, user)
+        { }
+
+        public override void doDeliver(dynamic obj, IMWaitReq msg)
+        {
+            try
+            {
+                // Nothing below runs until formM.JZover turns nonzero; this thread polls it once a
+                // second.
+                while(formM.JZover == 0)
+                {
+                    Thread.Sleep(1000);
+                }
+
+                GropOnTem grop = new GropOnTem();
+                grop.seq = obj.seq;
+                grop.groupId = obj.groupId;
+                grop.managerId = obj.managerId;
+                grop.tempGroupId = obj.tempGroupId;
+                grop.tempGroupName = obj.tempGroupName;
+
+                //更新最近联系人与消息记录等
+                MsgChatDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
+                MsgChatDAL.UpdateReGropOnTem(grop, TxlConstants.ContactId);
+                ChatContactsDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
+                GroupDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
+                MsgRecordsDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
+                string membersA = MsgChatDAL.SelectChatReMembers(grop, TxlConstants.ContactId);
+
+                //插入群成员与提示消息
+                string[] arrayA = membersA.Split(',');
+                GroupDAL.InsertGroupPeoMsg(grop, arrayA, TxlConstants.ContactId);
+                // Queued to the UI thread without waiting, so the acknowledgment may go out before
+                // the screen refreshes.
+                formM.BeginInvoke(new EventHandler((o, p) =>
+                {
+                    formM.callbackGoupOnTem(grop.groupId.ToString(), grop.managerId.ToString(), grop.tempGroupId);
+                }));
+
+                GropOnTemRsp respA = new GropOnTemRsp();
+                respA.groupId = obj.groupId;
+                respA.cmd = 33089;
+                respA.result = 1;
+                // Sent only if every step above succeeded; any exception skips the acknowledgment.
+                wsm.send(respA);
+            }
+            catch { }
+        }
+    }
+
+    /// <summary>
+    /// Handles the reply to this client's own upgrade request; only groupId comes from the reply,
+    /// the rest from the pending request.
+    /// </summary>
+    class GropOnTemRspA : BaseMsgDeliver
+    {
+        public GropOnTemRspA(MainForm form, WSManager ws, CommonTxlManager ctm, Contract user) : base(form, ws, ctm, user)
+        { }
+
+
+        public override void doDeliver(dynamic obj, IMWaitReq msg)
+        {
+            try
+            {
+                while (formM.JZover == 0)
+                {
+                    Thread.Sleep(1000);
+                }
+
+                GropOnTem grop = new GropOnTem();
+                grop.groupId = obj.groupId;
+                grop.managerId = msg.grop.managerId;
+                grop.tempGroupId = msg.grop.tempGroupId;
+                grop.tempGroupName = msg.grop.tempGroupName;
+
+                //更新最近联系人与消息记录等
+                MsgChatDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
+                MsgChatDAL.UpdateReGropOnTem(grop, TxlConstants.ContactId);
+                ChatContactsDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
+                GroupDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
+                MsgRecordsDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
+                string membersA = MsgChatDAL.SelectChatReMembers(grop, TxlConstants.ContactId);
+
+                //插入群成员与提示消息
+                string[] arrayA = membersA.Split(',');
+                GroupDAL.InsertGroupPeoMsg(grop, arrayA, TxlConstants.ContactId);
+                formM.BeginInvoke(new EventHandler((o, p) =>
+                {
+                    formM.callbackGoupOnTem(grop.groupId.ToString(), grop.managerId.ToString(), grop.tempGroupId);
+                }));
+
+                ChatBoxContent message = new ChatBoxContent();
+                message.Text = "您已将讨论组升级成群";
+                message.SendTime = System.DateTime.Now;
+                message.ManagerId = Convert.ToInt64(grop.managerId);
+                message.ConversationId = grop.groupId.ToString();
+                message.Type = "4";
+                message.msgid = "";
+                message.model = 0;
+                message.IsStaticGroup = "1";
+                // Encoding.Default is the machine's ANSI code page, so these bytes vary with
+                // system locale.
+                byte[] bodyPro = Encoding.Default.GetBytes(message.Text);
+
+                // Read after InsertGroupPeoMsg so the list includes the members just added.
+                string membersA2 = GroupDAL.GetMembersById(TxlConstants.ContactId, message.ConversationId);
+                string[] arrayA2 = membersA2.Split(',');
+                formM.PushContactMessage(message.ManagerId.ToString(), 1, bodyPro, message, arrayA2, CurrentUser.ContactId, "1");
+            }
+            catch { }
+        }
+    }
+}

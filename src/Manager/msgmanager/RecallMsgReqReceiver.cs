@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using VELLENO.Manager.websocket;
+using IPIProtocol.msg;
+using IPILib.Controls;
+using log4net.Core;
+using IPIUtility;
+using Newtonsoft.Json;
+
+namespace VELLENO.Manager.msgmanager
+{
+    /// <summary>
+    /// 撤回消息请求接收器
+    /// </summary>
+    public class RecallMsgReqReceiver : BaseMsgDeliver
+    {
+        public RecallMsgReqReceiver(MainForm form, WSManager ws, CommonTxlManager ctm, VELLENO.Model .Contract user)
+            : base(form, ws, ctm, user)
+        {
+        }
+
+        public override void doDeliver(dynamic obj, IMWaitReq msg)
+        {
+            
+            try
+            {
+                RecallRsp recallReq = new RecallRsp();
+                recallReq.cmd = 33098;
+                recallReq.seq = obj.seq;
+                recallReq.result = 1;
+                wsm.send(recallReq);
+               
+
+                long recallSenderId = obj.senderId;
+                string recallOwner = recallSenderId.ToString();
+                string recallnew = DAL.ContactDAL.GetNameById(TxlConstants.ContactId, recallOwner) + "撤回了一条消息";
+                string recallMsgId = obj.msgId;
+                string recallconversationId = obj.conversationId.ToString();
+
+
+
+                List<VELLENO.Model.MsgRecord> lstRecallMsg1 = VELLENO.DAL.MsgRecordsDAL.SelectRecallContent(recallMsgId, TxlConstants.ContactId);
+                ChatBoxContent newly1 = (ChatBoxContent)NetBits.BytesToObject(lstRecallMsg1[0].Content);
+                newly1.Text = recallnew;
+                byte[] dataWindow1 = NetBits.ObjectToBytes(newly1);
+                VELLENO.DAL.MsgRecordsDAL.UpdateRecordbyMsgId(recallMsgId, TxlConstants.ContactId, recallnew, dataWindow1);
+
+
+                List<VELLENO.Model.MsgRecord> before = VELLENO.DAL.MsgRecordsDAL.GetBeforeMsgByConId(recallconversationId, TxlConstants.ContactId);
+                string speakerId = recallOwner;
+                string types = "4";
+                string text = before[0].Text;
+
+                VELLENO.DAL.MsgChatDAL.UpdateChatReBeforeMsg(recallconversationId, TxlConstants.ContactId, speakerId, text, types);
+                string Json = JsonConvert.SerializeObject(new
+                {
+                    id = recallMsgId,
+                    speakerid = speakerId,
+                    text = text,
+                    types = types,
+                    ConversationId = recallconversationId,
+                    content = recallnew
+                }, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml });
+                formM.BeginInvoke(new EventHandler(delegate
+                {
+                    formM.callbackRecall(Json);
+                }));
+
+            }
+            catch (Exception c)
+            {
+
+            }
+
+        }
+
+    }
+}
