@@ -1,6 +1,5 @@
 using VELLENO.Forms;
 using VELLENO.Model;
-using IPICore;
 using IPIProtocol;
 using System;
 using System.Diagnostics;
@@ -30,7 +29,7 @@ namespace VELLENO
         int hWnd, // handle to destination window 
         int Msg, // message
         int wParam, // first message parameter
-        ref CopyDataStruct lParam // second message parameter
+        ref Login.CopyDataStruct lParam // second message parameter
         );
         [DllImport("user32.dll ", EntryPoint = "SwitchToThisWindow", SetLastError = true)]
         private static extern void SwitchToThisWindow(
@@ -131,7 +130,7 @@ namespace VELLENO
                     // instance's main window must carry exactly this title, or the handle comes
                     // back as zero.
                     IntPtr h = FindWindow(null, "艾办");
-                    CopyDataStruct lptest = new CopyDataStruct();
+                    Login.CopyDataStruct lptest = new Login.CopyDataStruct();
                     // The tag value 11 in dwData is what the receiving window checks to recognise
                     // this signal.
                     lptest.dwData = (IntPtr)Convert.ToInt16(11);

@@ -1,17 +1,13 @@
 using VELLENO.DAL;
 using VELLENO.Model;
-using ZALLELIXProtocol;
-using ZALLELIXProtocol.file;
-using ZALLELIXProtocol.login.deviceinfo;
-using ZALLELIXProtocol.log;
-using ZALLELIXProtocol.request.companyInfo;
-using ZALLELIXUtility;
+using IPIProtocol;
+using IPIProtocol.file;
+using IPIUtility;
 using System;
 using System.Diagnostics;
 using System.Text;
 using System.Configuration;
-using ZALLELIXProtocol.txl;
-using ZALLELIXProtocol.login;
+using IPIProtocol.txl;
 using System.Windows.Forms;
 using System.Threading;
 namespace VELLENO.Manager
@@ -41,7 +37,7 @@ namespace VELLENO.Manager
                 MessageInfo retmsg = sc.sendSync(msg);
                 if (retmsg != null)
                 {
-                    ZALLELIXProtocol.GetURLTokenRsp lRsp = retmsg.Mbody as GetURLTokenRsp;
+                    IPIProtocol.GetURLTokenRsp lRsp = retmsg.Mbody as GetURLTokenRsp;
                     return lRsp.token;
                 }
                 else
@@ -75,7 +71,7 @@ namespace VELLENO.Manager
 
                 if (retmsg != null)
                 {
-                        ZALLELIXProtocol.txl.TwoCodeSyncRsp lRsp = retmsg.Mbody as ZALLELIXProtocol.txl.TwoCodeSyncRsp;
+                        IPIProtocol.txl.TwoCodeSyncRsp lRsp = retmsg.Mbody as IPIProtocol.txl.TwoCodeSyncRsp;
                         String qr = lRsp.qrCode;
                         return qr;  
                 }
@@ -97,7 +93,7 @@ namespace VELLENO.Manager
             try
             {
 
-                ZALLELIXProtocol.EntInfoReq msgReq = new ZALLELIXProtocol.EntInfoReq();
+                IPIProtocol.EntInfoReq msgReq = new IPIProtocol.EntInfoReq();
 
                 MessageHeader msgHeader = new MessageHeader(107);
                 msgHeader.zip = 0;
@@ -106,7 +102,7 @@ namespace VELLENO.Manager
 
                 if (retmsg != null)
                 {
-                    ZALLELIXProtocol.EntInfoRsp lRsp = retmsg.Mbody as ZALLELIXProtocol.EntInfoRsp;
+                    IPIProtocol.EntInfoRsp lRsp = retmsg.Mbody as IPIProtocol.EntInfoRsp;
                     TxlConstants.EntCode = (lRsp.EntCode);
                     TxlConstants.EntName = (lRsp.EntName);
                     TxlConstants.EntContactCustomAttr = lRsp.EntContactCustomAttr;
@@ -131,7 +127,7 @@ namespace VELLENO.Manager
         {
             try
             {
-                ZALLELIXProtocol.TXLGetTokenReq msgReq = new ZALLELIXProtocol.TXLGetTokenReq();
+                IPIProtocol.TXLGetTokenReq msgReq = new IPIProtocol.TXLGetTokenReq();
                 msgReq.mobile = TxlConstants.Mobile;
                 msgReq.entId = TxlConstants.EntId;
                 MessageHeader msgHeader = new MessageHeader(111);
@@ -141,10 +137,10 @@ namespace VELLENO.Manager
 
                 if (retmsg != null)
                 {
-                    ZALLELIXProtocol.TXLGetTokenRsp lRsp = retmsg.Mbody as ZALLELIXProtocol.TXLGetTokenRsp;
+                    IPIProtocol.TXLGetTokenRsp lRsp = retmsg.Mbody as IPIProtocol.TXLGetTokenRsp;
                     if (lRsp.urls != null && lRsp.urls.Count > 0)
                     {
-                        foreach (ZALLELIXProtocol.Urls url in lRsp.urls)
+                        foreach (IPIProtocol.Urls url in lRsp.urls)
                         {
                             if (url.key.Equals("OAWEBServer"))
                             {
@@ -210,7 +206,7 @@ namespace VELLENO.Manager
                 {
                     try
                     {
-                        ZALLELIXProtocol.GetURLTokenRsp lRsp = retmsg.Mbody as ZALLELIXProtocol.GetURLTokenRsp;
+                        IPIProtocol.GetURLTokenRsp lRsp = retmsg.Mbody as IPIProtocol.GetURLTokenRsp;
                         return lRsp.token;
                     }
                     catch
@@ -252,7 +248,7 @@ namespace VELLENO.Manager
             if (retmsg != null)
             {
                 form.Visible = false;
-                ZALLELIXProtocol.CheckUpdateRsp lRsp = retmsg.Mbody as ZALLELIXProtocol.CheckUpdateRsp;
+                IPIProtocol.CheckUpdateRsp lRsp = retmsg.Mbody as IPIProtocol.CheckUpdateRsp;
                 if (lRsp != null)
                 {
                     int updateType = retmsg.Header.status;

@@ -71,7 +71,7 @@ namespace VELLENO.Manager
                     // Header 257 with zip 0 asks for one contact's photo. ConPhoto and
                     // SyncUserImages1 build the same request.
                     MessageInfo msgReq = new MessageInfo(new MessageHeader((ushort)257) { zip = (ushort)0 }, loginReq);
-                    MessageInfo msgRsp = VELLENO.TxlNetManager.getInstance().sendSync(msgReq);
+                    MessageInfo msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
                     if (msgRsp != null)
                     {
                         ContactPhotoRsp loginRsp = msgRsp.Mbody as ContactPhotoRsp;
@@ -79,7 +79,7 @@ namespace VELLENO.Manager
                         // and that second reply is used.
                         if (loginRsp == null)
                         {
-                            msgRsp = VELLENO.TxlNetManager.getInstance().sendSync(msgReq);
+                            msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
                             loginRsp = msgRsp.Mbody as ContactPhotoRsp;
                         }
                         // Photos are saved as <contactId>.jpg in the ImgHeard folder under the
@@ -124,13 +124,13 @@ namespace VELLENO.Manager
                 ContactPhotoReq loginReq = new ContactPhotoReq();
                 loginReq.contactId = (int)TxlConstants.ContactId;
                 MessageInfo msgReq = new MessageInfo(new MessageHeader((ushort)257) { zip = (ushort)0 }, loginReq);
-                MessageInfo msgRsp = VELLENO.TxlNetManager.getInstance().sendSync(msgReq);
+                MessageInfo msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
                 if (msgRsp != null)
                 {
                     ContactPhotoRsp loginRsp = msgRsp.Mbody as ContactPhotoRsp;
                     if (loginRsp == null)
                     {
-                        msgRsp = VELLENO.TxlNetManager.getInstance().sendSync(msgReq);
+                        msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
                         loginRsp = msgRsp.Mbody as ContactPhotoRsp;
                     }
                     string path = Application.StartupPath;

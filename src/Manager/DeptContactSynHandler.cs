@@ -5,7 +5,6 @@ using IPIProtocol.txl;
 using System.Threading;
 using VELLENO.DAL;
 using System;
-using Utility;
 namespace VELLENO.Manager
 {
     /// <summary>

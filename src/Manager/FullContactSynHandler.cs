@@ -6,7 +6,6 @@ using IPIProtocol.txl;
 using log4net;
 using System.Threading;
 using System;
-using Utility;
 
 
 namespace VELLENO.Manager

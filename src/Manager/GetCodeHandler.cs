@@ -1,9 +1,7 @@
 using System;
 using System.Windows.Forms;
 using IPIProtocol;
-using IPIProtocol.login;
 using log4net;
-using Utility;
 
 namespace VELLENO.Manager
 {

@@ -7,7 +7,6 @@ using IPIUtility;
 using VELLENO.DAL;
 using VELLENO.Model;
 using IPILib.Controls;
-using VELLENO.Common;
 
 /*!
  * <summary>

@@ -1,8 +1,8 @@
 using VELLENO.Helper;
 using VELLENO.Manager.msgmanager;
-using ZALLELIXProtocol.file;
-using ZALLELIXProtocol.msg;
-using ZALLELIXUtility;
+using IPIProtocol.file;
+using IPIProtocol.msg;
+using IPIUtility;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -183,18 +183,18 @@ namespace VELLENO.Manager.FileTransfer
             }
             else if (result == 3)
             {
-                ZALLELIXLib.Controls.ChatBoxContent chatc = new ZALLELIXLib.Controls.ChatBoxContent();
+                IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
                 Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(fdMsg.sourceid), TxlConstants.ContactId)[0];
-                chatc = (ZALLELIXLib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
+                chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                 chatc.status=16;
                 byte[] contentbyte = NetBits.ObjectToBytes(chatc);
                 VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(fdMsg.sourceid),TxlConstants.ContactId, contentbyte);
                 LogHelper.InfoLog("请求服务端下载响应失败，暂不处理：" + result);
                 return;
             }
-            ZALLELIXLib.Controls.ChatBoxContent chatc1 = new ZALLELIXLib.Controls.ChatBoxContent();
+            IPILib.Controls.ChatBoxContent chatc1 = new IPILib.Controls.ChatBoxContent();
             Model.MsgRecord mr1 = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(fdMsg.sourceid), TxlConstants.ContactId)[0];
-            chatc1 = (ZALLELIXLib.Controls.ChatBoxContent)NetBits.BytesToObject(mr1.Content);
+            chatc1 = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr1.Content);
             chatc1.status = 0;
             byte[] contentbyte1 = NetBits.ObjectToBytes(chatc1);
             VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(fdMsg.sourceid), TxlConstants.ContactId, contentbyte1);
@@ -240,9 +240,9 @@ namespace VELLENO.Manager.FileTransfer
                     {
                         complated(fumsg.sourceid, clientid);
                         formM.ThreadpWEBFileFail("8", "1", fumsg.sourceid, "");
-                        ZALLELIXLib.Controls.ChatBoxContent chatc = new ZALLELIXLib.Controls.ChatBoxContent();
+                        IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
                         Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(fumsg.sourceid), TxlConstants.ContactId)[0];
-                        chatc = (ZALLELIXLib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
+                        chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                         chatc.transper = (float)1;
                         chatc.status =8;
                         byte[] contentbyte = NetBits.ObjectToBytes(chatc);
@@ -275,8 +275,8 @@ namespace VELLENO.Manager.FileTransfer
             {
                 List<Model.MsgRecord> FailePath = VELLENO.DAL.MsgRecordsDAL.SelectFaileName(filesourceid, TxlConstants.ContactId);
                 fileprotocol = new FileTransmissionReq();
-                ZALLELIXLib.Controls.ChatBoxContent chat = new ZALLELIXLib.Controls.ChatBoxContent();
-                chat = (ZALLELIXLib.Controls.ChatBoxContent)NetBits.BytesToObject(FailePath[0].Content);
+                IPILib.Controls.ChatBoxContent chat = new IPILib.Controls.ChatBoxContent();
+                chat = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(FailePath[0].Content);
                 fileprotocol.fileLength = chat.len;
                 fileprotocol.blockLength = chat.blockLength;
                 if (type == "12")
@@ -418,9 +418,9 @@ namespace VELLENO.Manager.FileTransfer
             {
                 String clientID = dicSour[sourceid];
                 LogHelper.InfoLog("关闭文件传输客户端连接" + clientID);
-                ZALLELIXLib.Controls.ChatBoxContent chatc = new ZALLELIXLib.Controls.ChatBoxContent();
+                IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
                 Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), TxlConstants.ContactId)[0];
-                chatc = (ZALLELIXLib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
+                chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                 chatc.status = 11;
                 byte[] contentbyte = NetBits.ObjectToBytes(chatc);
                 VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(sourceid), TxlConstants.ContactId, contentbyte);
@@ -455,13 +455,13 @@ namespace VELLENO.Manager.FileTransfer
                     mem.closeFile();
                     memMap.Remove(sourceid);
                 }
-                ZALLELIXLib.Controls.ChatBoxContent chatc = new ZALLELIXLib.Controls.ChatBoxContent();
+                IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
                  if (sourceid == "")
                 {
                     return;
                 }
                 Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), TxlConstants.ContactId)[0];
-                chatc = (ZALLELIXLib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
+                chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                 if (chatc.status != 11 && chatc.status != 8 && chatc.status != 5 && chatc.status != 16)
                 {
                     chatc.status = 13;

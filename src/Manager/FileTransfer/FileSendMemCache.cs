@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Threading;
-using ZALLELIXProtocol.file;
+using IPIProtocol.file;
 
 
 namespace VELLENO.Manager.FileTransfer

@@ -1,13 +1,13 @@
 using System;
 using System.Net.Sockets;
 using System.Threading;
-using ZALLELIXProtocol.file;
+using IPIProtocol.file;
 using System.Collections.Generic;
-using ZALLELIXProtocol.msg;
+using IPIProtocol.msg;
 using VELLENO.Model;
 using VELLENO.DAL;
-using ZALLELIXUtility;
-using ZALLELIXLib.Controls;
+using IPIUtility;
+using IPILib.Controls;
 
 
 namespace VELLENO.Manager.FileTransfer

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using System.Net;
 using System.Threading;
 using System.Collections;
-using ZALLELIXProtocol.file;
+using IPIProtocol.file;
 
 
 namespace VELLENO.Manager.FileTransfer

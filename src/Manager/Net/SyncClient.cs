@@ -1,11 +1,11 @@
 using System;
 using VELLENO.Manager.FileTransfer;
-using ZALLELIXProtocol;
+using IPIProtocol;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using VELLENO.Manager.Net;
-using ZALLELIXUtility;
+using IPIUtility;
 
 namespace VELLENO.Manager.Net
 {

@@ -10,15 +10,13 @@ namespace VELLENO.Manager.common
     using VELLENO.Manager.FileTransfer;
     using VELLENO.Manager.msgmanager;
     using VELLENO.Model;
-    using IPIBasic;
-    using IPICore;
+    using ESBasic;
     using IPILib.Controls;
     using IPIProtocol;
     using IPIProtocol.txl;
     using IPIUtility;
     using Microsoft.CSharp.RuntimeBinder;
     using Newtonsoft.Json;
-    using OpenPop.Pop3.Exceptions;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;

@@ -4,8 +4,6 @@ using System.Windows.Forms;
 using IPILib.Controls;
 using IPIProtocol.msg;
 using VELLENO.Manager.websocket;
-using IPICore.com.ipi.util.log;
-using ESBasic.Threading;
 using System.Threading;
 
 namespace VELLENO.Manager.msgmanager

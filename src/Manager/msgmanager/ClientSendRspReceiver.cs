@@ -4,8 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using System.Security.Cryptography;
-using IPICore;
-using IPIProtocol.transface;
 using log4net;
 using IPILib.Controls;
 using IPIProtocol.msg;
@@ -20,10 +18,8 @@ using System.Net.WebSockets;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using System.Data.OleDb;
-using VELLENO.Manager.DevCapture;
 using IPIProtocol;
 using Newtonsoft.Json;
-using IPIProtocol.msg.mgr;
 
 namespace VELLENO.Manager.msgmanager
 {

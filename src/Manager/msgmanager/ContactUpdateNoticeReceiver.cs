@@ -2,8 +2,6 @@ using System;
 using System.Threading;
 using System.Web;
 using System.Security.Cryptography;
-using IPICore;
-using IPIProtocol.transface;
 using log4net;
 using IPILib.Controls;
 using IPIProtocol.msg;
@@ -17,10 +15,8 @@ using System.Net.WebSockets;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using System.Data.OleDb;
-using VELLENO.Manager.DevCapture;
 using IPIProtocol;
 using Newtonsoft.Json;
-using IPIProtocol.msg.mgr;
 
 namespace VELLENO.Manager.msgmanager
 {

@@ -5,10 +5,8 @@ using System.Web;
 using AxWMPLib;
 using VELLENO.DAL;
 using VELLENO.Helper;
-using VELLENO.Manager.DevCapture;
 using VELLENO.Manager.websocket;
 using VELLENO.Model;
-using IPICore;
 using IPILib;
 using IPILib.Controls;
 using IPIProtocol;
@@ -18,11 +16,9 @@ using log4net;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using IPIProtocol.transface;
 using System.Net.WebSockets;
 using System.IO.Compression;
 using System.Data.OleDb;
-using IPIProtocol.msg.mgr;
 
 namespace VELLENO.Manager.msgmanager
 {

@@ -2,9 +2,9 @@ using System;
 using VELLENO.DAL;
 using VELLENO.Model;
 using VELLENO.Manager.websocket;
-using ZALLELIXUtility;
+using IPIUtility;
 using VELLENO.Manager.msgmanager;
-using ZALLELIXLib.Controls;
+using IPILib.Controls;
 
 namespace VELLENO.Manager.msgmanager
 {

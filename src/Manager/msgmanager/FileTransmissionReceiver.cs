@@ -1,13 +1,12 @@
 using ESBasic;
-using ESBasic.Threading;
 using VELLENO.DAL;
 using VELLENO.Helper;
 using VELLENO.Model;
 using VELLENO.Manager.websocket;
-using ZALLELIXLib.Controls;
-using ZALLELIXProtocol;
-using ZALLELIXProtocol.msg;
-using ZALLELIXUtility;
+using IPILib.Controls;
+using IPIProtocol;
+using IPIProtocol.msg;
+using IPIUtility;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;

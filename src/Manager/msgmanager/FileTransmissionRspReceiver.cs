@@ -1,6 +1,5 @@
 using VELLENO.Manager.websocket;
 using VELLENO.Model;
-using VELLENO.WS.main.Source.VELLENO.Framework.MessagePack;
 using IPILib.Controls;
 using IPIUtility;
 using Newtonsoft.Json;

@@ -1,11 +1,10 @@
-using ZALLELIXProtocol.msg;
+using IPIProtocol.msg;
 using System;
 using VELLENO.DAL;
 using VELLENO.Manager.websocket;
-using ZALTENIA;
 using VELLENO.Model;
 using System.Threading;
-using ZALLELIXLib.Controls;
+using IPILib.Controls;
 using System.Text;
 
 namespace VELLENO.Manager.msgmanager

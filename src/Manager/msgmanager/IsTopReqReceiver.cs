@@ -1,7 +1,6 @@
-using ZALLELIXProtocol.msg;
+using IPIProtocol.msg;
 using VELLENO.DAL;
 using VELLENO.Manager.websocket;
-using ZALTENIA;
 using VELLENO.Model;
 
 namespace VELLENO.Manager.msgmanager

@@ -7,7 +7,7 @@ using VELLENO.Model;
 
 using VELLENO.Manager.websocket;
 
-using ZALLELIXUtility;
+using IPIUtility;
 
 using VELLENO.DAL;
 
@@ -51,7 +51,7 @@ namespace VELLENO.Manager.msgmanager
                     if (msg.type == 1)
                     {
                         MsgChat chat = new MsgChat();
-                        ZALLELIXLib.Controls.ChatBoxContent v_content = new ZALLELIXLib.Controls.ChatBoxContent();
+                        IPILib.Controls.ChatBoxContent v_content = new IPILib.Controls.ChatBoxContent();
                         v_content.UserName = this.CurrentUser.Name;  
                         v_content.SendTime = System.DateTime.Now;
                         v_content.ManagerId = Convert.ToInt32(this.CurrentUser.ContactId);
@@ -213,7 +213,7 @@ namespace VELLENO.Manager.msgmanager
                         // Same steps as the voice/file branch. It differs only in the AudioTime
                         // field and the record Type.
                         MsgChat chat = new MsgChat();
-                        ZALLELIXLib.Controls.ChatBoxContent v_content = new ZALLELIXLib.Controls.ChatBoxContent();
+                        IPILib.Controls.ChatBoxContent v_content = new IPILib.Controls.ChatBoxContent();
                         v_content.UserName = this.CurrentUser.Name;  
                         v_content.SendTime = System.DateTime.Now;
                         v_content.ManagerId = Convert.ToInt32(this.CurrentUser.ContactId);

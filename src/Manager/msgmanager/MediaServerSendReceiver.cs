@@ -5,7 +5,6 @@ using System.Text;
 using IPIProtocol;
 using IPIProtocol.msg;
 using IPILib;
-using ESBasic.Threading;
 using System.IO;
 using VELLENO.DAL;
 using VELLENO.Model;

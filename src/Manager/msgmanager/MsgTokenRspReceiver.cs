@@ -1,6 +1,5 @@
 using VELLENO.Manager.websocket;
 using VELLENO.Model;
-using VELLENO.Manager.httpmanager;
 using CefSharp;
 using IPIUtility;
 using System.Web;

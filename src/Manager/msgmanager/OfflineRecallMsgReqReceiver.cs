@@ -4,23 +4,12 @@ using VELLENO.Manager.websocket;
 using VELLENO.Model;
 
 
-using VELLENO.BLL;
 using VELLENO.DAL;
-using ZALLELIXProtocol.msg;
-using VELLENO.Manager.companymanager;
-using VELLENO.Model.Constants;
-using ZALLELIXProtocol;
-using VELLENO.Manager.property;
-using VELLENO.Manager.contactmanager;
-using VELLENO.Manager.websocket.wsmsg;
+using IPIProtocol.msg;
+using IPIProtocol;
 using ESBasic;
-using StructLibrary;
-using VELLENO.Model.enumType;
-using Video;
-using VELLENO.Manager.systemmanager;
-using ZALLELIXLib.Controls;
-using ZALLELIXUtility;
-using ESBasic.Security;
+using IPILib.Controls;
+using IPIUtility;
 using System.Data.SqlClient;
 using System.Windows.Forms;
 
@@ -55,7 +44,7 @@ namespace VELLENO.Manager.msgmanager
                     List<MsgRecord> list = MsgRecordsDAL.SelectRecallContent(back.msgId, TxlConstants.ContactId);
                     ChatBoxContent box = (ChatBoxContent)NetBits.BytesToObject(list[0].Content);
                     box.Text = back.content;
-                    back.Bcontent = ZALLELIXUtility.NetBits.ObjectToBytes(box); //内容从文字到content
+                    back.Bcontent = IPIUtility.NetBits.ObjectToBytes(box); //内容从文字到content
                     MsgRecordsDAL.UpdateRecordbyMsgId(back.msgId, TxlConstants.ContactId, back.content,back.Bcontent); //修改撤回之后的文字
 
                     List<MsgRecord> bodyList = MsgRecordsDAL.GetBeforeMsgByConId(back.conversationId, TxlConstants.ContactId);

@@ -1,12 +1,11 @@
 #pragma warning disable CS0168
 using VELLENO.DAL;
 using VELLENO.Helper;
-using VELLENO.Manager.contactsmanager;
 using VELLENO.Manager.websocket;
 using VELLENO.Model;
-using TelriNor.Controls;
-using DalveVex;
-using DalveVex.msg;
+using IPILib.Controls;
+using IPIProtocol;
+using IPIProtocol.msg;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -649,7 +648,7 @@ namespace VELLENO.Manager.msgmanager
             {
                 // The full exception text is logged. Because the acknowledgement was sent before
                 // processing, the server is not told about the failure here.
-                VELLENO.DAL.LogHelper.ErrorLog(ex.ToString());
+                LogHelper.ErrorLog(ex.ToString());
             }
         }
         /// <summary>

@@ -4,11 +4,11 @@ using System.Threading;
 using VELLENO.DAL;
 using Newtonsoft.Json;
 using VELLENO.Manager.websocket;
-using ZALLELIXLib.Controls;
+using IPILib.Controls;
 using Newtonsoft.Json.Linq;
 using VELLENO.Model;
-using ZALLELIXProtocol.msg;
-using ZALLELIXUtility;
+using IPIProtocol.msg;
+using IPIUtility;
 
 namespace VELLENO.Manager.msgmanager
 {

@@ -1,5 +1,5 @@
 using VELLENO.Model;
-using ZALLELIXProtocol.msg;
+using IPIProtocol.msg;
 using VELLENO.Manager.websocket;
 using VELLENO.DAL;
 using Newtonsoft.Json;

@@ -1,5 +1,5 @@
 using VELLENO.DAL;
-using ZALLELIXProtocol.msg;
+using IPIProtocol.msg;
 using System;
 
 namespace VELLENO.Manager.msgmanager

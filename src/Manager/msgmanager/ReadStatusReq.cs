@@ -1,10 +1,9 @@
 using VELLENO.DAL;
-using ZALLELIXProtocol.msg;
+using IPIProtocol.msg;
 using System;
-using ESBasic.Threading;
 using VELLENO.Model;
 using VELLENO.Manager.websocket;
-using ZALLELIXUtility;
+using IPIUtility;
 
 namespace VELLENO.Manager.msgmanager
 {

@@ -1,8 +1,5 @@
-using VELLENO.BLL;
-using VELLENO.BLL.WMP;
 using VELLENO.DAL;
 using VELLENO.Helper;
-using VELLENO.Manager.video;
 using VELLENO.Model;
 using IPILib.Controls;
 using IPIProtocol.msg;

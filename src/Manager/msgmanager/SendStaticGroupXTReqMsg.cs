@@ -5,17 +5,13 @@ using IPIProtocol;
 using VELLENO.Model;
 using System.Threading;
 using VELLENO.DAL;
-using IPIProtocol.utils;
-using IPIProtocol.http;
 using System.Windows.Forms;
-using ESBasic.Security;
 using ESBasic;
 using VELLENO.Manager;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using VELLENO.Helper;
-using ESBasic.Logger;
 using System.Linq;
 using IPILib.Controls;
 

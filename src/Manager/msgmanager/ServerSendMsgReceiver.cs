@@ -3,8 +3,6 @@ using VELLENO.Manager.websocket;
 using VELLENO.Model;
 using IPILib;
 using IPILib.Controls;
-using ZALTENIA;
-using dalManager;
 using log4net;
 using System;
 using System.Collections.Generic;

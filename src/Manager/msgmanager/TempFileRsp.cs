@@ -1,5 +1,3 @@
-using ContactServices;
-using VELLENO.BLL;
 using VELLENO.DAL;
 using VELLENO.Helper;
 using VELLENO.Manager.websocket;
@@ -8,8 +6,6 @@ using IPILib.Controls;
 using IPIProtocol;
 using IPIProtocol.msg;
 using IPIUtility;
-using LogLib;
-using ProtocolBase;
 using System;
 using System.Text;
 using System.Threading;

@@ -9,11 +9,11 @@ using VELLENO.Manager.msgmanager;
 using VELLENO.Model;
 using VELLENO.Manager.websocket;
 using VELLENO.Helper;
-using ZALLELIXProtocol;
+using IPIProtocol;
 
-using ZALLELIXUtility;
-using ZALLELIXLib.Controls;
-using ZALLELIXLib;
+using IPIUtility;
+using IPILib.Controls;
+using IPILib;
 
 namespace VELLENO.Manager.msgmanager
 {

@@ -5,14 +5,14 @@ using System.Collections.Generic;
 
 using VELLENO.Model;
 using VELLENO.Manager.websocket;
-using ZALLELIXProtocol;
+using IPIProtocol;
 using VELLENO.DAL;
 using VELLENO.Helper;
-using ZALLELIXLib.Controls;
+using IPILib.Controls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZALLELIXProtocol.msg;
-using ZALLELIXUtility;
+using IPIProtocol.msg;
+using IPIUtility;
 
 namespace VELLENO.Manager.msgmanager
 {

@@ -1,5 +1,3 @@
-using ContactServices;
-using VELLENO.BLL;
 using VELLENO.DAL;
 using VELLENO.Manager.websocket;
 using VELLENO.Model;
@@ -7,8 +5,6 @@ using IPILib.Controls;
 using IPIProtocol;
 using IPIProtocol.msg;
 using IPIUtility;
-using LogLib;
-using ProtocolBase;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 namespace VELLENO.Manager.msgmanager

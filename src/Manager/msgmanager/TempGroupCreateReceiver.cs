@@ -2,12 +2,10 @@ using AxWMPLib;
 using DevCapture;
 using VELLENO.DAL;
 using VELLENO.Helper;
-using VELLENO.Manager.client;
 using VELLENO.Manager.websocket;
-using VELLENO.Manager.wmp;
 using VELLENO.Model;
-using ZALLELIXProtocol;
-using ZALLELIXProtocol.msg;
+using IPIProtocol;
+using IPIProtocol.msg;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using System;
@@ -17,12 +15,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using CefSharp;
-using VELLENO.ContactTree;
-using VELLENO.View.session;
-using ZALLELIXClient;
 using System.Linq;
-using ZALLELIXClient.qrcodepanel;
-using VELLENO.Controller;
 using VELLENO.Manager;
 
 namespace VELLENO.Manager.msgmanager

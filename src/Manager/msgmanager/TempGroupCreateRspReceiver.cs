@@ -2,23 +2,16 @@ using AxWMPLib;
 using DevCapture;
 using VELLENO.DAL;
 using VELLENO.Helper;
-using VELLENO.Manager.client;
 using VELLENO.Manager.websocket;
-using VELLENO.Manager.wmp;
 using VELLENO.Model;
-using ZALLELIXProtocol;
-using ZALLELIXProtocol.msg;
+using IPIProtocol;
+using IPIProtocol.msg;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using CefSharp;
-using VELLENO.ContactTree;
-using VELLENO.View.session;
-using ZALLELIXClient;
-using ZALLELIXClient.qrcodepanel;
-using VELLENO.Controller;
 using VELLENO.Manager;
 
 namespace VELLENO.Manager.msgmanager

@@ -7,9 +7,7 @@ using VELLENO.Manager.websocket;
 using VELLENO.DAL;
 using IPIProtocol;
 using IPIProtocol.msg;
-using IPIProtocol.data;
 using ESBasic;
-using ESBasic.Loggers;
 using Newtonsoft.Json;
 
 namespace VELLENO.Manager.msgmanager

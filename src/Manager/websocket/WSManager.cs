@@ -1,9 +1,9 @@
 using VELLENO.DAL;
 using VELLENO.Model;
 using VELLENO.Properties;
-using ZALLELIXProtocol;
-using ZALLELIXProtocol.msg;
-using ZALLELIXUtility;
+using IPIProtocol;
+using IPIProtocol.msg;
+using IPIUtility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -210,7 +210,7 @@ namespace VELLENO.Manager.websocket
             conn.send(req);
         }
 
-        public void sendMsg(MessageProtocol.ImMessageReq req, string[] Qcontacts, string FriendName, string DiscussGroupName, string WEBguid)
+        public void sendMsg(IPIProtocol.MessageProtocol.ImMessageReq req, string[] Qcontacts, string FriendName, string DiscussGroupName, string WEBguid)
         {
             IMWaitReq wreq = new IMWaitReq();
             wreq.content = req.content;
