@@ -127,6 +127,12 @@ namespace VELLENO.Manager.common
             return c != null && c.InvokeRequired ? (T)c.Invoke(fn) : fn();
         }
 
+        /// <summary>交给页面的本地路径用 Windows 写法（其余代码按 "\\" 拆路径；Mono 下由 MONO_IOMAP 映射）</summary>
+        private static string Win(string path)
+        {
+            return path.Replace('/', '\\');
+        }
+
         private static string Leaf(string path)
         {
             return path.Substring(Math.Max(path.LastIndexOf('\\'), path.LastIndexOf('/')) + 1);
@@ -421,7 +427,16 @@ namespace VELLENO.Manager.common
         {
             List<MsgRecord> all = Records(conversationId, "1", m, "");
             string me = Me.ToString();
-            int unread = all.Count(r => r.IsRead == "0" && r.SpeakerId != me);
+            int unread = 0;
+            int take = rowNum;
+            for (int i = 0; i < all.Count; i++)
+            {
+                if (all[i].IsRead == "0" && all[i].SpeakerId != me)
+                {
+                    unread++;
+                    take = Math.Max(take, i + 1);
+                }
+            }
             Dictionary<string, string> names = new Dictionary<string, string>();
             string ids = string.Join(",", Ids(members).Concat(all.Select(r => r.SpeakerId ?? "")).Where(s => s != "").Distinct());
             if (ids != "")
@@ -431,7 +446,7 @@ namespace VELLENO.Manager.common
                     names[c.ContactId.ToString()] = c.Name;
                 }
             }
-            var list = all.Take(Math.Max(rowNum, unread)).Reverse().Select(r =>
+            var list = all.Take(take).Reverse().Select(r =>
             {
                 ChatBoxContent cb = Content(r);
                 return new
@@ -750,7 +765,7 @@ namespace VELLENO.Manager.common
                     {
                         if (File.Exists(p))
                         {
-                            list.Add(new { type = "file", filename = Leaf(p), filepathname = p, filelength = FileSize(new FileInfo(p).Length) });
+                            list.Add(new { type = "file", filename = Leaf(p), filepathname = Win(p), filelength = FileSize(new FileInfo(p).Length) });
                         }
                     }
                 }
@@ -761,7 +776,7 @@ namespace VELLENO.Manager.common
                     {
                         img.Save(file, ImageFormat.Jpeg);
                     }
-                    list.Add(new { type = "img", filename = Leaf(file), filepathname = file, filelength = FileSize(new FileInfo(file).Length) });
+                    list.Add(new { type = "img", filename = Leaf(file), filepathname = Win(file), filelength = FileSize(new FileInfo(file).Length) });
                 }
                 else if (Clipboard.ContainsText())
                 {
@@ -823,7 +838,7 @@ namespace VELLENO.Manager.common
                 });
                 if (files.Length > 0)
                 {
-                    Page(f, "checkImageCallBack", JsonConvert.SerializeObject(files.Select(p => new { filename = Leaf(p), filepathname = p, filelength = FileSize(new FileInfo(p).Length) })));
+                    Page(f, "checkImageCallBack", JsonConvert.SerializeObject(files.Select(p => new { filename = Leaf(p), filepathname = Win(p), filelength = FileSize(new FileInfo(p).Length) })));
                 }
             }
             catch (Exception ex)
@@ -850,7 +865,7 @@ namespace VELLENO.Manager.common
                 {
                     bmp.Save(file, ImageFormat.Jpeg);
                 }
-                Page(f, "printscreenCallBack", file);
+                Page(f, "printscreenCallBack", Win(file));
             }
             catch (Exception ex)
             {
