@@ -247,7 +247,7 @@ namespace VELLENO.Manager
 
             if (retmsg != null)
             {
-                form.Visible = false;
+                form.Invoke(new Action(() => form.Visible = false));
                 IPIProtocol.CheckUpdateRsp lRsp = retmsg.Mbody as IPIProtocol.CheckUpdateRsp;
                 if (lRsp != null)
                 {
