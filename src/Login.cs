@@ -648,7 +648,7 @@ namespace VELLENO
 					version = version.Substring(0, 2) + "0" + version.Substring(2, 1);
 					int versionValue = int.Parse(version, NumberStyles.HexNumber);
 					short clientVersion = (short)versionValue;
-					loginReq.clientVersion = clientVersion;
+					codeLoginReq.clientVersion = clientVersion;
 					one.ClientVersion = codeLoginReq.clientVersion;
 					one.LoginTime = DateTime.Now;
 					one.PersonGroupVer = Convert.ToUInt64(codeLoginReq.personGroupVer);
@@ -789,8 +789,8 @@ namespace VELLENO
 			base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 			{
 				this.formM.Opacity = 1.0;
+				base.Hide();
 			}));
-			base.Hide();
 		}
 
 		// Token: 0x0600005D RID: 93 RVA: 0x00006424 File Offset: 0x00004624
@@ -1084,7 +1084,7 @@ namespace VELLENO
 			try
 			{
 				string appSetting = ConfigurationSettings.AppSettings["Url"];
-				Process.Start("http://" + appSetting + "/ZALTENIA/findPwdStep1.action");
+				VELLENO.Helper.SystemUtil.OpenUrl("http://" + appSetting + "/ZALTENIA/findPwdStep1.action");
 			}
 			catch
 			{
@@ -1129,7 +1129,7 @@ namespace VELLENO
 			{
 				base.TopMost = false;
 				string appSetting = ConfigurationSettings.AppSettings["Url"];
-				Process.Start("http://" + appSetting + "/ZALTENIA/toReg.action");
+				VELLENO.Helper.SystemUtil.OpenUrl("http://" + appSetting + "/ZALTENIA/toReg.action");
 			}
 			catch
 			{
@@ -1140,7 +1140,7 @@ namespace VELLENO
 		// Token: 0x06000075 RID: 117 RVA: 0x0000704C File Offset: 0x0000524C
 		private void label5_Click_1(object sender, EventArgs e)
 		{
-			bool flag = string.IsNullOrEmpty(this.txtUserName.Text) || this.txtUserName.Text.Equals("用户名");
+			bool flag = string.IsNullOrEmpty(this.txtUserName.Text) || this.txtUserName.Text.Trim().Equals("用户名");
 			if (flag)
 			{
 				this.label_error.Visible = true;
@@ -1299,7 +1299,7 @@ namespace VELLENO
 									one.PasswordMD5 = TxlConstants.MD5PassWord;
 									one.Mobile = TxlConstants.Mobile;
 									one.BelongContact = TxlConstants.ContactId;
-									one.EntId = (long)this.EntId;
+									one.EntId = TxlConstants.EntId;
 								}
 								bool logins = this.Logins;
 								if (logins)
@@ -1313,7 +1313,10 @@ namespace VELLENO
 										LoginDAL.AddBaseInfo(one);
 									}
 									commonTxlManager2.CheckIsUpdate(this);
-									this.Visible = true;
+									base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
+									{
+										this.Visible = true;
+									}));
 									LoginInfo infoss = LoginDAL.GetBaseInfoByMobile(TxlConstants.ContactId);
 									bool flag9 = infoss.SyncFlag_Con == 1;
 									if (flag9)

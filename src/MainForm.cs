@@ -97,8 +97,10 @@ namespace VELLENO
             Func<int, string> flag = i => i < r.Length && r[i].Trim() != "" ? r[i].Trim() : "1";
             WEBDB = flag(0); WEBYJ = flag(1); WEBGG = flag(2); WEBGZQ = flag(3); WEBRC = flag(4); WEBTP = flag(5); WEBHD = flag(6);
 
-            CurrentUser = ContactDAL.GetContactById(TxlConstants.ContactId, TxlConstants.ContactId)
-                ?? new Contract { ContactId = TxlConstants.ContactId, Name = TxlConstants.UserName, Phone = TxlConstants.Mobile };
+            // 首次登录时通讯录还在后台同步，库里可能还没有自己
+            CurrentUser = ContactDAL.GetAllById(TxlConstants.ContactId, TxlConstants.ContactId.ToString()).Count > 0
+                ? ContactDAL.GetContactById(TxlConstants.ContactId, TxlConstants.ContactId)
+                : new Contract { ContactId = TxlConstants.ContactId, Name = TxlConstants.UserName, Phone = TxlConstants.Mobile };
             foreach (string dir in new[] { "Audio", "img", "ImgHeard", "FileReceive" })
             {
                 Directory.CreateDirectory(Path.Combine(Application.StartupPath, dir));
@@ -335,9 +337,9 @@ namespace VELLENO
             try
             {
                 panel4.BackColor = Color.FromArgb(Convert.ToInt32(p[0]), Convert.ToInt32(p[1]), Convert.ToInt32(p[2]));
-                bound.R = p[0];
-                bound.G = p[1];
-                bound.B = p[2];
+                BoundObject.R = p[0];
+                BoundObject.G = p[1];
+                BoundObject.B = p[2];
             }
             catch (Exception ex)
             {
@@ -415,7 +417,9 @@ namespace VELLENO
             {
                 try
                 {
-                    contactM.SyncUserImages(CurrentUser);
+                    // 等网页加载完（getHeard 已关掉 TXL 连接、首次同步已入库）再取，自己的资料从库里重读
+                    while (JZover == 0) Thread.Sleep(500);
+                    contactM.SyncUserImages(ContactDAL.GetContactById(CurrentUser.ContactId, CurrentUser.ContactId));
                     string dir = Path.Combine(Application.StartupPath, "ImgHeard");
                     List<Contract> need = (ContactDAL.GetAllContracts(CurrentUser.ContactId) ?? new List<Contract>())
                         .Where(c => c.IsExistsPhoto && c.ContactId != CurrentUser.ContactId && !File.Exists(Path.Combine(dir, c.ContactId + ".jpg"))).ToList();

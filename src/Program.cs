@@ -161,7 +161,9 @@ namespace VELLENO
             string SrcCurrentProcessName = "ZALTENIA";
             foreach (Process process in processes)
             {
-                string CurrentProcessName = process.ProcessName.ToUpper();
+                string CurrentProcessName;
+                // 列举之后已退出的进程（Mono 读名字时才取，会抛异常）跳过
+                try { CurrentProcessName = NameOf(process).ToUpper(); } catch (Exception) { continue; }
                 // Ignore the current process
                 if (process.Id != current.Id)
                 {
@@ -173,6 +175,26 @@ namespace VELLENO
             }
             // No other instance was found, return null.
             return null;
+        }
+
+        /// <summary>
+        /// 进程名。Mono 下别的 Mono 进程都叫 mono / mono-sgen：取命令行里 .exe 的文件名（Windows 上进程名就是 exe 名）
+        /// </summary>
+        private static string NameOf(Process process)
+        {
+            string name = process.ProcessName;
+            string cmdline = "/proc/" + process.Id + "/cmdline";
+            if (name.StartsWith("mono") && File.Exists(cmdline))
+            {
+                foreach (string arg in File.ReadAllText(cmdline).Split('\0'))
+                {
+                    if (arg.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                    {
+                        return Path.GetFileNameWithoutExtension(arg);
+                    }
+                }
+            }
+            return name;
         }
     }
 }

@@ -133,10 +133,13 @@ namespace VELLENO.DAL
             Db.Exec("DELETE FROM Contact WHERE BelongContact=@p0", belongContact);
         }
 
+        /// <summary>删除这些联系人和他们的部门关系</summary>
         public static void DeleteContactAll(List<DeleteContactInfo> list, long belongContact)
         {
             List<object> args = new List<object> { belongContact };
-            Db.Exec("DELETE FROM Contact WHERE BelongContact=@p0 AND ContactId IN (" + Db.In(args, list.Select(d => d.ContactId)) + ")", args.ToArray());
+            string ids = Db.In(args, list.Select(d => d.ContactId));
+            Db.Exec("DELETE FROM Contact WHERE BelongContact=@p0 AND ContactId IN (" + ids + ")", args.ToArray());
+            Db.Exec("DELETE FROM DeptsWithCon WHERE BelongContact=@p0 AND contactId IN (" + ids + ")", args.ToArray());
         }
 
         /// <summary>写一个联系人的扩展属性（职位、邮箱、电话、扩展 JSON；没给的不动）</summary>

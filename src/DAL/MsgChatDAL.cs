@@ -15,6 +15,8 @@ namespace VELLENO.DAL
     {
         private const string Chat = " FROM MsgChat WHERE BelongContact=@p0 AND ";
         private const string Re = " FROM ChatRe WHERE BelongContact=@p0 AND ";
+        // 新建会话的置顶：服务器同步（326/325）时本地还没有这个会话，置顶记在 ConversationSet 里
+        private const string SyncedTop = "COALESCE((SELECT IsTop FROM ConversationSet WHERE BelongContact=@p0 AND ConversationId=@p1),";
         // 讨论组：id 不含 "_"（单聊）、不以 "-" 开头（系统会话），也不是固定群
         private const string TempGroup = "instr(ConversationId,'_')=0 AND ConversationId NOT LIKE '-%' AND IFNULL(IsStaticGroup,0)=0";
 
@@ -35,11 +37,12 @@ namespace VELLENO.DAL
         }
 
         /// <summary>新建会话；已有同 id 的会话时不动</summary>
+        /// <summary>新建会话；没有成员的（如广播的系统会话 "-1"）成员记为空串，联系人增量同步按成员匹配时不出错</summary>
         public static void AddConversation(MsgChat chat, long belongContact)
         {
             Db.Exec("INSERT INTO MsgChat (BelongContact, ConversationId, ConversationIdNew, Name, Members, Type, ManagerId, NameType, IsStaticGroup, MsgToken, IsTop, IsDeleteCon, CreateTime)"
-                + " SELECT @p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9,@p10,0,@p11 WHERE NOT EXISTS (SELECT 1" + Chat + "ConversationId=@p1)",
-                belongContact, chat.ConversationId, chat.ConversationIdNew, chat.Name, chat.Members, chat.Type, chat.ManagerId, chat.NameType, chat.IsStaticGroup, chat.MsgToken, chat.IsTop, DateTime.Now);
+                + " SELECT @p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9," + SyncedTop + "@p10),0,@p11 WHERE NOT EXISTS (SELECT 1" + Chat + "ConversationId=@p1)",
+                belongContact, chat.ConversationId, chat.ConversationIdNew, chat.Name, chat.Members ?? "", chat.Type, chat.ManagerId, chat.NameType, chat.IsStaticGroup, chat.MsgToken, chat.IsTop, DateTime.Now);
         }
 
         /// <summary>新建讨论组会话（群信息变更时本地还没有该会话）</summary>
@@ -61,7 +64,7 @@ namespace VELLENO.DAL
             int type;
             int.TryParse(nameType, out type);
             Db.Exec("INSERT INTO MsgChat (BelongContact, ConversationId, ConversationIdNew, Name, Members, Type, ManagerId, NameType, IsStaticGroup, MsgToken, IsTop, IsDeleteCon, CreateTime)"
-                + " SELECT @p0,@p1,'',@p2,@p3,1,@p4,@p5,@p6,@p7,0,0,@p8 WHERE NOT EXISTS (SELECT 1" + Chat + "ConversationId=@p1)",
+                + " SELECT @p0,@p1,'',@p2,@p3,1,@p4,@p5,@p6,@p7," + SyncedTop + "0),0,@p8 WHERE NOT EXISTS (SELECT 1" + Chat + "ConversationId=@p1)",
                 belongContact, conversationId, name, members, managerId, type, isStatic, token, time);
         }
 
@@ -386,6 +389,7 @@ namespace VELLENO.DAL
         {
             Db.Exec("UPDATE ChatRe SET IsTop=@p2 WHERE BelongContact=@p0 AND ConversationId=@p1", belongContact, conversationId, isTop);
             Db.Exec("UPDATE MsgChat SET IsTop=@p2 WHERE BelongContact=@p0 AND ConversationId=@p1", belongContact, conversationId, isTop);
+            LoginDAL.SetConversation("IsTop", isTop, belongContact, conversationId);
         }
 
         /// <summary>启动时：已关闭的会话取消置顶</summary>
@@ -401,10 +405,15 @@ namespace VELLENO.DAL
             {
                 Db.Run(c, "UPDATE ChatRe SET IsTop=0 WHERE BelongContact=@p0", belongContact);
                 Db.Run(c, "UPDATE MsgChat SET IsTop=0 WHERE BelongContact=@p0", belongContact);
+                Db.Run(c, "UPDATE ConversationSet SET IsTop=0 WHERE BelongContact=@p0", belongContact);
                 foreach (conversationTopList t in list)
                 {
                     Db.Run(c, "UPDATE ChatRe SET IsTop=1 WHERE BelongContact=@p0 AND ConversationId=@p1", belongContact, t.conversationId);
                     Db.Run(c, "UPDATE MsgChat SET IsTop=1 WHERE BelongContact=@p0 AND ConversationId=@p1", belongContact, t.conversationId);
+                    if (Db.Run(c, "UPDATE ConversationSet SET IsTop=1 WHERE BelongContact=@p0 AND ConversationId=@p1", belongContact, t.conversationId) == 0)
+                    {
+                        Db.Run(c, "INSERT INTO ConversationSet (BelongContact, ConversationId, IsTop) VALUES (@p0, @p1, 1)", belongContact, t.conversationId);
+                    }
                 }
             });
         }

@@ -43,12 +43,13 @@ CREATE TABLE IF NOT EXISTS APPBaseInfo (
     FilePath TEXT
 );
 
--- 每个会话的免打扰（Disturb）和托盘闪烁（Flash）开关
+-- 每个会话的免打扰（Disturb）和托盘闪烁（Flash）开关，以及置顶（IsTop：服务器同步来的置顶在本地还没有这个会话时也记得）
 CREATE TABLE IF NOT EXISTS ConversationSet (
     BelongContact INTEGER,
     ConversationId TEXT,
     Disturb TEXT,
-    Flash TEXT
+    Flash TEXT,
+    IsTop INTEGER
 );
 
 -- 服务器设置（SetUp 窗口）

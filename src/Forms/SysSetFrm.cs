@@ -99,7 +99,9 @@ namespace VELLENO.Forms
         this.ptitle.Width = this.Width;
         this.ptitle.Location = new Point(this.ptitle.Location.X * (int) form.dpiX / 100, 1);
       }
-      // This must follow the scaling, so the close button sits 30 px from the final right edge.
+      // This must follow the scaling, so the close button sits 30 px from the final right edge
+      // of a title band as wide as the window.
+      this.ptitle.Width = this.Width;
       this.picclose.Location = new Point(this.Width - 30, this.picclose.Location.Y);
     }
 

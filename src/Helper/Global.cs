@@ -57,6 +57,8 @@ namespace VELLENO
             {
                 // 已有窗口创建后不能再设置，保持默认
             }
+            // Mono 不看上面的模式：点击、按键等处理里的异常交给 ThreadException（没有处理者就打印后继续），在这里重新抛出
+            Application.ThreadException += (s, e) => System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.Exception).Throw();
             AppDomain.CurrentDomain.UnhandledException += (s, e) =>
                 LogHelper.ErrorLog("未处理的异常：", e.ExceptionObject as Exception);
             LogHelper.InfoLog("启动 " + Application.ProductVersion + "，加密因子已生成");

@@ -32,7 +32,7 @@ namespace VELLENO.Helper
                 {
                     // The model path is Base64 then URL encoded, so its own ? and & stay inside
                     // one parameter instead of splitting the outer query.
-                    Process.Start(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_work&c2l=c2l_work_dbsx&c3l="));
+                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_work&c2l=c2l_work_dbsx&c3l="));
                     // ThTimer runs only after Process.Start returns without throwing.
                     form.ThTimer();
                     return;
@@ -60,14 +60,14 @@ namespace VELLENO.Helper
                 {
                     try
                     {
-                        System.Diagnostics.Process.Start(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=&c2l=&c3l="));
+                        SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=&c2l=&c3l="));
 
                     }
                     catch
                     {
                         // Process.Start on a URL throws when no handler is registered, which is
                         // taken to mean no default browser is set.
-                        System.Windows.MessageBox.Show("请设置默认浏览器");
+                        System.Windows.Forms.MessageBox.Show("请设置默认浏览器");
                     }
                 }
                 else
@@ -89,12 +89,12 @@ namespace VELLENO.Helper
                 {
                     try
                     {
-                        System.Diagnostics.Process.Start(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_gzq&c2l=&c3l="));
+                        SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_gzq&c2l=&c3l="));
                         form.ThTimer();
                     }
                     catch
                     {
-                        System.Windows.MessageBox.Show("请设置默认浏览器");
+                        System.Windows.Forms.MessageBox.Show("请设置默认浏览器");
                     }
                 }
                 else
@@ -118,12 +118,12 @@ namespace VELLENO.Helper
             {
                 try
                 {
-                    System.Diagnostics.Process.Start(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_mail&c2l=&c3l=c3l_main_sjx"));
+                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_mail&c2l=&c3l=c3l_main_sjx"));
                     form.ThTimer();
                 }
                 catch
                 {
-                    System.Windows.MessageBox.Show("请设置默认浏览器");
+                    System.Windows.Forms.MessageBox.Show("请设置默认浏览器");
                 }
             }
             else
@@ -142,11 +142,11 @@ namespace VELLENO.Helper
             {
                 try
                 {
-                    System.Diagnostics.Process.Start(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_office&c2l=c2l_office_qyyp&c3l="));
+                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_office&c2l=c2l_office_qyyp&c3l="));
                 }
                 catch
                 {
-                    System.Windows.MessageBox.Show("请设置默认浏览器");
+                    System.Windows.Forms.MessageBox.Show("请设置默认浏览器");
                 }
             }
             else

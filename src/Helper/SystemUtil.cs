@@ -20,6 +20,21 @@ namespace VELLENO.Helper
             player.Play();
         }
 
+        /// <summary>
+        /// 用默认浏览器打开网址。Mono 的 Process.Start(网址) 不会转给桌面的打开程序，Unix 上直接交给 xdg-open
+        /// </summary>
+        public static void OpenUrl(string url)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                System.Diagnostics.Process.Start("xdg-open", "\"" + url + "\"");
+            }
+            else
+            {
+                System.Diagnostics.Process.Start(url);
+            }
+        }
+
         public static String GetLocalIpv4()
         {
             String name = Dns.GetHostName();

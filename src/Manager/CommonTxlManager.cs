@@ -261,10 +261,10 @@ namespace VELLENO.Manager
                     Configuration cfa = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                     cfa.AppSettings.Settings["EntId"].Value = TxlConstants.EntId.ToString();
                     cfa.AppSettings.Settings["type"].Value = "1";
-                    cfa.AppSettings.Settings["PassWord"].Value = form.txtPassword.Text.ToString();
+                    cfa.AppSettings.Settings["PassWord"].Value = TxlConstants.MD5PassWord ?? form.txtPassword.Text;//验证码、二维码登录时框里不是密码，存服务器返回的密码MD5
                     cfa.AppSettings.Settings["EntName"].Value = TxlConstants.EntName.ToString();
-                    cfa.AppSettings.Settings["EntShortName"].Value = TxlConstants.EntShortName.ToString();
-                    cfa.AppSettings.Settings["UserName"].Value = TxlConstants.UserName.ToString();
+                    cfa.AppSettings.Settings["EntShortName"].Value = TxlConstants.EntShortName ?? "";
+                    cfa.AppSettings.Settings["UserName"].Value = TxlConstants.UserName ?? "";
                     cfa.Save();
                     ConfigurationManager.RefreshSection("appSettings");
                     if (updateType == 3) //强制更新

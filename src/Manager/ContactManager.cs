@@ -86,11 +86,11 @@ namespace VELLENO.Manager
                         // startup path. Image.Save throws if that folder does not exist, and the
                         // catch below then returns false.
                         string path = Application.StartupPath;
-                        string str = path + "\\ImgHeard";
+                        string str = Path.Combine(path, "ImgHeard");
                         MemoryStream ms = new MemoryStream(loginRsp.Photo);
                         Image Hormeimage = Image.FromStream(ms);
                         Graphics gp = Graphics.FromImage(Hormeimage);
-                        Hormeimage.Save(str + "\\" + loginReq.contactId.ToString() + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg); 
+                        Hormeimage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg); 
                         // The bytes stored in the database are the ones received, not the
                         // re-encoded JPEG written to disk.
                         VELLENO.DAL.ContactDAL.UpdatePhoto(loginReq.contactId, loginRsp.Photo, TxlConstants.ContactId);
@@ -134,11 +134,11 @@ namespace VELLENO.Manager
                         loginRsp = msgRsp.Mbody as ContactPhotoRsp;
                     }
                     string path = Application.StartupPath;
-                    string str = path + "\\ImgHeard";
+                    string str = Path.Combine(path, "ImgHeard");
                     MemoryStream ms = new MemoryStream(loginRsp.Photo);
                     Image Hormeimage = Image.FromStream(ms);
                     Graphics gp = Graphics.FromImage(Hormeimage);
-                    Hormeimage.Save(str + "\\" + loginReq.contactId.ToString() + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                    Hormeimage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
                     VELLENO.DAL.ContactDAL.UpdatePhoto(loginReq.contactId, loginRsp.Photo, TxlConstants.ContactId);
                     forms.CurrentUser.Photo = loginRsp.Photo; //确保个人头像有更换都会刷新值
                     // The settings form is refreshed here, not the main form. The main form still
@@ -181,13 +181,13 @@ namespace VELLENO.Manager
                                 loginRsp = msgRsp.Mbody as ContactPhotoRsp;
                             }
                             string path = Application.StartupPath;
-                            string str = path + "\\ImgHeard";
+                            string str = Path.Combine(path, "ImgHeard");
                             MemoryStream ms = new MemoryStream(loginRsp.Photo);
                             System.Drawing.Image Hormeimage = Image.FromStream(ms);
                             Graphics gp = Graphics.FromImage(Hormeimage);
                             // The file is written before the null check below, so a reply without
                             // photo bytes fails at MemoryStream and is logged instead of skipped.
-                            Hormeimage.Save(str + "\\" + loginReq.contactId.ToString() + ".jpg", ImageFormat.Jpeg);
+                            Hormeimage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), ImageFormat.Jpeg);
                             //更新数据库
                             if (loginReq != null && loginRsp != null && loginRsp.Photo != null)
                             {
@@ -222,9 +222,8 @@ namespace VELLENO.Manager
             // 获取操作系统的版本号
             RegistryKey rk = Registry.LocalMachine;
             RegistryKey rk2 = rk.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion");
-            // OpenSubKey returns null when the key is missing, and GetValue returns null when the
-            // value is missing. Either case makes this line throw.
-            fb.phoneVersion = rk2.GetValue("ProductName").ToString();
+            // 没有这个注册表项（如 Mono 下）时用 Environment.OSVersion
+            fb.phoneVersion = rk2?.GetValue("ProductName")?.ToString() ?? Environment.OSVersion.ToString();
             IPIProtocol.MessageInfo req = new IPIProtocol.MessageInfo(mh, fb);
             sc.send(req);
         }

@@ -133,6 +133,16 @@ namespace ImServer
                 throw new InvalidDataException("种子文件无法读取：" + Path);
             }
             watcher = new Timer(_ => { if (File.GetLastWriteTimeUtc(Path) != fileTime) Reload(); }, null, 1000, 1000);
+            if (File.Exists(SessionFile))
+            {
+                foreach (Session s in JsonConvert.DeserializeObject<List<Session>>(File.ReadAllText(SessionFile))) sessions[s.Token] = s;
+            }
+        }
+
+        /// <summary>登录会话也存盘（种子旁的 files/）：服务器重启（IM 关闭码 1002）后客户端带原 token 重连</summary>
+        private string SessionFile
+        {
+            get { return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), "files", "sessions.json"); }
         }
 
         /// <summary>版本号取毫秒时间并单调递增：服务器重启后版本仍比客户端存的大，客户端增量同步会收到全部条目</summary>
@@ -178,6 +188,7 @@ namespace ImServer
                 catch (Exception ex)
                 {
                     lastVersion = saved;
+                    fileTime = DateTime.MinValue; // 可能正写到一半：下一秒再读
                     Console.WriteLine("种子文件读取失败（保留原数据）：" + ex.Message);
                     return false;
                 }
@@ -291,7 +302,12 @@ namespace ImServer
         public Session NewSession(EntState ent, SeedContact c)
         {
             Session s = new Session { Token = RandomNumberGenerator.GetInt32(1, int.MaxValue), EntId = ent.Seed.entId, ContactId = c.id, Mobile = c.mobile, Name = c.name };
-            lock (sync) sessions[s.Token] = s;
+            lock (sync)
+            {
+                sessions[s.Token] = s;
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(SessionFile));
+                File.WriteAllText(SessionFile, JsonConvert.SerializeObject(sessions.Values));
+            }
             return s;
         }
 

@@ -4,6 +4,7 @@
 // 用客户端协议源码的 writeBody/readBody；应答命令字 = 请求 + 32768，带请求的 seq；服务器推送的 seq 从 1500000000 起，
 // 不会与客户端待应答的 seq 相撞。聊天消息在收件人回执前留在发件箱，不在线则上线时以 313（单聊/讨论组）、
 // 314（固定群）成批补发；其它推送不在线时攒着上线再发。状态只在内存里。
+// 301（手机发起的视频通话邀请）原样转给 recipientId。
 // 测试用：GET /im/kick?contactId=..&code=1002&reason=.. 以指定关闭码断开该联系人的连接。
 using System;
 using System.Collections.Generic;
@@ -643,6 +644,14 @@ namespace ImServer
                 case 293:
                     s.Send(new { cmd = 33061, seq, result = 1, sourceid = st.NewId() });
                     break;
+                case 301:
+                    {
+                        // 视频通话邀请（手机发起）：原样（换 seq）转给 recipientId
+                        JObject push = (JObject)j.DeepClone();
+                        push["seq"] = (int)NextSeq();
+                        PushOrQueue((long?)j["recipientId"] ?? 0, push);
+                        break;
+                    }
                 case 33033:
                 case 33080:
                     Ack(me, new[] { seq });

@@ -173,7 +173,8 @@ namespace VELLENO.Manager.FileTransfer
             {
                 for (int i = 0; i < dlg.FileNames.Length; i++)
                 {
-                    filePathName = dlg.FileNames.GetValue(i).ToString();
+                    // 下面按反斜杠拆路径（非 Windows 的对话框给的是 "/"）
+                    filePathName = dlg.FileNames.GetValue(i).ToString().Replace('/', '\\');
                     result = true;
 
                     // The name is the text after the last backslash. For example, "C:\a\b.txt"
@@ -380,7 +381,7 @@ namespace VELLENO.Manager.FileTransfer
             {
                 for (int i = 0; i < dlg.FileNames.Length; i++)
                 {
-                    filePathName = dlg.FileNames.GetValue(i).ToString();
+                    filePathName = dlg.FileNames.GetValue(i).ToString().Replace('/', '\\');
                     result = true;
 
                     filename = filePathName.Substring(filePathName.LastIndexOf("\\") + 1);

@@ -67,9 +67,10 @@ namespace VELLENO.Manager.common
         public ChoseEntForm lgForm;
         private string wavfile;
         public string TXtime;
-        public string R;
-        public string G;
-        public string B;
+        // 已确定的皮肤颜色：皮肤窗口和主窗口各有一个 BoundObject，共用这一份
+        public static string R;
+        public static string G;
+        public static string B;
         public string R1;
         public string G1;
         public string B1;
@@ -639,7 +640,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                Process.Start(TxlConstants.httpurl + "/sso.action?token=" + formM.ctm.getUrlToken() + "&source=oapc&model=" + SystemUtil.encodeUrl(model));
+                SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + formM.ctm.getUrlToken() + "&source=oapc&model=" + SystemUtil.encodeUrl(model));
             }
             catch
             {
@@ -650,7 +651,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                Process.Start(TxlConstants.httpurl + "/sso.action?token=" + formM.ctm.getUrlToken() + "&source=oapc&model=" + SystemUtil.encodeUrl(model));
+                SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + formM.ctm.getUrlToken() + "&source=oapc&model=" + SystemUtil.encodeUrl(model));
             }
             catch
             {
@@ -661,7 +662,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                Process.Start(TxlConstants.httpurl + "/sso.action?token=" + formM.ctm.getUrlToken() + "&source=oapc&model=" + SystemUtil.encodeUrl(model));
+                SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + formM.ctm.getUrlToken() + "&source=oapc&model=" + SystemUtil.encodeUrl(model));
             }
             catch
             {
@@ -930,7 +931,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                Process.Start(TxlConstants.httpurl + "/sso.action?token=" + formM.msgManager.getMsgToken() + "&source=oapc&model=" + SystemUtil.encodeUrl(url));
+                SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + formM.msgManager.getMsgToken() + "&source=oapc&model=" + SystemUtil.encodeUrl(url));
             }
             catch
             {
@@ -945,7 +946,7 @@ namespace VELLENO.Manager.common
                 Uri uri;
                 if (Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
                 {
-                    Process.Start(uri.AbsoluteUri);
+                    SystemUtil.OpenUrl(uri.AbsoluteUri);
                 }
             }
             catch
@@ -1253,12 +1254,13 @@ namespace VELLENO.Manager.common
                 }
                 if (type == "2")
                 {
-                    if (!filename.Contains(":"))
+                    // 没有盘符的当作网络路径（Unix 的绝对路径除外）
+                    if (!filename.Contains(":") && !filename.StartsWith("/"))
                     {
                         filename = filename.Substring(1, filename.Length - 1);
                         filename = @"\\" + filename;
                     }
-                    Process.Start(filename);
+                    SystemUtil.OpenUrl(filename);
                 }
             }
             catch
@@ -2438,7 +2440,7 @@ namespace VELLENO.Manager.common
 
         public void sendAudioGro(string conversation, string webguid, string MycontactId, string contactId, string discussGroupName, string msgid, string model, string path, string second)
         {
-            this.formM.msgManager.SendAudioGro(conversation, webguid, path, MycontactId, contactId, discussGroupName, msgid, model, second);
+            this.formM.msgManager.SendAudioGro(conversation, webguid, Application.StartupPath + @"\Audio\" + path, MycontactId, contactId, discussGroupName, msgid, model, second);
         }
 
         public void upGroOnTem(string tempGroupId, string tempGroupName)//发送方

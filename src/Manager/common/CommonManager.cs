@@ -270,6 +270,7 @@ namespace VELLENO.Manager.common
                 .Where(l => l.deptId == dept).GroupBy(l => l.contactId).ToDictionary(g => g.Key, g => g.First());
             List<Contract> list = ContactDAL.GetContractsByDepId1((int)dept, Me);
             var sorted = list.OrderBy(c => links.ContainsKey(c.ContactId) ? links[c.ContactId].sort : c.Sort);
+            new Thread(f.contactM.ConPhotoTH) { IsBackground = true }.Start(id); // 后台取这些人的扩展信息（208）
             return JsonConvert.SerializeObject(sorted.Select(c => Person(c, links.ContainsKey(c.ContactId) ? links[c.ContactId].position : null)));
         }
 
@@ -307,6 +308,8 @@ namespace VELLENO.Manager.common
                 c.Tel,
                 c.Email,
                 c.Sex,
+                c.ExtInfo,
+                CustomAttr = TxlConstants.EntContactCustomAttr,
                 Position = mine.Select(l => l.position).FirstOrDefault(p => !string.IsNullOrEmpty(p)) ?? c.Position,
                 Dept = string.Join(",", mine.Select(l => depts.Where(d => d.Id == l.deptId).Select(d => d.DeptName).FirstOrDefault()).Where(n => n != null)),
                 IsPhoto = HasPhoto(contactId),
@@ -970,7 +973,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                Process.Start(url);
+                SystemUtil.OpenUrl(url);
             }
             catch (Exception ex)
             {

@@ -95,7 +95,7 @@ namespace VELLENO.Manager.msgmanager
                         {
                             ChatContacts chatContacts = new ChatContacts();
                             chatContacts.BelongContact = TxlConstants.ContactId;
-                            chatContacts.ConversationId = msg.changeMsgGro.conversationId;
+                            chatContacts.ConversationId = groId;
                             chatContacts.ContactId = mengQList[r].ContactId.ToString();
                             chatContacts.NamePyFirst = mengQList[r].FirstNamePy;
                             chatContacts.NamePyFull = mengQList[r].FullNamePy;

@@ -148,7 +148,7 @@ namespace VELLENO.Manager.msgmanager
                     // The image is copied into a new Bitmap and the source is disposed straight
                     // away. Image.FromFile keeps the file locked until disposal, and the copy does
                     // not hold that lock.
-                    Image img = Image.FromFile(picContentPath);
+                    Image img = Image.FromFile(picContentPath.Replace('\\', Path.DirectorySeparatorChar));
                     Bitmap test = new Bitmap(img);
                     img.Dispose();
                     chatBoxCt.AddForeignImage(0, test);

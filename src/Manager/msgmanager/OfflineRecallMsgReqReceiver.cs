@@ -69,8 +69,8 @@ namespace VELLENO.Manager.msgmanager
 
                 foreach (var back in backs)
                 {
-                    string Json = "{id:'" + EscapeJs(back.msgId) + "',speakerid:'" + EscapeJs(back.senderId) + "',text:'" + EscapeJs(back.content)
-                    + "',types:'" + 4 + "',ConversationId:'" + EscapeJs(back.conversationId) + "',content:'" + EscapeJs(back.Text)
+                    string Json = "{id:'" + EscapeJs(back.msgId) + "',speakerid:'" + EscapeJs(back.senderId) + "',text:'" + EscapeJs(back.Text)
+                    + "',types:'" + 4 + "',ConversationId:'" + EscapeJs(back.conversationId) + "',content:'" + EscapeJs(back.content)
                     + "'}";
                     formM.BeginInvoke(new EventHandler(delegate { formM.callbackRecall(Json); }));
                 }

@@ -424,7 +424,7 @@ namespace VELLENO.Manager.msgmanager
                             // writes remains.
                             ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
                             ChatBoxContent cb = new ChatBoxContent();
-                            Image imgs = System.Drawing.Image.FromFile(yTimgFileName);
+                            Image imgs = System.Drawing.Image.FromFile(yTimgFileName.Replace('\\', Path.DirectorySeparatorChar));
                             // Image.FromFile keeps the file locked until it is disposed. Copying
                             // into a new Bitmap and disposing the original releases the file while
                             // the entry keeps the picture.

@@ -147,7 +147,7 @@ namespace VELLENO.Manager.msgmanager
                         // Image.FromFile keeps the file locked until disposed. Copying into a
                         // Bitmap and disposing the original frees the file while keeping the
                         // picture.
-                        Image img = Image.FromFile(path);
+                        Image img = Image.FromFile(path.Replace('\\', Path.DirectorySeparatorChar));
 
                         Bitmap bitmap = new Bitmap(img);
                         img.Dispose();

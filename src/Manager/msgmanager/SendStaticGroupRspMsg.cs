@@ -141,7 +141,7 @@ namespace VELLENO.Manager.msgmanager
                             ImageHelper.zoomauto(path, System.IO.Path.GetDirectoryName(path), 250d, 400d);
                             // Image.FromFile keeps the file locked until disposed. Copying into a
                             // new Bitmap and disposing the original releases the file.
-                            Image image1 = Image.FromFile(path);
+                            Image image1 = Image.FromFile(path.Replace('\\', Path.DirectorySeparatorChar));
                             Image image2 = new Bitmap(image1);
                             image1.Dispose();
                             item.AddForeignImage(0, image2);
