@@ -235,7 +235,7 @@ namespace VELLENO.Tests
                     Assert.True(Pump(() => File.Exists(seen) && File.ReadAllLines(seen).Length == 2, 10));
                 }
                 string url = "http://" + System.Configuration.ConfigurationManager.AppSettings["Url"] + "/ZALTENIA/";
-                Assert.Equal(new[] { url + "findPwdStep1.action", url + "toReg.action" }, File.ReadAllLines(seen));
+                Assert.Equal(new[] { url + "findPwdStep1.action", url + "toReg.action" }, File.ReadAllLines(seen).OrderBy(u => u)); // 两个浏览器进程先后不定
             }
             finally
             {
