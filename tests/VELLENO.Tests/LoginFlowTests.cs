@@ -175,6 +175,8 @@ namespace VELLENO.Tests
             {
                 try
                 {
+                    // 等子进程换成替身的命令行（机器忙时 fork 之后要一会儿）
+                    for (int i = 0; i < 50 && !File.ReadAllText("/proc/" + other.Id + "/cmdline").Contains("ZALTENIA.exe"); i++) System.Threading.Thread.Sleep(100);
                     found = Program.RunningInstance();
                 }
                 finally

@@ -265,7 +265,8 @@ namespace VELLENO.Tests
                 {
                     Form = new MainForm(contactM, cm, "1", "1", null, null);
                     made.Set();
-                    Application.Run();
+                    // Mono 的 X11 驱动在几个界面线程之间偶有竞态（集合被改），消息循环抛出后接着跑
+                    for (int i = 0; i < 5; i++) { try { Application.Run(); break; } catch (InvalidOperationException) { } }
                 }) { IsBackground = true };
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.Start();

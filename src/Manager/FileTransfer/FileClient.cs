@@ -172,6 +172,12 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     byte[] bbuf = new byte[RSPMESSAGE_LENGTH];
                     int rd = br.Read(bbuf, 0, RSPMESSAGE_LENGTH);
+                    // 帧头可能分几段到达：读满12字节（连接断了按读失败处理）
+                    while (rd > 0 && rd < RSPMESSAGE_LENGTH)
+                    {
+                        int more = br.Read(bbuf, rd, RSPMESSAGE_LENGTH - rd);
+                        rd = more > 0 ? rd + more : 0;
+                    }
                     if (rd > 0)
                     {
                         mlen = (int)IPIUtility.NetBits.getInt(bbuf, 0);
