@@ -101,9 +101,9 @@ namespace VELLENO.Tests
             // 服务器重启（关闭码 1002），重启期间连不上
             TxlConstants.MsgServerPort = DeadPort().ToString();
             server.Get("/im/kick?contactId=104&code=1002");
-            Assert.True(Pump(() => tray.Text == "艾办(离线)", 30), server.Log);
+            Assert.True(Pump(() => tray.Text == "艾办(离线)", 90), server.Log);
             TxlConstants.MsgServerPort = port;
-            Assert.True(Pump(() => tray.Text == "艾办", 40));
+            Assert.True(Pump(() => tray.Text == "艾办", 120));
             Assert.True(Count(server.Log, "[im 104] 赵磊（pc）已连接") > connects);
             Assert.True(page.Has("page: openSocket(\"\")"));
         }

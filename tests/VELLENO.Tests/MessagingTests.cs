@@ -357,7 +357,7 @@ namespace VELLENO.Tests
                 Assert.Equal(1, TxlNetManager.getInstance().login("127.0.0.1", server.TxlPort, mobile, Md5Hex(password)));
                 Assert.True(new CommonTxlManager(TxlNetManager.getInstance()).InitMsgToken());
                 string url = "ws://" + TxlConstants.MsgServerIP + ":" + TxlConstants.MsgServerPort + "/im?contactId=" + TxlConstants.ContactId
-                    + "&entId=" + TxlConstants.EntId + "&mobile=" + mobile + "&token=" + TxlConstants.LoginToken + "&client=pc";
+                    + "&entId=" + TxlConstants.EntId + "&mobile=" + mobile + "&token=" + TxlConstants.LoginToken + "&client=mobile";
                 TxlNetManager.getInstance().closeConnection();
                 return new RawPeer(url);
             }
