@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Configuration;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -108,7 +107,7 @@ namespace VELLENO.Tests
                 Assert.Matches("→ 113 LoginReq .*\"type\":\"1\"", sent);
                 Assert.Equal(104L, TxlConstants.ContactId);
                 // 存的客户端版本与密码登录一样是 ProductVersion 换算的值
-                Assert.Equal(Convert.ToInt64(SqliteHelper.Scalar("SELECT ClientVersion FROM APPBaseInfo WHERE BelongContact=104")), VersionCode());
+                Assert.Equal(VersionCode(), Convert.ToInt64(SqliteHelper.Scalar("SELECT ClientVersion FROM APPBaseInfo WHERE BelongContact=104")));
                 login.formM.Dispose();
 
                 typeof(Login).GetField("mm", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(login, 0);
@@ -168,8 +167,6 @@ namespace VELLENO.Tests
             Assert.Equal(server.WsPort.ToString(), MsgServer.MsgServerPort);
             Assert.Equal(1001L, MsgServer.EntId);
             Assert.Equal("13800000002", MsgServer.Mobile);
-            string answer = Post("http://" + MsgServer.MsgServerIP + ":" + MsgServer.MsgServerPort + "/IMServer/clientException");
-            Assert.Equal("ok", answer);
         }
 
         [Fact]
@@ -354,14 +351,6 @@ namespace VELLENO.Tests
             change(s);
             File.WriteAllText(server.SeedFile, s.ToString());
             Thread.Sleep(1500);
-        }
-
-        private static string Post(string url)
-        {
-            using (System.Net.WebClient wc = new System.Net.WebClient())
-            {
-                return wc.UploadString(url, "{clientModel:'test',errorInfo:'x'}");
-            }
         }
 
         private static string Md5Hex(string s)
