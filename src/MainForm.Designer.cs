@@ -166,6 +166,7 @@ namespace VELLENO
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "艾办";
             this.Resize += (s, e) => this.LayoutTitleButtons();
+            this.Shown += (s, e) => this.LayoutTitleButtons();
             this.panel4.ResumeLayout(false);
             this.panel5.ResumeLayout(false);
             this.ResumeLayout(false);

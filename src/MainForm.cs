@@ -94,8 +94,7 @@ namespace VELLENO
             webIsCloseAudio = string.IsNullOrEmpty(isCloseAudio) ? "1" : isCloseAudio;
             webIsCloseNoticeAudio = string.IsNullOrEmpty(isCloseNoticeAudio) ? "1" : isCloseNoticeAudio;
             string[] r = (reminder ?? "").Split(',');
-            Func<int, string> flag = i => i < r.Length && r[i].Trim() != "" ? r[i].Trim() : "1";
-            WEBDB = flag(0); WEBYJ = flag(1); WEBGG = flag(2); WEBGZQ = flag(3); WEBRC = flag(4); WEBTP = flag(5); WEBHD = flag(6);
+            WEBDB = Flag(r, 0); WEBYJ = Flag(r, 1); WEBGG = Flag(r, 2); WEBGZQ = Flag(r, 3); WEBRC = Flag(r, 4); WEBTP = Flag(r, 5); WEBHD = Flag(r, 6);
 
             // 首次登录时通讯录还在后台同步，库里可能还没有自己
             CurrentUser = ContactDAL.GetAllById(TxlConstants.ContactId, TxlConstants.ContactId.ToString()).Count > 0
@@ -110,7 +109,7 @@ namespace VELLENO
                 dpiX = g.DpiX;
                 dpiY = g.DpiY;
             }
-            lblTitle.Text = "艾办  " + TxlConstants.EntShortName + "  " + CurrentUser.Name;
+            ShowTitle();
             ApplyPeeling(login != null && !string.IsNullOrEmpty(login.peeling) ? login.peeling : LoginDAL.searchPeeling(TxlConstants.ContactId));
             ShowMyPhoto();
             twinkleNotifyIcon1.notifyIcon1.Icon = Resources.logo16;
@@ -126,6 +125,12 @@ namespace VELLENO
             commonM.StartPunch(this);
         }
 
+        /// <summary>提醒开关的第 i 项，缺省或为空时是 "1"</summary>
+        private static string Flag(string[] r, int i)
+        {
+            return i < r.Length && r[i].Trim() != "" ? r[i].Trim() : "1";
+        }
+
         /// <summary>调用网页函数 fn(args)，网页还没准备好时只记日志</summary>
         private void Page(string fn, params object[] args)
         {
@@ -139,7 +144,7 @@ namespace VELLENO
             }
         }
 
-        private void OnUi(Action a)
+        private void OnUi(Action action)
         {
             if (IsDisposed || !IsHandleCreated)
             {
@@ -147,11 +152,11 @@ namespace VELLENO
             }
             if (InvokeRequired)
             {
-                BeginInvoke(a);
+                BeginInvoke(action);
             }
             else
             {
-                a();
+                action();
             }
         }
 
@@ -241,8 +246,8 @@ namespace VELLENO
             pbSet.Top = panel5.Height - 56;
         }
 
-        /// <summary>切换到 btn 对应的页签（消息 / 通讯录 / 群组），b=false 表示带着 keepMsg 交过来的会话</summary>
-        public void btnControl(Control btn, bool b)
+        /// <summary>切换到 btn 对应的页签（消息 / 通讯录 / 群组），clicked=false 表示带着 keepMsg 交过来的会话</summary>
+        public void btnControl(Control btn, bool clicked)
         {
             OnUi(() =>
             {
@@ -255,7 +260,7 @@ namespace VELLENO
                 string tab = btn == btnNearby ? "chat" : btn == btnOrgPerson ? "org" : "group";
                 if (webBrower != null)
                 {
-                    Page("btnControl", tab, b ? "1" : "0");
+                    Page("btnControl", tab, clicked ? "1" : "0");
                 }
             });
         }
@@ -295,7 +300,9 @@ namespace VELLENO
 
         /// <summary>打开 OA 页面后 3 秒内不再响应 OA 按钮（防止连点开出多个浏览器窗口）</summary>
         public void ThTimer()
-            => oaLockUntil = DateTime.Now.AddSeconds(3);
+        {
+            oaLockUntil = DateTime.Now.AddSeconds(3);
+        }
 
         private void OpenSet(string page, string type)
         {
@@ -345,6 +352,18 @@ namespace VELLENO
             {
                 LogHelper.ErrorLog("peeling " + rgb + ":", ex);
             }
+        }
+
+        /// <summary>标题：艾办、企业简称、自己的名字。二维码登录不经过 310，没有简称，用同步下来的顶级部门名</summary>
+        private void ShowTitle()
+        {
+            string ent = TxlConstants.EntShortName;
+            if (string.IsNullOrEmpty(ent))
+            {
+                Department top = DepartmentDAL.GetAllDepartments(TxlConstants.ContactId).FirstOrDefault(d => d.ParentId == 0);
+                ent = top != null ? top.DeptName : TxlConstants.EntName;
+            }
+            lblTitle.Text = "艾办  " + ent + "  " + CurrentUser.Name;
         }
 
         private void ShowMyPhoto()
@@ -419,6 +438,12 @@ namespace VELLENO
                 {
                     // 等网页加载完（getHeard 已关掉 TXL 连接、首次同步已入库）再取，自己的资料从库里重读
                     while (JZover == 0) Thread.Sleep(500);
+                    List<Contract> mine = ContactDAL.GetAllById(CurrentUser.ContactId, CurrentUser.ContactId.ToString());
+                    if (mine.Count > 0)
+                    {
+                        CurrentUser.Name = mine[0].Name;
+                    }
+                    OnUi(ShowTitle);
                     contactM.SyncUserImages(ContactDAL.GetContactById(CurrentUser.ContactId, CurrentUser.ContactId));
                     string dir = Path.Combine(Application.StartupPath, "ImgHeard");
                     List<Contract> need = (ContactDAL.GetAllContracts(CurrentUser.ContactId) ?? new List<Contract>())
@@ -553,10 +578,14 @@ namespace VELLENO
 
         /// <summary>路径放进单引号 JS 字符串：只转义反斜杠和单引号</summary>
         public string stringToJson1(string s)
-            => (s ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+        {
+            return (s ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+        }
 
         public bool IsExistConversation(string conversationId, out long flag, string[] members)
-            => MsgSessionHelper.IsExistConversation(conversationId, out flag, members, CurrentUser);
+        {
+            return MsgSessionHelper.IsExistConversation(conversationId, out flag, members, CurrentUser);
+        }
 
         /// <summary>最近会话列表（未删除的，置顶在前、新的在前）</summary>
         public string ConversationList1()
@@ -881,30 +910,44 @@ namespace VELLENO
 
         /// <summary>收到文件邀请（记录已由接收方存好）：只做提醒</summary>
         public void PushContactFileMessage(string senderId, MessageType type, ChatBoxContent cb)
-            => Notify(cb.ConversationId, false);
+        {
+            Notify(cb.ConversationId, false);
+        }
 
         public void flashTime(string msgid, string seconds)
-            => Page("flashTime", msgid, seconds);
+        {
+            Page("flashTime", msgid, seconds);
+        }
 
         #endregion
 
         #region 告诉网页
 
         public void ThreadpSendSuccess(string oldId, string conversationId, string occureTime, string msgid)
-            => Page("sendSuccess", oldId ?? "", conversationId, occureTime, msgid);
+        {
+            Page("sendSuccess", oldId ?? "", conversationId, occureTime, msgid);
+        }
 
-        public void ThreadpSendFail(string a, string b, string c, string msgid)
-            => Page("sendFail", msgid);
+        public void ThreadpSendFail(string oldId, string conversationId, string occureTime, string msgid)
+        {
+            Page("sendFail", msgid);
+        }
 
         /// <summary>文件状态 / 进度；msgid 非空时按 msgid 找气泡，否则按 sourceid</summary>
         public void ThreadpWEBFileFail(string status, string progress, long sourceid, string msgid)
-            => Page("WEBFileFail", status, progress, sourceid.ToString(), msgid ?? "");
+        {
+            Page("WEBFileFail", status, progress, sourceid.ToString(), msgid ?? "");
+        }
 
         public void ThreadpWEBFileFail(string status, string progress, object sourceid, string msgid)
-            => ThreadpWEBFileFail(status, progress, Convert.ToInt64(sourceid.ToString()), msgid);
+        {
+            ThreadpWEBFileFail(status, progress, Convert.ToInt64(sourceid.ToString()), msgid);
+        }
 
         public void ThreadpWEBFileID(long sourceid, string msgid)
-            => Page("WEBFileID", sourceid.ToString(), msgid);
+        {
+            Page("WEBFileID", sourceid.ToString(), msgid);
+        }
 
         public void ThreadpWEBFileMsg(string fileName, string size, string conversationId, long senderId, long sourceid, DateTime time, string folder, string msgId)
         {
@@ -923,13 +966,19 @@ namespace VELLENO
         }
 
         public void ThreadpFileName(string json)
-            => Page("WEBFileName", json);
+        {
+            Page("WEBFileName", json);
+        }
 
         public void ThreadpLineStatus(string sendId)
-            => Page("lineStatus", sendId);
+        {
+            Page("lineStatus", sendId);
+        }
 
         public void ThreadpUpdateGroSuccess(string groupName, string conversationId, string senderId, string memberIds, string managerId)
-            => Page("updateGroSuccess", groupName, conversationId, senderId, memberIds, managerId);
+        {
+            Page("updateGroSuccess", groupName, conversationId, senderId, memberIds, managerId);
+        }
 
         public void ThreadpSendRadiateSuccess(string conversationId, string text, string time, string a, string b, string c, string d)
         {
@@ -938,31 +987,49 @@ namespace VELLENO
         }
 
         public void WEBRadiateSuccess(string result)
-            => Page("WEBRadiateSuccess", result);
+        {
+            Page("WEBRadiateSuccess", result);
+        }
 
         public void sendIsTopSucc(string js)
-            => Page("sendIsTopSucc", js);
+        {
+            Page("sendIsTopSucc", js);
+        }
 
         public void CallbackOpenDis(string js)
-            => Page("callbackOpenDis", js);
+        {
+            Page("callbackOpenDis", js);
+        }
 
         public void CallbackOpenDisTB(string json)
-            => Page("callbackOpenDisTB", json);
+        {
+            Page("callbackOpenDisTB", json);
+        }
 
         public void callbackTop(string json)
-            => Page("callbackTop", json);
+        {
+            Page("callbackTop", json);
+        }
 
         public void callbackRecall(string json)
-            => Page("callbackRecall", json);
+        {
+            Page("callbackRecall", json);
+        }
 
         public void callbackGoupOnTem(string groupId, string managerId, string tempGroupId)
-            => Page("callbackGoupOnTem", groupId, managerId, tempGroupId);
+        {
+            Page("callbackGoupOnTem", groupId, managerId, tempGroupId);
+        }
 
         public void GroupCreateRsp(int result, string groupId, string groupName, string managerId)
-            => Page("groupCreateRsp", result.ToString(), groupId, groupName, managerId);
+        {
+            Page("groupCreateRsp", result.ToString(), groupId, groupName, managerId);
+        }
 
         public void ChangeStaticGroupMsg(string groupId, string groupName, string managerId)
-            => Page("changeStaticGroupMsg", groupId, groupName, managerId);
+        {
+            Page("changeStaticGroupMsg", groupId, groupName, managerId);
+        }
 
         public void TempGroupChange(string targetNames, string conversationId, string type, string conversationId2, string targetIds,
             string managerId, string groupName, string removedIds, string nameType, string text)

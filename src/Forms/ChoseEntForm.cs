@@ -49,11 +49,6 @@ namespace VELLENO.Forms
             this.obj.webBrower = this.webBrower;
             this.Controls.Add(this.webBrower);
             ((IWebBrowser)this.webBrower).RegisterJsObject("bound", this.obj, null);
-            // 页面 5 秒还没报到也显示出来，至少能关掉窗口
-            Timer timer = new Timer();
-            timer.Interval = 5000;
-            timer.Tick += (s, ev) => { timer.Stop(); this.showSta = 1; };
-            timer.Start();
         }
 
         /// <summary>页面在绑定线程上调用，转到界面线程</summary>

@@ -28,7 +28,6 @@ namespace VELLENO.Forms
             this.Text = "图片查看";
             this.ClientSize = new Size(900, 640);
             this.StartPosition = FormStartPosition.CenterScreen;
-            this.KeyPreview = true;
             this.obj.formM = form;
             this.obj.picurl = url;
             this.webBrower = new ChromiumWebBrowser(CommonManager.PageUrl("picView.html"));
@@ -36,7 +35,6 @@ namespace VELLENO.Forms
             this.obj.webBrower = this.webBrower;
             this.Controls.Add(this.webBrower);
             ((IWebBrowser)this.webBrower).RegisterJsObject("bound", this.obj, null);
-            this.KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) this.Close(); };
         }
 
         /// <summary>换成另一张图</summary>

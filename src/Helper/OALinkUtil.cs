@@ -33,7 +33,7 @@ namespace VELLENO.Helper
                     // The model path is Base64 then URL encoded, so its own ? and & stay inside
                     // one parameter instead of splitting the outer query.
                     SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_work&c2l=c2l_work_dbsx&c3l="));
-                    // ThTimer runs only after Process.Start returns without throwing.
+                    // ThTimer runs only after SystemUtil.OpenUrl returns without throwing.
                     form.ThTimer();
                     return;
                 }
@@ -65,8 +65,9 @@ namespace VELLENO.Helper
                     }
                     catch
                     {
-                        // Process.Start on a URL throws when no handler is registered, which is
-                        // taken to mean no default browser is set.
+                        // SystemUtil.OpenUrl throws when the launch fails (Windows: no handler is
+                        // registered for the URL; Unix: xdg-open cannot be started), which is taken
+                        // to mean no default browser is set.
                         System.Windows.Forms.MessageBox.Show("请设置默认浏览器");
                     }
                 }

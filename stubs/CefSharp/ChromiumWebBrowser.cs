@@ -1,6 +1,7 @@
 // 替身：CefSharp.WinForms.ChromiumWebBrowser —— 一个普通的 Control。
 // It remembers the URL (ctor / Load) and the registered objects; once it has a window handle (its form is
-// shown), each page it loads plays that page's script (PageScript.cs) against the registered objects.
+// shown), each page it loads plays that page's script (PageScript.cs) against the registered objects, once the
+// UI thread has finished the work in hand.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -84,7 +85,8 @@ namespace CefSharp.WinForms
                 started = n = page;
                 url = Address;
             }
-            PageScript.Start(this, url, n);
+            // 真浏览器的页面加载完才调用进来：等界面线程做完手头的事（如 Show() 之后的几行）再开始
+            BeginInvoke(new Action(() => PageScript.Start(this, url, n)));
         }
     }
 }

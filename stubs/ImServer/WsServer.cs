@@ -279,7 +279,10 @@ namespace ImServer
             }
         }
 
-        /// <summary>上线时：置顶表(326)、固定群(327)、讨论组(328)、攒下的推送、离线消息(313/314)、离线撤回(331)、离线已读询问(316)</summary>
+        /// <summary>
+        /// 上线时：置顶表(326)、固定群(327)、讨论组(328)、离线消息(313/314)、攒下的推送、离线撤回(331)、离线已读询问(316)。
+        /// 离线消息先于攒下的推送：讨论组在他离线时升级成固定群(321)，消息须先落进原讨论组，再随它搬到群里
+        /// </summary>
         private void Flush(WsSession s)
         {
             long me = s.ContactId;
@@ -306,11 +309,6 @@ namespace ImServer
                     groupList = ds.Select(d => new { groupId = d.Id, groupName = d.NameType == 2 ? d.Name : "", count = d.Members.Count, memberList = d.Members.ToArray(), createTime = d.Created.ToString("yyyyMMddHHmmss"), managerId = d.ManagerId }).ToArray()
                 });
             }
-            foreach (object p in box.Pending)
-            {
-                SendRaw(s, p);
-            }
-            box.Pending.Clear();
             foreach (IGrouping<string, ChatItem> conv in box.Outbox.Where(c => c.GroupItem == null).GroupBy(c => c.ConversationId))
             {
                 List<ChatItem> items = conv.ToList();
@@ -322,6 +320,11 @@ namespace ImServer
             {
                 s.SendBinary(GroupFrame(g.Key, g.Select(c => c.GroupItem).ToList()));
             }
+            foreach (object p in box.Pending)
+            {
+                SendRaw(s, p);
+            }
+            box.Pending.Clear();
             if (box.Recalls.Count > 0)
             {
                 s.Send(new { cmd = 331, seq = (int)NextSeq(), msgBackList = box.Recalls.ToArray() });

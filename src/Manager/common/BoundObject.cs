@@ -1245,12 +1245,13 @@ namespace VELLENO.Manager.common
             {
                 if (type == "1")
                 {
-                    if (!filename.Contains(":"))
+                    if (!filename.Contains(":") && !filename.StartsWith("/"))
                     {
                         filename = filename.Substring(1, filename.Length - 1);
                         filename = @"\\" + filename;
                     }
-                    Process.Start(new ProcessStartInfo("Explorer.exe") { Arguments = "/e,/select," + filename });
+                    // 打开文件所在的文件夹
+                    SystemUtil.OpenUrl(Path.GetDirectoryName(filename.Replace('\\', '/')));
                 }
                 if (type == "2")
                 {
@@ -1514,7 +1515,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                Process.Start(path);
+                SystemUtil.OpenUrl(path);
             }
             catch
             {

@@ -937,10 +937,8 @@ namespace VELLENO.Manager.common
             {
                 if (type == "1")
                 {
-                    using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(text))))
-                    {
-                        Clipboard.SetImage(img);
-                    }
+                    // 剪贴板持有这张图，不能释放
+                    Clipboard.SetImage(Image.FromStream(new MemoryStream(File.ReadAllBytes(text))));
                 }
                 else if (!string.IsNullOrEmpty(text))
                 {

@@ -6,7 +6,7 @@ using IPIProtocol;
 namespace VELLENO.Manager.msgmanager
 {
     /// <summary>
-    /// 1276 任务下发推送: 回执 34044 {cmd, seq, result}, 并把通知内容记入日志
+    /// 1276 任务下发推送：回执 34044 {cmd, seq, result}，并把通知内容记入日志
     /// </summary>
     public class PhoneBookNoticePushReceiver : BaseMsgDeliver
     {

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using IPIProtocol.msg;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WebSocket4Net;
@@ -8,16 +7,16 @@ using WebSocket4Net;
 namespace VELLENO.Manager.websocket
 {
     /// <summary>
-    /// 到消息服务器的WebSocket连接(WebSocket4Net). 地址取自登录时111应答存入的 TxlConstants.MsgServerIP/MsgServerPort,
-    /// 连接URL的查询串向服务器表明当前登录的联系人:
-    /// ws://ip:port/im?contactId=..&amp;entId=..&amp;mobile=..&amp;token=(登录token)&amp;client=pc
-    /// 文本帧解析成JObject交给 handler.doMsgDeliver, 二进制帧交给 handler.doDeliver
+    /// 到消息服务器的WebSocket连接（WebSocket4Net）。地址取自登录时111应答存入的 TxlConstants.MsgServerIP/MsgServerPort，
+    /// 连接URL的查询串向服务器表明当前登录的联系人：
+    /// ws://ip:port/im?contactId=..&amp;entId=..&amp;mobile=..&amp;token=（登录token）&amp;client=pc
+    /// 文本帧解析成JObject交给 handler.doMsgDeliver，二进制帧交给 handler.doDeliver
     /// </summary>
     public class WSConnection
     {
         private const int ConnectTimeout = 10000;
 
-        // 文本帧中的时间字符串保持原样, 由接收器自行解析
+        // 文本帧中的时间字符串保持原样，由接收器自行解析
         private static readonly JsonSerializerSettings readSettings = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
 
         private readonly WSReceiveHandler handler;
@@ -28,7 +27,7 @@ namespace VELLENO.Manager.websocket
 
         private WebSocket ws;
 
-        /// <summary>1: 账号在别处登录, 不再重连</summary>
+        /// <summary>1：账号在别处登录，不再重连</summary>
         public int status;
 
         public WSConnection(WSReceiveHandler handler, CommonTxlManager ctm, MainForm form)
@@ -50,13 +49,13 @@ namespace VELLENO.Manager.websocket
             connect();
         }
 
-        /// <summary>心跳发现断线后重连(阻塞, 最多约10秒)</summary>
+        /// <summary>心跳发现断线后重连（阻塞，最多约10秒）</summary>
         public void reconnect()
         {
             connect();
         }
 
-        /// <summary>服务器重启(关闭码1002)后每5秒重连一次, 一分钟内连不上则交给心跳继续</summary>
+        /// <summary>服务器重启（关闭码1002）后每5秒重连一次，一分钟内连不上则交给心跳继续</summary>
         public void reconnectWS()
         {
             for (int i = 0; i < 12 && status != 1 && !isConnect; i++)
@@ -88,11 +87,11 @@ namespace VELLENO.Manager.websocket
                 string url = "ws://" + ip + ":" + TxlConstants.MsgServerPort + "/im?contactId=" + TxlConstants.ContactId
                     + "&entId=" + TxlConstants.EntId + "&mobile=" + Uri.EscapeDataString(TxlConstants.Mobile ?? "")
                     + "&token=" + TxlConstants.LoginToken + "&client=pc";
-                // 各请求里的token: 登录token的低31位(请求里按int发送)
+                // 各请求里的token：登录token的低31位（请求里按int发送）
                 TxlConstants.MsgServerToken = (uint)(TxlConstants.LoginToken & 0x7FFFFFFF);
 
                 WebSocket w = new WebSocket(url, "", WebSocketVersion.Rfc6455);
-                // 链路检测靠289心跳, 不用WebSocket层的ping
+                // 链路检测靠289心跳，不用WebSocket层的ping
                 w.EnableAutoSendPing = false;
                 ManualResetEvent done = new ManualResetEvent(false);
                 EventHandler finished = (s, e) => done.Set();
@@ -126,7 +125,7 @@ namespace VELLENO.Manager.websocket
             }
         }
 
-        /// <summary>丢弃旧连接, 先摘掉事件, 免得它的关闭再触发断线处理</summary>
+        /// <summary>丢弃旧连接，先摘掉事件，免得它的关闭再触发断线处理</summary>
         private void close()
         {
             WebSocket w = ws;
@@ -156,11 +155,6 @@ namespace VELLENO.Manager.websocket
         private void onOpened(object sender, EventArgs e)
         {
             handler.wsOpened(sender, e);
-            // 连上后先取一次联系人在线状态, 应答33066由StatusBatchNoticeReceiver处理
-            LineStatusReq req = new LineStatusReq();
-            req.cmd = 298;
-            req.seq = (int)Global.MakeSequence();
-            send(req);
         }
 
         private void onClosed(object sender, EventArgs e)
@@ -199,7 +193,7 @@ namespace VELLENO.Manager.websocket
             handler.doDeliver(e.Data);
         }
 
-        /// <summary>对象按成员名序列化为JSON, 以文本帧发送; 未连接时记日志后丢弃, 不抛异常</summary>
+        /// <summary>对象按成员名序列化为JSON，以文本帧发送；未连接时记日志后丢弃，不抛异常</summary>
         public void send(object obj)
         {
             WebSocket w = ws;
@@ -222,7 +216,7 @@ namespace VELLENO.Manager.websocket
             }
         }
 
-        /// <summary>从offset起以二进制帧发送; 未连接时记日志后丢弃, 不抛异常</summary>
+        /// <summary>从offset起以二进制帧发送；未连接时记日志后丢弃，不抛异常</summary>
         public void send1(byte[] buffer, int offset)
         {
             WebSocket w = ws;

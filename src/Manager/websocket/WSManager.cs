@@ -149,7 +149,7 @@ namespace VELLENO.Manager.websocket
                         //心跳连接
                         ljStatus = 5000;
                         ddStatus = 10000;
-                        formM.twinkleNotifyIcon1.notifyIcon1.Icon = Resources.grayOA;
+                        formM.BeginInvoke(new Action(() => formM.twinkleNotifyIcon1.notifyIcon1.Icon = Resources.grayOA));
                         formM.closeSocket();
                         PICSTATUS = 1;
                         LogHelper.InfoLog("握手连接");
@@ -165,7 +165,7 @@ namespace VELLENO.Manager.websocket
                         {
                             ljStatus = 30000;
                             ddStatus = 30000;
-                            formM.twinkleNotifyIcon1.notifyIcon1.Icon = Resources.logo16;
+                            formM.BeginInvoke(new Action(() => formM.twinkleNotifyIcon1.notifyIcon1.Icon = Resources.logo16));
                             formM.openSocket();
                             PICSTATUS = 0;
                         }
