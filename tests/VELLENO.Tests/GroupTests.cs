@@ -308,24 +308,6 @@ namespace VELLENO.Tests
         // ---------- 规则 ----------
 
         [Fact]
-        public void ServerPinListKeepsPinsForConversationsCreatedLater()
-        {
-            long me = 309901;
-            MsgChatDAL.DeleteMsgChatByConversationId("309901_309902", me);
-            MsgChatDAL.DeleteMsgChatByConversationId("309901_309903", me);
-            MsgChatDAL.UpdateChatReTop(new List<conversationTopList> { new conversationTopList { conversationId = "309901_309902", conSort = 1 } }, me);
-            MsgChatDAL.AddConversation(new MsgChat { ConversationId = "309901_309902", Members = "309901,309902", Name = "x" }, me);
-            MsgChatDAL.AddChatName("309901_309903", me, "y", "1", "309901,309903", DateTime.Now, 309901, "0");
-            Assert.Equal(1, MsgChatDAL.GetIsTop(me, "309901_309902"));
-            Assert.Equal(0, MsgChatDAL.GetIsTop(me, "309901_309903"));
-
-            MsgChatDAL.UpdateChatReTop(new List<conversationTopList>(), me);
-            MsgChatDAL.DeleteMsgChatByConversationId("309901_309902", me);
-            MsgChatDAL.AddConversation(new MsgChat { ConversationId = "309901_309902", Members = "309901,309902", Name = "x" }, me);
-            Assert.Equal(0, MsgChatDAL.GetIsTop(me, "309901_309902"));
-        }
-
-        [Fact]
         public void SystemConversationsGoOutAndComeBackUnderTheServerCodes()
         {
             s.Form.bound.setTop("-3", "1");

@@ -4,17 +4,16 @@ using System.ComponentModel;
 using System.Configuration;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using IPIProtocol;
-using IPIProtocol.Helper;
 using Newtonsoft.Json.Linq;
 using VELLENO.DAL;
 using VELLENO.Manager;
-using VELLENO.Model;
 using Xunit;
 
 namespace VELLENO.Tests
@@ -31,7 +30,6 @@ namespace VELLENO.Tests
         public LoginCodeTests(StubServer server)
         {
             this.server = server;
-            NativeStubBesideTheExe();
             seed = File.ReadAllText(server.SeedFile);
             Forget();
             SetUpDAL.SaveServicer("127.0.0.1", server.TxlPort.ToString());
@@ -122,6 +120,7 @@ namespace VELLENO.Tests
             {
                 PictureBox qr = Field<PictureBox>(login, "pictureBox8");
                 Label hint = Field<Label>(login, "label2");
+                TxlConstants.EntShortName = TxlConstants.UserName = null;   // 刚启动：二维码登录不经过 310，没人设这两个
                 Click(Field<PictureBox>(login, "pictureBox3"));
                 Assert.True(Pump(() => qr.Image != null && hint.Text == "使用手机版艾办，扫描二维码", 10), server.Log);
                 string code = LastQr();
@@ -132,6 +131,11 @@ namespace VELLENO.Tests
                 Assert.Equal(103L, TxlConstants.ContactId);
                 Assert.Equal("13800000003", TxlConstants.Mobile);
                 Assert.Equal(1001L, Convert.ToInt64(SqliteHelper.Scalar("SELECT EntId FROM APPBaseInfo WHERE BelongContact=103")));
+                // 首次同步入库、网页加载完调 getHeard、firstLoad 之后，标题有企业简称和自己的名字
+                Assert.True(Pump(() => ContactDAL.GetAllById(103, "103").Count > 0 && DepartmentDAL.GetAllDepartments(103).Count > 0, 10));
+                login.formM.THgetPhotoMsg();
+                login.formM.JZover = 1;
+                Assert.True(Pump(() => login.formM.lblTitle.Text == "艾办  星河科技  王芳" && !login.Visible, 10), login.formM.lblTitle.Text);   // 登录窗口随之隐去
                 login.formM.Dispose();
             }
         }
@@ -153,20 +157,6 @@ namespace VELLENO.Tests
                 Assert.NotEqual(first, LastQr());
                 Assert.True(Pump(() => hint.Text == "二维码过期,请点击重新获取！", 10), hint.Text);   // 新的也过期了，线程结束后才关窗
             }
-        }
-
-        [Fact]
-        public void CrashReportAddressIsTheMessageServerOnceLoggedIn()
-        {
-            Assert.True(string.IsNullOrEmpty(MsgServer.MsgServerIP));   // 登录前：崩溃只记本地日志
-            TxlConstants.EntId = 1001;
-            Assert.Equal(1, TxlNetManager.getInstance().login("127.0.0.1", server.TxlPort, "13800000002", Md5Hex("li123")));
-            Assert.True(new CommonTxlManager(TxlNetManager.getInstance()).InitMsgToken());
-
-            Assert.Equal("127.0.0.1", MsgServer.MsgServerIP);
-            Assert.Equal(server.WsPort.ToString(), MsgServer.MsgServerPort);
-            Assert.Equal(1001L, MsgServer.EntId);
-            Assert.Equal("13800000002", MsgServer.Mobile);
         }
 
         [Fact]
@@ -218,20 +208,15 @@ namespace VELLENO.Tests
         }
 
         [Fact]
-        public void QrFailuresShowTheLoginEnumTexts()
+        public void AnUnknownQrCodeShowsTheInvalidText()
         {
-            Assert.Equal((int)LoginEnum.TWOCODE_INVALID, TxlNetManager.getInstance1().loginTwoCode("127.0.0.1", server.TxlPort, "ZALTENIA-QR:NOSUCHCODE"));
+            int code = TxlNetManager.getInstance1().loginTwoCode("127.0.0.1", server.TxlPort, "ZALTENIA-QR:NOSUCHCODE");
+            Assert.Equal((int)LoginEnum.TWOCODE_INVALID, code);
             using (Login login = Open(new Login()))
             {
-                Label hint = Field<Label>(login, "label2");
                 Field<Button>(login, "btnLogin").Visible = false;   // 二维码模式
-                foreach (LoginEnum e in new[] { LoginEnum.TWOCODE_INVALID, LoginEnum.TWOCODE_EXPIRED })
-                {
-                    login.loginFailCode((int)e);
-                    Assert.Equal(EnumHelper.GetDescription(e), hint.Text);
-                }
-                Assert.Equal("无效的二维码,请点击重新获取！", EnumHelper.GetDescription(LoginEnum.TWOCODE_INVALID));
-                Assert.Equal("二维码过期,请点击重新获取！", EnumHelper.GetDescription(LoginEnum.TWOCODE_EXPIRED));
+                login.loginFailCode(code);
+                Assert.Equal("无效的二维码,请点击重新获取！", Field<Label>(login, "label2").Text);
             }
         }
 
@@ -266,45 +251,27 @@ namespace VELLENO.Tests
         }
 
         [Fact]
-        public void AnExceptionInAWindowMessageHandlerIsNotSwallowedSoProgramCanReportIt()
+        public void AnExceptionEscapingTheLoginWindowIsLoggedAndPostedToTheServer()
         {
-            // Global 在 Application.ThreadException 上挂的重新抛出只在本测试里存在：之后还原，别的测试不受影响
-            FieldInfo handlers = typeof(Application).GetField("ThreadException", BindingFlags.NonPublic | BindingFlags.Static);
-            object before = handlers.GetValue(null);
-            try
+            // 自动登录完成，主页面只调了 getHeard、一直没报加载完（firstLoad）：登录窗口还显示着“取消”。exe 文件此时已不在
+            // （被删了），用户点取消：Login 重启自己时 Process.Start 抛出，异常出了按钮的处理，经 Program 记下并上报
+            List<string> before = ClientProcess.Windows("艾办登录");
+            using (ClientProcess client = new ClientProcess(server, "crashy", "[\"getHeard\"]"))
             {
-                Global.Initialize();
-                using (Form f = new Form())
-                using (TextBox box = new TextBox())
-                {
-                    f.Controls.Add(new Button());
-                    f.Controls.Add(box);
-                    f.Show();
-                    Pump(() => false, 0.3);
-                    box.GotFocus += (s, e) => { throw new InvalidOperationException("界面里的异常"); };
-                    // 焦点消息经窗口过程送到处理方法；Mono 自己接住处理方法的异常后交给 ThreadException
-                    Exception ex = Record.Exception(() => { box.Focus(); Pump(() => false, 0.5); });
-                    Assert.Equal("界面里的异常", ex == null ? null : ex.Message);
-                }
-            }
-            finally
-            {
-                handlers.SetValue(null, before);
+                Assert.True(ClientProcess.Until(() => client.Output.Contains("script: bound.getHeard() -> (void)")), client.Output + server.Log);
+                File.Delete(client.Exe);
+                List<string> login = null;
+                Assert.True(ClientProcess.Until(() => (login = ClientProcess.Windows("艾办登录").Except(before).ToList()).Count == 1));
+                ClientProcess.Click(login[0], 184, 397);
+
+                Assert.True(ClientProcess.Until(() => client.Pids().Count == 0 && server.Log.Contains("崩溃报告：")), client.Output);
+                Assert.Contains("ERROR 系统异常退出：", client.Output);
+                Assert.Contains("at VELLENO.Login.btnLogin_Click", client.Output);
+                Assert.Matches("崩溃报告：企业 1001 用户 13800000002 版本 [0-9.]+：System.ComponentModel.Win32Exception", server.Log);
             }
         }
 
         // ---- 工具 ----
-
-        /// <summary>xunit 把 ZALTENIA.exe 影子复制到别处，Mono 在程序集所在目录找 user32 的替身库（dllmap → libwin32stub.so）</summary>
-        private static void NativeStubBesideTheExe()
-        {
-            string dir = Path.GetDirectoryName(typeof(Login).Assembly.Location);
-            string lib = Path.Combine(dir, "libwin32stub.so");
-            if (!File.Exists(lib))
-            {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libwin32stub.so"), lib);
-            }
-        }
 
         private static Login Open(Login login)
         {

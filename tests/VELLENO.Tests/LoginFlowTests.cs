@@ -64,13 +64,20 @@ namespace VELLENO.Tests
         }
 
         [Fact]
-        public void FreshStartShowsThePlaceholders()
+        public void StartFillsInTheLastUserAndOnlyARememberedPassword()
         {
+            // 李娜记住了密码，王芳后来登录、没记住：启动时填的是最后登录的王芳，密码框空着（占位字）
+            foreach (LoginInfo li in new[] { new LoginInfo { BelongContact = 102, Mobile = "13800000002", PasswordMD5 = Md5("li123"), RbStatus = "1", IsAutoLogin = "0", LoginTime = DateTime.Now.AddDays(-1) },
+                new LoginInfo { BelongContact = 103, Mobile = "13800000003", PasswordMD5 = Md5("wang123"), RbStatus = "0", IsAutoLogin = "0", LoginTime = DateTime.Now } })
+            {
+                LoginDAL.AddBaseInfo(li);
+                LoginDAL.AddRbUser(li, "星河科技有限公司", 1001, "某人", "星河科技");
+            }
             using (Login login = Open(new Login()))
             {
-                Assert.Equal("     用户名", login.txtUserName.Text);
+                Assert.Equal("13800000003", login.txtUserName.Text);
                 Assert.Equal("     密码", login.txtPassword.Text);
-                Assert.True(login.txtPassword.Visible);
+                Assert.False(Field<CheckBox>(login, "cbRemember").Checked);
             }
         }
 
@@ -236,8 +243,8 @@ namespace VELLENO.Tests
                     Click(Field<PictureBox>(login, "pictureBox5"));
                     Assert.True(Pump(() => File.Exists(seen) && File.ReadAllLines(seen).Length == 2, 10));
                 }
-                string url = "http://" + System.Configuration.ConfigurationManager.AppSettings["Url"] + "/ZALTENIA/";
-                Assert.Equal(new[] { url + "findPwdStep1.action", url + "toReg.action" }, File.ReadAllLines(seen).OrderBy(u => u)); // 两个浏览器进程先后不定
+                Assert.Equal(new[] { "http://127.0.0.1:7002/ZALTENIA/findPwdStep1.action", "http://127.0.0.1:7002/ZALTENIA/toReg.action" },
+                    File.ReadAllLines(seen).OrderBy(u => u)); // 两个浏览器进程先后不定
             }
             finally
             {

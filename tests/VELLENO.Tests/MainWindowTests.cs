@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.WebSockets;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -32,7 +33,7 @@ namespace VELLENO.Tests
         private readonly PageLines page = new PageLines();
         private Login login;
         private MainForm formM;
-        private readonly List<WSConnection> extra = new List<WSConnection>();
+        private bool txl;
 
         public MainWindowTests(StubServer server)
         {
@@ -55,8 +56,7 @@ namespace VELLENO.Tests
                 formM.Dispose();
                 formM.webBrower = null;
             }
-            extra.ForEach(Drop);
-            if (login != null || extra.Count > 0) TxlNetManager.getInstance().closeConnection();
+            if (login != null || txl) TxlNetManager.getInstance().closeConnection();
             if (login != null) login.Dispose();
             WSManager.ljStatus = WSManager.ddStatus = 30000;
             WSManager.PICSTATUS = 0;
@@ -109,24 +109,32 @@ namespace VELLENO.Tests
         }
 
         [Fact]
-        public void ASecondLoginOfTheContactClosesTheFirstWithTheCodeAndReasonTheHandlerChecks()
+        public void ASecondLoginOfTheContactSendsTheFirstClientBackToTheLoginWindowWithAutoLoginOff()
         {
-            TxlConstants.EntId = 1001;
-            // 登录框里的密码先换成 MD5（Login.Validate_Thread）
-            string md5 = NetBits.byteToHexpwd(MD5.Create().ComputeHash(Encoding.Default.GetBytes("zhao123")));
-            Assert.Equal(1, TxlNetManager.getInstance().login("127.0.0.1", server.TxlPort, "13800000004", md5));
-            Assert.True(new CommonTxlManager(TxlNetManager.getInstance()).InitMsgToken());
-            Closes first = new Closes(), second = new Closes();
-            extra.Add(new WSConnection(first, null, null));
-            extra.Add(new WSConnection(second, null, null));
+            // 先前的客户端：自己的进程，自动登录，主页面 getHeard / firstLoad 连上 IM
+            List<string> before = ClientProcess.Windows("艾办登录");
+            using (ClientProcess first = new ClientProcess(server, "first", "[\"getHeard\"]", "[\"sleep\", 500]", "[\"firstLoad\"]"))
+            {
+                Assert.True(ClientProcess.Until(() => server.Log.Contains("[im 102] 李娜（pc）已连接") && first.Output.Contains("script: end")), first.Output + server.Log);
+                int pid = first.Pids().Single();
 
-            extra[0].initConnect();
-            extra[1].initConnect();
-            Assert.True(Pump(() => first.Args != null, 10));
-            Assert.Equal(1008, first.Args.Code);
-            Assert.Equal("重复登录", first.Args.Reason);
-            Assert.True(extra[1].isConnect);
-            Assert.Null(second.Args);
+                // 同一账号在别处登录：TXL 登录后连 IM
+                txl = true;
+                TxlConstants.EntId = 1001;
+                Assert.Equal(1, TxlNetManager.getInstance().login("127.0.0.1", server.TxlPort, "13800000002", NetBits.byteToHexpwd(MD5.Create().ComputeHash(Encoding.Default.GetBytes("li123")))));
+                using (ClientWebSocket ws = new ClientWebSocket())
+                {
+                    ws.ConnectAsync(new Uri("ws://127.0.0.1:" + server.WsPort + "/im?contactId=102&entId=1001&mobile=13800000002&token=" + TxlConstants.LoginToken + "&client=pc"), CancellationToken.None).Wait(10000);
+                    // 先前的客户端提示在别处登录，用户点“OK”；它关掉自动登录，重启到登录窗口
+                    List<string> ok = null;
+                    Assert.True(ClientProcess.Until(() => (ok = ClientProcess.Windows("OK")).Count == 1), first.Output);
+                    ClientProcess.Click(ok[0], 40, 10);
+                    Assert.True(ClientProcess.Until(() => !first.Pids().Contains(pid) && ClientProcess.Windows("艾办登录").Except(before).Any()), first.Output);
+                }
+                Assert.Contains("收到服务器断开连接请求：1008", first.Output);
+                Assert.Equal("0", first.Sql("SELECT IsAutoLogin FROM RbUser WHERE BelongContact = 102"));
+                Assert.NotEqual(pid, first.Pids().Single());
+            }
         }
 
         [Fact]
@@ -291,16 +299,6 @@ namespace VELLENO.Tests
                 lock (lines) line = lines.Last(l => l.StartsWith(start));
                 return JToken.Parse("[" + line.Substring(start.Length, line.Length - start.Length - 1) + "]")[0].ToString();
             }
-        }
-
-        /// <summary>只记下连接关闭的参数</summary>
-        private class Closes : WSReceiveHandler
-        {
-            public volatile WebSocket4Net.ClosedEventArgs Args;
-            public void wsClosed(object sender, EventArgs e) { Args = e as WebSocket4Net.ClosedEventArgs; }
-            public void wsOpened(object sender, EventArgs e) { }
-            public void doDeliver(byte[] data) { }
-            public void doMsgDeliver(object obj) { }
         }
     }
 }

@@ -140,9 +140,6 @@ namespace VELLENO.Tests
             Assert.Equal("2", Row(Conv, r => r.msgid == img).Type);
 
             // 录音（MCI 替身写出 WAV），发给赵磊；网页只知道文件名，单聊和讨论组都只传它。
-            // 替身库 libwin32stub.so 装在程序旁边：xunit 影子复制了程序集，这里放一份到它旁边
-            string exeDir = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
-            if (!File.Exists(Path.Combine(exeDir, "libwin32stub.so"))) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libwin32stub.so"), Path.Combine(exeDir, "libwin32stub.so"));
             s.Form.bound.openAudio();
             Thread.Sleep(1200);
             s.Form.bound.stopAudio("1");

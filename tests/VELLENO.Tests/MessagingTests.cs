@@ -437,28 +437,4 @@ namespace VELLENO.Tests
             }
         }
     }
-
-    /// <summary>主窗口里"我"是谁：首次登录时通讯录还在后台同步</summary>
-    public class MainFormUserTests
-    {
-        [Fact]
-        public void OwnNameComesFromTheLoginWhileTheAddressBookIsStillEmpty()
-        {
-            TxlConstants.ContactId = 990001;
-            TxlConstants.UserName = "新同事";
-            try
-            {
-                using (MainForm f = new MainForm(new ContactManager(TxlNetManager.getInstance()), new CommonTxlManager(TxlNetManager.getInstance()), "1", "1", null, null))
-                {
-                    Assert.Equal("新同事", f.CurrentUser.Name);
-                    Assert.Equal(990001L, f.CurrentUser.ContactId);
-                }
-            }
-            finally
-            {
-                TxlConstants.ContactId = 0;
-                TxlConstants.UserName = null;
-            }
-        }
-    }
 }

@@ -323,7 +323,7 @@ namespace VELLENO.Tests
             peer.SendAsync(new ArraySegment<byte>(b), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
         }
 
-        [Fact(Skip = "timing-sensitive when the whole suite shares the machine; passes on its own")]
+        [Fact]
         public void APeersMessageTwinklesTheTrayAndABroadcastPopsUpANotice()
         {
             ConnectPeer();
@@ -333,8 +333,13 @@ namespace VELLENO.Tests
             ContactManager contactM = new ContactManager(TxlNetManager.getInstance());
             contactM.SyncContact();
             Main(104, contactM, cm);
+            Func<int> connects = () => Regex.Matches(server.Log, @"\[im 104\] 赵磊（pc）已连接").Count;
+            int before = connects();
             main.bound.getHeard();
             main.bound.firstLoad();
+            // 在线时才是“来了一条消息”（不在线时服务器存作离线消息）
+            Pump(() => connects() > before, 30000);
+            Assert.True(connects() > before, server.Log);
             string msgid = "v8-" + Guid.NewGuid().ToString("N");
 
             // 会话没有打开时来了一条消息：推给网页、托盘闪烁；点托盘图标打开主窗口，停止闪烁
@@ -356,7 +361,7 @@ namespace VELLENO.Tests
                 catch (InvalidOperationException)
                 {
                 }
-                return nf != null;
+                return nf != null && Twinkling();   // 托盘闪烁经主窗口的消息队列，可能比弹窗晚到
             }, 20000);
             Assert.NotNull(nf);
             Assert.Equal("广播消息", nf.title);

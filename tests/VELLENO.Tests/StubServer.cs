@@ -35,10 +35,11 @@ namespace VELLENO.Tests
                 RedirectStandardError = true
             };
             process = Process.Start(psi);
-            process.OutputDataReceived += (s, e) => { lock (Output) Output.WriteLine(e.Data); };
-            process.ErrorDataReceived += (s, e) => { lock (Output) Output.WriteLine(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            // 各用一个线程读：Mono 的 BeginOutputReadLine 一直占着线程池的线程，而程序连 TCP 时要等线程池（3 秒超时）
+            foreach (StreamReader r in new[] { process.StandardOutput, process.StandardError })
+            {
+                new Thread(() => { for (string l; (l = r.ReadLine()) != null; ) lock (Output) Output.WriteLine(l); }) { IsBackground = true }.Start();
+            }
             for (int i = 0; i < 100; i++)
             {
                 if (Accepts(TxlPort) && Accepts(WsPort)) return;
