@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using IPIProtocol;
@@ -15,6 +13,7 @@ using VELLENO.Manager;
 using VELLENO.Manager.msgmanager;
 using VELLENO.Model;
 using Xunit;
+using static VELLENO.Tests.Helpers;
 
 namespace VELLENO.Tests
 {
@@ -253,12 +252,6 @@ namespace VELLENO.Tests
                 LoginDAL.AddBaseInfo(new LoginInfo { BelongContact = me, Mobile = mobile, LoginTime = DateTime.Now });
             }
             return me;
-        }
-
-        private static string Md5Hex(string s)
-        {
-            byte[] d = MD5.Create().ComputeHash(Encoding.Default.GetBytes(s));
-            return BitConverter.ToString(d).Replace("-", "").ToLower();
         }
 
         private static void Wipe(long me)

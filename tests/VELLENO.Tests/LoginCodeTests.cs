@@ -15,6 +15,7 @@ using Newtonsoft.Json.Linq;
 using VELLENO.DAL;
 using VELLENO.Manager;
 using Xunit;
+using static VELLENO.Tests.Helpers;
 
 namespace VELLENO.Tests
 {
@@ -280,27 +281,6 @@ namespace VELLENO.Tests
             return login;
         }
 
-        private static bool Pump(Func<bool> done, double seconds)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return done();
-        }
-
-        private static void Click(Control c)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
-        }
-
-        private static T Field<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
-        }
-
         private int Mark()
         {
             return server.Log.Length;
@@ -318,11 +298,6 @@ namespace VELLENO.Tests
             change(s);
             File.WriteAllText(server.SeedFile, s.ToString());
             Thread.Sleep(1500);
-        }
-
-        private static string Md5Hex(string s)
-        {
-            return IPIUtility.NetBits.byteToHexpwd(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.Default.GetBytes(s)));
         }
 
         private static long VersionCode()

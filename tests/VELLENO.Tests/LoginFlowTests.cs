@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows.Forms;
 using IPIUtility;
 using Newtonsoft.Json;
@@ -15,6 +11,7 @@ using VELLENO.DAL;
 using VELLENO.Manager;
 using VELLENO.Model;
 using Xunit;
+using static VELLENO.Tests.Helpers;
 
 namespace VELLENO.Tests
 {
@@ -67,8 +64,8 @@ namespace VELLENO.Tests
         public void StartFillsInTheLastUserAndOnlyARememberedPassword()
         {
             // 李娜记住了密码，王芳后来登录、没记住：启动时填的是最后登录的王芳，密码框空着（占位字）
-            foreach (LoginInfo li in new[] { new LoginInfo { BelongContact = 102, Mobile = "13800000002", PasswordMD5 = Md5("li123"), RbStatus = "1", IsAutoLogin = "0", LoginTime = DateTime.Now.AddDays(-1) },
-                new LoginInfo { BelongContact = 103, Mobile = "13800000003", PasswordMD5 = Md5("wang123"), RbStatus = "0", IsAutoLogin = "0", LoginTime = DateTime.Now } })
+            foreach (LoginInfo li in new[] { new LoginInfo { BelongContact = 102, Mobile = "13800000002", PasswordMD5 = Md5Hex("li123"), RbStatus = "1", IsAutoLogin = "0", LoginTime = DateTime.Now.AddDays(-1) },
+                new LoginInfo { BelongContact = 103, Mobile = "13800000003", PasswordMD5 = Md5Hex("wang123"), RbStatus = "0", IsAutoLogin = "0", LoginTime = DateTime.Now } })
             {
                 LoginDAL.AddBaseInfo(li);
                 LoginDAL.AddRbUser(li, "星河科技有限公司", 1001, "某人", "星河科技");
@@ -118,7 +115,7 @@ namespace VELLENO.Tests
             int mark = Mark();
             using (Login next = new Login())
             {
-                Assert.Equal(Md5("li123"), Field<string>(next, "PassWord"));
+                Assert.Equal(Md5Hex("li123"), Field<string>(next, "PassWord"));
                 Open(next);
                 Assert.Equal("13800000002", next.txtUserName.Text);
                 Assert.True(Field<CheckBox>(next, "cbRemember").Checked);
@@ -132,7 +129,7 @@ namespace VELLENO.Tests
         [Fact]
         public void LogoutArgumentTurnsAutoLoginOff()
         {
-            LoginInfo li = new LoginInfo { BelongContact = 102, Mobile = "13800000002", PasswordMD5 = Md5("li123"), RbStatus = "1", IsAutoLogin = "1" };
+            LoginInfo li = new LoginInfo { BelongContact = 102, Mobile = "13800000002", PasswordMD5 = Md5Hex("li123"), RbStatus = "1", IsAutoLogin = "1" };
             LoginDAL.AddBaseInfo(li);
             LoginDAL.AddRbUser(li, "星河科技有限公司", 1001, "李娜", "星河科技");
             int mark = Mark();
@@ -151,12 +148,12 @@ namespace VELLENO.Tests
         public void SwitchEnterpriseArgumentLogsStraightIntoThatEnterprise()
         {
             // 切换企业的页面列出记住的账号，选中的一项（EntMsgModel）经 BoundObject.backLogin 作为重启参数交给新进程
-            LoginDAL.AddRbUser(new LoginInfo { BelongContact = 201, Mobile = "13800000001", PasswordMD5 = Md5("zhang123"), RbStatus = "1", IsAutoLogin = "0" },
+            LoginDAL.AddRbUser(new LoginInfo { BelongContact = 201, Mobile = "13800000001", PasswordMD5 = Md5Hex("zhang123"), RbStatus = "1", IsAutoLogin = "0" },
                 "云帆贸易有限公司", 1002, "张伟", "云帆贸易");
             string json = JsonConvert.SerializeObject(new EntMsgModel
             {
                 BelongContact = 201, EntId = 1002, EntName = "云帆贸易有限公司", EntShortName = "云帆贸易",
-                Mobile = "13800000001", PasswordMD5 = Md5("zhang123"), UserName = "张伟", IsPhoto = "false"
+                Mobile = "13800000001", PasswordMD5 = Md5Hex("zhang123"), UserName = "张伟", IsPhoto = "false"
             });
             int mark = Mark();
 
@@ -281,27 +278,6 @@ namespace VELLENO.Tests
             return dir;
         }
 
-        private static bool Pump(Func<bool> done, double seconds)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return done();
-        }
-
-        private static void Click(Control c)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
-        }
-
-        private static T Field<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
-        }
-
         private int Mark()
         {
             return server.Log.Length;
@@ -312,11 +288,6 @@ namespace VELLENO.Tests
         {
             return Regex.Matches(server.Log.Substring(mark), @"^\[txl [^\]]+\] → (\d+)", RegexOptions.Multiline)
                 .Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToList();
-        }
-
-        private static string Md5(string text)
-        {
-            return NetBits.byteToHexpwd(MD5.Create().ComputeHash(Encoding.Default.GetBytes(text)));
         }
     }
 }

@@ -1,21 +1,15 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using IPIProtocol;
 using VELLENO.DAL;
 using VELLENO.Manager;
 using VELLENO.Model;
 using Xunit;
+using static VELLENO.Tests.Helpers;
 
 namespace VELLENO.Tests
 {
     public class LoginTests
     {
-        private static string Md5Hex(string s)
-        {
-            byte[] d = MD5.Create().ComputeHash(Encoding.Default.GetBytes(s));
-            return BitConverter.ToString(d).Replace("-", "").ToLower();
-        }
 
         [Fact]
         public void PasswordLoginCarriesHashAndStoredVersions()

@@ -20,6 +20,7 @@ using VELLENO.Manager.common;
 using VELLENO.Manager.websocket;
 using VELLENO.Model;
 using Xunit;
+using static VELLENO.Tests.Helpers;
 
 namespace VELLENO.Tests
 {
@@ -232,27 +233,6 @@ namespace VELLENO.Tests
             string dir = Path.Combine(Application.StartupPath, "ImgHeard");
             Assert.True(Pump(() => page.Has("page: updateHeaderImg(\"" + TxlConstants.ContactId + "\")")
                 && ContactDAL.GetAllContracts(TxlConstants.ContactId).All(c => !c.IsExistsPhoto || File.Exists(Path.Combine(dir, c.ContactId + ".jpg"))), 20));
-        }
-
-        private static bool Pump(Func<bool> done, double seconds)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return done();
-        }
-
-        private static void Click(Control c)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
-        }
-
-        private static T Field<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
         }
 
         private static void Drop(WSConnection conn)

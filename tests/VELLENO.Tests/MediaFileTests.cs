@@ -80,7 +80,7 @@ namespace VELLENO.Tests
             return file;
         }
 
-        /// <summary>赵磊发一个 311（MessagingTests.RawPeer 只发文本帧，二进制帧走它的同一条连接）</summary>
+        /// <summary>赵磊发一个 311（Peer 只发文本帧，二进制帧走它的同一条连接）</summary>
         private void PeerMedia(uint type, byte[] content, string msgid, uint second = 0)
         {
             MediaImClientReq m = new MediaImClientReq
@@ -89,8 +89,8 @@ namespace VELLENO.Tests
                 idCount = 2, type = type, imgType = type == 2 ? "jpg" : "", second = second, content = content, count = content.Length, msgid = msgid
             };
             byte[] b = m.writeBody();
-            FieldInfo ws = typeof(MessagingTests.RawPeer).GetField("ws", BindingFlags.NonPublic | BindingFlags.Instance);
-            object gate = typeof(MessagingTests.RawPeer).GetField("sendLock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s.Peer);
+            FieldInfo ws = typeof(Peer).GetField("ws", BindingFlags.NonPublic | BindingFlags.Instance);
+            object gate = typeof(Peer).GetField("sendLock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s.Peer);
             lock (gate) ((ClientWebSocket)ws.GetValue(s.Peer)).SendAsync(new ArraySegment<byte>(b), WebSocketMessageType.Binary, true, CancellationToken.None).Wait(5000);
             Assert.Equal(1, (int)s.Peer.Next(j => (int)j["cmd"] == 33079 && (uint)j["seq"] == m.seq)["result"]);
         }
@@ -230,7 +230,7 @@ namespace VELLENO.Tests
 
             // 同一账号的手机（同一登录会话，client=mobile）拒收下一个文件：电脑上收到 290
             string url = "ws://" + TxlConstants.MsgServerIP + ":" + TxlConstants.MsgServerPort + "/im?contactId=" + Me + "&entId=1001&token=" + TxlConstants.LoginToken + "&client=mobile";
-            using (MessagingTests.RawPeer phone = (MessagingTests.RawPeer)Activator.CreateInstance(typeof(MessagingTests.RawPeer), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { url }, null))
+            using (Peer phone = (Peer)Activator.CreateInstance(typeof(Peer), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { url }, null))
             {
                 long other = PeerOffer("v7-phone.txt", 10, Id());
                 phone.Send(new { cmd = 291, seq = phone.NextSeq(), recipientIds = new[] { "3_" + Peer, "3_" + Me }, senderId = Me, sendTime = "", blockLength = 1048576, conversationId = Conv,

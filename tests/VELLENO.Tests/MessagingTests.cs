@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using IPIProtocol.msg;
@@ -16,6 +15,7 @@ using VELLENO.Manager;
 using VELLENO.Manager.websocket;
 using VELLENO.Model;
 using Xunit;
+using static VELLENO.Tests.Helpers;
 
 namespace VELLENO.Tests
 {
@@ -241,7 +241,7 @@ namespace VELLENO.Tests
         {
             public StubServer Server;
             public MainForm Form;
-            public RawPeer Peer;
+            public Peer Peer;
             public readonly PageLog Page = new PageLog();
             private Thread ui;
 
@@ -250,10 +250,10 @@ namespace VELLENO.Tests
                 if (Server != null) return;
                 Server = server;
                 Trace.Listeners.Add(Page);
-                Peer = RawPeer.Login(server, "13800000004", "zhao123");
+                Peer = Peer.Login(server, "13800000004", "zhao123", "mobile", 1001);
                 // 程序：登录窗口把口令换成 MD5 后登录（Login.cs:511），然后 111、同步通讯录、主窗口，网页的 getHeard / firstLoad
                 TxlConstants.EntId = 1001;
-                Assert.Equal(1, TxlNetManager.getInstance().login("127.0.0.1", server.TxlPort, "13800000003", RawPeer.Md5Hex("wang123")));
+                Assert.Equal(1, TxlNetManager.getInstance().login("127.0.0.1", server.TxlPort, "13800000003", Md5Hex("wang123")));
                 TxlConstants.UserName = "王芳";
                 CommonTxlManager cm = new CommonTxlManager(TxlNetManager.getInstance());
                 Assert.True(cm.InitMsgToken());
@@ -333,107 +333,6 @@ namespace VELLENO.Tests
                     Thread.Sleep(100);
                 }
                 return null;
-            }
-        }
-
-        /// <summary>扮演另一个联系人的原始 WebSocket 客户端；服务器推送（seq ≥ 1500000000）自动回执</summary>
-        public sealed class RawPeer : IDisposable
-        {
-            private readonly ClientWebSocket ws = new ClientWebSocket();
-            private readonly BlockingCollection<JObject> texts = new BlockingCollection<JObject>();
-            private readonly List<JObject> seen = new List<JObject>();
-            private readonly object sendLock = new object();
-            private int seq = 7000;
-
-            public static string Md5Hex(string s)
-            {
-                return BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.Default.GetBytes(s))).Replace("-", "").ToLower();
-            }
-
-            /// <summary>经 TXL 登录（113、111）取得会话，再连 IM</summary>
-            public static RawPeer Login(StubServer server, string mobile, string password)
-            {
-                TxlConstants.EntId = 1001;
-                Assert.Equal(1, TxlNetManager.getInstance().login("127.0.0.1", server.TxlPort, mobile, Md5Hex(password)));
-                Assert.True(new CommonTxlManager(TxlNetManager.getInstance()).InitMsgToken());
-                string url = "ws://" + TxlConstants.MsgServerIP + ":" + TxlConstants.MsgServerPort + "/im?contactId=" + TxlConstants.ContactId
-                    + "&entId=" + TxlConstants.EntId + "&mobile=" + mobile + "&token=" + TxlConstants.LoginToken + "&client=mobile";
-                TxlNetManager.getInstance().closeConnection();
-                return new RawPeer(url);
-            }
-
-            private RawPeer(string url)
-            {
-                ws.ConnectAsync(new Uri(url), CancellationToken.None).Wait(10000);
-                Assert.Equal(WebSocketState.Open, ws.State);
-                new Thread(Loop) { IsBackground = true }.Start();
-            }
-
-            public int NextSeq()
-            {
-                return Interlocked.Increment(ref seq);
-            }
-
-            private void Loop()
-            {
-                byte[] buf = new byte[1 << 16];
-                List<byte> msg = new List<byte>();
-                try
-                {
-                    while (ws.State == WebSocketState.Open)
-                    {
-                        WebSocketReceiveResult r = ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).Result;
-                        if (r.MessageType == WebSocketMessageType.Close) break;
-                        msg.AddRange(buf.Take(r.Count));
-                        if (!r.EndOfMessage) continue;
-                        if (r.MessageType == WebSocketMessageType.Text)
-                        {
-                            JObject j = JObject.Parse(Encoding.UTF8.GetString(msg.ToArray()));
-                            int cmd = (int)j["cmd"];
-                            long push = (long?)j["seq"] ?? 0;
-                            if (cmd < 32768 && push >= 1500000000) Send(new { cmd = cmd + 32768, seq = push, result = 1 });
-                            texts.Add(j);
-                        }
-                        else if (msg.Count > 4 && (msg[2] << 8 | msg[3]) == 313)
-                        {
-                            MediaImServerOfflineReq off = new MediaImServerOfflineReq();
-                            off.readBody(msg.ToArray());
-                            Send(new { cmd = 33081, seq = off.seq, conversationId = off.ConversationId, seqs = off.Seqs, result = 1 });
-                        }
-                        msg.Clear();
-                    }
-                }
-                catch (Exception) { }
-            }
-
-            /// <summary>等一个符合条件的文本帧（先看收到而未取走的）</summary>
-            public JObject Next(Func<JObject, bool> match, int ms = 15000)
-            {
-                JObject j = seen.FirstOrDefault(match);
-                if (j != null)
-                {
-                    seen.Remove(j);
-                    return j;
-                }
-                DateTime end = DateTime.Now.AddMilliseconds(ms);
-                while (texts.TryTake(out j, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
-                {
-                    if (match(j)) return j;
-                    seen.Add(j);
-                }
-                throw new TimeoutException("没有等到期望的帧；收到过：" + string.Join(" | ", seen.Select(x => x.ToString(Formatting.None))));
-            }
-
-            public void Send(object o)
-            {
-                byte[] b = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(o));
-                lock (sendLock) ws.SendAsync(new ArraySegment<byte>(b), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
-            }
-
-            public void Dispose()
-            {
-                try { ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(3000); } catch (Exception) { }
-                ws.Dispose();
             }
         }
     }
