@@ -280,10 +280,12 @@ namespace VELLENO.Tests
                 s.Form.bound.sendEmail("mailAction.do?m=write");           // TXL 600 的令牌
                 OALinkUtil.openMail(s.Form.msgManager, s.Form);            // WS 605 的令牌
                 s.Form.bound.openFile("/tmp/v7-opener/seen.txt", "2");
-                for (int i = 0; i < 50 && (!File.Exists(seen) || File.ReadAllLines(seen).Length < 3); i++) Thread.Sleep(200);
+                s.Form.bound.openFileSys(dir);                             // 设置页的“打开文件夹”
+                for (int i = 0; i < 50 && (!File.Exists(seen) || File.ReadAllLines(seen).Length < 4); i++) Thread.Sleep(200);
                 string[] urls = File.ReadAllLines(seen);
-                Assert.Equal(3, urls.Length);
+                Assert.Equal(4, urls.Length);
                 Assert.Contains("/tmp/v7-opener/seen.txt", urls);
+                Assert.Contains(dir, urls);
                 foreach (string u in urls.Where(x => x.StartsWith("http")))
                 {
                     Assert.Contains("/sso.action?token=", u);

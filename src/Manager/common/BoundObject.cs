@@ -2260,7 +2260,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                Process.Start("Explorer.exe", filename);
+                SystemUtil.OpenUrl(filename);
             }
             catch
             {
