@@ -277,6 +277,7 @@ namespace VELLENO.Tests
             Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
             try
             {
+                s.Form.bound.skipContextPath(Path.Combine(dir, "xdg-open"));  // 不是网址：不打开
                 s.Form.bound.sendEmail("mailAction.do?m=write");           // TXL 600 的令牌
                 OALinkUtil.openMail(s.Form.msgManager, s.Form);            // WS 605 的令牌
                 s.Form.bound.openFile("/tmp/v7-opener/seen.txt", "2");
@@ -286,6 +287,7 @@ namespace VELLENO.Tests
                 Assert.Equal(4, urls.Length);
                 Assert.Contains("/tmp/v7-opener/seen.txt", urls);
                 Assert.Contains(dir, urls);
+                Assert.DoesNotContain(Path.Combine(dir, "xdg-open"), urls);
                 foreach (string u in urls.Where(x => x.StartsWith("http")))
                 {
                     Assert.Contains("/sso.action?token=", u);

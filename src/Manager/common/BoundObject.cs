@@ -1515,7 +1515,11 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                SystemUtil.OpenUrl(path);
+                Uri uri;
+                if (Uri.TryCreate(path, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                {
+                    SystemUtil.OpenUrl(uri.AbsoluteUri);
+                }
             }
             catch
             {
