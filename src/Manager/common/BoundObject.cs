@@ -2051,9 +2051,11 @@ namespace VELLENO.Manager.common
                     filelength = (int)fs.Length;
                     byte[] image = new byte[filelength];
                     fs.Read(image, 0, filelength);
-                    System.Drawing.Image result = System.Drawing.Image.FromStream(fs);
+                    fs.Close();
+                    System.Drawing.Image result = System.Drawing.Image.FromStream(new MemoryStream(image));
                     Graphics g = Graphics.FromImage(result);
                     result.Save(dir + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                    g.Dispose();
                 }
             }
             catch (Exception ex)
@@ -2077,7 +2079,7 @@ namespace VELLENO.Manager.common
                     filelength = (int)fs.Length;
                     byte[] image = new byte[filelength];
                     fs.Read(image, 0, filelength);
-                    System.Drawing.Image result = System.Drawing.Image.FromStream(fs);
+                    System.Drawing.Image result = System.Drawing.Image.FromStream(new MemoryStream(image));
                     fs.Close();
                     Clipboard.SetDataObject(result);
                 }
