@@ -2430,7 +2430,7 @@ namespace VELLENO.Manager.common
                 if (type.ToString() != "0")
                 {
                     this.formM.Invoke(new System.Action(delegate { mciSendString("stop movie", "", 0, 0);
-                    mciSendString("save movie " + wavfile, "", 0, 0);
+                    mciSendString("save movie \"" + wavfile + "\"", "", 0, 0);
                     mciSendString("close movie", "", 0, 0);
                     }));
                 }
