@@ -50,6 +50,7 @@ namespace VELLENO.Manager.common
         public string deleteMsgId;
         public string deleteSourceid;
         public string deleteConid;
+        private readonly object deleteLock = new object();
         private Video video;
         public int LoginNum;
         public int LoginNum1;
@@ -477,11 +478,18 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                this.deletePath = path;
-                this.deleteMsgId = msgid;
-                this.deleteSourceid = sourceid;
-                this.deleteConid = ConversationId;
-                Thread thread = new Thread(ThreadDeleteFile);
+                // 接连两次删除时，各自的参数在锁内写入字段并删完，不被下一次覆盖
+                Thread thread = new Thread(() =>
+                {
+                    lock (this.deleteLock)
+                    {
+                        this.deletePath = path;
+                        this.deleteMsgId = msgid;
+                        this.deleteSourceid = sourceid;
+                        this.deleteConid = ConversationId;
+                        this.ThreadDeleteFile();
+                    }
+                });
                 thread.IsBackground = true;
                 thread.Start();
             }
