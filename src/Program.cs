@@ -58,6 +58,8 @@ namespace VELLENO
                 string opt = Args[0];
                 Login login = new Login(opt);
                 Application.Run(login);
+                // A start with an argument ends here and does not go on to the normal start below.
+                return;
             }
             // Only the first copy starts the UI. Any later copy sends a message to the existing
             // window and then returns from Main.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using IPIUtility;
@@ -142,6 +143,20 @@ namespace VELLENO.Tests
                 Assert.True(login.txtPassword.Visible);
                 Assert.Empty(Sent(mark));
             }
+        }
+
+        [Fact]
+        public void ClosingTheLoginWindowOfAStartWithAnArgumentEndsTheProgram()
+        {
+            // 注销后以 "3#" 重启的进程，用户关掉登录窗口：Main 就此返回，不再走一遍正常启动（第二个登录窗口）
+            int shown = 0;
+            using (System.Windows.Forms.Timer close = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                close.Tick += (s, e) => Application.OpenForms.OfType<Login>().Where(f => f.Visible).ToList().ForEach(f => { shown++; f.Close(); });
+                close.Start();
+                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "3#" } });
+            }
+            Assert.Equal(1, shown);
         }
 
         [Fact]
