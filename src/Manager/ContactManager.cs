@@ -180,13 +180,17 @@ namespace VELLENO.Manager
                                 msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
                                 loginRsp = msgRsp.Mbody as ContactPhotoRsp;
                             }
+                            // A reply without photo bytes skips this contact; the others are still
+                            // fetched.
+                            if (loginRsp == null || loginRsp.Photo == null)
+                            {
+                                continue;
+                            }
                             string path = Application.StartupPath;
                             string str = Path.Combine(path, "ImgHeard");
                             MemoryStream ms = new MemoryStream(loginRsp.Photo);
                             System.Drawing.Image Hormeimage = Image.FromStream(ms);
                             Graphics gp = Graphics.FromImage(Hormeimage);
-                            // The file is written before the null check below, so a reply without
-                            // photo bytes fails at MemoryStream and is logged instead of skipped.
                             Hormeimage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), ImageFormat.Jpeg);
                             //更新数据库
                             if (loginReq != null && loginRsp != null && loginRsp.Photo != null)
@@ -831,6 +835,9 @@ namespace VELLENO.Manager
                             catch (Exception ex)
                             {
                                 LogHelper.ErrorLog("人员增量同步", ex);
+                                // When the title update fails, the contacts are still updated, since
+                                // the reply's version is saved below and the changes are not sent again.
+                                ContactDAL.UpdateContact(lstUpdate, TxlConstants.ContactId);
                             }
                         }
                         #endregion

@@ -57,9 +57,9 @@ namespace VELLENO.Manager
                             static1.tar[j] = b[j];
 
                         }
-                        // Removes the trailing comma. A group with no members would make the
-                        // string null here and abort the whole sync.
-                        static1.members = static1.members.Substring(0, static1.members.Length - 1);
+                        // Removes the trailing comma. A group with no members gets an empty string,
+                        // as other conversations without members do.
+                        static1.members = static1.members == null ? "" : static1.members.Substring(0, static1.members.Length - 1);
                         listStaticGroupMsg.Add(static1);
                         //向C_ChatContacts表添加群聊数据
                         List<VELLENO.Model.Contract> listC_1 = ContactDAL.GetAllById(TxlConstants.ContactId, static1.members);

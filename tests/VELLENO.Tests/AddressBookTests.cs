@@ -134,6 +134,8 @@ namespace VELLENO.Tests
                 form.bound.getDepPeo("3");
                 WaitFor("103{\"empNo\":\"XH003\"},104{\"empNo\":\"XH004\"}", () => string.Join(",", ContactDAL.GetAllContracts(me).Where(c => c.ExtInfo != null).Select(c => c.ContactId + c.ExtInfo)));
 
+                // 排在最前的 100 服务器上没有头像：跳过他，其余照取
+                ContactDAL.AddContactFull(me, new List<Contract> { new Contract { ContactId = 100, Name = "无头像", IsExistsPhoto = true } });
                 form.THgetPhotoMsg();
                 form.JZover = 1;
                 WaitFor("True,True,True,True|True", () => string.Join(",", ids.Select(id => File.Exists(Path.Combine(dir, id + ".jpg")) && ContactDAL.GetContactById(long.Parse(id), me).Photo != null))
@@ -145,6 +147,56 @@ namespace VELLENO.Tests
                 foreach (string id in ids) File.Delete(Path.Combine(dir, id + ".jpg"));
                 if (form != null) form.Dispose();
                 TxlNetManager.getInstance().closeConnection();
+            }
+        }
+
+        [Fact]
+        public void IncrementalRenameIsStoredEvenWhenAChatTitleCannotTakeIt()
+        {
+            long saved = TxlConstants.ContactId;
+            const long me = 9018;
+            try
+            {
+                TxlConstants.ContactId = me;
+                Wipe(me);
+                // 7 本地还没有名字：讨论组标题里找不到他的旧名字
+                ContactDAL.AddContactFull(me, new List<Contract> { new Contract { ContactId = 7 } });
+                MsgChatDAL.AddConversation(new MsgChat { ConversationId = "9002", Name = "讨论组", Members = "7,15", Type = 1 }, me);
+                new ContactManager(TxlNetManager.getInstance());
+                Deliver(32987, new ContactAddRsp { LstUpdateContact = new List<UpdateContactInfo> { new UpdateContactInfo { ContactId = 7, Name = "甲" } }, DataVersion = 9 });
+                WaitFor("7甲||", () => State(me));
+            }
+            finally
+            {
+                MsgChatDAL.DeleteMsgChatByConversationId("9002", me);
+                Wipe(me);
+                TxlConstants.ContactId = saved;
+            }
+        }
+
+        [Fact]
+        public void FullGroupListWithAnEmptyGroupStoresEveryGroup()
+        {
+            long saved = TxlConstants.ContactId;
+            const long me = 9019;
+            try
+            {
+                TxlConstants.ContactId = me;
+                ContactDAL.AddContactFull(me, new List<Contract> { new Contract { ContactId = 7, Name = "甲" } });
+                new StaticGroupFullHandler().doProcess(new MessageInfo(new MessageHeader((ushort)32983), new StaticGroupSyncRsp { TempGroupMsg = new List<TempGroupMsg>
+                {
+                    new TempGroupMsg { groupId = 501, groupName = "空群", createTime = "20240131093000", TempMembers = new List<long>() },
+                    new TempGroupMsg { groupId = 502, groupName = "项目群", createTime = "20240131093000", TempMembers = new List<long> { 7 } }
+                } }));
+                Assert.Equal("501:,502:7", string.Join(",", GroupDAL.GetAllGroup(me).OrderBy(g => g.groupId).Select(g => g.groupId + ":" + g.members)));
+            }
+            finally
+            {
+                GroupDAL.DeleteGroupSql(me);
+                GroupDAL.DeleteGroupPeoSql(me);
+                ChatContactsDAL.DeleteChatContactsTemp(me);
+                Wipe(me);
+                TxlConstants.ContactId = saved;
             }
         }
 
