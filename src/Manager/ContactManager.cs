@@ -565,19 +565,20 @@ namespace VELLENO.Manager
     class IncDeptHandler : DeliverHandler
     {
         /// <summary>
-        /// The reply is kept in a field because the worker thread reads it after doProcess returns.
-        /// A later message overwrites it.
+        /// The last reply received. Each worker thread is handed its own reply, so a later message
+        /// does not change the one a thread is working on.
         /// </summary>
         private IPIProtocol.DepartmentAddRsp deptAddRsp;
         public void doProcess(IPIProtocol.MessageInfo msgRsp)
         {
             deptAddRsp = msgRsp.Mbody as IPIProtocol.DepartmentAddRsp;
+            IPIProtocol.DepartmentAddRsp rsp = deptAddRsp;
             // The work runs on a background thread so the message loop is not blocked during
             // startup. IsBackground lets the process exit without waiting for it.
-            Thread th = new Thread(DeptAdd) { IsBackground = true }; //否则会造成启动过程中的主线程假死
+            Thread th = new Thread(() => DeptAdd(rsp)) { IsBackground = true }; //否则会造成启动过程中的主线程假死
             th.Start();
         }
-        public void DeptAdd()
+        public void DeptAdd(IPIProtocol.DepartmentAddRsp deptAddRsp)
         {
             try
             {
@@ -653,10 +654,12 @@ namespace VELLENO.Manager
             // A body of any other type leaves conAddRsp null. ContactAdd then skips the changes,
             // but it still throws when it reads DataVersion, and that is caught and logged.
             conAddRsp = msgRsp.Mbody as IPIProtocol.ContactAddRsp;
-            Thread th = new Thread(ContactAdd) { IsBackground = true };
+            // Each thread is handed its own reply, so the next message does not replace it.
+            IPIProtocol.ContactAddRsp rsp = conAddRsp;
+            Thread th = new Thread(() => ContactAdd(rsp)) { IsBackground = true };
             th.Start();
         }
-        public void ContactAdd()
+        public void ContactAdd(IPIProtocol.ContactAddRsp conAddRsp)
         {
             try
             {

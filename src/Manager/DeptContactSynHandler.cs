@@ -57,10 +57,11 @@ namespace VELLENO.Manager
                             dwcm.sort = item.sort;
                             lst_departCon.Add(dwcm);
                         }
-                        // The field is handed to the worker thread; a second message arriving
-                        // before the insert finishes replaces the list the thread reads.
+                        // The worker thread gets this message's list and reply, so a second
+                        // message arriving before the insert finishes does not change them.
                         this.lst_DepartCon = lst_departCon;
-                        Thread addDeptContact = new Thread(DeptContactFull);
+                        DeptsWithConRsp rsp = deptCon;
+                        Thread addDeptContact = new Thread(() => DeptContactFull(lst_departCon, rsp));
                         addDeptContact.IsBackground = true;
                         addDeptContact.Start();
                     }
@@ -97,7 +98,8 @@ namespace VELLENO.Manager
                         // inserted, so a contact's department list is replaced rather than merged.
                         DeptsWithConDAL.DeleteDepartmentConsByIds(TxlConstants.ContactId,delcontactId);
                         this.lst_DepartCon = lst_departCon;
-                        Thread addDeptContact = new Thread(DeptContactFull);
+                        DeptsWithConRsp rsp = deptCon;
+                        Thread addDeptContact = new Thread(() => DeptContactFull(lst_departCon, rsp));
                         addDeptContact.IsBackground = true;
                         addDeptContact.Start();
 
@@ -115,7 +117,7 @@ namespace VELLENO.Manager
         /// The data version is updated only when the insert reports success, so a failed insert
         /// leaves the old version and the data is requested again.
         /// </summary>
-        public void DeptContactFull()
+        public void DeptContactFull(List<DepartWithContactModel> lst_DepartCon, DeptsWithConRsp deptCon)
         {
             bool flag = false;
             flag = DeptsWithConDAL.AddDeptContactFull(lst_DepartCon);
