@@ -99,6 +99,13 @@ namespace VELLENO.Manager.Net
                 {
                     byte[] thivkake = new byte[RSPMESSAGE_LENGTH];
                     int re = br.Read(thivkake, 0, RSPMESSAGE_LENGTH); //读取的长度
+                    //协议头一次没读满16字节时接着读，直到读满或连接断开
+                    int headRead = re;
+                    while (re > 0 && headRead < RSPMESSAGE_LENGTH)
+                    {
+                        re = br.Read(thivkake, headRead, RSPMESSAGE_LENGTH - headRead);
+                        headRead += re;
+                    }
                     if (re > 0)
                     {
                         //解析协议头中的长度
