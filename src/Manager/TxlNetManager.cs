@@ -163,11 +163,11 @@ namespace VELLENO.Manager
 
                     IPIProtocol.MessageInfo request = new MessageInfo(header, req);
 
-                    syncReqs.Add(seqStr, request);
+                    lock (syncReqs) syncReqs.Add(seqStr, request);
 
                     con.SendTo(request);
                     request.wait(30000);
-                    syncReqs.Remove(seqStr);
+                    lock (syncReqs) syncReqs.Remove(seqStr);
                     IPIProtocol.MessageInfo reply = request.getResponse();
                     if (reply == null)
                     {
@@ -251,11 +251,11 @@ namespace VELLENO.Manager
 
                 IPIProtocol.MessageInfo request = new MessageInfo(header, req);
 
-                syncReqs.Add(seqStr, request);
+                lock (syncReqs) syncReqs.Add(seqStr, request);
 
                 con.SendTo(request);
                 request.wait(150000);
-                syncReqs.Remove(seqStr);
+                lock (syncReqs) syncReqs.Remove(seqStr);
                 IPIProtocol.MessageInfo reply = request.getResponse();
                 if (reply == null&& syncReqs.Keys .Count <=0)
                 {
@@ -350,11 +350,11 @@ namespace VELLENO.Manager
                 req.type = type;
                 IPIProtocol.MessageInfo request = new MessageInfo(header, req);
 
-                syncReqs.Add(seqStr, request);
+                lock (syncReqs) syncReqs.Add(seqStr, request);
 
                 con.SendTo(request);
                 request.wait(30000);
-                syncReqs.Remove(seqStr);
+                lock (syncReqs) syncReqs.Remove(seqStr);
                 IPIProtocol.MessageInfo reply = request.getResponse();
                 if (reply == null)
                 {
@@ -470,11 +470,11 @@ namespace VELLENO.Manager
 
                 IPIProtocol.MessageInfo request = new MessageInfo(header, req);
 
-                syncReqs.Add(seqStr, request);
+                lock (syncReqs) syncReqs.Add(seqStr, request);
                 
                 con.SendTo(request);
                 request.wait(30000);
-                syncReqs.Remove(seqStr);
+                lock (syncReqs) syncReqs.Remove(seqStr);
                 IPIProtocol.MessageInfo reply = request.getResponse();
                 if (reply == null)
                 {
@@ -548,11 +548,11 @@ namespace VELLENO.Manager
                 LogHelper.InfoLog("发送登录请求....");
                 IPIProtocol.MessageInfo request = new MessageInfo(header, req);
 
-                syncReqs.Add(seqStr, request);
+                lock (syncReqs) syncReqs.Add(seqStr, request);
 
                 con.SendTo(request);
                 request.wait(30000);
-                syncReqs.Remove(seqStr);
+                lock (syncReqs) syncReqs.Remove(seqStr);
                 IPIProtocol.MessageInfo reply = request.getResponse();
                 if (reply == null)
                 {
@@ -623,11 +623,11 @@ namespace VELLENO.Manager
 
             string seqStr = msg.Header.Sequence_Id.ToString();
 
-            syncReqs.Add(seqStr, msg);
+            lock (syncReqs) syncReqs.Add(seqStr, msg);
 
             con.SendTo(msg);
             msg.wait(30000);
-            syncReqs.Remove(seqStr);
+            lock (syncReqs) syncReqs.Remove(seqStr);
             IPIProtocol.MessageInfo reply = msg.getResponse();
             if (reply == null)
             {
@@ -679,11 +679,11 @@ namespace VELLENO.Manager
 
                 string seqStr = msg.Header.Sequence_Id.ToString();
 
-                syncReqs.Add(seqStr, msg);
+                lock (syncReqs) syncReqs.Add(seqStr, msg);
 
                 con.SendTo(msg);
                 msg.wait(10000);
-                syncReqs.Remove(seqStr);
+                lock (syncReqs) syncReqs.Remove(seqStr);
                 IPIProtocol.MessageInfo reply = msg.getResponse();
                 if (reply == null)
                 {
@@ -720,7 +720,7 @@ namespace VELLENO.Manager
             sequence_id = Global.MakeSequence();
             header.Sequence_Id = sequence_id;
 
-            this.asyncHandlers.Add(msg.Header.Sequence_Id.ToString(), handler);
+            lock (asyncHandlers) this.asyncHandlers.Add(msg.Header.Sequence_Id.ToString(), handler);
             con.SendTo(msg);
         }
 
@@ -764,16 +764,19 @@ namespace VELLENO.Manager
         /// <param name="command_id"></param>
         public void addDeliverHandler(DeliverHandler handler, String command_id)
         {
-            if (defHandlers.ContainsKey(command_id))
+            lock (defHandlers)
             {
-                defHandlers.Remove(command_id);
+                if (defHandlers.ContainsKey(command_id))
+                {
+                    defHandlers.Remove(command_id);
+                }
+                defHandlers.Add(command_id, handler);
             }
-            defHandlers.Add(command_id, handler);
         }
 
         public void doDeliver(byte[] data)
         {
-            ListQueue.Enqueue(data);
+            lock (ListQueue) ListQueue.Enqueue(data);
         }
 
         public void Start()
@@ -812,7 +815,8 @@ namespace VELLENO.Manager
             {
                 try
                 {
-                    Byte[] rspMsg = ListQueue.Dequeue();
+                    Byte[] rspMsg;
+                    lock (ListQueue) rspMsg = ListQueue.Dequeue();
 
                     MessageMapping mapping = MessageMapping.getInstance();
 
@@ -833,25 +837,29 @@ namespace VELLENO.Manager
                     string seqStr = info.Header.Sequence_Id.ToString();
                     string commandStr = id.ToString();
 
-                    if (syncReqs.ContainsKey(seqStr) && shortCommandId != 219 && shortCommandId != 215
+                    MessageInfo req = null;
+                    lock (syncReqs) syncReqs.TryGetValue(seqStr, out req);
+                    if (req != null && shortCommandId != 219 && shortCommandId != 215
                         && shortCommandId != 212 && shortCommandId != 211 && shortCommandId != 218 && shortCommandId != 208)
                     {
                         // 保存响应
-                        MessageInfo req = syncReqs[seqStr];
                         req.setResponse(info);
                         req.noitfy();
                     }
                     else
                     {
                         DeliverHandler handler = null;
-                        if (asyncHandlers.ContainsKey(seqStr))
+                        lock (asyncHandlers) lock (defHandlers)
                         {
-                            handler = asyncHandlers[seqStr];
-                            asyncHandlers.Remove(seqStr);
-                        }
-                        else if (defHandlers.ContainsKey(commandStr))
-                        {
-                            handler = defHandlers[commandStr];
+                            if (asyncHandlers.ContainsKey(seqStr))
+                            {
+                                handler = asyncHandlers[seqStr];
+                                asyncHandlers.Remove(seqStr);
+                            }
+                            else if (defHandlers.ContainsKey(commandStr))
+                            {
+                                handler = defHandlers[commandStr];
+                            }
                         }
                         if (handler != null)
                         {
