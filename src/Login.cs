@@ -501,15 +501,19 @@ namespace VELLENO
 			bool flag3 = !this.label4.Visible && type != "1";
 			if (flag3)
 			{
-				bool flag4 = remembered.Count <= 0 || (remembered[0].PasswordMD5 != this.txtPassword.Text && TxlConstants.EntId == 0L);
-				if (flag4)
+				// 密码框在界面线程上读写
+				base.Invoke(new EventHandler(delegate(object o, EventArgs p)
 				{
-					MD5 md5 = new MD5CryptoServiceProvider();
-					byte[] bytes = Encoding.Default.GetBytes(this.txtPassword.Text);
-					byte[] hash = md5.ComputeHash(bytes);
-					string hex = NetBits.byteToHexpwd(hash);
-					this.txtPassword.Text = hex;
-				}
+					bool flag4 = remembered.Count <= 0 || (remembered[0].PasswordMD5 != this.txtPassword.Text && TxlConstants.EntId == 0L);
+					if (flag4)
+					{
+						MD5 md5 = new MD5CryptoServiceProvider();
+						byte[] bytes = Encoding.Default.GetBytes(this.txtPassword.Text);
+						byte[] hash = md5.ComputeHash(bytes);
+						string hex = NetBits.byteToHexpwd(hash);
+						this.txtPassword.Text = hex;
+					}
+				}));
 			}
 			else if (type == "1")
 			{
@@ -548,14 +552,18 @@ namespace VELLENO
 				{
 					this.doReturn(EnumHelper.GetDescription((LoginEnum)code));
 					TxlNetManager.getInstance().closeConnection();
-					bool visible = this.label4.Visible;
-					if (visible)
+					// 控件在界面线程上改
+					base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 					{
-						this.label5.Visible = true;
-					}
-					this.label1.Enabled = true;
-					this.pictureBox3.Enabled = true;
-					this.pictureBox5.Enabled = true;
+						bool visible = this.label4.Visible;
+						if (visible)
+						{
+							this.label5.Visible = true;
+						}
+						this.label1.Enabled = true;
+						this.pictureBox3.Enabled = true;
+						this.pictureBox5.Enabled = true;
+					}));
 					return;
 				}
 				this.Logins = true;
@@ -598,14 +606,18 @@ namespace VELLENO
 			{
 				this.doReturn(EnumHelper.GetDescription((LoginEnum)code));
 				TxlNetManager.getInstance().closeConnection();
-				bool visible3 = this.label4.Visible;
-				if (visible3)
+				// 控件在界面线程上改
+				base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 				{
-					this.label5.Visible = true;
-				}
-				this.label1.Enabled = true;
-				this.pictureBox3.Enabled = true;
-				this.pictureBox5.Enabled = true;
+					bool visible3 = this.label4.Visible;
+					if (visible3)
+					{
+						this.label5.Visible = true;
+					}
+					this.label1.Enabled = true;
+					this.pictureBox3.Enabled = true;
+					this.pictureBox5.Enabled = true;
+				}));
 				return;
 			}
 			CommonTxlManager cm = new CommonTxlManager(TxlNetManager.getInstance());
@@ -1040,17 +1052,24 @@ namespace VELLENO
 			{
 				Thread.Sleep(1000);
 				this.mm--;
-				this.label5.Text = this.mm.ToString() + "s后重新获取";
-				bool flag = this.label_error.Text == "        填写手机号有误！";
-				if (flag)
+				// 标签在界面线程上读写
+				base.Invoke(new EventHandler(delegate(object o, EventArgs p)
 				{
-					this.mm = -1;
-				}
+					this.label5.Text = this.mm.ToString() + "s后重新获取";
+					bool flag = this.label_error.Text == "        填写手机号有误！";
+					if (flag)
+					{
+						this.mm = -1;
+					}
+				}));
 			}
-			Login.SetControlEnabled(this.label5, true);
-			this.label5.Text = "获取动态码";
-			this.label5.Enabled = true;
-			this.label5.ForeColor = SystemColors.Highlight;
+			base.Invoke(new EventHandler(delegate(object o, EventArgs p)
+			{
+				Login.SetControlEnabled(this.label5, true);
+				this.label5.Text = "获取动态码";
+				this.label5.Enabled = true;
+				this.label5.ForeColor = SystemColors.Highlight;
+			}));
 			this.mm = 120;
 		}
 
