@@ -94,7 +94,7 @@ namespace VELLENO
                         string lContactId = VELLENO.Model.MsgServer.Mobile;
                         string lorginfo = ex.ToString();
                         string password = "YOUR_PASSWORD";
-                        string postData = "{clientModel:'" + operation + "',clientType:'" + clientType + "',clientVersion:'" + lCev + "',entId:'" + lEntId + "',contactId:'" + lContactId + "',errorInfo:'" + lorginfo + "',password:'" + password + "'}";
+                        string postData = "{clientModel:'" + operation + "',clientType:'" + clientType + "',clientVersion:'" + lCev + "',entId:'" + lEntId + "',contactId:'" + lContactId + "',errorInfo:" + Newtonsoft.Json.JsonConvert.ToString(lorginfo, '\'') + ",password:'" + password + "'}";
                         byte[] postDataBytes = Encoding.UTF8.GetBytes(postData);
                         req.Method = "POST";
                         req.ContentType = "text/plain";
@@ -108,6 +108,8 @@ namespace VELLENO
                                 stream.Write(postDataBytes, 0, postDataBytes.Length);
                                 stream.Close();
                             }
+                            // The report is complete only once the server has answered.
+                            req.GetResponse().Close();
                         }
                         catch (Exception error)
                         {
