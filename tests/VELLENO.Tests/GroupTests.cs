@@ -192,6 +192,10 @@ namespace VELLENO.Tests
             s.Form.bound.onQuitGroupItems(cid, "303", "301", "301,302,303,305", "", "1");
             s.Wu.Next(j => (int)j["cmd"] == 275 && (string)j["list"][0]["conversationId"] == cid && (int)j["list"][0]["type"] == 2);
             Assert.Contains("吴敏被管理员移除了讨论组", s.Page.Wait("tempGroupChangeRsp(", "吴敏被管理员移除"));
+            // 成员 id 带 "3_" 前缀时同样去掉被移除的人
+            s.Form.bound.onQuitGroupItems(cid, "305", "301", "3_301,3_302,3_305", "", "1");
+            Assert.NotNull(s.Page.Wait("tempGroupChangeRsp(", "王磊被管理员移除"));
+            Assert.Equal("301,302", Sorted(MsgChatDAL.SelectChatReMembers(cid, Me)));
 
             // 周强改名（294）→ 这里收到 294 推送
             s.Zhou.Send(new
@@ -230,6 +234,40 @@ namespace VELLENO.Tests
             Assert.Equal(new[] { "301", "302", "303" }, rows.Select(r => r.ConID.ToString()).OrderBy(x => x));
             s.Form.bound.getConversationIdByPY("xtlz");
             Assert.Contains(JArray.Parse(s.Form.bound.getGroupMsg("xtlz")), x => (string)x["ConversationId"] == cid);
+        }
+
+        /// <summary>服务器推来的文本帧，经程序自己的接收队列分发</summary>
+        private void Push(object frame)
+        {
+            s.Form.msgManager.wsm.doMsgDeliver(JObject.Parse(JsonConvert.SerializeObject(frame)));
+        }
+
+        [Fact]
+        public void DiscussionNoticesUseEachEntryAndWholeIds()
+        {
+            string a = Id("r"), b = Id("r"), c = Id("x"), d = Id("x"), e = Id("x"), now = DateTime.Now.ToString("yyMMddHHmmss");
+            string[] us = { "3_301", "3_302", "3_303" };
+            // 一次改名推送里两条、两个改名人：各记各的
+            Push(new { cmd = 294, seq = 1700000001, list = new[] {
+                new { seq = 1, conversationId = a, senderId = 302, sendTime = now, recipientIds = us, imGroupName = "甲组", imGroupNameType = "2" },
+                new { seq = 2, conversationId = b, senderId = 303, sendTime = now, recipientIds = us, imGroupName = "乙组", imGroupNameType = "2" } } });
+            Assert.NotNull(s.Page.Wait("updateGroSuccess(", b));
+            MsgRecord renamed = Row(b, r => r.Type == "4");
+            Assert.Equal("303", renamed.SpeakerId);
+            Assert.Equal("吴敏修改讨论组名为乙组", NetBitsText(renamed));
+
+            // 周强移除 3011（含我的 id 301）：被移除的不是我
+            s.Zhou.Send(new { cmd = 275, seq = s.Zhou.NextSeq(), list = new[] { new { seq = s.Zhou.NextSeq(), type = 2, conversationId = c, sendTime = now, senderId = 302,
+                targetId = new[] { 3011 }, recipientIds = new[] { "3_301", "3_302", "3_3011" }, imGroupName = "", imGroupNameType = 1 } } });
+            Assert.Contains("被管理员移除了讨论组", s.Page.Wait("tempGroupChange(", c));
+
+            // 没带名称类型的邀请照样建会话；成员里只有 3011 而没有我的通知不建会话
+            Push(new { cmd = 275, seq = 1700000002, list = new[] {
+                new { seq = 3, type = 1, conversationId = d, senderId = 302, targetId = new[] { 303 }, recipientIds = us, imGroupName = "", imGroupNameType = "" },
+                new { seq = 4, type = 3, conversationId = e, senderId = 304, targetId = new[] { 304 }, recipientIds = new[] { "3_302", "3_3011" }, imGroupName = "", imGroupNameType = "1" } } });
+            Assert.NotNull(s.Page.Wait("tempGroupChange(", e));
+            Assert.True(MsgChatDAL.GetISConversation(d, Me));
+            Assert.False(MsgChatDAL.GetISConversation(e, Me));
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace VELLENO.Manager.msgmanager
                     string choice = "2";
 
 
-                    string senderId = obj.list[0].senderId.ToString();
+                    string senderId = obj.list[i].senderId.ToString();
                     DateTime nowTime = DateTime.Now;
                     string goTime = TxlConstants.MsgServerToken.ToString();
 

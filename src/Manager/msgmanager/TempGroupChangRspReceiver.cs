@@ -78,8 +78,8 @@ namespace VELLENO.Manager.msgmanager
                         StringBuilder sbrecipient = new StringBuilder();
                         //查询Ids
                         Array.Sort(tempGroup.recipientIds);
-                        // One slot fewer than recipientIds, because a removal drops exactly one
-                        // id. If that id is absent, the last write falls outside the array. An
+                        // One slot fewer than recipientIds, because a removal drops at least one
+                        // id. If no target is present, the last write falls outside the array. An
                         // empty recipientIds gives a negative size. Both throw into the catch
                         // below.
                         string[] newRecipient = new string[tempGroup.recipientIds.Length - 1];
@@ -101,9 +101,9 @@ namespace VELLENO.Manager.msgmanager
                             //成员被移除  把被移除的人去掉
                             if (ADType == "2")
                             {
-                                // Only the first target is excluded, and it is compared before the
-                                // "3_" prefix is stripped.
-                                if (id == newIds[0])
+                                // Every target is excluded, compared after the "3_" prefix is
+                                // stripped.
+                                if (Array.IndexOf(newIds, checkConatctOld) >= 0)
                                 {
                                     //被移除的人从ID行列中去掉继续循环
                                     continue;
@@ -236,9 +236,9 @@ namespace VELLENO.Manager.msgmanager
 
 
                         bool isExist;
-                        // This is a substring test on the comma list, so an id of 7 also matches
+                        // Compares whole ids in the comma list, so an id of 7 does not match
                         // "17,20".
-                        if (name.Contains(TxlConstants.ContactId.ToString()))
+                        if (("," + name + ",").Contains("," + TxlConstants.ContactId + ","))
                         {
                             isExist = VELLENO.DAL.MsgChatDAL.GetISConversation(tempGroup.conversationId, TxlConstants.ContactId);
                             // Creates the conversation locally with the current user as manager

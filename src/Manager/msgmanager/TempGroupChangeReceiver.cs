@@ -156,8 +156,13 @@ namespace VELLENO.Manager.msgmanager
                         if (nameType == "")
                         {
                             // nameType is later parsed with Convert.ToInt32, which throws on an
-                            // empty string, so the stored value must fill it in here.
+                            // empty string, so the stored value must fill it in here, or type 1
+                            // when none is stored.
                             nameType = MsgChatDAL.GetNameType(TxlConstants.ContactId, cid);
+                            if (nameType == "")
+                            {
+                                nameType = "1";
+                            }
                         }
                         if (type != "2")
                         {
@@ -320,9 +325,9 @@ namespace VELLENO.Manager.msgmanager
 
 
 
-                            // Creates the conversation locally only when our own id appears in the
-                            // recipient list and the conversation is not stored yet.
-                            if (cName.Contains(TxlConstants.ContactId.ToString()))//是圈内人判断会话是否存在
+                            // Creates the conversation locally only when our own id is one of the
+                            // recipient ids and the conversation is not stored yet.
+                            if (Array.IndexOf(idStrWB, TxlConstants.ContactId.ToString()) >= 0)//是圈内人判断会话是否存在
                             {
                                 bool result = MsgChatDAL.GetISConversation(cid, TxlConstants.ContactId);
 
@@ -369,7 +374,7 @@ namespace VELLENO.Manager.msgmanager
                             }
                             // Our own id among the removed ids takes the UpdateChat path instead
                             // of the plain update.
-                            if (s.Contains(TxlConstants.ContactId.ToString()))//判断自己是否被移除
+                            if (Array.IndexOf(list, TxlConstants.ContactId.ToString()) >= 0)//判断自己是否被移除
                             {
                                 MsgChatDAL.UpdateChat(cid, CurrentUser.ContactId, nameGroup, cName);
                             }
@@ -399,7 +404,7 @@ namespace VELLENO.Manager.msgmanager
                             qCBCX.Text = senderName + "邀请" + NameId + "加入讨论组";
                             // Replaces every occurrence of our own name with "您", including inside
                             // the sender's name.
-                            if (s.Contains(TxlConstants.ContactId.ToString()))
+                            if (Array.IndexOf(list, TxlConstants.ContactId.ToString()) >= 0)
                             {
                                 qCBCX.Text = qCBCX.Text.Replace(CurrentUser.Name, "您");
                             }
@@ -407,7 +412,7 @@ namespace VELLENO.Manager.msgmanager
                         if (type == "2")
                         {
 
-                            if (s.Contains(TxlConstants.ContactId.ToString()))
+                            if (Array.IndexOf(list, TxlConstants.ContactId.ToString()) >= 0)
                             {
                                 // When we are the one removed, the system record, its read status
                                 // and the chat update below are all filed under "-1" instead of
@@ -488,9 +493,9 @@ namespace VELLENO.Manager.msgmanager
                         MsgRecordsDAL.AddRecord(mr,TxlConstants.ContactId);
                         MsgChatDAL.UpdateChatRe(mr, Convert.ToInt32(nameType), spy, qCBCX.Text, TxlConstants.ContactId, cName);
 
-                        // When we were removed, cid is still "-1" here, so the lookup uses that
-                        // id. A missing name type falls back to "1".
-                        string nameFns = MsgChatDAL.GetNameType(CurrentUser.ContactId, cid);
+                        // Looked up under the real conversation (cid1), since cid is still "-1"
+                        // here when we were removed. A missing name type falls back to "1".
+                        string nameFns = MsgChatDAL.GetNameType(CurrentUser.ContactId, cid1);
                         if (nameFns == "")
                         {
                             nameFns = "1";
@@ -500,7 +505,7 @@ namespace VELLENO.Manager.msgmanager
                         //通知完成
                         if (type == "2")
                         {
-                            if (s.Contains(TxlConstants.ContactId.ToString()))
+                            if (Array.IndexOf(list, TxlConstants.ContactId.ToString()) >= 0)
                             {
                                 cid = cid1;
 
