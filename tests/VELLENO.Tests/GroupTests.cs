@@ -271,6 +271,23 @@ namespace VELLENO.Tests
         }
 
         [Fact]
+        public void FullListsWithAnEmptyGroupStillStoreTheOthers()
+        {
+            string empty = Id("e"), fresh = Id("e"), t = DateTime.Now.ToString("yyyyMMddHHmmss");
+            Push(new { cmd = 328, seq = 1700000003, count = 2, groupList = new[] {
+                new { groupId = empty, groupName = "", count = 0, memberList = new long[0], createTime = t, managerId = 302 },
+                new { groupId = fresh, groupName = "", count = 3, memberList = new long[] { 301, 302, 303 }, createTime = t, managerId = 302 } } });
+            // 服务器列出、本地还没有的讨论组也有搜索行
+            Assert.Equal("301,302,303", Until(() => string.Join(",", ChatContactsDAL.SearchGroTemPeoID(fresh, Me).Select(r => r.ConID).OrderBy(x => x)), v => v == "301,302,303"));
+
+            long gid = 990000000000 + DateTime.Now.Ticks % 100000000;
+            Push(new { cmd = 327, seq = 1700000004, groupList = new[] {
+                new { groupId = gid + 1, groupName = "空群", managerId = 302, createTime = t, memberList = new long[0] },
+                new { groupId = gid, groupName = "全量群", managerId = 302, createTime = t, memberList = new long[] { 301, 302 } } } });
+            Assert.Equal("301,302", Until(() => Sorted(GroupDAL.GetMembersById(Me, gid.ToString())), m => m == "301,302"));
+        }
+
+        [Fact]
         public void FixedGroupCreateMessagesChangesAndFullListOnReconnect()
         {
             string name = "群" + Id("f");

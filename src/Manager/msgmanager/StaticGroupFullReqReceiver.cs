@@ -58,9 +58,8 @@ namespace VELLENO.Manager.msgmanager
                             groupMsg.tar[m] = unitCodeArray[m];
                         }
                         // Drops the trailing comma, so members 101 and 102 give "101,102". A group
-                        // with no members leaves members null, which throws here and ends the
-                        // whole sync.
-                        groupMsg.members = groupMsg.members.Substring(0, groupMsg.members.Length - 1);
+                        // with no members gives "".
+                        groupMsg.members = (groupMsg.members ?? "").TrimEnd(',');
                         groupMsgList.Add(groupMsg);
                         List<VELLENO.Model.Contract> cList = VELLENO.DAL.ContactDAL.GetAllById(TxlConstants.ContactId, groupMsg.members);
                         getPYHelper gp = new getPYHelper();

@@ -59,8 +59,9 @@ namespace VELLENO.Manager.msgmanager
                             memList.Add(memId);
                         }
                         dynamicMsg.listAllId = memList;
-                        // This drops the trailing comma, so members 101 and 102 give "101,102".
-                        dynamicMsg.members = dynamicMsg.members.Substring(0, dynamicMsg.members.Length - 1);
+                        // This drops the trailing comma, so members 101 and 102 give "101,102". A
+                        // group with no members gives "".
+                        dynamicMsg.members = (dynamicMsg.members ?? "").TrimEnd(',');
                         dynamicMsg.ConversationId = obj.groupList[i].groupId;   //群ID
                         dynamicMsg.createTime = obj.groupList[i].createTime;   //群创建时间
                         dynamicMsg.managerId = obj.groupList[i].managerId;
@@ -113,12 +114,12 @@ namespace VELLENO.Manager.msgmanager
                     VELLENO.DAL.MsgChatDAL.UpdateTempChatName(dynamicListTemp, TxlConstants.ContactId);
                     VELLENO.DAL.MsgChatDAL.UpdateTempChatReName(dynamicListTemp, TxlConstants.ContactId);
                     VELLENO.DAL.MsgChatDAL.AddTempChatName(dynamicList, TxlConstants.ContactId, TxlConstants.UserName);
-                    // This deletes all of the user's group-member search entries, but entries are
-                    // rebuilt below only for groups that already existed locally.
+                    // This deletes all of the user's temp-group search entries; they are rebuilt
+                    // below for the groups that already existed locally and for the new ones.
                     VELLENO.DAL.ChatContactsDAL.DeleteChatContacts(TxlConstants.ContactId);
 
                     List<StaticGroupFullMsg> chatTemplist = new List<StaticGroupFullMsg>();
-                    foreach (var x in dynamicListTemp)
+                    foreach (var x in dynamicListTemp.Concat(dynamicList))
                     {
                         StaticGroupFullMsg tempMsg = new StaticGroupFullMsg();
                         string strAll = "";
@@ -126,7 +127,7 @@ namespace VELLENO.Manager.msgmanager
                         {
                             strAll = strAll + x.listAllId[j].memberList.ToString() + ",";
                         }
-                        tempMsg.members = strAll.Substring(0, strAll.Length - 1);
+                        tempMsg.members = strAll.TrimEnd(',');
                         tempMsg.ConversationId = x.ConversationId;
                         tempMsg.groupName = x.groupName;
                         chatTemplist.Add(tempMsg);
