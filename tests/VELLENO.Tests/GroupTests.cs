@@ -288,6 +288,24 @@ namespace VELLENO.Tests
         }
 
         [Fact]
+        public void FixedGroupBatchGoesOnPastAPictureItCannotRead()
+        {
+            string pic = Id("w"), clip = Id("w"), text = Id("w");
+            const string png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
+            SendStaticGroupMsgReq q = new SendStaticGroupMsgReq { cmd = 314, seq = 1, groupId = 980000000000 + DateTime.Now.Ticks % 100000000, imCount = 3 };
+            // WebP 图片读不出；小视频所在的群本地没有成员
+            byte[][] bodies = { Convert.FromBase64String("UklGRhoAAABXRUJQVlA4TA0AAAAvAAAAEAcQERGIiP4HAA=="),
+                Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { fileName = "clip.mp4", contant = png, sourceid = 7, fileLength = 10, blockLength = 10 })), Encoding.UTF8.GetBytes("还在") };
+            uint[] types = { 2, 12, 0 };
+            string[] ids = { pic, clip, text };
+            for (int i = 0; i < 3; i++)
+                q.list.Add(new GroupChatReqMsg { seq = (uint)(i + 1), type = types[i], senderId = 302, sendTime = "", imgType = "", content = bodies[i], count = bodies[i].Length, msgid = ids[i] });
+            s.Form.msgManager.wsm.doDeliver(q.writeBody());
+            Assert.NotNull(s.Page.Wait("pushContactMessage(", clip));
+            Assert.NotNull(s.Page.Wait("pushContactMessage(", text));
+        }
+
+        [Fact]
         public void FixedGroupCreateMessagesChangesAndFullListOnReconnect()
         {
             string name = "群" + Id("f");
