@@ -61,7 +61,10 @@ namespace VELLENO.Manager.msgmanager
                 // Sent only if every step above succeeded; any exception skips the acknowledgment.
                 wsm.send(respA);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogHelper.ErrorLog(ex.ToString());
+            }
         }
     }
 
@@ -124,7 +127,10 @@ namespace VELLENO.Manager.msgmanager
                 string[] arrayA2 = membersA2.Split(',');
                 formM.PushContactMessage(message.ManagerId.ToString(), 1, bodyPro, message, arrayA2, CurrentUser.ContactId, "1");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogHelper.ErrorLog(ex.ToString());
+            }
         }
     }
 }

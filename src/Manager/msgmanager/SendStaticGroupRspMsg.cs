@@ -202,6 +202,7 @@ namespace VELLENO.Manager.msgmanager
                     }
                     catch (System.Exception ex)
                     {
+                        LogHelper.ErrorLog(ex.ToString());
                         formM.ThreadpSendFail(null, null, null, msg.msgid);
                     }
                 }
