@@ -224,7 +224,10 @@ namespace VELLENO.Manager.msgmanager
             waitReq.sendIsTop = item;
             // The wait entry is stored under the sequence number before sending, so the response
             // receiver can find it. Dictionary.Add throws if that sequence is already pending.
-            this.wsm.dicReq.Add(item.seq.ToString(), waitReq);
+            lock (this.wsm.dicReq)
+            {
+                this.wsm.dicReq.Add(item.seq.ToString(), waitReq);
+            }
             this.wsm.send(item);
         }
         public void recallSend(string conId, string msgId, long[] members)
@@ -239,7 +242,10 @@ namespace VELLENO.Manager.msgmanager
             waitReq.recallreq = item;
             // Registered before send for the same reason as in sendIsTop, so the recall response
             // can be matched by seq.
-            this.wsm.dicReq.Add(item.seq.ToString(), waitReq);
+            lock (this.wsm.dicReq)
+            {
+                this.wsm.dicReq.Add(item.seq.ToString(), waitReq);
+            }
             this.wsm.send(item);
         }
         public void sendRadiateS1(string type, string content)

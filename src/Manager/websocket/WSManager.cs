@@ -44,7 +44,7 @@ namespace VELLENO.Manager.websocket
         /// <summary>
         /// Pending requests keyed by seq as a string. msgOn removes an entry when the reply with
         /// the same seq arrives and passes it to the handler. Dictionary.Add throws if a seq is
-        /// already pending.
+        /// already pending. Senders and the worker thread both use it, so every access locks it.
         /// </summary>
         public Dictionary<string, IMWaitReq> dicReq = new Dictionary<string, IMWaitReq>();
 
@@ -72,7 +72,7 @@ namespace VELLENO.Manager.websocket
         /// <summary>
         /// Inbound binary frames go in ListQueue and parsed text messages in ListQueue1. Each is
         /// drained by its own background thread. Both are plain Queue&lt;T&gt;, written by the
-        /// receive side and read by the worker.
+        /// receive side and read by the worker, so Enqueue and Dequeue lock the queue.
         /// </summary>
         private Queue<byte[]> ListQueue = new Queue<byte[]>();
 
@@ -135,7 +135,10 @@ namespace VELLENO.Manager.websocket
                     req.result = false;
                     // The heartbeat is registered under its seq before sending. The reply handlers
                     // in dataOn and msgOn look up that key, set result and wake the wait.
-                    this.dicReqheat.Add(req.seq.ToString(), req);
+                    lock (dicReqheat)
+                    {
+                        this.dicReqheat.Add(req.seq.ToString(), req);
+                    }
                     conn.send1(buffer, 0);
                     // The wait ends early only when a 33057 reply with this seq comes back. The
                     // outcome is still judged by conn.isConnect rather than req.result, and an
@@ -198,7 +201,10 @@ namespace VELLENO.Manager.websocket
             wreq.second = Convert.ToInt32(req.second);
             // Requests with a reply are registered before sending, so a fast reply can still find
             // its entry. Each seq must be unique while it is pending.
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -206,7 +212,10 @@ namespace VELLENO.Manager.websocket
         {
             IMWaitReq wreq = new IMWaitReq();
             wreq.filesourceid = req.sourceid + "";
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -224,7 +233,10 @@ namespace VELLENO.Manager.websocket
             wreq.WEBguid = WEBguid;
             wreq.msgid = req.msgid;
             wreq.model = req.model;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -264,7 +276,10 @@ namespace VELLENO.Manager.websocket
             wreq.managerId = mid;
             wreq.DiscussGroupName = groupname;
             wreq.token = req.token;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -276,7 +291,10 @@ namespace VELLENO.Manager.websocket
             wreq.token = req.token;
             wreq.type = req.type;
             wreq.groupId = req.groupId;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -284,7 +302,10 @@ namespace VELLENO.Manager.websocket
         {
             IMWaitReq wreq = new IMWaitReq();
             wreq.groMsgChangeReq = req;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -292,7 +313,10 @@ namespace VELLENO.Manager.websocket
         {
             IMWaitReq wreq = new IMWaitReq();
             wreq.grop = req;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -311,7 +335,10 @@ namespace VELLENO.Manager.websocket
             wreq.conversationId = req.conversationId;
             wreq.conversationIdNew = "";
             wreq.WEBguid = WEBguid;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -326,7 +353,10 @@ namespace VELLENO.Manager.websocket
             wreq.msgid = req.msgid;
             wreq.model = (int)req.model;
             wreq.type = 1;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send1(buffer, 0);
         }
 
@@ -343,7 +373,10 @@ namespace VELLENO.Manager.websocket
             wreq.msgid = req.msgid;
             wreq.model = (int)req.model;
             wreq.type = 1;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send1(buffer, 0);
         }
 
@@ -360,7 +393,10 @@ namespace VELLENO.Manager.websocket
             wreq.msgid = req.msgid;
             wreq.model = (int)req.model;
             wreq.type = 2;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send1(buffer, 0);
         }
 
@@ -379,7 +415,10 @@ namespace VELLENO.Manager.websocket
             wreq.Bcontent = sendMsg.list[0].content;
             wreq.msgid = sendMsg.list[0].msgid;
             wreq.model = (int)sendMsg.list[0].model;
-            this.dicReq.Add(sendMsg.list[0].seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(sendMsg.list[0].seq.ToString(), wreq);
+            }
             conn.send1(buffer, 0);  //包含文件上传和文字发送（返回图片地址）
         }
 
@@ -388,7 +427,10 @@ namespace VELLENO.Manager.websocket
             IMWaitReq wreq = new IMWaitReq();
             wreq.tempGroupChangeReq = req;
             wreq.ADtype = type;
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send(req);
         }
 
@@ -407,14 +449,20 @@ namespace VELLENO.Manager.websocket
                 req.entId = TxlConstants.EntId;
                 // The request is registered in syncReqs before sending so that msgOn can attach
                 // the response. Afterwards this thread waits up to 15 seconds.
-                this.syncReqs.Add(req.seq.ToString(), req);
+                lock (syncReqs)
+                {
+                    this.syncReqs.Add(req.seq.ToString(), req);
+                }
                 conn.send(req);
                 req.wait(15000);
                 // The entry is removed whether or not a reply came, so a late reply is no longer
                 // matched to this request.
-                if (this.syncReqs.ContainsKey(req.seq.ToString()))
+                lock (syncReqs)
                 {
-                    this.syncReqs.Remove(req.seq.ToString());
+                    if (this.syncReqs.ContainsKey(req.seq.ToString()))
+                    {
+                        this.syncReqs.Remove(req.seq.ToString());
+                    }
                 }
                 GetMsgTokenRsp rsp = req.getResponse();
                 if (rsp == null)
@@ -434,11 +482,17 @@ namespace VELLENO.Manager.websocket
 
         public void doDeliver(byte[] data)
         {
-            ListQueue.Enqueue((byte[])data);
+            lock (ListQueue)
+            {
+                ListQueue.Enqueue((byte[])data);
+            }
         }
         public void doMsgDeliver(object obj)
         {
-            ListQueue1.Enqueue((object)obj);
+            lock (ListQueue1)
+            {
+                ListQueue1.Enqueue((object)obj);
+            }
         }
 
 
@@ -516,7 +570,11 @@ namespace VELLENO.Manager.websocket
             {
                 try
                 {
-                    Byte[] data = ListQueue.Dequeue();
+                    Byte[] data;
+                    lock (ListQueue)
+                    {
+                        data = ListQueue.Dequeue();
+                    }
                     if (data != null && data.Length > 0)
                     {
                         OffSet offset = new OffSet(0);
@@ -534,12 +592,15 @@ namespace VELLENO.Manager.websocket
                         else if (cmd == 33057)
                         {//回应
                             string seq = NetBits.getLong2(data, offset) + "";
-                            if (dicReqheat.ContainsKey(seq) && dicReqheat[seq] != null)
+                            lock (dicReqheat)
                             {
-                                HeartBeatReq req = dicReqheat[seq];
-                                dicReqheat.Remove(seq);
-                                req.result = true;
-                                req.noitfy();
+                                if (dicReqheat.ContainsKey(seq) && dicReqheat[seq] != null)
+                                {
+                                    HeartBeatReq req = dicReqheat[seq];
+                                    dicReqheat.Remove(seq);
+                                    req.result = true;
+                                    req.noitfy();
+                                }
                             }
                         }
                         else
@@ -565,7 +626,11 @@ namespace VELLENO.Manager.websocket
             {
                 try
                 {
-                    dynamic json = ListQueue1.Dequeue();
+                    dynamic json;
+                    lock (ListQueue1)
+                    {
+                        json = ListQueue1.Dequeue();
+                    }
                     int cmd = (int)json.cmd;
                     IMWaitReq wreq = null;
                     string jsonData = "";
@@ -575,12 +640,15 @@ namespace VELLENO.Manager.websocket
                     if (cmd == 33057)
                     {//回应
                         string seq = json.seq.ToString();
-                        if (dicReqheat.ContainsKey(seq) && dicReqheat[seq] != null)
+                        lock (dicReqheat)
                         {
-                            HeartBeatReq req = dicReqheat[seq];
-                            dicReqheat.Remove(seq);
-                            req.result = true;
-                            req.noitfy();
+                            if (dicReqheat.ContainsKey(seq) && dicReqheat[seq] != null)
+                            {
+                                HeartBeatReq req = dicReqheat[seq];
+                                dicReqheat.Remove(seq);
+                                req.result = true;
+                                req.noitfy();
+                            }
                         }
                     }
                     else
@@ -614,23 +682,29 @@ namespace VELLENO.Manager.websocket
                         // The pending request is woken and removed before dispatch. The handler
                         // then gets it as wreq, or null when no request matched, such as a server
                         // push.
-                        if (dicReq.ContainsKey(seqs))
+                        lock (dicReq)
                         {
-                            //解决服务器收到了返回消息，代理消息重传出现问题
-                            wreq = dicReq[seqs];
-                            wreq.noitfy();
-                            dicReq.Remove(seqs);
+                            if (dicReq.ContainsKey(seqs))
+                            {
+                                //解决服务器收到了返回消息，代理消息重传出现问题
+                                wreq = dicReq[seqs];
+                                wreq.noitfy();
+                                dicReq.Remove(seqs);
+                            }
                         }
                         // A token reply is re-serialized and read into GetMsgTokenRsp, then handed
                         // to the waiting getMsgToken call. That call removes the entry itself.
-                        if (syncReqs.ContainsKey(seqs))
+                        lock (syncReqs)
                         {
-                            GetMsgTokenReq greq = this.syncReqs[seqs];
-                            jsonData = JsonConvert.SerializeObject(json);
-                            JavaScriptSerializer serializer = new JavaScriptSerializer();
-                            GetMsgTokenRsp rsp = serializer.Deserialize<GetMsgTokenRsp>(jsonData);
-                            greq.setResponse(rsp);
-                            greq.noitfy();
+                            if (syncReqs.ContainsKey(seqs))
+                            {
+                                GetMsgTokenReq greq = this.syncReqs[seqs];
+                                jsonData = JsonConvert.SerializeObject(json);
+                                JavaScriptSerializer serializer = new JavaScriptSerializer();
+                                GetMsgTokenRsp rsp = serializer.Deserialize<GetMsgTokenRsp>(jsonData);
+                                greq.setResponse(rsp);
+                                greq.noitfy();
+                            }
                         }
                         if (dicMsgReceiver.ContainsKey(cmd + ""))//通知
                         {
@@ -732,7 +806,10 @@ namespace VELLENO.Manager.websocket
             // throws on a value it cannot convert.
             wreq.type = 12;
             wreq.second = Convert.ToInt32(req.second);
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send1(buffer, 0);
         }
 
@@ -750,7 +827,10 @@ namespace VELLENO.Manager.websocket
             wreq.model = (int)req.model;
             wreq.type = 12;
             wreq.second = Convert.ToInt32(req.second);
-            this.dicReq.Add(req.seq.ToString(), wreq);
+            lock (dicReq)
+            {
+                this.dicReq.Add(req.seq.ToString(), wreq);
+            }
             conn.send1(buffer, 0);
         }
     }
