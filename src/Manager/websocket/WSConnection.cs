@@ -49,10 +49,14 @@ namespace VELLENO.Manager.websocket
             connect();
         }
 
-        /// <summary>心跳发现断线后重连（阻塞，最多约10秒）</summary>
+        /// <summary>心跳发现断线或心跳无应答（链路半开）后重连：先丢弃旧连接（阻塞，最多约10秒）</summary>
         public void reconnect()
         {
-            connect();
+            lock (connLock)
+            {
+                close();
+                connect();
+            }
         }
 
         /// <summary>服务器重启（关闭码1002）后每5秒重连一次，一分钟内连不上则交给心跳继续</summary>

@@ -140,14 +140,14 @@ namespace VELLENO.Manager.websocket
                         this.dicReqheat.Add(req.seq.ToString(), req);
                     }
                     conn.send1(buffer, 0);
-                    // The wait ends early only when a 33057 reply with this seq comes back. The
-                    // outcome is still judged by conn.isConnect rather than req.result, and an
+                    // The wait ends early only when a 33057 reply with this seq comes back. An
                     // unanswered entry stays in dicReqheat.
                     req.wait(ddStatus);
-                    // When disconnected, the loop shortens its intervals, greys the tray icon,
+                    // When disconnected, or when the socket still looks open but no reply came
+                    // (a half-open link), the loop shortens its intervals, greys the tray icon,
                     // calls closeSocket and sets PICSTATUS to 1. It then reconnects and skips the
                     // restore branch.
-                    if (conn.isConnect == false)
+                    if (conn.isConnect == false || req.result == false)
                     {
                         //心跳连接
                         ljStatus = 5000;
