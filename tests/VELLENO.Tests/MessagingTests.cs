@@ -129,6 +129,11 @@ namespace VELLENO.Tests
             PeerText(wrong, "发错了");
             PeerRecall(recalled);
             PeerRecall(wrong);
+            // 同一批离线消息里有一张程序解不开的图片
+            byte[] bad = new MediaImClientReq { cmd = 311, seq = (uint)s.Peer.NextSeq(), token = 1, managerId = (uint)Peer, conversationId = Conv, recipientIds = new[] { "3_104", "3_103" },
+                idCount = 2, type = 2, imgType = "jpg", content = new byte[] { 1, 2, 3 }, count = 3, msgid = Id("img") }.writeBody();
+            lock (typeof(Peer).GetField("sendLock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s.Peer))
+                ((ClientWebSocket)typeof(Peer).GetField("ws", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s.Peer)).SendAsync(new ArraySegment<byte>(bad), WebSocketMessageType.Binary, true, CancellationToken.None).Wait(5000);
             PeerReadStatus(read, 0, 0);
             // WSManager 收到关闭码 1002 后 5 秒重连，服务器补发 313、331、316
             s.Peer.Next(j => (int)j["cmd"] == 260 && (long)j["contactId"] == Me && (int)j["status"] == 1, 30000);
@@ -144,6 +149,13 @@ namespace VELLENO.Tests
             Assert.Equal("赵磊撤回了一条消息", Row(recalled, r => r.Type == "4").Text);
             // 网页按 content 改气泡、按 text 改会话列表（同 330 的 callbackRecall）
             Assert.Contains("content:'赵磊撤回了一条消息'", s.Page.Wait("callbackRecall(", recalled));
+
+            // 讨论组的离线消息，成员都不在本地通讯录（别的企业的同事）
+            string far = Id("far");
+            MediaImServerOfflineReq batch = new MediaImServerOfflineReq { cmd = 313, seq = 1, ConversationId = "g-" + far, ManagerId = 201, Seqs = new[] { 1 } };
+            batch.LstOfflineMessages.Add(new MediaImServerBase { seq = 1, type = 0, SenderId = 201, RecipientIds = new[] { "3_201", "3_202" }, SendTime = DateTime.Now, Content = new byte[] { 104, 105 }, Msgid = far });
+            s.Form.msgManager.wsm.doDeliver(batch.writeBody());
+            Assert.NotNull(s.Page.Wait("pushOffLineMessage(", far));
         }
 
         [Fact]
