@@ -127,6 +127,7 @@ namespace VELLENO.Tests
             s.Peer.Next(j => (int)j["cmd"] == 260 && (long)j["contactId"] == Me && (int)j["status"] == 0);
             PeerText(first, "你不在时的第一条");
             PeerText(wrong, "发错了");
+            PeerRecall(Id("gone"));      // 王芳本地没有的一条（比如在手机上收过）也被撤回
             PeerRecall(recalled);
             PeerRecall(wrong);
             // 同一批离线消息里有一张程序解不开的图片

@@ -42,13 +42,17 @@ namespace VELLENO.Manager.msgmanager
                     back.seq = obj.msgBackList[i].seq;
                     back.conversationId = obj.msgBackList[i].conversationId;
                     List<MsgRecord> list = MsgRecordsDAL.SelectRecallContent(back.msgId, TxlConstants.ContactId);
-                    ChatBoxContent box = (ChatBoxContent)NetBits.BytesToObject(list[0].Content);
-                    box.Text = back.content;
-                    back.Bcontent = IPIUtility.NetBits.ObjectToBytes(box); //内容从文字到content
-                    MsgRecordsDAL.UpdateRecordbyMsgId(back.msgId, TxlConstants.ContactId, back.content,back.Bcontent); //修改撤回之后的文字
+                    // 本地没有这条消息（已删除，或只在别的终端收过）时没有记录可改，照样回执、刷新会话
+                    if (list.Count > 0)
+                    {
+                        ChatBoxContent box = (ChatBoxContent)NetBits.BytesToObject(list[0].Content);
+                        box.Text = back.content;
+                        back.Bcontent = IPIUtility.NetBits.ObjectToBytes(box); //内容从文字到content
+                        MsgRecordsDAL.UpdateRecordbyMsgId(back.msgId, TxlConstants.ContactId, back.content,back.Bcontent); //修改撤回之后的文字
+                    }
 
                     List<MsgRecord> bodyList = MsgRecordsDAL.GetBeforeMsgByConId(back.conversationId, TxlConstants.ContactId);
-                    back.Text = bodyList[0].Text;
+                    back.Text = bodyList.Count > 0 ? bodyList[0].Text : back.content;
                     backs.Add(back);
                 }
 

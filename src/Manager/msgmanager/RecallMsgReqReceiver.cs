@@ -40,16 +40,20 @@ namespace VELLENO.Manager.msgmanager
 
 
                 List<VELLENO.Model.MsgRecord> lstRecallMsg1 = VELLENO.DAL.MsgRecordsDAL.SelectRecallContent(recallMsgId, TxlConstants.ContactId);
-                ChatBoxContent newly1 = (ChatBoxContent)NetBits.BytesToObject(lstRecallMsg1[0].Content);
-                newly1.Text = recallnew;
-                byte[] dataWindow1 = NetBits.ObjectToBytes(newly1);
-                VELLENO.DAL.MsgRecordsDAL.UpdateRecordbyMsgId(recallMsgId, TxlConstants.ContactId, recallnew, dataWindow1);
+                // 本地没有这条消息时没有记录可改，照样刷新会话和界面
+                if (lstRecallMsg1.Count > 0)
+                {
+                    ChatBoxContent newly1 = (ChatBoxContent)NetBits.BytesToObject(lstRecallMsg1[0].Content);
+                    newly1.Text = recallnew;
+                    byte[] dataWindow1 = NetBits.ObjectToBytes(newly1);
+                    VELLENO.DAL.MsgRecordsDAL.UpdateRecordbyMsgId(recallMsgId, TxlConstants.ContactId, recallnew, dataWindow1);
+                }
 
 
                 List<VELLENO.Model.MsgRecord> before = VELLENO.DAL.MsgRecordsDAL.GetBeforeMsgByConId(recallconversationId, TxlConstants.ContactId);
                 string speakerId = recallOwner;
                 string types = "4";
-                string text = before[0].Text;
+                string text = before.Count > 0 ? before[0].Text : recallnew;
 
                 VELLENO.DAL.MsgChatDAL.UpdateChatReBeforeMsg(recallconversationId, TxlConstants.ContactId, speakerId, text, types);
                 string Json = JsonConvert.SerializeObject(new
@@ -69,7 +73,7 @@ namespace VELLENO.Manager.msgmanager
             }
             catch (Exception c)
             {
-
+                LogHelper.ErrorLog("撤回消息处理失败", c);
             }
 
         }

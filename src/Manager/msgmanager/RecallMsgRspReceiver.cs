@@ -37,9 +37,9 @@ namespace VELLENO.Manager.msgmanager
         
                 VELLENO.DAL.MsgChatDAL.UpdateChatReBeforeMsg(msg.recallreq.conversationId, TxlConstants.ContactId, speakerId, text, types);
             }
-            catch
+            catch (System.Exception ex)
             {
-            
+                LogHelper.ErrorLog("撤回回应处理失败", ex);
             }
         }
     }
