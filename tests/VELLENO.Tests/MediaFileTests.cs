@@ -160,6 +160,12 @@ namespace VELLENO.Tests
             Assert.True(File.Exists(saved));
             Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "img", Path.GetFileNameWithoutExtension(cb.Text) + "_s.jpg")));
             using (Image i = Image.FromFile(saved)) Assert.Equal(40, i.Width);
+
+            // 讨论组里的图片，成员都不在本地通讯录（别的企业的同事）
+            string far = Id();
+            s.Form.msgManager.wsm.doDeliver(new MediaImServerReq { cmd = 312, Seq = 1, SenderId = 201, ConversationId = "g-" + far, RecipientIds = new[] { "3_201", "3_202" },
+                Type = 2, Content = File.ReadAllBytes(Jpeg("v7-far.jpg", Color.Gold)), Msgid = far }.writeBody());
+            Assert.NotNull(s.Page.Wait("pushContactMessage(", far));
         }
 
         [Fact]

@@ -106,9 +106,10 @@ namespace VELLENO.Manager.msgmanager
                         {
                             LSgroup += lsContract[i].Name + ",";
                         }
-                        // Assumes the lookup returned at least one contact. An empty result makes
-                        // this trim throw, and the message is dropped into the error log.
-                        LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
+                        // The lookup can return no contact (members not in the local address
+                        // book); LSgroup then stays empty.
+                        if (LSgroup.Length > 0)
+                            LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
                         chatBoxCt.LSgroup = LSgroup;
                     }
                     chatBoxCt.AudioTime = msg.Second.ToString();
@@ -172,7 +173,8 @@ namespace VELLENO.Manager.msgmanager
                         {
                             LSgroup += lsContract[i].Name + ",";
                         }
-                        LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
+                        if (LSgroup.Length > 0)
+                            LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
                         chatBoxCt.LSgroup = LSgroup;
                     }
                     chatBoxCt.Text = picPath;//要写入数据库设计的信息格式
@@ -234,7 +236,8 @@ namespace VELLENO.Manager.msgmanager
                         {
                             LSgroup += lsContract[i].Name + ",";
                         }
-                        LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
+                        if (LSgroup.Length > 0)
+                            LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
                         chatBoxCt.LSgroup = LSgroup;
                     }
                     chatBoxCt.AudioTime = msg.Second.ToString();
@@ -293,7 +296,8 @@ namespace VELLENO.Manager.msgmanager
                         {
                             LSgroup += lsContract[i].Name + ",";
                         }
-                        LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
+                        if (LSgroup.Length > 0)
+                            LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
                         chatBoxCt.LSgroup = LSgroup;
                     }
                     chatBoxCt.AudioTime = msg.Second.ToString();
@@ -384,7 +388,8 @@ namespace VELLENO.Manager.msgmanager
                         {
                             LSgroup += lsContract[i].Name + ",";
                         }
-                        LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
+                        if (LSgroup.Length > 0)
+                            LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
                         chatBoxCt.LSgroup = LSgroup;
                     }
                     chatBoxCt.AudioTime = msg.Second.ToString();
@@ -468,7 +473,8 @@ namespace VELLENO.Manager.msgmanager
                         {
                             LSgroup += lsContract[i].Name + ",";
                         }
-                        LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
+                        if (LSgroup.Length > 0)
+                            LSgroup = LSgroup.Substring(0, LSgroup.Length - 1);
                         chatBoxCt.LSgroup = LSgroup;
                     }
                     chatBoxCt.AudioTime = msg.Second.ToString();
@@ -572,13 +578,12 @@ namespace VELLENO.Manager.msgmanager
 
         /// <summary>
         /// Returns the file name without its folder or last extension. For example, "d/clip.v1.mp4"
-        /// gives "clip.v1". A name with no dot makes LastIndexOf return -1, and Substring then
-        /// throws.
+        /// gives "clip.v1". A name with no dot is returned whole.
         /// </summary>
         private static string GetPicFileName(string fileName)
         {
             string name = Path.GetFileName(fileName);
-            return name.Substring(0, name.LastIndexOf("."));
+            return Path.GetFileNameWithoutExtension(name);
         }
     }
 }
