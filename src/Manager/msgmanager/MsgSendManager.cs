@@ -359,7 +359,7 @@ namespace VELLENO.Manager.msgmanager
         {
             FileStream fileStream = new FileStream(ImageAddress, FileMode.Open, FileAccess.Read);
             // Image.FromStream needs its stream to stay open while the image is in use, so the
-            // stream is disposed only after both ImageToBytes calls.
+            // image and then the stream are disposed only after both ImageToBytes calls.
             Image image = Image.FromStream(fileStream);
             MediaImClientReq item = new MediaImClientReq();
             item.cmd = 311;
@@ -396,6 +396,7 @@ namespace VELLENO.Manager.msgmanager
             // The image is encoded a second time just to get its length. It must match content for
             // the body to be consistent.
             item.count = ImageHelper.ImageToBytes(image).Length;
+            image.Dispose();
             fileStream.Dispose();
             item.token = Convert.ToUInt32(TxlConstants.MsgServerToken);
             item.msgid = msgid;
@@ -441,6 +442,7 @@ namespace VELLENO.Manager.msgmanager
             item.second = 0;
             item.type = 2;
             item.count = ImageHelper.ImageToBytes(image).Length;
+            image.Dispose();
             fileStream.Dispose();
             item.recipientIds = recipientIds;
             item.token = Convert.ToUInt32(TxlConstants.MsgServerToken);
@@ -678,10 +680,17 @@ namespace VELLENO.Manager.msgmanager
             else if (item.type == 2)
             {
                 FileStream fileStream = new FileStream(content, FileMode.Open, FileAccess.Read);
-                Image image = Image.FromStream(fileStream);
-                item.content = ImageHelper.ImageToBytes(image);
-                fileStream.Close();
-                fileStream.Dispose();
+                try
+                {
+                    Image image = Image.FromStream(fileStream);
+                    item.content = ImageHelper.ImageToBytes(image);
+                    image.Dispose();
+                }
+                finally
+                {
+                    fileStream.Close();
+                    fileStream.Dispose();
+                }
             }
             else if (item.type == 1)
             {

@@ -79,7 +79,7 @@ namespace VELLENO.Manager.msgmanager
                     string[] Qcontacts = null;
                     string[] changeQ = null;
                     Qcontacts = msg.Qcontacts;
-                    changeQ = new string[Qcontacts.Length];
+                    changeQ = new string[Qcontacts == null ? 0 : Qcontacts.Length];
                     if (Qcontacts != null && Qcontacts.Length > 0)
                     {
                         for (int i = 0; i < Qcontacts.Length; i++)

@@ -131,8 +131,9 @@ namespace VELLENO.Manager.msgmanager
                     }));
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                LogHelper.ErrorLog("置顶同步处理失败", ex);
             }
         }
     }
