@@ -226,6 +226,41 @@ namespace VELLENO.Tests
         }
 
         [Fact]
+        public void AResumedUploadSendsTheBlocksTheReceiversTableLeavesOut()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "v7-resume.bin"), msgid = Id();
+            byte[] data = new byte[2500000];
+            new Random(5).NextBytes(data);
+            File.WriteAllBytes(file, data);
+            s.Form.bound.dragDrop(JsonConvert.SerializeObject(new { conversationId = Conv, members = Peer.ToString(), msgid, IsStaticGroup = 0, IsOnLine = 1 }), file.Replace('/', '\\'), "10", "0", "1", "");
+            long sid = (long)s.Peer.Next(j => (int)j["cmd"] == 291 && (string)j["msgId"] == msgid)["sourceid"];
+            // 赵磊的接收端（测试在听）：续传时块表只记着块 0 已收完、块 2 未收，块 1 没列
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            s.Peer.Send(new { cmd = 291, seq = s.Peer.NextSeq(), recipientIds = new[] { "3_" + Me, "3_" + Peer }, senderId = Peer, sendTime = "", blockLength = 1048576, conversationId = Conv,
+                fileLength = data.Length, fileName = "v7-resume.bin", opttype = 1, serverInfo = "127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port, sourceid = sid, token = 1, msgId = "", fileTransPointers = new object[0] });
+            using (TcpClient c = l.AcceptTcpClient())
+            {
+                c.ReceiveTimeout = 20000;
+                NetworkStream ns = c.GetStream();
+                FileInfoRequest q = Read(ns, new FileInfoRequest(0));
+                ArrayList table = new ArrayList { new BlockList { blockId = 0, uploadPosition = 1048576 }, new BlockList { blockId = 2 } };
+                Write(ns, new FileInfoResponse(FileInfoResponse.CMD) { seq = q.seq, sourceid = sid, blockCount = 3, blockLength = 1048576, blockTable = table, conversationid = Conv });
+                byte[] got = new byte[data.Length];
+                for (int left = data.Length - 1048576; left > 0; )
+                {
+                    FileUpLoadRequest u = Read(ns, new FileUpLoadRequest(0));
+                    Buffer.BlockCopy(u.filedata, 0, got, u.blockId * 1048576 + (int)u.position, u.filedata.Length);
+                    left -= u.filedata.Length;
+                    Write(ns, new FileUpLoadResponse(FileUpLoadResponse.CMD) { seq = u.seq, sourceid = sid, blockId = u.blockId });
+                }
+                Assert.Equal(data.Skip(1048576), got.Skip(1048576));
+                Assert.NotNull(s.Page.Wait("WEBFileFail(\"5\"", sid.ToString()));
+            }
+            l.Stop();
+        }
+
+        [Fact]
         public void ARefusalReachesTheSenderAndAnAnswerOnAnotherDeviceMarksTheOffer()
         {
             long refused = PeerOffer("v7-no.txt", 10, Id());

@@ -266,8 +266,8 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     BlockList block1 = (BlockList)blockList[i];
                     // Blocks that the server leaves out of blockList get no entry. readFileBlock
-                    // then loads them from position 0, and istranscomplate never reports
-                    // completion.
+                    // then loads them from position 0, and updateTransMap adds their entries as
+                    // they are sent.
                     transMap.Add(block1.blockId + "", block1.uploadPosition + "");
                 }
             }
@@ -396,10 +396,10 @@ namespace VELLENO.Manager.FileTransfer
                     // full length, which is how a resumed upload avoids sending them again.
                     while (loadindex < blocknum)
                     {
+                        // A block with no entry has sent nothing yet, so it starts at 0.
+                        transi = 0;
                         if (transMap.ContainsKey(loadindex + ""))
                         {
-                            // Keys with no entry keep the transi value left from the previous loop
-                            // pass. For a fresh block that value is 0.
                             transi = Convert.ToInt32(transMap.getValue(loadindex + ""));
                         }
                         if (loadindex == blocknum - 1)  //最后一块
@@ -411,9 +411,9 @@ namespace VELLENO.Manager.FileTransfer
                             else
                             {
                                 loadindex++;
-                                // The last block is already complete, so nothing is loaded and the
-                                // file is not closed on this path.
-                                return;
+                                // The last block is already complete, so nothing is loaded; the
+                                // loop ends and the file is closed below.
+                                continue;
                             }
                         }
                         else
@@ -467,6 +467,13 @@ namespace VELLENO.Manager.FileTransfer
             catch (Exception ex)
             {
                 LogHelper.ErrorLog("读取发送文件异常", ex);
+                // A block that cannot be read ends the loading, so the load loop in initSendMemFile
+                // stops, and the file handle is released.
+                lock (this.thislock)
+                {
+                    loadindex = blocknum;
+                }
+                closeFile();
             }
         }
 

@@ -150,8 +150,8 @@ namespace VELLENO.Manager.FileTransfer
             }
             else
             {
-                // A failed connection returns null. dicSour may still map the source id to null,
-                // and closednotify then throws on kvp.Value.Equals.
+                // A failed connection returns null. dicSour may still map the source id to null;
+                // closednotify compares with ==, so such an entry just never matches.
                 clientID = null;
             }
             if (!(dicSour.ContainsKey(sourceid.ToString())))
@@ -315,15 +315,18 @@ namespace VELLENO.Manager.FileTransfer
         {
             FileBlock fb = null;
             string filesize;
+            // Each thread keeps its own reference, because the thread that finishes the file sets
+            // fsm to null below.
+            FileSendMemCache cache = fsm;
             while (!isstop)
             {
                 if (fb == null)
                 {
                     // Progress is refreshed only when a thread is between blocks, not after every
                     // chunk.
-                    filesize = fsm.calculateTransPer().ToString();
+                    filesize = cache.calculateTransPer().ToString();
                     form.ThreadpWEBFileFail("4", filesize, filesourceid, "");
-                    fb = fsm.getFileBlock();
+                    fb = cache.getFileBlock();
                     if (fb != null)
                     {
                         LogHelper.InfoLog("开始上传文件块，BLOCKID：" + fb.blockindex+"上传百分比："+filesize);
@@ -331,7 +334,7 @@ namespace VELLENO.Manager.FileTransfer
                 }
                 if (fb == null)
                 {
-                    if (fsm.isloadcomplate())
+                    if (cache.isloadcomplate())
                     {
                         break;
                     }
@@ -368,7 +371,7 @@ namespace VELLENO.Manager.FileTransfer
                             // The position moves forward only on a successful reply. A missing or
                             // failed reply leaves it unchanged for a resume.
                             fb.transindex = fb.transindex + (int)off;
-                            fsm.updateTransMap(fb.blockindex, fb.transindex);
+                            cache.updateTransMap(fb.blockindex, fb.transindex);
                             if (fb.transindex == fb.size)
                             {
                                 LogHelper.InfoLog("上传块完成,blockid：" + fb.blockindex + "");
@@ -513,7 +516,7 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     // This finds the source id for the closed connection. The key stays empty when
                     // there is no match.
-                    if (kvp.Value.Equals(clientID))
+                    if (kvp.Value == clientID)
                     {
                         key = kvp.Key;
                     }
