@@ -261,6 +261,19 @@ namespace VELLENO.Tests
         }
 
         [Fact]
+        public void AResumedOfferCarriesItsSourceidAndItsReplyKeepsAQuoteInThePath()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "v7-it's.bin").Replace('/', '\\');
+            File.WriteAllBytes(file, new byte[3000]);
+            long sid = long.Parse(Id());
+            // 网页按对象字面量读回复（单引号、键不加引号）
+            JObject r = JObject.Parse(s.Form.fsManager.continuesend(sid, file, Conv, new[] { "3_" + Peer }, (int)Me));
+            Assert.Equal(file, (string)r["filepathname"]);
+            Assert.Equal("True", (string)r["result"]);
+            Assert.Equal(sid, s.Form.dicFileMsg[sid.ToString()].sourceid);
+        }
+
+        [Fact]
         public void ARefusalReachesTheSenderAndAnAnswerOnAnotherDeviceMarksTheOffer()
         {
             long refused = PeerOffer("v7-no.txt", 10, Id());

@@ -626,10 +626,11 @@ namespace VELLENO.Manager.FileTransfer
                 filesize = Math.Round(fsl, 2) + "字节";
             }
             sendFileTransmissionMsg(conversationId, recipientIds, senderId, fsm.blocksize, fsm.filesize, fsm.filename, sourceid, "");
+            result = true;
 
-            // The reply is a hand-built single-quoted object, not JSON. result is always "False"
-            // here. Values are inserted as they are, so a quote in the path ends up in the output.
-            string restr = "{result:'" + result + "',sourceid:'" + sourceid + "',filename:'" + filename + "',fileext:'" + fileext + "',filepathname:'" + filepathname + "',filelength:'" + filesize + "',status:'" + status + "'}";
+            // The reply is a hand-built single-quoted object, not JSON. result is "True" once the
+            // request is sent. Name and path are escaped, so a quote or backslash in them stays text.
+            string restr = "{result:'" + result + "',sourceid:'" + sourceid + "',filename:'" + mform.stringToJson(filename) + "',fileext:'" + mform.stringToJson(fileext) + "',filepathname:'" + mform.stringToJson(filepathname) + "',filelength:'" + filesize + "',status:'" + status + "'}";
             return restr;
         }
 
@@ -663,9 +664,9 @@ namespace VELLENO.Manager.FileTransfer
             reqObj.fileName = filename;
             reqObj.opttype = 0;//0其他1  图片类型2音频类型 （语音）3视频类型
             reqObj.serverInfo = "";
-            // sourceid is always 0 when the request is built. The request is therefore stored in
-            // dicFileMsg under msgid, and a repeat replaces the earlier one.
-            reqObj.sourceid = 0;//文件对应唯一标识
+            // A new file has sourceid 0 and is stored in dicFileMsg under msgid, where a repeat
+            // replaces the earlier one. A resumed file carries its sourceid and is stored under it.
+            reqObj.sourceid = filesourceid;//文件对应唯一标识
             reqObj.token = (int)TxlConstants.MsgServerToken;
             reqObj.msgId = msgid;
             if (reqObj.sourceid != 0) { 
