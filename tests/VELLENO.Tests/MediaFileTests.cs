@@ -274,6 +274,27 @@ namespace VELLENO.Tests
         }
 
         [Fact]
+        public void CancellingADownloadClosesItsConnectionAlsoAfterARestart()
+        {
+            long sid = PeerOffer("v7-dl.bin", 20000, Id());
+            // 赵磊已在文件服务器登记了这个文件，数据还没传：下载连着等数据
+            using (TcpClient up = new TcpClient("127.0.0.1", s.Server.FilePort))
+            {
+                Write(up.GetStream(), new FileInfoRequest(FileInfoRequest.CMD) { seq = 1, sourceid = sid, fileLength = 20000, fileName = "v7-dl.bin", blockLength = 1048576, blockCount = 1, blockTable = new ArrayList(), conversationid = Conv });
+                Read(up.GetStream(), new FileInfoResponse(0));
+            }
+            for (int i = 1; i <= 2; i++)
+            {
+                s.Form.bound.tempRefuseOrAgreeFile("104,103", sid.ToString(), "1", Peer.ToString(), "v7-dl.bin", Conv);
+                for (int k = 0; k < 100 && s.Server.Log.Split(new[] { "下载 " + sid + "（" }, StringSplitOptions.None).Length <= i; k++) Thread.Sleep(100);
+                Thread.Sleep(500);
+                // 取消：连接关掉，接收缓存随之释放
+                s.Form.frManager.closed(sid.ToString());
+                Assert.False(s.Form.frManager.memMap.ContainsKey(sid.ToString()));
+            }
+        }
+
+        [Fact]
         public void ARefusalReachesTheSenderAndAnAnswerOnAnotherDeviceMarksTheOffer()
         {
             long refused = PeerOffer("v7-no.txt", 10, Id());

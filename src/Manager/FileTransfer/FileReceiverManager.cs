@@ -89,6 +89,11 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     dicSour.Add(filesourceid.ToString(), clientID);
                 }
+                else
+                {
+                    //重新下载：换成这次的连接
+                    dicSour[filesourceid.ToString()] = clientID;
+                }
             }
             return flag;
         }
@@ -218,6 +223,7 @@ namespace VELLENO.Manager.FileTransfer
             if (!memMap.ContainsKey(filesouceid.ToString()))
             {
                 fuMsg.result = 3;
+                sendResponse(fuMsg, clientid);
                 formM.ThreadpWEBFileFail("0", "0", filesouceid, "");
                 LogHelper.ErrorLog("接收字典不存在filesourceid");
             }
@@ -339,6 +345,11 @@ namespace VELLENO.Manager.FileTransfer
             {
                 dicSour.Add(filesouceid.ToString(), clientid);
             }
+            else
+            {
+                //重新连上来续传：换成这次的连接
+                dicSour[filesouceid.ToString()] = clientid;
+            }
             FileReceiveMemCache mem = null;
             String fileName = fiMsg.fileName;
             ArrayList blockList = null;
@@ -428,6 +439,7 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     FileClient client = (FileClient)downClientMap.getValue(clientID);
                     downClientMap.Remove(clientID);
+                    client.Close();
                 }
                 else
                 {
