@@ -83,10 +83,13 @@ namespace VELLENO.Manager.FileTransfer
                 islisten = true;
                 LogHelper.InfoLog("启动文件服务监听端口："+serverIp+":"+port);
 
+                // 后台线程：不拦着程序退出
                 Thread th = new Thread(ListenClientConnect);
+                th.IsBackground = true;
                 th.Start();
 
                 Thread th2 = new Thread(DaemonThread);
+                th2.IsBackground = true;
                 th2.Start();
             }            
         }
@@ -94,9 +97,10 @@ namespace VELLENO.Manager.FileTransfer
 
         public bool setMsg(String clientid, FileBaseMsg msg)
         {
-            if (clientMap.ContainsKey(clientid))
+            // 先取再判空：closeClient 可能在别的线程刚把它移走
+            FileClient client = (FileClient)clientMap.getValue(clientid);
+            if (client != null)
             {
-                FileClient client = (FileClient)clientMap.getValue(clientid);
                 client.SendToClient(msg);
                 return true;
             }
@@ -137,7 +141,8 @@ namespace VELLENO.Manager.FileTransfer
 
         public void DaemonThread()
         {
-            while (true)
+            // 停止监听后结束
+            while (islisten)
             {
                 Thread.Sleep(60000);
                 ArrayList removelist = new ArrayList();

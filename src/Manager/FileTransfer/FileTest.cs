@@ -54,7 +54,9 @@ namespace VELLENO.Manager.FileTransfer
                 string name = openFile.FileName;
                 
             }
-            long TIME = Convert.ToInt64(text1.Text);
+            // 文本框可能是空的或是测试按钮写的 JSON：不是数字时为 0
+            long TIME;
+            long.TryParse(text1.Text, out TIME);
             string path = openFile.FileName;
         }
 
