@@ -437,7 +437,7 @@ namespace VELLENO.Tests
             public Peer Zhou, Wu, Zheng, Mobile;
             public readonly PageLog Page = new PageLog();
             private Thread ui;
-            private readonly ApplicationContext loop = new ApplicationContext();
+            private volatile bool closed;
 
             public void Start(StubServer server)
             {
@@ -461,8 +461,9 @@ namespace VELLENO.Tests
                 {
                     Form = new MainForm(contactM, cm, "1", "1", null, null);
                     made.Set();
-                    // Mono 的 X11 驱动在几个界面线程之间偶有竞态（集合被改），消息循环抛出后接着跑
-                    for (int i = 0; i < 5; i++) { try { Application.Run(loop); break; } catch (InvalidOperationException) { } }
+                    // 消息循环转到 Dispose 关了窗口为止：Mono 的 Application.ExitThread 把退出消息投给最先建界面的线程，不一定是这一个。
+                    // Mono 的 X11 驱动在几个界面线程之间偶有竞态（集合被改），抛出后接着转
+                    while (!closed) { try { Application.DoEvents(); } catch (InvalidOperationException) { } Thread.Sleep(20); }
                 }) { IsBackground = true };
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.Start();
@@ -517,7 +518,7 @@ namespace VELLENO.Tests
                 Form.Invoke(new Action(() =>
                 {
                     Form.Dispose();
-                    loop.ExitThread();
+                    closed = true;
                 }));
                 ui.Join(5000);
                 Trace.Listeners.Remove(Page);
