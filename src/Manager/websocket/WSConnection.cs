@@ -54,6 +54,12 @@ namespace VELLENO.Manager.websocket
         {
             lock (connLock)
             {
+                // 上一次重连还在等服务器握手：等它，不另起一条（服务器恢复后两条都到，会按重复登录关掉在用的那条）
+                WebSocket w = ws;
+                if (w != null && w.State == WebSocketState.Connecting)
+                {
+                    return;
+                }
                 close();
                 connect();
             }
