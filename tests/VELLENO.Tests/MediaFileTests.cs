@@ -204,15 +204,15 @@ namespace VELLENO.Tests
         {
             byte[] data = new byte[25000];
             new Random(9).NextBytes(data);
-            long sid = PeerOffer("v7-p2p.bin", data.Length, Id());
+            long sid = PeerOffer("v7-p2p's.bin", data.Length, Id());
 
-            s.Form.bound.refuseOrAgreeFile("104,103", sid.ToString(), "1", Me.ToString(), "v7-p2p.bin");
+            s.Form.bound.refuseOrAgreeFile("104,103", sid.ToString(), "1", Me.ToString(), "v7-p2p's.bin");
             string[] at = ((string)s.Peer.Next(j => (int)j["cmd"] == 291 && (long)j["sourceid"] == sid && (int)j["opttype"] == 1)["serverInfo"]).Split(':');
             using (TcpClient c = new TcpClient(at[0], int.Parse(at[1])) { ReceiveTimeout = 20000 })
             {
                 NetworkStream ns = c.GetStream();
                 ArrayList table = new ArrayList { new BlockList { blockId = 0 } };
-                Write(ns, new FileInfoRequest(FileInfoRequest.CMD) { seq = 1, sourceid = sid, fileLength = data.Length, fileName = "v7-p2p.bin", blockLength = 1048576, blockCount = 1, blockTable = table, conversationid = Conv }, 6);
+                Write(ns, new FileInfoRequest(FileInfoRequest.CMD) { seq = 1, sourceid = sid, fileLength = data.Length, fileName = "v7-p2p's.bin", blockLength = 1048576, blockCount = 1, blockTable = table, conversationid = Conv }, 6);
                 Assert.Equal(0, Read(ns, new FileInfoResponse(0)).result);
                 for (int p = 0; p < data.Length; p += 10240)
                 {
@@ -221,7 +221,10 @@ namespace VELLENO.Tests
                 }
                 Assert.NotNull(s.Page.Wait("WEBFileFail(\"8\"", sid.ToString()));
             }
-            Assert.Equal(data, File.ReadAllBytes(Path.Combine(s.Form.dicPath[sid.ToString()], "v7-p2p.bin")));
+            // 网页按对象字面量读收到的文件名（单引号、键不加引号）
+            string named = s.Page.Wait("WEBFileName(", sid.ToString());
+            string name = (string)JObject.Parse(JsonConvert.DeserializeObject<string>(named.Substring(12, named.Length - 13)))["FileName"];
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(s.Form.dicPath[sid.ToString()], name)));
             Assert.Equal(8, Content(sid).status);
         }
 
