@@ -67,15 +67,13 @@ namespace VELLENO.Manager.msgmanager
                         // Drops the trailing comma. For example, targetId {5,12} gives "5,12". An
                         // empty targetId makes the length -1 and throws.
                         strId = strId.Substring(0, strId.Length - 1);
-                        // nameOld (capital O) holds the names of the targeted contacts and is used
-                        // only in the notice text; nameold (lower case) below is the group's own
-                        // name.
-                        string nameOld = VELLENO.DAL.ContactDAL.GetDiscussionGroupNameByIds(newIds, CurrentUser.ContactId);
+                        // targetNames holds the names of the targeted contacts and is used only in
+                        // the notice text; nameold below is the group's own name.
+                        string targetNames = VELLENO.DAL.ContactDAL.GetDiscussionGroupNameByIds(newIds, CurrentUser.ContactId);
 
                         //3_1去3_，取出1
-                        string checkConatctOld = "";
-                        StringBuilder nameNew = new StringBuilder();
-                        StringBuilder sbrecipient = new StringBuilder();
+                        string contactId = "";
+                        StringBuilder memberIds = new StringBuilder();
                         //查询Ids
                         Array.Sort(tempGroup.recipientIds);
                         // One slot fewer than recipientIds, because a removal drops at least one
@@ -88,14 +86,13 @@ namespace VELLENO.Manager.msgmanager
 
                         foreach (string id in tempGroup.recipientIds)
                         {
-                            sbrecipient.Append(id);
                             if (id.StartsWith("3_"))
                             {
-                                checkConatctOld = id.Replace("3_", "");
+                                contactId = id.Replace("3_", "");
                             }
                             else
                             {
-                                checkConatctOld = id;
+                                contactId = id;
                             }
 
                             //成员被移除  把被移除的人去掉
@@ -103,7 +100,7 @@ namespace VELLENO.Manager.msgmanager
                             {
                                 // Every target is excluded, compared after the "3_" prefix is
                                 // stripped.
-                                if (Array.IndexOf(newIds, checkConatctOld) >= 0)
+                                if (Array.IndexOf(newIds, contactId) >= 0)
                                 {
                                     //被移除的人从ID行列中去掉继续循环
                                     continue;
@@ -115,7 +112,7 @@ namespace VELLENO.Manager.msgmanager
 
                             }
 
-                            nameNew.Append(checkConatctOld + ",");
+                            memberIds.Append(contactId + ",");
                             j++;
                         }
                         // A removal that leaves no one keeps the old recipient array.
@@ -126,7 +123,7 @@ namespace VELLENO.Manager.msgmanager
                         // Sorted ids joined with commas. For example, {"3_7","12"} sorts to
                         // "12","3_7" and gives "12,7". If no id is kept, the Substring length is
                         // -1 and it throws.
-                        string name = nameNew.ToString().Substring(0, nameNew.Length - 1); //最新成员
+                        string name = memberIds.ToString().Substring(0, memberIds.Length - 1); //最新成员
                         // Both values are read before any update below. Where NameType is "2", the
                         // invite and removal branches leave the name and pinyin unchanged.
                         string nameold = VELLENO.DAL.MsgChatDAL.GetName(TxlConstants.ContactId, tempGroup.conversationId);//会话群名称
@@ -250,10 +247,10 @@ namespace VELLENO.Manager.msgmanager
                                 model.ConversationId = tempGroup.conversationId;
                                 model.Members = name;
                                 model.Type = 1;
-                                model.ManagerId = (long)TxlConstants.ContactId;
+                                model.ManagerId = TxlConstants.ContactId;
                                 model.NameType = 1;
                                 model.IsStaticGroup = false;
-                                model.MsgToken = Convert.ToInt32(Convert.ToInt32(TxlConstants.MsgServerToken));
+                                model.MsgToken = Convert.ToInt32(TxlConstants.MsgServerToken);
                                 model.ConversationIdNew = "";
                                 VELLENO.DAL.MsgChatDAL.AddConversation(model, TxlConstants.ContactId);
                             }
@@ -272,15 +269,15 @@ namespace VELLENO.Manager.msgmanager
                         // Any ADType other than 1, 2 or 3 leaves content.Text null.
                         if (ADType == "1")
                         {
-                            content.Text = "您邀请" + nameOld + "加入讨论组";
+                            content.Text = "您邀请" + targetNames + "加入讨论组";
                         }
                         if (ADType == "2")
                         {
-                            content.Text = nameOld + "被管理员移除了讨论组";
+                            content.Text = targetNames + "被管理员移除了讨论组";
                         }
                         if (ADType == "3")
                         {
-                            content.Text = nameOld + "退出讨论组";
+                            content.Text = targetNames + "退出讨论组";
                         }
                         record.Content = NetBits.ObjectToBytes(content);
                         record.OccureTime = DateTime.Now;
@@ -299,9 +296,9 @@ namespace VELLENO.Manager.msgmanager
                         }
                         VELLENO.DAL.MsgChatDAL.UpdateChatRe(record, Convert.ToInt32(nametype), nameold, content.Text, TxlConstants.ContactId, name);  //因修改会话与记录表关系，故更新会话表最新消息记录
                       
-                        // The conversation id is passed twice. nameOld is the targets' names and
-                        // nameold is the group name.
-                        formM.TempGroupChangeRsp(nameOld, tempGroup.conversationId, ADType, tempGroup.conversationId, strId, managerid, nameold, nametype, content.Text);
+                        // The conversation id is passed twice. targetNames is the targets' names
+                        // and nameold is the group name.
+                        formM.TempGroupChangeRsp(targetNames, tempGroup.conversationId, ADType, tempGroup.conversationId, strId, managerid, nameold, nametype, content.Text);
                     }
                 }
             }
