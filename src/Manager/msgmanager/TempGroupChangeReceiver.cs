@@ -57,7 +57,7 @@ namespace VELLENO.Manager.msgmanager
                     // acknowledgement, no local change and no system message.
                     if (!cid.Contains("_"))//过滤掉二业重合的系统消息
                     {
-                        string sorce = MsgChatDAL.GetManagerId(TxlConstants.ContactId, cid);//群创始人
+                        string managerId = MsgChatDAL.GetManagerId(TxlConstants.ContactId, cid);//群创始人
                         JArray ids = (JArray)data.list[i].targetId;                     //内部人员
                         JArray newId = (JArray)data.list[i].recipientIds;                //外部人员
                         // The top-level seq is shared by every entry in the list. Each entry's own
@@ -67,8 +67,7 @@ namespace VELLENO.Manager.msgmanager
                         ArrayList jsonTxtWB = new ArrayList();
                         // The server type is compared as a string below: "1" invite, "2" removal,
                         // "3" leave, "5" QR code join.
-                        long type1 = (long)data.list[i].type;//状态值说明
-                        string type = type1.ToString();//状态值说明
+                        string type = ((long)data.list[i].type).ToString();//状态值说明
                         string nameGroup = data.list[i].imGroupName;//群名称
                         int send = data.list[i].senderId;//修改者ID
                         string nameType = data.list[i].imGroupNameType;//群名称权限状态 2代表群管理员可以修改 1 代表默认状态群所有人可以修改
@@ -84,19 +83,15 @@ namespace VELLENO.Manager.msgmanager
                         // takes at least n seconds.
                         System.Threading.Thread.Sleep(1000);
 
-                        int IDCount = 0;
-                        int NEWIDCount = 0;
 
                         foreach(JToken j in ids)
                         {
                             jsonTxt.Add(j);
-                            IDCount++;
                         }
 
                         foreach(JToken n in newId)
                         {
                             jsonTxtWB.Add(n);
-                            NEWIDCount++;
                         }
 
                         string[] idStr = new string[jsonTxt.Count];//群成员
@@ -122,28 +117,26 @@ namespace VELLENO.Manager.msgmanager
                         // every later entry.
                         s = s.Substring(0, s.Length - 1);
 
-                        string NameId = ContactDAL.GetDiscussionGroupNameByIds(list, CurrentUser.ContactId);// 根据ID获取群名称
+                        string targetNames = ContactDAL.GetDiscussionGroupNameByIds(list, CurrentUser.ContactId);// 根据ID获取群名称
                         string senderName = ContactDAL.GetNameById(CurrentUser.ContactId, send.ToString()); // 根据用户ID获取修改者姓名
 
-                        string hjn = "";
-                        StringBuilder h = new StringBuilder();
-                        StringBuilder ho = new StringBuilder();
+                        string recipientId = "";
+                        StringBuilder memberIds = new StringBuilder();
 
                         Array.Sort(idStrWB);//外部成员排序
                         int strWB = 0;
                         foreach (string nm in idStrWB)
                         {
-                            ho.Append(nm);
                             if (nm.StartsWith("3_"))
                             {
-                                hjn = nm.Replace("3_", "");
+                                recipientId = nm.Replace("3_", "");
                             }
                             else
                             {
-                                hjn = nm;
+                                recipientId = nm;
                             }
-                            h.Append(hjn + ",");
-                            idStrWB[strWB] = hjn;
+                            memberIds.Append(recipientId + ",");
+                            idStrWB[strWB] = recipientId;
                             strWB++;
                         }
 
@@ -168,8 +161,8 @@ namespace VELLENO.Manager.msgmanager
                         {
                             // Recipient ids joined in sorted string order with "3_" removed. For
                             // example, ["3_9","3_15"] sorts to "3_15","3_9" and gives "15,9". With
-                            // no recipientIds, h is empty and this Substring throws.
-                            cName = h.ToString().Substring(0, h.Length - 1);
+                            // no recipientIds, memberIds is empty and this Substring throws.
+                            cName = memberIds.ToString().Substring(0, memberIds.Length - 1);
                             spy = MsgChatDAL.GetName(TxlConstants.ContactId, cid);//判断名称是否有修改
 
                             // Reached only when the name is not admin-fixed and a name is already
@@ -363,7 +356,7 @@ namespace VELLENO.Manager.msgmanager
 
 
                             // jd005回调接口 此处分为管理员操作和成员操作两种   
-                            cName = h.ToString().Substring(0, h.Length - 1);//除去自己获得群名  
+                            cName = memberIds.ToString().Substring(0, memberIds.Length - 1);//除去自己获得群名  
                             spy = MsgChatDAL.GetName(TxlConstants.ContactId, cid);//判断名称是否有修改
                             // A name that is not admin-fixed and was already stored is rebuilt
                             // from the remaining members. Otherwise the name from the notice is
@@ -393,20 +386,20 @@ namespace VELLENO.Manager.msgmanager
 
                         //在消息表中添加节点
                         MsgRecord mr = new MsgRecord();
-                        ChatBoxContent qCBCX = new ChatBoxContent();
-                        qCBCX.SendTime = DateTime.Now;
+                        ChatBoxContent systemMessage = new ChatBoxContent();
+                        systemMessage.SendTime = DateTime.Now;
                         string cid1 = cid;
                         mr.Type = "4";
                         mr.SpeakerId = TxlConstants.ContactId.ToString();
 
                         if (type == "1")
                         {
-                            qCBCX.Text = senderName + "邀请" + NameId + "加入讨论组";
+                            systemMessage.Text = senderName + "邀请" + targetNames + "加入讨论组";
                             // Replaces every occurrence of our own name with "您", including inside
                             // the sender's name.
                             if (Array.IndexOf(list, TxlConstants.ContactId.ToString()) >= 0)
                             {
-                                qCBCX.Text = qCBCX.Text.Replace(CurrentUser.Name, "您");
+                                systemMessage.Text = systemMessage.Text.Replace(CurrentUser.Name, "您");
                             }
                         }
                         if (type == "2")
@@ -419,21 +412,21 @@ namespace VELLENO.Manager.msgmanager
                                 // the real conversation. The real id is restored from cid1 before
                                 // the main window is told.
                                 cid = "-1";
-                                qCBCX.Text = "您被管理员移出了讨论组:" + nameGroup;
+                                systemMessage.Text = "您被管理员移出了讨论组:" + nameGroup;
                             }
                             else
                             {
-                                qCBCX.Text = NameId + "被管理员移除了讨论组";
+                                systemMessage.Text = targetNames + "被管理员移除了讨论组";
                             } 
 
                         }
                         if (type == "3")
                         {
-                            qCBCX.Text = NameId + "退出讨论组";
+                            systemMessage.Text = targetNames + "退出讨论组";
                         }
                         if (type == "5")
                         {
-                            qCBCX.Text = NameId + "通过扫描二维码加入讨论组";
+                            systemMessage.Text = targetNames + "通过扫描二维码加入讨论组";
                         }
 
 
@@ -444,7 +437,7 @@ namespace VELLENO.Manager.msgmanager
 
 
                         mr.ConversationId = cid;
-                        byte[] chatContent = NetBits.ObjectToBytes(qCBCX);// 内容
+                        byte[] chatContent = NetBits.ObjectToBytes(systemMessage);// 内容
                         mr.Content = chatContent;
                         mr.OccureTime = DateTime.Now;
                         mr.msgid = "";
@@ -491,14 +484,14 @@ namespace VELLENO.Manager.msgmanager
                             }
                         }
                         MsgRecordsDAL.AddRecord(mr,TxlConstants.ContactId);
-                        MsgChatDAL.UpdateChatRe(mr, Convert.ToInt32(nameType), spy, qCBCX.Text, TxlConstants.ContactId, cName);
+                        MsgChatDAL.UpdateChatRe(mr, Convert.ToInt32(nameType), spy, systemMessage.Text, TxlConstants.ContactId, cName);
 
                         // Looked up under the real conversation (cid1), since cid is still "-1"
                         // here when we were removed. A missing name type falls back to "1".
-                        string nameFns = MsgChatDAL.GetNameType(CurrentUser.ContactId, cid1);
-                        if (nameFns == "")
+                        string storedNameType = MsgChatDAL.GetNameType(CurrentUser.ContactId, cid1);
+                        if (storedNameType == "")
                         {
-                            nameFns = "1";
+                            storedNameType = "1";
                         }
 
 
@@ -515,11 +508,11 @@ namespace VELLENO.Manager.msgmanager
                         // removed ids. Other types pass the computed name and an empty string.
                         if (type == "2")
                         {
-                            formM.TempGroupChange(NameId, cid, type, cid, s, sorce, nameGroup, s, nameFns, qCBCX.Text);
+                            formM.TempGroupChange(targetNames, cid, type, cid, s, managerId, nameGroup, s, storedNameType, systemMessage.Text);
                         }
                         else
                         {
-                            formM.TempGroupChange(NameId, cid, type, cid, s, sorce, spy, "", nameFns, qCBCX.Text);
+                            formM.TempGroupChange(targetNames, cid, type, cid, s, managerId, spy, "", storedNameType, systemMessage.Text);
                         }
 
                       
