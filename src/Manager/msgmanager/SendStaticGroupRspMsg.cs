@@ -72,10 +72,10 @@ namespace VELLENO.Manager.msgmanager
                             // If GetContactById returns null, reading Name throws and the send is
                             // marked as failed.
                             item.UserName=VELLENO.DAL.ContactDAL.GetContactById(Convert.ToInt64(msg.managerId),CurrentUser.ContactId).Name;
-                            string renyuan = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
                             // An empty member string still splits into one empty entry, so rs is
                             // never an empty array.
-                            string[] rs = renyuan.Split(',');
+                            string[] rs = members.Split(',');
                             // AudioIsRead is "1" only when this conversation equals
                             // formM.WEBConversationId. Voice clips (type 1) never set it.
                             if (formM.WEBConversationId == item.ConversationId)
@@ -124,8 +124,8 @@ namespace VELLENO.Manager.msgmanager
                             item.LSgroup = GroupDAL.GetIsStaticGroup(TxlConstants.ContactId, msg.conversationId);
                             item.UserName=VELLENO.DAL.ContactDAL.GetContactById(Convert.ToInt64(msg.managerId),CurrentUser.ContactId).Name;
 
-                            string renyuan = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
-                            string[] rs = renyuan.Split(',');
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
+                            string[] rs = members.Split(',');
                             formM.PushContactMessage2(item.ManagerId.ToString(), 1, msg.Bcontent, item, rs, CurrentUser.ContactId, msg);
                             if (item.model == 1)
                                 formM.flashTime(item.msgid, item.AudioTime);
@@ -151,8 +151,8 @@ namespace VELLENO.Manager.msgmanager
                             item.IsStaticGroup = "1";
                             item.LSgroup = GroupDAL.GetIsStaticGroup(TxlConstants.ContactId, msg.conversationId);
                             item.UserName=VELLENO.DAL.ContactDAL.GetContactById(Convert.ToInt64(msg.managerId),CurrentUser.ContactId).Name;
-                            string renyuan = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
-                            string[] rs = renyuan.Split(',');
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
+                            string[] rs = members.Split(',');
                             item.Type = "2";
                             item.SendTime = DateTime.Now;
                             item.msgid = msg.msgid;
@@ -181,8 +181,8 @@ namespace VELLENO.Manager.msgmanager
                             item.IsStaticGroup = "1";
                             item.LSgroup = GroupDAL.GetIsStaticGroup(TxlConstants.ContactId, msg.conversationId);
                             item.UserName=VELLENO.DAL.ContactDAL.GetContactById(Convert.ToInt64(msg.managerId),CurrentUser.ContactId).Name;
-                            string renyuan = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
-                            string[] rs = renyuan.Split(',');
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
+                            string[] rs = members.Split(',');
                             item.Type = "3";
                             item.SendTime = DateTime.Now;
                             item.msgid = msg.msgid;

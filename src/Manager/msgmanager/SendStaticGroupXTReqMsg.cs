@@ -63,16 +63,16 @@ namespace VELLENO.Manager.msgmanager
                 System.Threading.Thread.Sleep(2000);
                 if (msg.imCount > 0 && msg.list != null)
                 {
-                    foreach (StaticGroupXT imWaitReq in msg.list)
+                    foreach (StaticGroupXT notice in msg.list)
                     {
 
                         // Entries of any other type are acknowledged but never shown.
-                        if (imWaitReq.type == 4)
+                        if (notice.type == 4)
                         {
                             ChatBoxContent item = new ChatBoxContent();
-                            item.Text = Encoding.Default.GetString(imWaitReq.content);
+                            item.Text = Encoding.Default.GetString(notice.content);
                             item.SendTime = DateTime.Now;
-                            item.ManagerId = Convert.ToInt64(imWaitReq.senderId);
+                            item.ManagerId = Convert.ToInt64(notice.senderId);
                             item.ConversationId = msg.groupId.ToString();
                             item.Type = "4";
                             item.msgid = "";
@@ -88,9 +88,9 @@ namespace VELLENO.Manager.msgmanager
                             {
                                 item.LSgroup = "";
                             }
-                            string renyuan = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
-                            string[] rs = renyuan.Split(',');
-                            formM.PushContactMessage(item.ManagerId.ToString(), 1, imWaitReq.content, item, rs, CurrentUser.ContactId, "1");
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, item.ConversationId);
+                            string[] rs = members.Split(',');
+                            formM.PushContactMessage(item.ManagerId.ToString(), 1, notice.content, item, rs, CurrentUser.ContactId, "1");
                         }
                     }
                 }
