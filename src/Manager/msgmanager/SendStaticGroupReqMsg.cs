@@ -40,8 +40,7 @@ namespace VELLENO.Manager.msgmanager
                 msgAck.seqs = new int[msgReq.imCount];
                 for (int i = 0; i < msgReq.imCount; i++)
                 {
-                    int seq = (int)msgReq.list[i].seq;
-                    msgAck.seqs[i] = seq;
+                    msgAck.seqs[i] = (int)msgReq.list[i].seq;
                 }
                 // The ack goes out before any message is shown or saved. If a later step throws,
                 // the batch is still acknowledged.
@@ -79,8 +78,8 @@ namespace VELLENO.Manager.msgmanager
                             ct.IsStaticGroup = "1";
                             ct.LSgroup = GroupDAL.GetIsStaticGroup(TxlConstants.ContactId, ct.ConversationId);
                             ct.UserName = ContactDAL.GetContactById(Convert.ToInt64(ct.ManagerId), CurrentUser.ContactId).Name;
-                            string aa = GroupDAL.GetMembersById(TxlConstants.ContactId, ct.ConversationId);
-                            string[] str = aa.Split(',');  //接收方
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, ct.ConversationId);
+                            string[] str = members.Split(',');  //接收方
                             formM.PushContactMessage(ct.ManagerId.ToString(), 1, msg.content, ct, str, CurrentUser.ContactId, "1");
                             // Only model 1 messages get flashTime. Voice and video pass their
                             // duration, the others pass "0".
@@ -93,11 +92,11 @@ namespace VELLENO.Manager.msgmanager
                         {
 
                             DateTime now = DateTime.Now;
-                            string month = now.ToString("yyyyMMddHHmmss");
+                            string timestamp = now.ToString("yyyyMMddHHmmss");
                             // The name is the sender id, then the time to the second, then a sequence
                             // number. For example, sender 1001 gives "1001" + yyyyMMddHHmmss +
                             // sequence + ".mp3".
-                            string fileName = month + Global.MakeSequence1() + "";
+                            string fileName = timestamp + Global.MakeSequence1() + "";
                             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Audio\\" + msg.senderId + fileName + ".mp3");
                             // An existing file with the same name is deleted first. With OpenOrCreate,
                             // a shorter clip would otherwise leave old bytes at the end.
@@ -125,8 +124,8 @@ namespace VELLENO.Manager.msgmanager
                             cty.AudioTime = msg.second.ToString();
                             cty.LSgroup = GroupDAL.GetIsStaticGroup(TxlConstants.ContactId, cty.ConversationId);
                             cty.UserName = ContactDAL.GetContactById(Convert.ToInt64(cty.ManagerId), CurrentUser.ContactId).Name;
-                            string aa = GroupDAL.GetMembersById(TxlConstants.ContactId, cty.ConversationId);
-                            string[] str = aa.Split(',');
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, cty.ConversationId);
+                            string[] str = members.Split(',');
                             formM.PushContactMessage(cty.ManagerId.ToString(), 1, msg.content, cty, str, CurrentUser.ContactId, "1");
                             if (cty.model == 1)
                             {
@@ -137,8 +136,8 @@ namespace VELLENO.Manager.msgmanager
                         {
 
                             DateTime now = DateTime.Now;
-                            string month = now.ToString("yyyyMMddHHmmss");
-                            string fileName = month + Global.MakeSequence1() + "";
+                            string timestamp = now.ToString("yyyyMMddHHmmss");
+                            string fileName = timestamp + Global.MakeSequence1() + "";
                             string imageFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "img\\" + msg.senderId + fileName);
                             string path = ImageHelper.CreateImageFromBytes(imageFile, msg.content);
                             string strimg = ImageHelper.CreateImageFromBytes1(msg.senderId + fileName, msg.content);
@@ -160,8 +159,8 @@ namespace VELLENO.Manager.msgmanager
                             ctx.IsStaticGroup = "1";
                             ctx.LSgroup = GroupDAL.GetIsStaticGroup(TxlConstants.ContactId, ctx.ConversationId);
                             ctx.UserName = ContactDAL.GetContactById(Convert.ToInt64(ctx.ManagerId), CurrentUser.ContactId).Name;
-                            string aa = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
-                            string[] str = aa.Split(',');
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
+                            string[] str = members.Split(',');
                             ctx.Type = "2";
                             ctx.SendTime = DateTime.Now;
                             ctx.msgid = msg.msgid;
@@ -184,8 +183,8 @@ namespace VELLENO.Manager.msgmanager
                             ctx.IsStaticGroup = "1";
                             ctx.LSgroup = GroupDAL.GetIsStaticGroup(TxlConstants.ContactId, ctx.ConversationId);
                             ctx.UserName = ContactDAL.GetContactById(Convert.ToInt64(ctx.ManagerId), CurrentUser.ContactId).Name;
-                            string aa = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
-                            string[] str = aa.Split(',');
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
+                            string[] str = members.Split(',');
                             ctx.Type = "3";
                             ctx.SendTime = DateTime.Now;
                             ctx.msgid = msg.msgid;
@@ -202,9 +201,9 @@ namespace VELLENO.Manager.msgmanager
                             ChatBoxContent ctx = new ChatBoxContent();
 
                             ctx.ConversationId = msgReq.groupId.ToString();
-                            string txt1 = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
 
-                            string[] strArr = txt1.Split(',');
+                            string[] strArr = members.Split(',');
                             if (!ctx.ConversationId.Contains("_"))
                             {
                                 string strII = "";
@@ -298,9 +297,9 @@ namespace VELLENO.Manager.msgmanager
                             ChatBoxContent ctx = new ChatBoxContent();
 
                             ctx.ConversationId = msgReq.groupId.ToString();
-                            string txt1 = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
 
-                            string[] strArr = txt1.Split(',');
+                            string[] strArr = members.Split(',');
                             if (!ctx.ConversationId.Contains("_"))
                             {
 
@@ -378,9 +377,9 @@ namespace VELLENO.Manager.msgmanager
                             ChatBoxContent ctx = new ChatBoxContent();
 
                             ctx.ConversationId = msgReq.groupId.ToString();
-                            string txt1 = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
+                            string members = GroupDAL.GetMembersById(TxlConstants.ContactId, ctx.ConversationId);
 
-                            string[] strArr = txt1.Split(',');
+                            string[] strArr = members.Split(',');
                             if (!ctx.ConversationId.Contains("_"))
                             {
                                 string strII = "";
@@ -478,8 +477,7 @@ namespace VELLENO.Manager.msgmanager
         /// </summary>
         public static byte[] DecodeBase64(string result)
         {
-            byte[] outputb = Convert.FromBase64String(result);
-            return outputb;
+            return Convert.FromBase64String(result);
         }
     }
 }
