@@ -65,28 +65,28 @@ namespace VELLENO.Manager.msgmanager
                 else
                 {
                     // Member rows are made only for ids found among the local contacts.
-                    List<VELLENO.Model.Contract> l_MyModel1 = VELLENO.DAL.ContactDAL.GetAllById(TxlConstants.ContactId, selectids);
+                    List<VELLENO.Model.Contract> contacts = VELLENO.DAL.ContactDAL.GetAllById(TxlConstants.ContactId, selectids);
                     List<VELLENO.Model.ChatContacts> l_selectContract = new List<VELLENO.Model.ChatContacts>();
-                    for (int i = 0; i < l_MyModel1.Count; i++)
+                    for (int i = 0; i < contacts.Count; i++)
                     {
                         VELLENO.Model.ChatContacts newmychat = new VELLENO.Model.ChatContacts();
                         newmychat.BelongContact = TxlConstants.ContactId;
                         newmychat.ConversationId = msg.groMsgChangeReq.list[0].conversationId;
-                        newmychat.ContactId = l_MyModel1[i].ContactId.ToString();
-                        newmychat.NamePyFirst = l_MyModel1[i].FirstNamePy;
-                        newmychat.NamePyFull = l_MyModel1[i].FullNamePy;
+                        newmychat.ContactId = contacts[i].ContactId.ToString();
+                        newmychat.NamePyFirst = contacts[i].FirstNamePy;
+                        newmychat.NamePyFull = contacts[i].FullNamePy;
                         newmychat.ChatPyFirstName = chatPyFirstName;
                         newmychat.ChatPyFullName = chatPyFullName;
                         newmychat.Type = "2";
-                        newmychat.ChineseName = l_MyModel1[i].Name;
+                        newmychat.ChineseName = contacts[i].Name;
                         newmychat.ChineseGroupName = msg.groMsgChangeReq.list[0].imGroupName;
                         l_selectContract.Add(newmychat);
                     }
                     VELLENO.DAL.ChatContactsDAL.AddChatContacts(l_selectContract);
 
-                    string mIdD = TxlConstants.MsgServerToken.ToString();
-                    DateTime mIdDD = DateTime.Now;
-                    VELLENO.DAL.MsgChatDAL.AddChatName(msg.groMsgChangeReq.list[0].conversationId, TxlConstants.ContactId, msg.groMsgChangeReq.list[0].imGroupName, msg.groMsgChangeReq.list[0].imGroupNameType, selectids, mIdD, mIdDD, msg.groMsgChangeReq.list[0].senderId);
+                    string msgToken = TxlConstants.MsgServerToken.ToString();
+                    DateTime nowTime = DateTime.Now;
+                    VELLENO.DAL.MsgChatDAL.AddChatName(msg.groMsgChangeReq.list[0].conversationId, TxlConstants.ContactId, msg.groMsgChangeReq.list[0].imGroupName, msg.groMsgChangeReq.list[0].imGroupNameType, selectids, msgToken, nowTime, msg.groMsgChangeReq.list[0].senderId);
                 }
                 #endregion
                 ChatBoxContent contentBoxContent = new ChatBoxContent();
@@ -95,8 +95,8 @@ namespace VELLENO.Manager.msgmanager
                 contentBoxContent.SendTime = System.DateTime.Now;
                 mrd.ConversationId = msg.groMsgChangeReq.list[0].conversationId;
                 mrd.SpeakerId = msg.groMsgChangeReq.list[0].senderId.ToString();
-                string namea = VELLENO.DAL.ContactDAL.GetNameById(TxlConstants.ContactId, msg.groMsgChangeReq.list[0].senderId.ToString());
-                contentBoxContent.Text = namea + "修改讨论组名为" + msg.groMsgChangeReq.list[0].imGroupName;
+                string senderName = VELLENO.DAL.ContactDAL.GetNameById(TxlConstants.ContactId, msg.groMsgChangeReq.list[0].senderId.ToString());
+                contentBoxContent.Text = senderName + "修改讨论组名为" + msg.groMsgChangeReq.list[0].imGroupName;
                 mrd.Content = IPIUtility.NetBits.ObjectToBytes(contentBoxContent);
                 mrd.OccureTime = System.DateTime.Now;
                 mrd.Type = "4";

@@ -57,22 +57,22 @@ namespace VELLENO.Manager.msgmanager
                     {
                         results[j] = liste[j].ToString();
                     }
-                    string GroMenId = "";
+                    string memberIds = "";
                     for (int a = 0; a < results.Length; a++)
                     {
-                        GroMenId += results[a] + ",";
+                        memberIds += results[a] + ",";
                     }
                     // For recipientIds ["3_101","3_102"] this gives "101,102". Replace drops "3_"
                     // anywhere in the string, not only at the start. With no recipients the string
                     // is empty, so Substring throws and the catch below ends the loop.
-                    GroMenId = GroMenId.Substring(0, GroMenId.Length - 1).Replace("3_", "");
+                    memberIds = memberIds.Substring(0, memberIds.Length - 1).Replace("3_", "");
 
                     string choice = "2";
 
 
                     string senderId = obj.list[i].senderId.ToString();
                     DateTime nowTime = DateTime.Now;
-                    string goTime = TxlConstants.MsgServerToken.ToString();
+                    string msgToken = TxlConstants.MsgServerToken.ToString();
 
                     bool isConversation = MsgChatDAL.GetISConversation(groId, TxlConstants.ContactId);
                     getPYHelper pyHelper = new getPYHelper();
@@ -88,25 +88,25 @@ namespace VELLENO.Manager.msgmanager
                     }
                     else
                     {
-                        MsgChatDAL.AddChatName(groId, TxlConstants.ContactId, groName, choice, GroMenId, goTime, nowTime, Convert.ToInt32(senderId));
-                        List<Contract> mengQList = ContactDAL.GetAllById(TxlConstants.ContactId, GroMenId);
-                        List<ChatContacts> Mmod = new List<ChatContacts>();
-                        for (int r = 0; r < mengQList.Count; r++)
+                        MsgChatDAL.AddChatName(groId, TxlConstants.ContactId, groName, choice, memberIds, msgToken, nowTime, Convert.ToInt32(senderId));
+                        List<Contract> contacts = ContactDAL.GetAllById(TxlConstants.ContactId, memberIds);
+                        List<ChatContacts> chatContactsList = new List<ChatContacts>();
+                        for (int r = 0; r < contacts.Count; r++)
                         {
                             ChatContacts chatContacts = new ChatContacts();
                             chatContacts.BelongContact = TxlConstants.ContactId;
                             chatContacts.ConversationId = groId;
-                            chatContacts.ContactId = mengQList[r].ContactId.ToString();
-                            chatContacts.NamePyFirst = mengQList[r].FirstNamePy;
-                            chatContacts.NamePyFull = mengQList[r].FullNamePy;
+                            chatContacts.ContactId = contacts[r].ContactId.ToString();
+                            chatContacts.NamePyFirst = contacts[r].FirstNamePy;
+                            chatContacts.NamePyFull = contacts[r].FullNamePy;
                             chatContacts.ChatPyFirstName = groPyFirst;
                             chatContacts.ChatPyFullName = groPyFull;
                             chatContacts.Type = "2";
-                            chatContacts.ChineseName = mengQList[r].Name;
+                            chatContacts.ChineseName = contacts[r].Name;
                             chatContacts.ChineseGroupName = groName;
-                            Mmod.Add(chatContacts);
+                            chatContactsList.Add(chatContacts);
                         }
-                        ChatContactsDAL.AddChatContacts(Mmod);
+                        ChatContactsDAL.AddChatContacts(chatContactsList);
                     }
                     string ManagerId = MsgChatDAL.GetManagerId(TxlConstants.ContactId, groId);
 
@@ -146,17 +146,17 @@ namespace VELLENO.Manager.msgmanager
                     model.IsTop = Convert.ToInt32(MsgChatDAL.GetIsTop(formM.CurrentUser.ContactId, mrd.ConversationId));
                     model.MyContactId = formM.CurrentUser.ContactId;
                     model.MyName = formM.CurrentUser.Name;
-                    model.ContactId = GroMenId;
+                    model.ContactId = memberIds;
 
-                    string Distrub = LoginDAL.GetDisturbStatus(TxlConstants.ContactId, mrd.ConversationId);
+                    string disturbStatus = LoginDAL.GetDisturbStatus(TxlConstants.ContactId, mrd.ConversationId);
 
                     // Deleting before adding leaves a single recent-chat row for this
                     // conversation, carrying the new name.
                     MsgChatDAL.DeleteMsgChatReByConversationId(mrd.ConversationId, formM.CurrentUser.ContactId);
-                    MsgChatDAL.AddChatReS(model, formM.CurrentUser.ContactId, formM.CurrentUser.Name, Distrub);
+                    MsgChatDAL.AddChatReS(model, formM.CurrentUser.ContactId, formM.CurrentUser.Name, disturbStatus);
 
 
-                    formM.ThreadpUpdateGroSuccess(groName, groId, senderId, GroMenId, ManagerId);
+                    formM.ThreadpUpdateGroSuccess(groName, groId, senderId, memberIds, ManagerId);
                 }
             }
             catch (Exception ex)
