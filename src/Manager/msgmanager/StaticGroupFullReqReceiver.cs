@@ -50,12 +50,12 @@ namespace VELLENO.Manager.msgmanager
                         string strDate = obj.groupList[i].createTime;
                         // A malformed time throws and ends the sync through the catch below.
                         groupMsg.createTime = DateTime.ParseExact(strDate, "yyyyMMddHHmmss", System.Globalization.CultureInfo.CurrentCulture);
-                        int[] unitCodeArray = obj.groupList[i].memberList.ToObject<int[]>();
+                        int[] memberIds = obj.groupList[i].memberList.ToObject<int[]>();
                         groupMsg.tar = new long[obj.groupList[i].memberList.Count];
                         for (int m = 0; m < obj.groupList[i].memberList.Count; m++)
                         {
-                            groupMsg.members = groupMsg.members + unitCodeArray[m] + ",";
-                            groupMsg.tar[m] = unitCodeArray[m];
+                            groupMsg.members = groupMsg.members + memberIds[m] + ",";
+                            groupMsg.tar[m] = memberIds[m];
                         }
                         // Drops the trailing comma, so members 101 and 102 give "101,102". A group
                         // with no members gives "".

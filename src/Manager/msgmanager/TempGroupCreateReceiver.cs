@@ -91,8 +91,8 @@ namespace VELLENO.Manager.msgmanager
                         // contain "2".
                         if (("," + memberStr + ",").Contains("," + TxlConstants.ContactId.ToString() + ","))
                         {
-                            bool isHaveConverSationId = MsgChatDAL.IsHaveMsgChat(groupId.ToString(), TxlConstants.ContactId);
-                            if (!isHaveConverSationId)
+                            bool hasChat = MsgChatDAL.IsHaveMsgChat(groupId.ToString(), TxlConstants.ContactId);
+                            if (!hasChat)
                             {
                                 // The chat row is created first so the updates below have a row to
                                 // change.

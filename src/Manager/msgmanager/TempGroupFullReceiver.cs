@@ -49,13 +49,13 @@ namespace VELLENO.Manager.msgmanager
                         dynamicMsg.count = obj.groupList[i].count;
                         List<StaticGroupFullId> memList = new List<StaticGroupFullId>();
 
-                        string[] aa = new string[dynamicMsg.count];
+                        string[] memberIds = new string[dynamicMsg.count];
                         for (int j = 0; j < dynamicMsg.count; j++)
                         {
                             StaticGroupFullId memId = new StaticGroupFullId();
                             memId.memberList = obj.groupList[i].memberList[j];
-                            aa[j] = memId.memberList.ToString();
-                            dynamicMsg.members = dynamicMsg.members + aa[j] + ",";
+                            memberIds[j] = memId.memberList.ToString();
+                            dynamicMsg.members = dynamicMsg.members + memberIds[j] + ",";
                             memList.Add(memId);
                         }
                         dynamicMsg.listAllId = memList;
@@ -135,8 +135,8 @@ namespace VELLENO.Manager.msgmanager
 
 
                     VELLENO.Helper.getPYHelper pyh = new VELLENO.Helper.getPYHelper();
-                    string ChatpyDuoYin = "";
-                    string ChatpyAll = "";
+                    string chatPyFirst = "";
+                    string chatPyFull = "";
                     List<VELLENO.Model.ChatContacts> listChat = new List<VELLENO.Model.ChatContacts>();
                     foreach (var x in chatTemplist)
                     {
@@ -144,8 +144,8 @@ namespace VELLENO.Manager.msgmanager
                         List<VELLENO.Model.Contract> contractList = VELLENO.DAL.ContactDAL.GetAllById(TxlConstants.ContactId, x.members);
                         // The group-name pinyin is computed once per group and copied onto every
                         // member's entry.
-                        ChatpyDuoYin = pyh.GetChineseSpell(x.groupName);
-                        ChatpyAll = pyh.Convert(x.groupName);
+                        chatPyFirst = pyh.GetChineseSpell(x.groupName);
+                        chatPyFull = pyh.Convert(x.groupName);
                         for (int j = 0; j < contractList.Count; j++)
                         {
 
@@ -156,8 +156,8 @@ namespace VELLENO.Manager.msgmanager
                             chatContacts.ContactId = contractList[j].ContactId.ToString();
                             chatContacts.NamePyFirst = contractList[j].FirstNamePy;
                             chatContacts.NamePyFull = contractList[j].FullNamePy;
-                            chatContacts.ChatPyFirstName = ChatpyDuoYin;
-                            chatContacts.ChatPyFullName = ChatpyAll;
+                            chatContacts.ChatPyFirstName = chatPyFirst;
+                            chatContacts.ChatPyFullName = chatPyFull;
                             chatContacts.Type = "1";
                             chatContacts.ChineseName = contractList[j].Name;
                             chatContacts.ChineseGroupName = x.groupName;
