@@ -42,11 +42,11 @@ namespace VELLENO.Manager.msgmanager
                 ChatContactsDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
                 GroupDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
                 MsgRecordsDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
-                string membersA = MsgChatDAL.SelectChatReMembers(grop, TxlConstants.ContactId);
+                string members = MsgChatDAL.SelectChatReMembers(grop, TxlConstants.ContactId);
 
                 //插入群成员与提示消息
-                string[] arrayA = membersA.Split(',');
-                GroupDAL.InsertGroupPeoMsg(grop, arrayA, TxlConstants.ContactId);
+                string[] memberIds = members.Split(',');
+                GroupDAL.InsertGroupPeoMsg(grop, memberIds, TxlConstants.ContactId);
                 // Queued to the UI thread without waiting, so the acknowledgment may go out before
                 // the screen refreshes.
                 formM.BeginInvoke(new EventHandler((o, p) =>
@@ -54,12 +54,12 @@ namespace VELLENO.Manager.msgmanager
                     formM.callbackGoupOnTem(grop.groupId.ToString(), grop.managerId.ToString(), grop.tempGroupId);
                 }));
 
-                GropOnTemRsp respA = new GropOnTemRsp();
-                respA.groupId = obj.groupId;
-                respA.cmd = 33089;
-                respA.result = 1;
+                GropOnTemRsp rsp = new GropOnTemRsp();
+                rsp.groupId = obj.groupId;
+                rsp.cmd = 33089;
+                rsp.result = 1;
                 // Sent only if every step above succeeded; any exception skips the acknowledgment.
-                wsm.send(respA);
+                wsm.send(rsp);
             }
             catch (Exception ex)
             {
@@ -99,11 +99,11 @@ namespace VELLENO.Manager.msgmanager
                 ChatContactsDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
                 GroupDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
                 MsgRecordsDAL.UpdateGropOnTem(grop, TxlConstants.ContactId);
-                string membersA = MsgChatDAL.SelectChatReMembers(grop, TxlConstants.ContactId);
+                string members = MsgChatDAL.SelectChatReMembers(grop, TxlConstants.ContactId);
 
                 //插入群成员与提示消息
-                string[] arrayA = membersA.Split(',');
-                GroupDAL.InsertGroupPeoMsg(grop, arrayA, TxlConstants.ContactId);
+                string[] memberIds = members.Split(',');
+                GroupDAL.InsertGroupPeoMsg(grop, memberIds, TxlConstants.ContactId);
                 formM.BeginInvoke(new EventHandler((o, p) =>
                 {
                     formM.callbackGoupOnTem(grop.groupId.ToString(), grop.managerId.ToString(), grop.tempGroupId);
@@ -123,9 +123,9 @@ namespace VELLENO.Manager.msgmanager
                 byte[] bodyPro = Encoding.Default.GetBytes(message.Text);
 
                 // Read after InsertGroupPeoMsg so the list includes the members just added.
-                string membersA2 = GroupDAL.GetMembersById(TxlConstants.ContactId, message.ConversationId);
-                string[] arrayA2 = membersA2.Split(',');
-                formM.PushContactMessage(message.ManagerId.ToString(), 1, bodyPro, message, arrayA2, CurrentUser.ContactId, "1");
+                string groupMembers = GroupDAL.GetMembersById(TxlConstants.ContactId, message.ConversationId);
+                string[] recipients = groupMembers.Split(',');
+                formM.PushContactMessage(message.ManagerId.ToString(), 1, bodyPro, message, recipients, CurrentUser.ContactId, "1");
             }
             catch (Exception ex)
             {
