@@ -59,8 +59,8 @@ namespace VELLENO.Tests
             }
             if (login != null || txl) TxlNetManager.getInstance().closeConnection();
             if (login != null) login.Dispose();
-            WSManager.ljStatus = WSManager.ddStatus = 30000;
-            WSManager.PICSTATUS = 0;
+            WSManager.heartbeatInterval = WSManager.heartbeatTimeout = 30000;
+            WSManager.LinkDownStatus = 0;
             SqliteHelper.Exec("DELETE FROM SetUp");
             SqliteHelper.Exec("DELETE FROM RbUser WHERE BelongContact IN (104, 201)");
             TxlConstants.ContactId = TxlConstants.EntId = 0;
@@ -93,7 +93,7 @@ namespace VELLENO.Tests
         public void HeartbeatGreysTheTrayWhileTheImServerIsAwayAndRestoresIt()
         {
             LogIn("13800000004", "zhao123");
-            WSManager.ljStatus = WSManager.ddStatus = 1000;
+            WSManager.heartbeatInterval = WSManager.heartbeatTimeout = 1000;
             PlayMainPage();
             NotifyIcon tray = formM.twinkleNotifyIcon1.notifyIcon1;
             string port = TxlConstants.MsgServerPort;

@@ -839,7 +839,7 @@ namespace VELLENO.Manager.msgmanager
             item.model = Convert.ToUInt32(model);
             byte[] bytes = item.writeBody();
             Address = Address.Substring(Address.LastIndexOf('\\') + 1);
-            this.wsm.sendDataGroMsgAudion(bytes, item, Address, Qcontacts, "", discussGroupName,webguid);
+            this.wsm.sendDataGroMsgAudio(bytes, item, Address, Qcontacts, "", discussGroupName,webguid);
         }
     }
 

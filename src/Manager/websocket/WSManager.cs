@@ -57,37 +57,37 @@ namespace VELLENO.Manager.websocket
         /// shared by every WSManager. HeartBeat switches them between 30000/30000 when connected
         /// and 5000/10000 after a drop.
         /// </summary>
-        public static int ljStatus = 30000;
+        public static int heartbeatInterval = 30000;
 
-        public static int ddStatus = 30000;
+        public static int heartbeatTimeout = 30000;
 
         /// <summary>
         /// Set to 1 after a heartbeat finds the link down and back to 0 once it is restored, so the
         /// restore step runs once per outage.
         /// </summary>
-        public static int PICSTATUS = 0;
+        public static int LinkDownStatus = 0;
 
         public object lockobj = new object();
 
         /// <summary>
-        /// Inbound binary frames go in ListQueue and parsed text messages in ListQueue1. Each is
+        /// Inbound binary frames go in dataQueue and parsed text messages in msgQueue. Each is
         /// drained by its own background thread. Both are plain Queue&lt;T&gt;, written by the
         /// receive side and read by the worker, so Enqueue and Dequeue lock the queue.
         /// </summary>
-        private Queue<byte[]> ListQueue = new Queue<byte[]>();
+        private Queue<byte[]> dataQueue = new Queue<byte[]>();
 
-        private Queue<object> ListQueue1 = new Queue<object>();
+        private Queue<object> msgQueue = new Queue<object>();
         private Dictionary<string, GetMsgTokenReq> syncReqs = new Dictionary<string, GetMsgTokenReq>();
 
-        public WSManager(MainForm form, CommonTxlManager mangager)
+        public WSManager(MainForm form, CommonTxlManager manager)
         {
             // The worker threads start before conn exists, so they must never touch conn. They
             // only drain the queues.
             StartMsg();
             StartData();
-            txlmanager = mangager;
+            txlmanager = manager;
             formM = form;
-            conn = new WSConnection(this, mangager, formM);
+            conn = new WSConnection(this, manager, formM);
         }
 
         public void adddicMsgReceiver(string key, VELLENO.Manager.msgmanager.BaseMsgDeliver deliver)
@@ -114,15 +114,15 @@ namespace VELLENO.Manager.websocket
 
         private void HeartBeat()
         {
-            // Each pass sleeps ljStatus and then waits up to ddStatus for the reply. With the
-            // connected values of 30000 and 30000, a dead link is noticed within about 60 seconds.
-            // After a drop the values become 5000 and 10000, so a reconnect is tried about every
-            // 15 seconds.
+            // Each pass sleeps heartbeatInterval and then waits up to heartbeatTimeout for the
+            // reply. With the connected values of 30000 and 30000, a dead link is noticed within
+            // about 60 seconds. After a drop the values become 5000 and 10000, so a reconnect is
+            // tried about every 15 seconds.
             while (true)
             {
                 try
                 {
-                    Thread.Sleep(ljStatus);
+                    Thread.Sleep(heartbeatInterval);
                 }
                 catch { }
 
@@ -142,35 +142,35 @@ namespace VELLENO.Manager.websocket
                     conn.send1(buffer, 0);
                     // The wait ends early only when a 33057 reply with this seq comes back. An
                     // unanswered entry stays in dicReqheat.
-                    req.wait(ddStatus);
+                    req.wait(heartbeatTimeout);
                     // When disconnected, or when the socket still looks open but no reply came
                     // (a half-open link), the loop shortens its intervals, greys the tray icon,
-                    // calls closeSocket and sets PICSTATUS to 1. It then reconnects and skips the
-                    // restore branch.
+                    // calls closeSocket and sets LinkDownStatus to 1. It then reconnects and skips
+                    // the restore branch.
                     if (conn.isConnect == false || req.result == false)
                     {
                         //心跳连接
-                        ljStatus = 5000;
-                        ddStatus = 10000;
+                        heartbeatInterval = 5000;
+                        heartbeatTimeout = 10000;
                         formM.BeginInvoke(new Action(() => formM.twinkleNotifyIcon1.notifyIcon1.Icon = Resources.grayOA));
                         formM.closeSocket();
-                        PICSTATUS = 1;
+                        LinkDownStatus = 1;
                         LogHelper.InfoLog("握手连接");
                         conn.reconnect();
                         continue;
                     }
                     else
                     {
-                        // PICSTATUS 1 means the last pass found the link down. The first connected
-                        // pass after that restores the 30000 intervals, the normal icon and
-                        // openSocket, once only.
-                        if (PICSTATUS == 1)
+                        // LinkDownStatus 1 means the last pass found the link down. The first
+                        // connected pass after that restores the 30000 intervals, the normal icon
+                        // and openSocket, once only.
+                        if (LinkDownStatus == 1)
                         {
-                            ljStatus = 30000;
-                            ddStatus = 30000;
+                            heartbeatInterval = 30000;
+                            heartbeatTimeout = 30000;
                             formM.BeginInvoke(new Action(() => formM.twinkleNotifyIcon1.notifyIcon1.Icon = Resources.logo16));
                             formM.openSocket();
-                            PICSTATUS = 0;
+                            LinkDownStatus = 0;
                         }
                     }
                 }
@@ -252,7 +252,6 @@ namespace VELLENO.Manager.websocket
 
         public void sendReadStatus(MsgReadedReq req)
         {
-            IMWaitReq wreq = new IMWaitReq();
             // Read receipts and a few other sends expect no tracked reply and are not put in
             // dicReq.
             conn.send(req);
@@ -265,15 +264,14 @@ namespace VELLENO.Manager.websocket
 
         public void sendReadStatusRsp(MsgReadRsp rsp)
         {
-            IMWaitReq wreq = new IMWaitReq();
             conn.send(rsp);
         }
 
-        public void sendGroupCreateMsg(CreateGroupReq req, int[] gmem, string groupname, string mid)
+        public void sendGroupCreateMsg(CreateGroupReq req, int[] groupMembers, string groupname, string managerId)
         {
             IMWaitReq wreq = new IMWaitReq();
-            wreq.Groupmem = gmem;
-            wreq.managerId = mid;
+            wreq.Groupmem = groupMembers;
+            wreq.managerId = managerId;
             wreq.DiscussGroupName = groupname;
             wreq.token = req.token;
             lock (dicReq)
@@ -482,16 +480,16 @@ namespace VELLENO.Manager.websocket
 
         public void doDeliver(byte[] data)
         {
-            lock (ListQueue)
+            lock (dataQueue)
             {
-                ListQueue.Enqueue((byte[])data);
+                dataQueue.Enqueue(data);
             }
         }
         public void doMsgDeliver(object obj)
         {
-            lock (ListQueue1)
+            lock (msgQueue)
             {
-                ListQueue1.Enqueue((object)obj);
+                msgQueue.Enqueue(obj);
             }
         }
 
@@ -501,25 +499,25 @@ namespace VELLENO.Manager.websocket
          */
         public void StartData()//启动数据推送
         {
-            Thread thread = new Thread(new ThreadStart(threadStart));
+            Thread thread = new Thread(new ThreadStart(dataLoop));
             thread.IsBackground = true;
             thread.Start();
         }
 
         public void StartMsg()//启动数据推送
         {
-            Thread thread1 = new Thread(new ThreadStart(threadStart1));
-            thread1.IsBackground = true;
-            thread1.Start();
+            Thread thread = new Thread(new ThreadStart(msgLoop));
+            thread.IsBackground = true;
+            thread.Start();
         }
 
-        private void threadStart()
+        private void dataLoop()
         {
             while (true)
             {
                 // The queue is polled every 500 ms when empty, so a frame can wait up to half a
                 // second before dispatch. Exceptions are logged and the loop keeps running.
-                if (ListQueue.Count > 0)//数据推送
+                if (dataQueue.Count > 0)//数据推送
                 {
                     try
                     {
@@ -538,11 +536,11 @@ namespace VELLENO.Manager.websocket
             }
         }
 
-        private void threadStart1()
+        private void msgLoop()
         {
             while (true)
             {
-                if (ListQueue1.Count > 0)//数据推送
+                if (msgQueue.Count > 0)//数据推送
                 {
                     try
                     {
@@ -566,14 +564,14 @@ namespace VELLENO.Manager.websocket
         /// </summary>
         public void dataOn()//文件数据推送
         {
-            while (ListQueue.Count > 0)
+            while (dataQueue.Count > 0)
             {
                 try
                 {
                     Byte[] data;
-                    lock (ListQueue)
+                    lock (dataQueue)
                     {
-                        data = ListQueue.Dequeue();
+                        data = dataQueue.Dequeue();
                     }
                     if (data != null && data.Length > 0)
                     {
@@ -622,14 +620,14 @@ namespace VELLENO.Manager.websocket
         /// </summary>
         public void msgOn()//消息传输
         {
-            while (ListQueue1.Count > 0)
+            while (msgQueue.Count > 0)
             {
                 try
                 {
                     dynamic json;
-                    lock (ListQueue1)
+                    lock (msgQueue)
                     {
-                        json = ListQueue1.Dequeue();
+                        json = msgQueue.Dequeue();
                     }
                     int cmd = (int)json.cmd;
                     IMWaitReq wreq = null;
@@ -728,14 +726,14 @@ namespace VELLENO.Manager.websocket
         {
             try
             {
-                ClosedEventArgs ex = e as ClosedEventArgs;
-                if (ex != null)
+                ClosedEventArgs closed = e as ClosedEventArgs;
+                if (closed != null)
                 {
-                    LogHelper.ErrorLog("收到服务器断开连接请求：" + ex.Code);
+                    LogHelper.ErrorLog("收到服务器断开连接请求：" + closed.Code);
                 }
-                // When ClosedEventArgs is missing, ex is null and reading Code throws. The empty
-                // catch then swallows it.
-                if (ex.Code == 1002)
+                // When ClosedEventArgs is missing, closed is null and reading Code throws. The
+                // empty catch then swallows it.
+                if (closed.Code == 1002)
                 {//服务端重启重连
                     // Close code 1002 starts reconnectWS on a background thread so the close event
                     // handler is not blocked.
@@ -745,9 +743,9 @@ namespace VELLENO.Manager.websocket
                 }
                 // Code 1008 with this reason means the same account logged in elsewhere.
                 // LoginStatus is checked so the prompt and restart happen only once.
-                if (ex.Reason == "重复登录")
+                if (closed.Reason == "重复登录")
                 {
-                    if (ex.Code == 1008)
+                    if (closed.Code == 1008)
                     {
                         if (LoginStatus == 0)
                         {
@@ -813,7 +811,7 @@ namespace VELLENO.Manager.websocket
             conn.send1(buffer, 0);
         }
 
-        public void sendDataGroMsgAudion(byte[] buffer, MediaImClientReq req, string ImageAddress, string[] Qcontacts, string FriendName, string DiscussGroupName, string WEBguid)
+        public void sendDataGroMsgAudio(byte[] buffer, MediaImClientReq req, string ImageAddress, string[] Qcontacts, string FriendName, string DiscussGroupName, string WEBguid)
         {
             IMWaitReq wreq = new IMWaitReq();
             wreq.ImageAddress = ImageAddress;
