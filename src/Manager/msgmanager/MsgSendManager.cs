@@ -31,52 +31,52 @@ namespace VELLENO.Manager.msgmanager
         /// such as media, offline messages and fixed-group messages. The rest carry ordinary
         /// messages.
         /// </summary>
-        public MsgSendManager(MainForm form, CommonTxlManager mangager, Contract user)
+        public MsgSendManager(MainForm form, CommonTxlManager manager, Contract user)
         {
-            this.txlmanager = mangager;
+            this.txlmanager = manager;
             formM = form;
             CurrentUser = user;
-            wsm = new WSManager(form, mangager);
-            wsm.adddicMsgReceiver("" + 265, new ServerSendMsgReceiver(form, wsm, mangager, user));// 收到的im消息单聊
-            wsm.adddicMsgReceiver("" + 1276, new PhoneBookNoticePushReceiver(form, wsm, mangager, user));// 任务下发
-            wsm.adddicMsgReceiver("" + 33032, new ClientSendRspReceiver(form, wsm, mangager, user));//发送im消息单聊
-            wsm.adddicMsgReceiver("" + 33079, new MediaClientSendRspReceiver(form, wsm, mangager, user));//发送im消息单聊
-            wsm.adddicMsgReceiver("" + 261, new ContactUpdateNoticeReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 260, new StateChangeNoticeReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33066, new StatusBatchNoticeReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33043, new TempGroupChangRspReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 275, new TempGroupChangeReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 328, new TempGroupFullReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 279, new TempGroupCreateReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 291, new FileTransmissionReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 292, new FileServerTransmissionReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33059, new FileTransmissionRspReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33060, new FileServerTransmissionRspReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 290, new FileOptedOtherClient(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 301, new ReceiverVedioRsp(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33061, new TempFileRsp(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 315, new ReadStatusReq(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 316, new ReadStatusOffReq(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 321, new GropOnTemReq(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33089, new GropOnTemRspA(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 268, new RadiateReqReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33031, new RadiateRspReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33092, new IsTopRspReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 325, new IsTopReqReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 326, new synIsTopReqReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 33097, new RecallMsgRspReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 330, new RecallMsgReqReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 331, new OfflineRecallMsgReqReceiver(form, wsm, mangager, user));
-            wsm.adddicMsgReceiver("" + 327, new StaticGroupFullReqReceiver(form, wsm, mangager, user));
+            wsm = new WSManager(form, manager);
+            wsm.adddicMsgReceiver("" + 265, new ServerSendMsgReceiver(form, wsm, manager, user));// 收到的im消息单聊
+            wsm.adddicMsgReceiver("" + 1276, new PhoneBookNoticePushReceiver(form, wsm, manager, user));// 任务下发
+            wsm.adddicMsgReceiver("" + 33032, new ClientSendRspReceiver(form, wsm, manager, user));//发送im消息单聊
+            wsm.adddicMsgReceiver("" + 33079, new MediaClientSendRspReceiver(form, wsm, manager, user));//发送im消息单聊
+            wsm.adddicMsgReceiver("" + 261, new ContactUpdateNoticeReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 260, new StateChangeNoticeReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33066, new StatusBatchNoticeReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33043, new TempGroupChangRspReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 275, new TempGroupChangeReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 328, new TempGroupFullReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 279, new TempGroupCreateReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 291, new FileTransmissionReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 292, new FileServerTransmissionReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33059, new FileTransmissionRspReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33060, new FileServerTransmissionRspReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 290, new FileOptedOtherClient(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 301, new ReceiverVedioRsp(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33061, new TempFileRsp(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 315, new ReadStatusReq(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 316, new ReadStatusOffReq(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 321, new GropOnTemReq(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33089, new GropOnTemRspA(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 268, new RadiateReqReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33031, new RadiateRspReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33092, new IsTopRspReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 325, new IsTopReqReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 326, new synIsTopReqReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 33097, new RecallMsgRspReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 330, new RecallMsgReqReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 331, new OfflineRecallMsgReqReceiver(form, wsm, manager, user));
+            wsm.adddicMsgReceiver("" + 327, new StaticGroupFullReqReceiver(form, wsm, manager, user));
             // Media pushes come through the data path because their body is raw bytes, not a plain
             // message.
-            wsm.adddicDataReceiver("" + 312, new MediaServerSendReceiver(form, wsm, mangager, user));
-            wsm.adddicDataReceiver("" + 313, new OfflineServerMsgReceiver(form, wsm, mangager, user)); //收到离线消息
-            wsm.adddicMsgReceiver("" + 33062, new ChangeGroServerMsgReceiver(form, wsm, mangager, user));//变更固定群组
-            wsm.adddicMsgReceiver("" + 294, new ChangeGroServerMsgReqReceiver(form, wsm, mangager, user));//变更固定群组
-            wsm.adddicMsgReceiver("" + 33082, new SendStaticGroupRspMsg(form, wsm, mangager, user));
-            wsm.adddicDataReceiver("" + 314, new SendStaticGroupReqMsg(form, wsm, mangager, user));
-            wsm.adddicDataReceiver("" + 281, new SendStaticGroupXTReqMsg(form, wsm, mangager, user));
+            wsm.adddicDataReceiver("" + 312, new MediaServerSendReceiver(form, wsm, manager, user));
+            wsm.adddicDataReceiver("" + 313, new OfflineServerMsgReceiver(form, wsm, manager, user)); //收到离线消息
+            wsm.adddicMsgReceiver("" + 33062, new ChangeGroServerMsgReceiver(form, wsm, manager, user));//变更固定群组
+            wsm.adddicMsgReceiver("" + 294, new ChangeGroServerMsgReqReceiver(form, wsm, manager, user));//变更固定群组
+            wsm.adddicMsgReceiver("" + 33082, new SendStaticGroupRspMsg(form, wsm, manager, user));
+            wsm.adddicDataReceiver("" + 314, new SendStaticGroupReqMsg(form, wsm, manager, user));
+            wsm.adddicDataReceiver("" + 281, new SendStaticGroupXTReqMsg(form, wsm, manager, user));
         }
         public void sendLineStatus()
         {
@@ -285,11 +285,11 @@ namespace VELLENO.Manager.msgmanager
                 // numeric, not textual, so "10" sorts after "9".
                 if (Convert.ToInt32(MycontactId) < Convert.ToInt32(contactId))
                 {
-                    conversation = MycontactId + "_" + contactId; ;
+                    conversation = MycontactId + "_" + contactId;
                 }
                 else
                 {
-                    conversation = contactId + "_" + MycontactId; ;
+                    conversation = contactId + "_" + MycontactId;
                 }
                 long conversationCurrentId;
                 // The lookup runs for its side effects and the out value. Both branches set
@@ -549,8 +549,7 @@ namespace VELLENO.Manager.msgmanager
             {
                 req.members[i] = Convert.ToInt32(members[i]);
             }
-            int[] member1 = req.members;
-            wsm.sendGroupCreateMsg(req, member1, groupName,managerId);
+            wsm.sendGroupCreateMsg(req, req.members, groupName,managerId);
         }
         /// <summary>
         /// For types "0" and "4" no targetId is sent, and members is ignored. Other types require
@@ -565,17 +564,17 @@ namespace VELLENO.Manager.msgmanager
             req.token = Convert.ToInt32(TxlConstants.MsgServerToken);
             req.groupId = Convert.ToInt64(groupId);
             req.type = Convert.ToInt32(type);
-            string[] members1 = members.Split(',');
+            string[] memberIds = members.Split(',');
             if (type == "0" || type == "4")
             {
                 req.targetId = null;
             }
             else
             {
-                req.targetId = new int[members1.Length];
-                for (int i = 0; i < members1.Length; i++)
+                req.targetId = new int[memberIds.Length];
+                for (int i = 0; i < memberIds.Length; i++)
                 {
-                    req.targetId[i] = Convert.ToInt32(members1[i]);
+                    req.targetId[i] = Convert.ToInt32(memberIds[i]);
                 }
             }
             wsm.sendStaticGroupChangeMsg(req);
