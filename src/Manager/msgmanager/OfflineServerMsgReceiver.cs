@@ -80,7 +80,7 @@ namespace VELLENO.Manager.msgmanager
                                 fs.Write(mb.Content, 0, mb.Content.Length);
                                 fs.Close();
                                 ChatBoxContent cb = new ChatBoxContent();
-                                string[] rucps = mb.RecipientIds;
+                                string[] recipients = mb.RecipientIds;
 
                                 cb.RecipientIds = mb.RecipientIds;
                                 cb.ConversationId = rsp.conversationId;
@@ -93,14 +93,14 @@ namespace VELLENO.Manager.msgmanager
                                 if (!cb.ConversationId.Contains("_"))
                                 {
                                     string grContactStr = "";
-                                    for (int gi = 0; gi < rucps.Length; gi++)
+                                    for (int gi = 0; gi < recipients.Length; gi++)
                                     {
-                                        grContactStr += rucps[gi] + ",";
+                                        grContactStr += recipients[gi] + ",";
                                     }
                                     // Trims the trailing comma. With zero recipients the string is
                                     // empty, Substring(0, -1) throws, and the catch drops this
                                     // message. A null RecipientIds array fails the same way at
-                                    // rucps.Length.
+                                    // recipients.Length.
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
                                     List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
@@ -150,15 +150,15 @@ namespace VELLENO.Manager.msgmanager
                             if (mb.type == 7)//视频
                             {
                                 ChatBoxContent cb = new ChatBoxContent();
-                                string[] rucps = mb.RecipientIds;
+                                string[] recipients = mb.RecipientIds;
                                 cb.RecipientIds = mb.RecipientIds;
                                 cb.ConversationId = req.ConversationId.Replace("\0", "");
                                 if (!cb.ConversationId.Contains("_"))
                                 {
                                     string grContactStr = "";
-                                    for (int gi = 0; gi < rucps.Length; gi++)
+                                    for (int gi = 0; gi < recipients.Length; gi++)
                                     {
-                                        grContactStr += rucps[gi] + ",";
+                                        grContactStr += recipients[gi] + ",";
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
@@ -178,18 +178,18 @@ namespace VELLENO.Manager.msgmanager
                                 // Encoding.Default on .NET Framework is the machine's ANSI code page.
                                 // Non-ASCII text in the JSON decodes correctly only if the sender used
                                 // the same code page.
-                                string result1 = System.Text.Encoding.Default.GetString(mb.Content);
+                                string json = System.Text.Encoding.Default.GetString(mb.Content);
                                 JavaScriptSerializer js = new JavaScriptSerializer();
-                                VELLENO.Model.VideoModel q = js.Deserialize<VELLENO.Model.VideoModel>(result1);
+                                VELLENO.Model.VideoModel q = js.Deserialize<VELLENO.Model.VideoModel>(json);
                                 q.PicFileName = Path.GetFileNameWithoutExtension(q.fileName);
                                 // Convert.FromBase64String throws on null or malformed input, and the
                                 // catch then drops this message.
                                 q.bContant = DecodeBase64(q.contant);
                                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory + "img\\" + q.PicFileName);
                                 string yTimgFileName = ImageHelper.CreateImageFromBytes(path, q.bContant);
-                                string ssstt = ImageHelper.CreateImageFromBytes1(q.PicFileName, q.bContant);
+                                ImageHelper.CreateImageFromBytes1(q.PicFileName, q.bContant);
 
-                                string timgFileName = ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
+                                ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
                                 // Clears the picture from q once it is on disk. cb.Bcontent still
                                 // holds the full JSON bytes, picture included.
                                 q.contant = "";
@@ -237,15 +237,15 @@ namespace VELLENO.Manager.msgmanager
                             if (mb.type == 12)//图片
                             {
                                 ChatBoxContent cb = new ChatBoxContent();
-                                string[] rucps = mb.RecipientIds;
+                                string[] recipients = mb.RecipientIds;
                                 cb.RecipientIds = mb.RecipientIds;
                                 cb.ConversationId = req.ConversationId.Replace("\0", "");
                                 if (!cb.ConversationId.Contains("_"))
                                 {
                                     string grContactStr = "";
-                                    for (int gi = 0; gi < rucps.Length; gi++)
+                                    for (int gi = 0; gi < recipients.Length; gi++)
                                     {
-                                        grContactStr += rucps[gi] + ",";
+                                        grContactStr += recipients[gi] + ",";
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
@@ -261,9 +261,9 @@ namespace VELLENO.Manager.msgmanager
                                 }
                                 cb.AudioTime = mb.Second.ToString();
                                 cb.Type = "12";
-                                string result1 = System.Text.Encoding.Default.GetString(mb.Content);
+                                string json = System.Text.Encoding.Default.GetString(mb.Content);
                                 JavaScriptSerializer js = new JavaScriptSerializer();
-                                VELLENO.Model.VideoModel q = js.Deserialize<VELLENO.Model.VideoModel>(result1);
+                                VELLENO.Model.VideoModel q = js.Deserialize<VELLENO.Model.VideoModel>(json);
                                 q.PicFileName = Path.GetFileNameWithoutExtension(q.fileName);
                                 q.bContant = DecodeBase64(q.contant);
                                 cb.sourceid = q.sourceid;
@@ -279,7 +279,7 @@ namespace VELLENO.Manager.msgmanager
                                 // string is kept.
                                 int index = yTimgFileName.LastIndexOf("\\");
                                 cb.filename = yTimgFileName.Substring(index + 1, yTimgFileName.Length - index - 1);
-                                string timgFileName = ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
+                                ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
                                 string filepath = LoginDAL.GetFilePathById(TxlConstants.ContactId);
                                 if (string.IsNullOrEmpty(filepath))
                                     filepath = AppDomain.CurrentDomain.BaseDirectory + "img";
@@ -314,15 +314,15 @@ namespace VELLENO.Manager.msgmanager
                             if (mb.type == 10)//文件
                             {
                                 ChatBoxContent cb = new ChatBoxContent();
-                                string[] rucps = mb.RecipientIds;
+                                string[] recipients = mb.RecipientIds;
                                 cb.RecipientIds = mb.RecipientIds;
                                 cb.ConversationId = req.ConversationId.Replace("\0", "");
                                 if (!cb.ConversationId.Contains("_"))
                                 {
                                     string grContactStr = "";
-                                    for (int gi = 0; gi < rucps.Length; gi++)
+                                    for (int gi = 0; gi < recipients.Length; gi++)
                                     {
-                                        grContactStr += rucps[gi] + ",";
+                                        grContactStr += recipients[gi] + ",";
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
@@ -339,9 +339,9 @@ namespace VELLENO.Manager.msgmanager
                                 }
                                 cb.AudioTime = mb.Second.ToString();
                                 cb.Type = "10";
-                                string result1 = System.Text.Encoding.Default.GetString(mb.Content);
+                                string json = System.Text.Encoding.Default.GetString(mb.Content);
                                 JavaScriptSerializer js = new JavaScriptSerializer();
-                                VELLENO.Model.VideoModel q = js.Deserialize<VELLENO.Model.VideoModel>(result1);
+                                VELLENO.Model.VideoModel q = js.Deserialize<VELLENO.Model.VideoModel>(json);
 
                                 string yvideoSize = "";
 
@@ -425,7 +425,7 @@ namespace VELLENO.Manager.msgmanager
                                 string fileName = DateTime.Now.ToString("yyyyMMddHHmmss") + Global.MakeSequence1() + "";
                                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory + "img\\" + mb.SenderId + fileName);
                                 string yTimgFileName = ImageHelper.CreateImageFromBytes(path, mb.Content);
-                                string ssstt = ImageHelper.CreateImageFromBytes1(mb.SenderId + fileName, mb.Content);
+                                string picPath = ImageHelper.CreateImageFromBytes1(mb.SenderId + fileName, mb.Content);
                                 // The thumbnail path returned here is not kept. Only the file it
                                 // writes remains.
                                 ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
@@ -440,7 +440,7 @@ namespace VELLENO.Manager.msgmanager
                                 cb.AddForeignImage(0, bmp);
 
                                 cb.RecipientIds = mb.RecipientIds;
-                                cb.Text = ssstt;
+                                cb.Text = picPath;
                                 cb.Bcontent = mb.Content;
                                 // glyID comes from the batch's ManagerId, not the message.
                                 cb.glyID = req.ManagerId.ToString();
@@ -448,13 +448,13 @@ namespace VELLENO.Manager.msgmanager
 
                                 cb.ManagerId = mb.SenderId;
                                 cb.UserName = ContactDAL.GetContactById(mb.SenderId, CurrentUser.ContactId).Name;
-                                string[] rucps = mb.RecipientIds;
+                                string[] recipients = mb.RecipientIds;
                                 if (!cb.ConversationId.Contains("_"))
                                 {
                                     string grContactStr = "";
-                                    for (int gi = 0; gi < rucps.Length; gi++)
+                                    for (int gi = 0; gi < recipients.Length; gi++)
                                     {
-                                        grContactStr += rucps[gi] + ",";
+                                        grContactStr += recipients[gi] + ",";
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
@@ -501,14 +501,14 @@ namespace VELLENO.Manager.msgmanager
                                 cb.ConversationId = rsp.conversationId;
                                 cb.ManagerId = mb.SenderId;
                                 cb.UserName = ContactDAL.GetContactById(mb.SenderId, CurrentUser.ContactId).Name;
-                                string[] rucps = mb.RecipientIds;
+                                string[] recipients = mb.RecipientIds;
                                 cb.RecipientIds = mb.RecipientIds;
                                 if (!cb.ConversationId.Contains("_"))
                                 {
                                     string grContactStr = "";
-                                    for (int gi = 0; gi < rucps.Length; gi++)
+                                    for (int gi = 0; gi < recipients.Length; gi++)
                                     {
-                                        grContactStr += rucps[gi] + ",";
+                                        grContactStr += recipients[gi] + ",";
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
@@ -556,14 +556,14 @@ namespace VELLENO.Manager.msgmanager
                                 cb.ConversationId = rsp.conversationId;
                                 cb.Type = "0";
                                 cb.UserName = ContactDAL.GetContactById(mb.SenderId, CurrentUser.ContactId).Name;
-                                string[] rucps = mb.RecipientIds;
+                                string[] recipients = mb.RecipientIds;
                                 cb.RecipientIds = mb.RecipientIds;
                                 if (!cb.ConversationId.Contains("_"))
                                 {
                                     string grContactStr = "";
-                                    for (int gi = 0; gi < rucps.Length; gi++)
+                                    for (int gi = 0; gi < recipients.Length; gi++)
                                     {
-                                        grContactStr += rucps[gi] + ",";
+                                        grContactStr += recipients[gi] + ",";
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
@@ -610,14 +610,14 @@ namespace VELLENO.Manager.msgmanager
                                 cb.ConversationId = rsp.conversationId;
                                 cb.Type = "11";
                                 cb.UserName = ContactDAL.GetContactById(mb.SenderId, CurrentUser.ContactId).Name;
-                                string[] rucps = mb.RecipientIds;
+                                string[] recipients = mb.RecipientIds;
                                 cb.RecipientIds = mb.RecipientIds;
                                 if (!cb.ConversationId.Contains("_"))
                                 {
                                     string grContactStr = "";
-                                    for (int gi = 0; gi < rucps.Length; gi++)
+                                    for (int gi = 0; gi < recipients.Length; gi++)
                                     {
-                                        grContactStr += rucps[gi] + ",";
+                                        grContactStr += recipients[gi] + ",";
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
@@ -673,8 +673,7 @@ namespace VELLENO.Manager.msgmanager
         /// </summary>
         public static byte[] DecodeBase64(string result)
         {
-            byte[] dataImg = Convert.FromBase64String(result);
-            return dataImg;
+            return Convert.FromBase64String(result);
         }
     }
 }
