@@ -60,16 +60,16 @@ namespace VELLENO.Manager.msgmanager
                     // when several messages arrive in the same second. The sender id is prefixed
                     // when the path is built.
                     string fileName = DateTime.Now.ToString("yyyyMMddHHmmss") + sequenceName;
-                    string dirName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Audio\\" + msg.SenderId + fileName + ".mp3");
+                    string audioPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Audio\\" + msg.SenderId + fileName + ".mp3");
 
                     // A leftover file with the same name is deleted first. OpenOrCreate does not
                     // truncate, so shorter content written over an older, longer file would keep
                     // the old tail bytes.
-                    if (System.IO.File.Exists(dirName))
+                    if (System.IO.File.Exists(audioPath))
                     {
-                        System.IO.File.Delete(dirName);
+                        System.IO.File.Delete(audioPath);
                     }
-                    FileStream fs = new FileStream(dirName, FileMode.OpenOrCreate, FileAccess.Write);
+                    FileStream fs = new FileStream(audioPath, FileMode.OpenOrCreate, FileAccess.Write);
                     fs.Write(msg.Content, 0, msg.Content.Length);
                     fs.Close();
                     fs.Dispose();
@@ -118,7 +118,7 @@ namespace VELLENO.Manager.msgmanager
                     // text. The full path goes to AddForeignAudio instead.
                     chatBoxCt.Text = msg.SenderId + fileName + ".mp3";
                     chatBoxCt.ManagerId = (long)msg.SenderId;
-                    chatBoxCt.AddForeignAudio(0, dirName, (int)msg.Second);
+                    chatBoxCt.AddForeignAudio(0, audioPath, (int)msg.Second);
                     chatBoxCt.UserName = ContactDAL.GetContactById((long)msg.SenderId, CurrentUser.ContactId).Name;
                     chatBoxCt.SendTime = DateTime.Now;
                     chatBoxCt.msgid = msg.Msgid;
@@ -150,9 +150,9 @@ namespace VELLENO.Manager.msgmanager
                     // away. Image.FromFile keeps the file locked until disposal, and the copy does
                     // not hold that lock.
                     Image img = Image.FromFile(picContentPath.Replace('\\', Path.DirectorySeparatorChar));
-                    Bitmap test = new Bitmap(img);
+                    Bitmap bitmap = new Bitmap(img);
                     img.Dispose();
-                    chatBoxCt.AddForeignImage(0, test);
+                    chatBoxCt.AddForeignImage(0, bitmap);
                     string[] recipientId = msg.RecipientIds;
                     chatBoxCt.ConversationId = msg.ConversationId.Replace("\0", "");
                     if (chatBoxCt.ConversationId.Contains("_"))
@@ -572,8 +572,7 @@ namespace VELLENO.Manager.msgmanager
         /// </summary>
         public static byte[] DecodeBase64(string result)
         {
-            byte[] bytes = Convert.FromBase64String(result);
-            return bytes;
+            return Convert.FromBase64String(result);
         }
 
         /// <summary>
