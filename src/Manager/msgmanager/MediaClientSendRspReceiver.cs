@@ -64,19 +64,19 @@ namespace VELLENO.Manager.msgmanager
                         chat.IsStaticGroup = false;
 
                         System.Text.StringBuilder v_sb = new System.Text.StringBuilder();
-                        string ctemp = "";
+                        string contactId = "";
                         foreach (string vid in msg.Qcontacts)
                         {
                             if (vid.StartsWith("3_"))
                             {
                                 // Replace removes every "3_" in the id, not only the leading one.
-                                ctemp = vid.Replace("3_", "");
+                                contactId = vid.Replace("3_", "");
                             }
                             else
                             {
-                                ctemp = vid;
+                                contactId = vid;
                             }
-                            v_sb.Append(ctemp + ",");
+                            v_sb.Append(contactId + ",");
                         }
                         // Drops the trailing comma, e.g. Qcontacts ["3_101", "102"] gives
                         // "101,102". An empty Qcontacts makes the length 0, so Substring throws,
@@ -110,14 +110,10 @@ namespace VELLENO.Manager.msgmanager
 
                         chat.MsgToken = Convert.ToInt32(msg.token); //消息的唯一标识
 
-                        long dtemp = 0;
-                        // The result decides whether the conversation and its member rows must be
-                        // created.
-                        bool IsExist = MsgSessionHelper.IsExistConversation(msg.conversationId, out dtemp, msg.Qcontacts, this.CurrentUser); //判断是否已存在对话
-
+                        long conId = 0;
                         // Conversation and member rows are written only the first time; later
                         // sends to the same conversation skip straight to the message record.
-                        if (!IsExist) //是否已存在对话
+                        if (!MsgSessionHelper.IsExistConversation(msg.conversationId, out conId, msg.Qcontacts, this.CurrentUser)) //判断是否已存在对话
                         {
                             MsgChatDAL.AddConversation(chat, CurrentUser.ContactId); //会话表
                             //加入聊天人员
@@ -161,7 +157,7 @@ namespace VELLENO.Manager.msgmanager
                         VELLENO.DAL.MsgChatDAL.UpdateIsDeleteCon(this.CurrentUser.ContactId,msg.conversationId); //恢复当前会话（若删除）
 
                         v_content.ConversationId = msg.conversationId;
-                        string convs = chat.ConversationId;
+                        string conversationId = chat.ConversationId;
                         //添加消息记录
                         MsgRecord v_msgRecord = new MsgRecord();
                         v_msgRecord.Id = null;
@@ -186,16 +182,16 @@ namespace VELLENO.Manager.msgmanager
                         MsgRecordsDAL.AddRecord(v_msgRecord,CurrentUser.ContactId);
 
                         chat.IsTop = MsgChatDAL.GetIsTop(formM.CurrentUser.ContactId, v_msgRecord.ConversationId);
-                       string ps = VELLENO.DAL.LoginDAL.GetDisturbStatus(TxlConstants.ContactId,v_msgRecord.ConversationId);
+                       string isDisturb = VELLENO.DAL.LoginDAL.GetDisturbStatus(TxlConstants.ContactId,v_msgRecord.ConversationId);
                         // The old recent-chat row for this conversation is deleted before the new
                         // one is added, so the user keeps one row per conversation. IsTop and the
                         // do-not-disturb status are read before the delete so they carry into the
                         // new row.
                         VELLENO.DAL.MsgChatDAL.DeleteMsgChatReByConversationId(v_msgRecord.ConversationId,formM.CurrentUser.ContactId);
-                        MsgChatDAL.AddChatRe(v_msgRecord, chat, formM.CurrentUser.ContactId, formM.CurrentUser.Name, ps);
+                        MsgChatDAL.AddChatRe(v_msgRecord, chat, formM.CurrentUser.ContactId, formM.CurrentUser.Name, isDisturb);
 
                         //重置该消息的状态为已发送
-                        formM.ThreadpSendSuccess(msg.WEBguid, convs, timestr, msg.msgid);
+                        formM.ThreadpSendSuccess(msg.WEBguid, conversationId, timestr, msg.msgid);
                         // Only messages with model 1 get flashTime called with "0" after being
                         // marked sent.
                         if (v_msgRecord.model == 1)
@@ -232,18 +228,18 @@ namespace VELLENO.Manager.msgmanager
                         chat.IsStaticGroup = false;
 
                         System.Text.StringBuilder v_sb = new System.Text.StringBuilder();
-                        string ctemp = "";
+                        string contactId = "";
                         foreach (string vid in msg.Qcontacts)
                         {
                             if (vid.StartsWith("3_"))
                             {
-                                ctemp = vid.Replace("3_", "");
+                                contactId = vid.Replace("3_", "");
                             }
                             else
                             {
-                                ctemp = vid;
+                                contactId = vid;
                             }
-                            v_sb.Append(ctemp + ",");
+                            v_sb.Append(contactId + ",");
                         }
                         chat.Members = v_sb.ToString().Substring(0, v_sb.Length - 1); //成员Id，以逗号分隔
                         chat.NameType = 1; //默认名称、简称
@@ -270,10 +266,8 @@ namespace VELLENO.Manager.msgmanager
 
                         chat.MsgToken = Convert.ToInt32(msg.token); //消息的唯一标识
 
-                        long dtemp = 0;
-                        bool IsExist = MsgSessionHelper.IsExistConversation(msg.conversationId, out dtemp, msg.Qcontacts, this.CurrentUser); //判断是否已存在对话
-
-                        if (!IsExist) //是否已存在对话
+                        long conId = 0;
+                        if (!MsgSessionHelper.IsExistConversation(msg.conversationId, out conId, msg.Qcontacts, this.CurrentUser)) //判断是否已存在对话
                         {
                             MsgChatDAL.AddConversation(chat, CurrentUser.ContactId); //会话表
                             //加入聊天人员
@@ -311,7 +305,7 @@ namespace VELLENO.Manager.msgmanager
                         VELLENO.DAL.MsgChatDAL.UpdateIsDeleteCon(this.CurrentUser.ContactId,msg.conversationId); //恢复当前会话（若删除）
 
                         v_content.ConversationId = msg.conversationId;
-                        string convs = chat.ConversationId;
+                        string conversationId = chat.ConversationId;
                         //添加消息记录
                         MsgRecord v_msgRecord = new MsgRecord();
                         v_msgRecord.Id = null;
@@ -330,12 +324,12 @@ namespace VELLENO.Manager.msgmanager
                         MsgRecordsDAL.AddRecord(v_msgRecord,CurrentUser.ContactId);
 
                         chat.IsTop = MsgChatDAL.GetIsTop(formM.CurrentUser.ContactId, v_msgRecord.ConversationId);
-                       string ps = VELLENO.DAL.LoginDAL.GetDisturbStatus(TxlConstants.ContactId,v_msgRecord.ConversationId);
+                       string isDisturb = VELLENO.DAL.LoginDAL.GetDisturbStatus(TxlConstants.ContactId,v_msgRecord.ConversationId);
                         VELLENO.DAL.MsgChatDAL.DeleteMsgChatReByConversationId(v_msgRecord.ConversationId,formM.CurrentUser.ContactId);
-                        MsgChatDAL.AddChatRe(v_msgRecord, chat, formM.CurrentUser.ContactId, formM.CurrentUser.Name, ps);
+                        MsgChatDAL.AddChatRe(v_msgRecord, chat, formM.CurrentUser.ContactId, formM.CurrentUser.Name, isDisturb);
 
                         //重置该消息的状态为已发送
-                        formM.ThreadpSendSuccess(msg.WEBguid, convs, timestr, msg.msgid);
+                        formM.ThreadpSendSuccess(msg.WEBguid, conversationId, timestr, msg.msgid);
                         if (v_msgRecord.model == 1)
                         {
                             formM.flashTime(v_msgRecord.msgid, "0");
