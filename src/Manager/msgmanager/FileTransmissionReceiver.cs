@@ -320,36 +320,36 @@ namespace VELLENO.Manager.msgmanager
 
                         // The path is the stored folder plus the leaf of the stored name, the same
                         // way the folder and name were saved for opttype 0.
-                        bool isSucess = this.formM.fsManager.startsend(serverinfos[0], Convert.ToInt32(serverinfos[1]), content.Text + "\\" + GetLeafName(content.filename), 0, req.sourceid, req.recipientIds, this.formM, req.conversationId);
+                        bool isSuccess = this.formM.fsManager.startsend(serverinfos[0], Convert.ToInt32(serverinfos[1]), content.Text + "\\" + GetLeafName(content.filename), 0, req.sourceid, req.recipientIds, this.formM, req.conversationId);
 
                         // Status 2 is saved and reported before the second server is tried.
-                        if (!isSucess)
+                        if (!isSuccess)
                         {
                             ChatBoxContent contentget = new ChatBoxContent();
 
                             MsgRecord msgrecord = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
                             contentget = (ChatBoxContent)NetBits.BytesToObject(msgrecord.Content);
                             contentget.status = 2;
-                            byte[] boby = NetBits.ObjectToBytes(contentget);
-                            MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(req.sourceid), CurrentUser.ContactId, boby);
+                            byte[] body = NetBits.ObjectToBytes(contentget);
+                            MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(req.sourceid), CurrentUser.ContactId, body);
 
                             formM.ThreadpWEBFileFail("2", "0", req.sourceid, "");
 
                             #region 下载失败切换另外一台服务器
                             // The fallback uses the configured file server, with mode 1 instead of
                             // 0.
-                            isSucess = this.formM.fsManager.startsend(TxlConstants.FileServerIP, Convert.ToInt32(TxlConstants.FileServerPort), content.Text + "\\" + GetLeafName(content.filename), 1, req.sourceid, req.recipientIds, this.formM, req.conversationId);
+                            isSuccess = this.formM.fsManager.startsend(TxlConstants.FileServerIP, Convert.ToInt32(TxlConstants.FileServerPort), content.Text + "\\" + GetLeafName(content.filename), 1, req.sourceid, req.recipientIds, this.formM, req.conversationId);
 
                             // Status 3 is set only when both servers have failed.
-                            if (!isSucess)
+                            if (!isSuccess)
                             {
                                 ChatBoxContent contentget2 = new ChatBoxContent();
 
                                 MsgRecord msgrecord2 = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
                                 contentget2 = (ChatBoxContent)NetBits.BytesToObject(msgrecord2.Content);
                                 contentget2.status = 3;
-                                byte[] boby2 = NetBits.ObjectToBytes(contentget2);
-                                MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(req.sourceid), CurrentUser.ContactId, boby2);
+                                byte[] body2 = NetBits.ObjectToBytes(contentget2);
+                                MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(req.sourceid), CurrentUser.ContactId, body2);
 
                                 formM.ThreadpWEBFileFail("3", "0", req.sourceid, ""); 
                             }
@@ -365,8 +365,8 @@ namespace VELLENO.Manager.msgmanager
                         // Status 7 marks the file as received in the stored record and in the
                         // view.
                         contenget.status = 7;
-                        byte[] boby = NetBits.ObjectToBytes(contenget);
-                        MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(req.sourceid), CurrentUser.ContactId, boby);
+                        byte[] body = NetBits.ObjectToBytes(contenget);
+                        MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(req.sourceid), CurrentUser.ContactId, body);
 
                         formM.ThreadpWEBFileFail("7", "0", req.sourceid, "");
                     }
