@@ -118,8 +118,8 @@ namespace VELLENO.Manager.msgmanager
                                 MsgChatDAL.AddConversation(mc, CurrentUser.ContactId);
                                 List<Contract> conts = ContactDAL.GetAllById(TxlConstants.ContactId, mc.Members);
                                 getPYHelper cpHelper = new getPYHelper();
-                                string fullPinYin = cpHelper.GetChineseSpell(mc.Name);
-                                string firstPinYin = cpHelper.Convert(mc.Name);
+                                string firstPinYin = cpHelper.GetChineseSpell(mc.Name);
+                                string fullPinYin = cpHelper.Convert(mc.Name);
                                 List<ChatContacts> lstCts = new List<ChatContacts>();
                                 for (int i = 0; i < conts.Count; i++)
                                 {
@@ -129,8 +129,8 @@ namespace VELLENO.Manager.msgmanager
                                     ct.ContactId = conts[i].ContactId.ToString();
                                     ct.NamePyFirst = conts[i].FirstNamePy;
                                     ct.NamePyFull = conts[i].FullNamePy;
-                                    ct.ChatPyFirstName = fullPinYin;
-                                    ct.ChatPyFullName = firstPinYin;
+                                    ct.ChatPyFirstName = firstPinYin;
+                                    ct.ChatPyFullName = fullPinYin;
                                     // IsStaticGroup is set false above, so Type here always comes
                                     // from mc.Type (0 or 1).
                                     if (mc.IsStaticGroup == true)
