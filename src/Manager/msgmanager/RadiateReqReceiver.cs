@@ -43,8 +43,8 @@ namespace VELLENO.Manager.msgmanager
                 // All broadcasts share the fixed conversation id "-1", so the system-message
                 // conversation is created only once.
                 chat.ConversationId = "-1";
-                var isUserId = MsgChatDAL.IsHaveMsgChat(chat.ConversationId, TxlConstants.ContactId);
-                if (!isUserId)
+                var exists = MsgChatDAL.IsHaveMsgChat(chat.ConversationId, TxlConstants.ContactId);
+                if (!exists)
                 {
                     chat.Name = "系统消息";
                     MsgChatDAL.AddConversation(chat, CurrentUser.ContactId);
@@ -77,11 +77,11 @@ namespace VELLENO.Manager.msgmanager
                 en.AudioIsRead = "1"; //自动播放音频
                 MsgRecordsDAL.AddRecord(en, CurrentUser.ContactId);
                 chat.IsTop = MsgChatDAL.GetIsTop(formM.CurrentUser.ContactId, en.ConversationId);
-                var strIsNoPromp = LoginDAL.GetDisturbStatus(TxlConstants.ContactId, en.ConversationId);
+                var isDisturb = LoginDAL.GetDisturbStatus(TxlConstants.ContactId, en.ConversationId);
                 // Delete before add so the conversation keeps a single chat-list row that shows
                 // the newest notice.
                 MsgChatDAL.DeleteMsgChatReByConversationId(en.ConversationId, formM.CurrentUser.ContactId);
-                MsgChatDAL.AddChatRe(en, chat, formM.CurrentUser.ContactId, formM.CurrentUser.Name, strIsNoPromp);
+                MsgChatDAL.AddChatRe(en, chat, formM.CurrentUser.ContactId, formM.CurrentUser.Name, isDisturb);
                 // 保存读状态信息
                 var readReq = new MsgReadedReq() { conversationId = chat.ConversationId, isReaded = 0, reciveTime = DateTime.Now, sendId = en.SpeakerId };
                 MsgRecordsDAL.AddReadStatus(readReq, TxlConstants.ContactId);
