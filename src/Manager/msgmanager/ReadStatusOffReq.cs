@@ -12,22 +12,22 @@ namespace VELLENO.Manager.msgmanager
         {
             // Any failure stops the rest of the batch and is only logged.
             try {
-                MsgReadRsp re = new MsgReadRsp();
-                re.cmd = 33084;
-                re.result = 1;
+                MsgReadRsp rsp = new MsgReadRsp();
+                rsp.cmd = 33084;
+                rsp.result = 1;
                 // The batch is acknowledged once, using the first notice's seq; an empty list
                 // throws here, so nothing is acknowledged.
-                re.seq = ((dynamic)obj).msgReadedList[0].seq;
-                wsm.sendReadStatusRsp(re);
+                rsp.seq = ((dynamic)obj).msgReadedList[0].seq;
+                wsm.sendReadStatusRsp(rsp);
 
                 int count = ((dynamic)obj).msgReadedList.Count;
                 for (int i = 0; i < count; i++)
                 {
 
-                    int x = (int)((dynamic)obj).msgReadedList[i].type;
+                    int type = (int)((dynamic)obj).msgReadedList[i].type;
                     string id = ((dynamic)obj).msgReadedList[i].msgId;
                     // Only type 0 (one-to-one) notices get a reply.
-                    if (x == 0)
+                    if (type == 0)
                     {
                         MsgReadedReq req = new MsgReadedReq();
                         // Read state comes from this user's local records.
@@ -39,7 +39,7 @@ namespace VELLENO.Manager.msgmanager
                         req.msgId = id;
                         req.type = 1;
                         req.reciveTime = DateTime.Now;
-                        req.grouptype = Convert.ToInt32(x);
+                        req.grouptype = type;
                         req.conversationId =((dynamic)obj).msgReadedList[i].conversationId;
                         // The notice's sender wrote the original message, so it becomes the sole
                         // recipient.
