@@ -27,13 +27,13 @@ namespace VELLENO.Manager.msgmanager
 
                 if (type == 0)  //群消息阅读状态
                 {
-                    MsgReadRsp isReaded = new MsgReadRsp();
-                    isReaded.cmd = 33083;
-                    isReaded.result = 1;
+                    MsgReadRsp rsp = new MsgReadRsp();
+                    rsp.cmd = 33083;
+                    rsp.result = 1;
                     // The ack echoes the request's seq so the server can match it. It is sent
                     // before any lookup, so it still goes out if a later step throws.
-                    isReaded.seq = ((dynamic)obj).seq;
-                    wsm.sendReadStatusRsp(isReaded);
+                    rsp.seq = ((dynamic)obj).seq;
+                    wsm.sendReadStatusRsp(rsp);
 
                     MsgReadedReq readedReq = new MsgReadedReq();
                     readedReq.isReaded = Convert.ToInt32(MsgRecordsDAL.SearchIsRead(TxlConstants.ContactId, msgId));// 1 已读，0 未读
@@ -46,7 +46,7 @@ namespace VELLENO.Manager.msgmanager
                     readedReq.type = 1;
                     readedReq.reciveTime = DateTime.Now;
                     // Always 0 here, since this branch only runs for group messages.
-                    readedReq.grouptype = Convert.ToInt32(type);
+                    readedReq.grouptype = type;
                     readedReq.conversationId = ((dynamic)obj).conversationId;
                     string recipientId = (string)((dynamic)obj).sendId;
                     // The read flag is reported only to the original sender.
@@ -56,11 +56,11 @@ namespace VELLENO.Manager.msgmanager
                 }
                 if (type == 1)  //单聊消息阅读状态
                 {
-                    MsgReadRsp isReaded = new MsgReadRsp();
-                    isReaded.cmd = 33083;
-                    isReaded.result = 1;
-                    isReaded.seq = ((dynamic)obj).seq;
-                    wsm.sendReadStatusRsp(isReaded);
+                    MsgReadRsp rsp = new MsgReadRsp();
+                    rsp.cmd = 33083;
+                    rsp.result = 1;
+                    rsp.seq = ((dynamic)obj).seq;
+                    wsm.sendReadStatusRsp(rsp);
 
                     MsgReadedReq readedStatus = new MsgReadedReq();
                     readedStatus.isReaded = ((dynamic)obj).isReaded;
@@ -71,8 +71,7 @@ namespace VELLENO.Manager.msgmanager
 
                     // Update if a row exists, otherwise insert, so a repeated receipt doesn't add
                     // a duplicate row.
-                    bool isReadedStatusIdExist = MsgChatDAL.IsHaveReadStatusId(readedStatus.conversationId, TxlConstants.ContactId, readedStatus.msgId, readedStatus.sendId);
-                    if (isReadedStatusIdExist)
+                    if (MsgChatDAL.IsHaveReadStatusId(readedStatus.conversationId, TxlConstants.ContactId, readedStatus.msgId, readedStatus.sendId))
                     {
                         MsgRecordsDAL.UpdateReadStatus(readedStatus, TxlConstants.ContactId);
                     }
