@@ -39,14 +39,14 @@ namespace VELLENO.Manager.msgmanager
 
 
 
-                List<VELLENO.Model.MsgRecord> lstRecallMsg1 = VELLENO.DAL.MsgRecordsDAL.SelectRecallContent(recallMsgId, TxlConstants.ContactId);
+                List<VELLENO.Model.MsgRecord> records = VELLENO.DAL.MsgRecordsDAL.SelectRecallContent(recallMsgId, TxlConstants.ContactId);
                 // 本地没有这条消息时没有记录可改，照样刷新会话和界面
-                if (lstRecallMsg1.Count > 0)
+                if (records.Count > 0)
                 {
-                    ChatBoxContent newly1 = (ChatBoxContent)NetBits.BytesToObject(lstRecallMsg1[0].Content);
-                    newly1.Text = recallnew;
-                    byte[] dataWindow1 = NetBits.ObjectToBytes(newly1);
-                    VELLENO.DAL.MsgRecordsDAL.UpdateRecordbyMsgId(recallMsgId, TxlConstants.ContactId, recallnew, dataWindow1);
+                    ChatBoxContent content = (ChatBoxContent)NetBits.BytesToObject(records[0].Content);
+                    content.Text = recallnew;
+                    byte[] data = NetBits.ObjectToBytes(content);
+                    VELLENO.DAL.MsgRecordsDAL.UpdateRecordbyMsgId(recallMsgId, TxlConstants.ContactId, recallnew, data);
                 }
 
 

@@ -22,11 +22,11 @@ namespace VELLENO.Manager.msgmanager
             try{
                 string recallnew = "你撤回了一条消息";
                 //实时修改本地数据库撤回记录展示文本
-                List<VELLENO.Model .MsgRecord> lstRecallMsg = VELLENO.DAL.MsgRecordsDAL.SelectRecallContent(msg.recallreq.msgId, TxlConstants.ContactId);
-                ChatBoxContent newly = (ChatBoxContent)NetBits.BytesToObject(lstRecallMsg[0].Content);
-                newly.Text = recallnew;
-                byte[] dataWindow = NetBits.ObjectToBytes(newly);
-                VELLENO.DAL.MsgRecordsDAL.UpdateRecordbyMsgId(msg.recallreq.msgId, TxlConstants.ContactId, recallnew, dataWindow);
+                List<VELLENO.Model .MsgRecord> records = VELLENO.DAL.MsgRecordsDAL.SelectRecallContent(msg.recallreq.msgId, TxlConstants.ContactId);
+                ChatBoxContent content = (ChatBoxContent)NetBits.BytesToObject(records[0].Content);
+                content.Text = recallnew;
+                byte[] data = NetBits.ObjectToBytes(content);
+                VELLENO.DAL.MsgRecordsDAL.UpdateRecordbyMsgId(msg.recallreq.msgId, TxlConstants.ContactId, recallnew, data);
                 //实时修改chat记录展示文本
                 List<VELLENO.Model.MsgRecord> before = VELLENO.DAL.MsgRecordsDAL.GetBeforeMsgByConId(msg.recallreq.conversationId, TxlConstants.ContactId);
                 string speakerId="";
