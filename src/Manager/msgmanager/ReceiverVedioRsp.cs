@@ -29,9 +29,9 @@ namespace VELLENO.Manager.msgmanager
             {
                 int recipientId = (int)obj.recipientId;
                 int senderId = (int)obj.senderId;
-                string[] a = new string[2];
-                a[0] = recipientId.ToString();
-                a[1] = senderId.ToString();
+                string[] recipientIds = new string[2];
+                recipientIds[0] = recipientId.ToString();
+                recipientIds[1] = senderId.ToString();
                 IPILib.Controls.ChatBoxContent content1 = new ChatBoxContent();
                 if (recipientId > senderId)
                 {
@@ -54,7 +54,7 @@ namespace VELLENO.Manager.msgmanager
                 content1.UserName = VELLENO.DAL.ContactDAL.GetContactById(senderId, CurrentUser.ContactId).Name;
                 content1.SendTime = DateTime.Now;
                 content1.msgid = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                formM.PushContactMessage(senderId.ToString(), 2, null, content1, a, CurrentUser.ContactId, "0");
+                formM.PushContactMessage(senderId.ToString(), 2, null, content1, recipientIds, CurrentUser.ContactId, "0");
             }
         }
 

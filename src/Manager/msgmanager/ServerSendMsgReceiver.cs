@@ -42,39 +42,39 @@ namespace VELLENO.Manager.msgmanager
                 {
                     System.Threading.Thread.Sleep(1000);
                 }
-                byte[] YValue = System.Text.Encoding.UTF8.GetBytes(obj.content.Value);
+                byte[] contentBytes = System.Text.Encoding.UTF8.GetBytes(obj.content.Value);
                 ChatBoxContent model = new ChatBoxContent();
                 model.ConversationId = obj.conversationId.Value;
                 model.Text = obj.content.Value;
                 model.ManagerId = (int)obj.senderId.Value;
                 model.glyID = obj.managerId.ToString();
                 model.SendTime = DateTime.Now;
-                string[] jz = obj.recipientIds.ToObject<string[]>();
+                string[] recipientIds = obj.recipientIds.ToObject<string[]>();
                 model.UserName = ContactDAL.GetContactById((int)obj.senderId.Value, TxlConstants.ContactId).Name;
                 if (!model.ConversationId.Contains("_"))
                 {
-                    string lss = "";
-                    for (int i = 0; i < jz.Length; i++)
+                    string memberIds = "";
+                    for (int i = 0; i < recipientIds.Length; i++)
                     {
-                        lss += jz[i] + ",";
+                        memberIds += recipientIds[i] + ",";
                     }
-                    lss = lss.Substring(0, lss.Length - 1);
+                    memberIds = memberIds.Substring(0, memberIds.Length - 1);
                     // Ids are joined and their "3_" prefix dropped, e.g. ["3_12","3_15"] gives
                     // "12,15".
-                    lss = lss.Replace("3_", "");
-                    List<Contract> lstLast = ContactDAL.GetAllById(TxlConstants.ContactId, lss);
-                    string lss2 = "";
+                    memberIds = memberIds.Replace("3_", "");
+                    List<Contract> lstLast = ContactDAL.GetAllById(TxlConstants.ContactId, memberIds);
+                    string names = "";
                     for (int i = 0; i < lstLast.Count; i++)
                     {
-                        lss2 += lstLast[i].Name + ",";
+                        names += lstLast[i].Name + ",";
                     }
                     // With no contacts found there is no trailing comma to cut, and LSgroup stays
                     // empty.
-                    if (lss2.Length > 0)
+                    if (names.Length > 0)
                     {
-                        lss2 = lss2.Substring(0, lss2.Length - 1);
+                        names = names.Substring(0, names.Length - 1);
                     }
-                    model.LSgroup = lss2;
+                    model.LSgroup = names;
                 }
                 model.Type = "0";
                 model.msgid = obj.msgId;
@@ -94,7 +94,7 @@ namespace VELLENO.Manager.msgmanager
                     // 305 ms gives "7_42305".
                     model.msgid = TxlConstants.ContactId + "_" + sc.seq + System.DateTime.Now.Millisecond;
                 }
-                formM.PushContactMessage(System.Convert.ToString(obj.senderId.Value), 1, YValue, model, jz, TxlConstants.ContactId, "0");
+                formM.PushContactMessage(System.Convert.ToString(obj.senderId.Value), 1, contentBytes, model, recipientIds, TxlConstants.ContactId, "0");
                 if (model.model == 1)
                 {
                     formM.flashTime(model.msgid, "0");
