@@ -19,7 +19,7 @@ namespace VELLENO.Manager.msgmanager
     /// </summary>
     public class TempFileRsp : BaseMsgDeliver
     {
-        private static readonly object obj = new object();
+        private static readonly object handleLock = new object();
         public TempFileRsp(MainForm form, WSManager ws, CommonTxlManager ctm, Contract user)
             : base(form, ws, ctm, user)
         {
@@ -33,7 +33,7 @@ namespace VELLENO.Manager.msgmanager
             System.Threading.Thread.Sleep(500);
             // The lock object is static, so replies are handled one at a time across all instances
             // of this class.
-            lock (TempFileRsp.obj)
+            lock (handleLock)
             {
                 // Any other result, or a reply with no waiting request, is ignored.
                 if (((dynamic)obj).result == 1 && msg != null)
@@ -54,11 +54,11 @@ namespace VELLENO.Manager.msgmanager
                         ChatBoxContent content = new ChatBoxContent();
                         // The status lives inside the serialized content, so the first matching
                         // record is decoded, set to 3 and written back.
-                        var m = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), CurrentUser.ContactId)[0];
-                        content = (ChatBoxContent)NetBits.BytesToObject(m.Content);
+                        var record = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(sourceid, CurrentUser.ContactId)[0];
+                        content = (ChatBoxContent)NetBits.BytesToObject(record.Content);
                         content.status = 3;
                         byte[] data = NetBits.ObjectToBytes(content);
-                        VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(sourceid), CurrentUser.ContactId, data);
+                        VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(sourceid, CurrentUser.ContactId, data);
                         formM.ThreadpWEBFileFail("3", "0", ((dynamic)obj).sourceid, "");
                         return;
                     }
@@ -76,10 +76,8 @@ namespace VELLENO.Manager.msgmanager
                     // On .NET Framework, Encoding.Default is the machine's ANSI code page.
                     req.content = Encoding.Default.GetBytes(jsonStr);
                     req.seq = Convert.ToUInt32(Global.MakeSequence());
-                    string[] Qcontacts = null;
-                    string[] changeQ = null;
-                    Qcontacts = msg.Qcontacts;
-                    changeQ = new string[Qcontacts == null ? 0 : Qcontacts.Length];
+                    string[] Qcontacts = msg.Qcontacts;
+                    string[] changeQ = new string[Qcontacts == null ? 0 : Qcontacts.Length];
                     if (Qcontacts != null && Qcontacts.Length > 0)
                     {
                         for (int i = 0; i < Qcontacts.Length; i++)
@@ -113,7 +111,7 @@ namespace VELLENO.Manager.msgmanager
                     req.recipientIds = Qcontacts;
                     req.token = Convert.ToUInt32(TxlConstants.MsgServerToken);
                     req.msgid = msg.msgid;
-                    req.model = Convert.ToUInt32(0);
+                    req.model = 0;
                     byte[] reqBytes = req.writeBody();
                     var mod = new dicTempFileModel();
                     mod.data = reqBytes;
