@@ -44,9 +44,9 @@ namespace VELLENO.Manager.msgmanager
                 int categoryId = (int)obj.utype.Value;
                 // The category refresh runs on a background thread so this handler is not blocked,
                 // and it will not keep the process alive at exit.
-                Thread t1 = new Thread(new ParameterizedThreadStart(formM.UpdateCategory));
-                t1.IsBackground = true;
-                t1.Start(categoryId);
+                Thread thread = new Thread(new ParameterizedThreadStart(formM.UpdateCategory));
+                thread.IsBackground = true;
+                thread.Start(categoryId);
 
             }
             catch (Exception ex)

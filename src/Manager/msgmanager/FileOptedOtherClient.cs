@@ -34,7 +34,7 @@ namespace VELLENO.Manager.msgmanager
             try
             {
                 /*文件传输结束通知回执*/
-                long mesID = objCon.sourceid;
+                long sourceId = objCon.sourceid;
                 // The seq is echoed in the 0x8122 acknowledgement, which is sent before any local
                 // update.
                 int seq = objCon.seq;
@@ -49,15 +49,15 @@ namespace VELLENO.Manager.msgmanager
                 ChatBoxContent st =new ChatBoxContent();
                 // If no record matches, indexing [0] throws and the exception is only logged. The
                 // acknowledgement has already gone out.
-                MsgRecord ms = MsgRecordsDAL.SelectFailePath(mesID, CurrentUser.ContactId)[0];
+                MsgRecord ms = MsgRecordsDAL.SelectFailePath(sourceId, CurrentUser.ContactId)[0];
                 st = (ChatBoxContent)NetBits.BytesToObject(ms.Content);
                 // Status 14 is stored here, and "14" is passed to the form below; the two should
                 // stay equal.
                 st.status = 14;
                 byte[] bts = NetBits.ObjectToBytes(st);
-                MsgRecordsDAL.UpdateRecordContent(mesID, CurrentUser.ContactId, bts);
+                MsgRecordsDAL.UpdateRecordContent(sourceId, CurrentUser.ContactId, bts);
                 //更改聊天界面收到的文件的消息内容为发送失败
-                formM.ThreadpWEBFileFail("14", "0", mesID, "");
+                formM.ThreadpWEBFileFail("14", "0", sourceId, "");
             }
             catch (Exception ex)
             {

@@ -20,8 +20,8 @@ namespace VELLENO.Manager.msgmanager
                     int recipientId = obj.recipientId;
 
                     // The source id both finds the stored record and identifies the download.
-                    string fp = VELLENO.DAL.MsgRecordsDAL.SelectConBySourceid(TxlConstants.ContactId,sourceId);
-                    formM.frManager.downloadFromFileServer(sourceId, fp);
+                    string filePath = VELLENO.DAL.MsgRecordsDAL.SelectConBySourceid(TxlConstants.ContactId,sourceId);
+                    formM.frManager.downloadFromFileServer(sourceId, filePath);
                 }
             }
             catch (Exception ex)
