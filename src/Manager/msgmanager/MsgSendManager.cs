@@ -24,7 +24,7 @@ namespace VELLENO.Manager.msgmanager
         private CommonTxlManager txlmanager;
         private MainForm formM;
         public Contract CurrentUser;
-        private List<string> dicReqCon;
+        private List<string> usedWebGuids;
         /// <summary>
         /// The WSManager routes incoming frames by command code held as a string, so each code gets
         /// exactly one receiver. Codes registered through adddicDataReceiver carry binary bodies,
@@ -80,10 +80,10 @@ namespace VELLENO.Manager.msgmanager
         }
         public void sendLineStatus()
         {
-            LineStatusReq lineb = new LineStatusReq();
-            lineb.cmd = 298;
-            lineb.seq = Convert.ToInt32(Global.MakeSequence());
-            this.wsm.sendLineStatus(lineb);
+            LineStatusReq req = new LineStatusReq();
+            req.cmd = 298;
+            req.seq = Convert.ToInt32(Global.MakeSequence());
+            this.wsm.sendLineStatus(req);
         }
         public void sendFileTempMsg(long sourceid)
         {
@@ -294,8 +294,7 @@ namespace VELLENO.Manager.msgmanager
                 long conversationCurrentId;
                 // The lookup runs for its side effects and the out value. Both branches set
                 // managerId to the current user.
-                bool isConversation = MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser);
-                if (isConversation)
+                if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
                 {
                     item.managerId = Convert.ToInt32(this.CurrentUser.ContactId);
                 }
@@ -331,8 +330,7 @@ namespace VELLENO.Manager.msgmanager
             Qcontacts = contactId.Split(',');
             recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
             long conversationCurrentId;
-            bool isConversation = MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser);
-            if (isConversation)
+            if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
             {
                 item.managerId = Convert.ToInt32(this.CurrentUser.ContactId);
             }
@@ -378,8 +376,7 @@ namespace VELLENO.Manager.msgmanager
                 conversation = contactId + "_" + MycontactId;
             }
             long conversationCurrentId;
-            bool isConversation = MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser);
-            if (isConversation)
+            if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
             {
                 item.managerId = Convert.ToUInt32(this.CurrentUser.ContactId);
             }
@@ -426,8 +423,7 @@ namespace VELLENO.Manager.msgmanager
             Qcontacts = contactId.Split(',');
             recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
             long conversationCurrentId;
-            bool isConversation = MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser);
-            if (isConversation)
+            if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
             {
                 item.managerId = Convert.ToUInt32(this.CurrentUser.ContactId);
             }
@@ -581,22 +577,22 @@ namespace VELLENO.Manager.msgmanager
         }
         /// <summary>
         /// Returns the given id when it is non-empty. Otherwise it builds an MD5 of "I", the user's
-        /// phone and a millisecond timestamp. While dicReqCon is null, a new id is produced on
+        /// phone and a millisecond timestamp. While usedWebGuids is null, a new id is produced on
         /// every call. Once the list exists, a webguid seen before gets back an empty id.
         /// </summary>
         public string GetConversationId(string conversation, string webguid)
         {
             if (conversation == null || conversation == "")
             {
-                if (dicReqCon == null)
+                if (usedWebGuids == null)
                 {
                     conversation = EncryptHelper.UseMd5("I" + CurrentUser.Phone + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                 }
                 else
                 {
-                    if (!dicReqCon.Contains(webguid))
+                    if (!usedWebGuids.Contains(webguid))
                     {
-                        dicReqCon.Add(webguid);
+                        usedWebGuids.Add(webguid);
                         conversation = EncryptHelper.UseMd5("I" + CurrentUser.Phone + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                     }
                 }
@@ -639,15 +635,15 @@ namespace VELLENO.Manager.msgmanager
         }
         public void sendGroOnTem(string tempGroupId, string tempGroupName)
         {
-            GropOnTem Tem = new GropOnTem();
-            Tem.cmd = 321;
-            Tem.seq = (int)Global.MakeSequence();
-            Tem.managerId = TxlConstants.ContactId;
-            Tem.tempGroupId = tempGroupId;
-            Tem.tempGroupName = tempGroupName;
-            Tem.groupId = 0;
-            Tem.type = "0";
-            this.wsm.sendGroupOnTemMsg(Tem);
+            GropOnTem req = new GropOnTem();
+            req.cmd = 321;
+            req.seq = (int)Global.MakeSequence();
+            req.managerId = TxlConstants.ContactId;
+            req.tempGroupId = tempGroupId;
+            req.tempGroupName = tempGroupName;
+            req.groupId = 0;
+            req.type = "0";
+            this.wsm.sendGroupOnTemMsg(req);
         }
 
         /// <summary>
@@ -772,8 +768,7 @@ namespace VELLENO.Manager.msgmanager
                 conversation = contactId + "_" + MycontactId;
             }
             long conversationCurrentId;
-            bool isConversation = MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser);
-            if (isConversation)
+            if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
             {
                 item.managerId = Convert.ToUInt32(this.CurrentUser.ContactId);
             }
@@ -815,8 +810,7 @@ namespace VELLENO.Manager.msgmanager
             Qcontacts = contactId.Split(',');
             recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
             long conversationCurrentId;
-            bool isConversation = MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser);
-            if (isConversation)
+            if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
             {
                 item.managerId = Convert.ToUInt32(this.CurrentUser.ContactId);
             }
