@@ -632,7 +632,7 @@ namespace VELLENO.Manager.websocket
                     int cmd = (int)json.cmd;
                     IMWaitReq wreq = null;
                     string jsonData = "";
-                    string seqs = "";
+                    string replySeq = "";
                     // Heartbeat replies can also come as text and are matched by seq just as in
                     // dataOn.
                     if (cmd == 33057)
@@ -652,7 +652,7 @@ namespace VELLENO.Manager.websocket
                     else
                     {
                         // 唯一tag
-                        seqs = "";
+                        replySeq = "";
                         LogHelper.InfoLog("接受服务端文本消息命令字：" + cmd);
                         // The correlation key comes from one of three places. It is the top-level
                         // seq if present. For command 316 it is the seq of the first msgReadedList
@@ -662,41 +662,41 @@ namespace VELLENO.Manager.websocket
                         {
                             if (json.cmd == 316)
                             {
-                                seqs = json.msgReadedList[0].seq.ToString();
+                                replySeq = json.msgReadedList[0].seq.ToString();
                             }
                             else
                             {
                                 JArray jArray = JArray.Parse(json["seqs"].ToString());
                                 if (jArray != null)
                                 {
-                                    seqs = jArray[0].ToString();
+                                    replySeq = jArray[0].ToString();
                                 }
                             }
                         }
                         else
                         {
-                            seqs = json.seq.ToString();
+                            replySeq = json.seq.ToString();
                         }
                         // The pending request is woken and removed before dispatch. The handler
                         // then gets it as wreq, or null when no request matched, such as a server
                         // push.
                         lock (dicReq)
                         {
-                            if (dicReq.ContainsKey(seqs))
+                            if (dicReq.ContainsKey(replySeq))
                             {
                                 //解决服务器收到了返回消息，代理消息重传出现问题
-                                wreq = dicReq[seqs];
+                                wreq = dicReq[replySeq];
                                 wreq.noitfy();
-                                dicReq.Remove(seqs);
+                                dicReq.Remove(replySeq);
                             }
                         }
                         // A token reply is re-serialized and read into GetMsgTokenRsp, then handed
                         // to the waiting getMsgToken call. That call removes the entry itself.
                         lock (syncReqs)
                         {
-                            if (syncReqs.ContainsKey(seqs))
+                            if (syncReqs.ContainsKey(replySeq))
                             {
-                                GetMsgTokenReq greq = this.syncReqs[seqs];
+                                GetMsgTokenReq greq = this.syncReqs[replySeq];
                                 jsonData = JsonConvert.SerializeObject(json);
                                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                                 GetMsgTokenRsp rsp = serializer.Deserialize<GetMsgTokenRsp>(jsonData);
@@ -711,7 +711,7 @@ namespace VELLENO.Manager.websocket
                         }
                         else
                         {
-                            LogHelper.ErrorLog("收到无法处理的MSG请求，commandId：" + cmd + "，seq：" + seqs);
+                            LogHelper.ErrorLog("收到无法处理的MSG请求，commandId：" + cmd + "，seq：" + replySeq);
                         }
                     }
                 }
@@ -737,9 +737,9 @@ namespace VELLENO.Manager.websocket
                 {//服务端重启重连
                     // Close code 1002 starts reconnectWS on a background thread so the close event
                     // handler is not blocked.
-                    Thread tt = new Thread(new ThreadStart(conn.reconnectWS));
-                    tt.IsBackground = true;
-                    tt.Start();
+                    Thread thread = new Thread(new ThreadStart(conn.reconnectWS));
+                    thread.IsBackground = true;
+                    thread.Start();
                 }
                 // Code 1008 with this reason means the same account logged in elsewhere.
                 // LoginStatus is checked so the prompt and restart happen only once.
