@@ -141,22 +141,22 @@ namespace VELLENO.Manager.msgmanager
                     // The acknowledgement echoes seq, opttype, sourceid and pointers with result
                     // 0. It is sent before any branch, so a failure in the handling below does not
                     // hold it back.
-                    FileTransmissionRsp viewClientMsg = new FileTransmissionRsp();
+                    FileTransmissionRsp rsp = new FileTransmissionRsp();
 
-                    viewClientMsg.cmd = 0x8123;
+                    rsp.cmd = 0x8123;
 
-                    viewClientMsg.seq = req.seq;
+                    rsp.seq = req.seq;
 
-                    viewClientMsg.opttype = req.opttype;
+                    rsp.opttype = req.opttype;
 
-                    viewClientMsg.sourceid = req.sourceid;
+                    rsp.sourceid = req.sourceid;
 
-                    viewClientMsg.result = 0;
+                    rsp.result = 0;
 
-                    viewClientMsg.fileTransPointers = req.fileTransPointers;
+                    rsp.fileTransPointers = req.fileTransPointers;
 
                     // 发送给服务器
-                    wsm.send(viewClientMsg);
+                    wsm.send(rsp);
 
                     // 上传文件的处理
                     if (req.opttype == 0)
@@ -191,18 +191,18 @@ namespace VELLENO.Manager.msgmanager
                         StringBuilder receiveIDString = new StringBuilder();
 
                         // recipientids
-                        string receiveidstatic = "";
+                        string recipientId = "";
                         foreach (string receive in req.recipientIds)
                         {
                             if (receive.StartsWith("3_"))
                             {
-                                receiveidstatic = receive.Replace("3_", "");
+                                recipientId = receive.Replace("3_", "");
                             }
                             else
                             {
-                                receiveidstatic = receive;
+                                recipientId = receive;
                             }
-                            receiveIDString.Append(receiveidstatic + ",");
+                            receiveIDString.Append(recipientId + ",");
                         }
 
                         // Drops the trailing comma. An empty recipient list makes the length -1,

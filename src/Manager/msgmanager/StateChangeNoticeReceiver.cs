@@ -16,7 +16,7 @@ namespace VELLENO.Manager.msgmanager
             try
             {
                 // Echoes the notice's seq back.
-                ReceiveRsp instantMsgRsp = new ReceiveRsp
+                ReceiveRsp rsp = new ReceiveRsp
                 {
                     cmd = 33028,
                     result = 1,
@@ -24,7 +24,7 @@ namespace VELLENO.Manager.msgmanager
                 };
                 // Sent before the status fields are read, so a notice lacking contactId, status or
                 // type is still acknowledged, then only logged.
-                wsm.send(instantMsgRsp);
+                wsm.send(rsp);
                 int contactId =  (int)obj.contactId.Value;
                 int status = (int)obj.status.Value;
                 int type = (int)obj.type.Value;
