@@ -358,14 +358,14 @@ namespace VELLENO.Manager.msgmanager
                     }
                     else if (req.opttype == 2)
                     {
-                        ChatBoxContent contenget = new ChatBoxContent();
+                        ChatBoxContent contentget = new ChatBoxContent();
 
                         MsgRecord msgrecord = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
-                        contenget = (ChatBoxContent)NetBits.BytesToObject(msgrecord.Content);
+                        contentget = (ChatBoxContent)NetBits.BytesToObject(msgrecord.Content);
                         // Status 7 marks the file as received in the stored record and in the
                         // view.
-                        contenget.status = 7;
-                        byte[] body = NetBits.ObjectToBytes(contenget);
+                        contentget.status = 7;
+                        byte[] body = NetBits.ObjectToBytes(contentget);
                         MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(req.sourceid), CurrentUser.ContactId, body);
 
                         formM.ThreadpWEBFileFail("7", "0", req.sourceid, "");

@@ -32,29 +32,29 @@ namespace VELLENO.Manager.msgmanager
                 string[] recipientIds = new string[2];
                 recipientIds[0] = recipientId.ToString();
                 recipientIds[1] = senderId.ToString();
-                IPILib.Controls.ChatBoxContent content1 = new ChatBoxContent();
+                IPILib.Controls.ChatBoxContent chatContent = new ChatBoxContent();
                 if (recipientId > senderId)
                 {
-                    content1.ConversationId = senderId + "_" + recipientId;
+                    chatContent.ConversationId = senderId + "_" + recipientId;
                 }
                 else
                 {
-                    content1.ConversationId = recipientId + "_" + senderId;
+                    chatContent.ConversationId = recipientId + "_" + senderId;
                 }
                 if (content.ToLower().Contains("yes"))
                 {
-                    content1.Type = "7";
+                    chatContent.Type = "7";
                 }
                 else
                 {
-                    content1.Type = "6";
+                    chatContent.Type = "6";
                 }
-                content1.Text = "";
-                content1.ManagerId = senderId;
-                content1.UserName = VELLENO.DAL.ContactDAL.GetContactById(senderId, CurrentUser.ContactId).Name;
-                content1.SendTime = DateTime.Now;
-                content1.msgid = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                formM.PushContactMessage(senderId.ToString(), 2, null, content1, recipientIds, CurrentUser.ContactId, "0");
+                chatContent.Text = "";
+                chatContent.ManagerId = senderId;
+                chatContent.UserName = VELLENO.DAL.ContactDAL.GetContactById(senderId, CurrentUser.ContactId).Name;
+                chatContent.SendTime = DateTime.Now;
+                chatContent.msgid = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                formM.PushContactMessage(senderId.ToString(), 2, null, chatContent, recipientIds, CurrentUser.ContactId, "0");
             }
         }
 
