@@ -52,14 +52,11 @@ namespace VELLENO
 			this.EntStatus = 0;
 			this.loginInfo = LoginDAL.GetFirstByLoginTime();
 			this.login = LoginDAL.GetFirstAPPBaseInfo();
-			bool flag = this.loginInfo.Count > 0 && this.login.Count > 0;
-			if (flag)
+			if (this.loginInfo.Count > 0 && this.login.Count > 0)
 			{
-				bool flag2 = this.loginInfo[0].BelongContact == this.login[0].BelongContact;
-				if (flag2)
+				if (this.loginInfo[0].BelongContact == this.login[0].BelongContact)
 				{
-					bool flag3 = this.loginInfo[0].RbStatus == "1";
-					if (flag3)
+					if (this.loginInfo[0].RbStatus == "1")
 					{
 						this.UserName = this.loginInfo[0].Mobile;
 						this.PassWord = this.loginInfo[0].PasswordMD5;
@@ -80,15 +77,13 @@ namespace VELLENO
 					this.txtPassword.UseSystemPasswordChar = false;
 				}
 			}
-			bool flag4 = this.login.Count > 0 && this.loginInfo.Count <= 0;
-			if (flag4)
+			if (this.login.Count > 0 && this.loginInfo.Count <= 0)
 			{
 				this.UserName = this.login[0].Mobile;
 				this.PassWord = "     密码";
 				this.txtPassword.UseSystemPasswordChar = false;
 			}
-			bool flag5 = this.login.Count <= 0;
-			if (flag5)
+			if (this.login.Count <= 0)
 			{
 				this.UserName = "     用户名";
 				this.PassWord = "     密码";
@@ -129,8 +124,7 @@ namespace VELLENO
 		// Token: 0x06000051 RID: 81 RVA: 0x000059A4 File Offset: 0x00003BA4
 		public Login(string json)
 		{
-			bool flag = json != "3#";
-			if (flag)
+			if (json != "3#")
 			{
 				this.InitializeComponent();
 				this.pbLoadImg.Visible = false;
@@ -172,14 +166,11 @@ namespace VELLENO
 				this.EntStatus = 0;
 				this.loginInfo = LoginDAL.GetFirstByLoginTime();
 				this.login = LoginDAL.GetFirstAPPBaseInfo();
-				bool flag2 = this.loginInfo.Count > 0 && this.login.Count > 0;
-				if (flag2)
+				if (this.loginInfo.Count > 0 && this.login.Count > 0)
 				{
-					bool flag3 = this.loginInfo[0].BelongContact == this.login[0].BelongContact;
-					if (flag3)
+					if (this.loginInfo[0].BelongContact == this.login[0].BelongContact)
 					{
-						bool flag4 = this.loginInfo[0].RbStatus == "1";
-						if (flag4)
+						if (this.loginInfo[0].RbStatus == "1")
 						{
 							this.UserName = this.loginInfo[0].Mobile;
 							this.PassWord = this.loginInfo[0].PasswordMD5;
@@ -200,15 +191,13 @@ namespace VELLENO
 						this.txtPassword.UseSystemPasswordChar = false;
 					}
 				}
-				bool flag5 = this.login.Count > 0 && this.loginInfo.Count <= 0;
-				if (flag5)
+				if (this.login.Count > 0 && this.loginInfo.Count <= 0)
 				{
 					this.UserName = this.login[0].Mobile;
 					this.PassWord = "     密码";
 					this.txtPassword.UseSystemPasswordChar = false;
 				}
-				bool flag6 = this.login.Count <= 0;
-				if (flag6)
+				if (this.login.Count <= 0)
 				{
 					this.UserName = "     用户名";
 					this.PassWord = "     密码";
@@ -235,8 +224,7 @@ namespace VELLENO
 		// Token: 0x06000055 RID: 85 RVA: 0x00005DFC File Offset: 0x00003FFC
 		private void textUserNameBox_GotFocus(object sender, EventArgs e)
 		{
-			bool flag = this.txtUserName.Focused && this.txtUserName.Text.Equals("     用户名");
-			if (flag)
+			if (this.txtUserName.Focused && this.txtUserName.Text.Equals("     用户名"))
 			{
 				this.txtUserName.Text = "";
 			}
@@ -247,17 +235,14 @@ namespace VELLENO
 		{
 			try
 			{
-				bool focused = this.txtPassword.Focused;
-				if (focused)
+				if (this.txtPassword.Focused)
 				{
-					bool flag = this.txtPassword.Text.Equals("     密码");
-					if (flag)
+					if (this.txtPassword.Text.Equals("     密码"))
 					{
 						this.txtPassword.UseSystemPasswordChar = true;
 						this.txtPassword.Text = "";
 					}
-					bool flag2 = this.txtPassword.Text.Equals("     验证码");
-					if (flag2)
+					if (this.txtPassword.Text.Equals("     验证码"))
 					{
 						this.txtPassword.Text = "";
 						this.txtPassword.UseSystemPasswordChar = false;
@@ -272,11 +257,9 @@ namespace VELLENO
 		// Token: 0x06000057 RID: 87 RVA: 0x00005EF0 File Offset: 0x000040F0
 		private void textPasswordBox_LostFocus(object sender, EventArgs e)
 		{
-			bool visible = this.label4.Visible;
-			if (visible)
+			if (this.label4.Visible)
 			{
-				bool flag = this.txtPassword.Text.Trim().Equals("");
-				if (flag)
+				if (this.txtPassword.Text.Trim().Equals(""))
 				{
 					this.txtPassword.Text = "     验证码";
 					this.txtPassword.UseSystemPasswordChar = false;
@@ -284,8 +267,7 @@ namespace VELLENO
 			}
 			else
 			{
-				bool flag2 = this.txtPassword.Text.Trim().Equals("");
-				if (flag2)
+				if (this.txtPassword.Text.Trim().Equals(""))
 				{
 					this.txtPassword.Text = "     密码";
 					this.txtPassword.UseSystemPasswordChar = false;
@@ -296,8 +278,7 @@ namespace VELLENO
 		// Token: 0x06000058 RID: 88 RVA: 0x00005F98 File Offset: 0x00004198
 		private void textUserNameBox_LostFocus(object sender, EventArgs e)
 		{
-			bool flag = this.txtUserName.Text.Trim().Equals("");
-			if (flag)
+			if (this.txtUserName.Text.Trim().Equals(""))
 			{
 				this.txtUserName.Text = "     用户名";
 			}
@@ -307,8 +288,7 @@ namespace VELLENO
 		private void pictureBox4_Click(object sender, EventArgs e)
 		{
 			Process currentProcess = Process.GetCurrentProcess();
-			bool flag = currentProcess != null;
-			if (flag)
+			if (currentProcess != null)
 			{
 				currentProcess.Kill();
 			}
@@ -317,8 +297,7 @@ namespace VELLENO
 		// Token: 0x0600005A RID: 90 RVA: 0x00005FFC File Offset: 0x000041FC
 		private void doReturn(string txt)
 		{
-			bool isHandleCreated = base.IsHandleCreated;
-			if (isHandleCreated)
+			if (base.IsHandleCreated)
 			{
 				this.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 				{
@@ -326,8 +305,7 @@ namespace VELLENO
 					this.txtPassword.Visible = true;
 					this.txtPassword.Text = "";
 					this.txtUserName.Visible = true;
-					bool flag = !this.label4.Visible;
-					if (flag)
+					if (!this.label4.Visible)
 					{
 						this.cbAutoLogin.Visible = true;
 						this.cbRemember.Visible = true;
@@ -355,8 +333,7 @@ namespace VELLENO
 		// Token: 0x0600005B RID: 91 RVA: 0x00006028 File Offset: 0x00004228
 		private void btnLogin_Click(object sender, EventArgs e)
 		{
-			bool flag = this.login.Count > 0;
-			if (flag)
+			if (this.login.Count > 0)
 			{
 				LoginDAL.UpdateLoginTime(this.txtUserName.Text);
 			}
@@ -377,15 +354,12 @@ namespace VELLENO
 			this.Mobile = text;
 			this.label_error.Visible = false;
 			this.pictureBox9.Visible = false;
-			bool visible = this.txtPassword.Visible;
-			if (visible)
+			if (this.txtPassword.Visible)
 			{
 				this.btnLogin.Enabled = false;
-				bool visible2 = this.label4.Visible;
-				if (visible2)
+				if (this.label4.Visible)
 				{
-					bool flag2 = string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2) || text.Equals("用户名") || text2.Equals("验证码");
-					if (flag2)
+					if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2) || text.Equals("用户名") || text2.Equals("验证码"))
 					{
 						this.btnLogin.Enabled = true;
 						this.label_error.Visible = true;
@@ -404,8 +378,7 @@ namespace VELLENO
 				}
 				else
 				{
-					bool flag3 = string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2) || text.Equals("用户名") || text2.Equals("密码");
-					if (flag3)
+					if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2) || text.Equals("用户名") || text2.Equals("密码"))
 					{
 						this.btnLogin.Enabled = true;
 						this.label_error.Visible = true;
@@ -443,8 +416,7 @@ namespace VELLENO
 				Application.Exit();
 				Process.Start(Assembly.GetExecutingAssembly().Location);
 				Process currentProcess = Process.GetCurrentProcess();
-				bool flag4 = currentProcess != null;
-				if (flag4)
+				if (currentProcess != null)
 				{
 					currentProcess.Kill();
 				}
@@ -470,8 +442,7 @@ namespace VELLENO
 			}));
 			string text = "";
 			int port = 0;
-			bool flag = this.servicer == null || this.servicer.Count == 0;
-			if (flag)
+			if (this.servicer == null || this.servicer.Count == 0)
 			{
 				text = ConfigurationSettings.AppSettings["Server"];
 				port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
@@ -482,8 +453,7 @@ namespace VELLENO
 				port = Convert.ToInt32(this.servicer[0].Port);
 			}
 			IPAddress address;
-			bool flag2 = IPAddress.TryParse(text, out address);
-			if (!flag2)
+			if (!IPAddress.TryParse(text, out address))
 			{
 				try
 				{
@@ -498,14 +468,12 @@ namespace VELLENO
 			int code = -1;
 			List<LoginInfo> remembered = LoginDAL.GetRememberUserByMobile();
 			string type = ConfigurationSettings.AppSettings["type"];
-			bool flag3 = !this.label4.Visible && type != "1";
-			if (flag3)
+			if (!this.label4.Visible && type != "1")
 			{
 				// 密码框在界面线程上读写
 				base.Invoke(new EventHandler(delegate(object o, EventArgs p)
 				{
-					bool flag4 = remembered.Count <= 0 || (remembered[0].PasswordMD5 != this.txtPassword.Text && TxlConstants.EntId == 0L);
-					if (flag4)
+					if (remembered.Count <= 0 || (remembered[0].PasswordMD5 != this.txtPassword.Text && TxlConstants.EntId == 0L))
 					{
 						MD5 md5 = new MD5CryptoServiceProvider();
 						byte[] bytes = Encoding.Default.GetBytes(this.txtPassword.Text);
@@ -522,11 +490,9 @@ namespace VELLENO
 				ConfigurationManager.RefreshSection("appSettings");
 			}
 			bool entFromRemembered = false;
-			bool flag5 = remembered.Count > 0 && TxlConstants.EntId == 0L && string.IsNullOrEmpty(TxlConstants.EntName) && string.IsNullOrEmpty(TxlConstants.UserName);
-			if (flag5)
+			if (remembered.Count > 0 && TxlConstants.EntId == 0L && string.IsNullOrEmpty(TxlConstants.EntName) && string.IsNullOrEmpty(TxlConstants.UserName))
 			{
-				bool flag6 = remembered[0].Mobile == this.txtUserName.Text.Trim() && remembered[0].RbStatus == "1" && remembered[0].EntId != 0L && !string.IsNullOrEmpty(remembered[0].EntName) && !string.IsNullOrEmpty(remembered[0].UserName) && !string.IsNullOrEmpty(remembered[0].EntShortName);
-				if (flag6)
+				if (remembered[0].Mobile == this.txtUserName.Text.Trim() && remembered[0].RbStatus == "1" && remembered[0].EntId != 0L && !string.IsNullOrEmpty(remembered[0].EntName) && !string.IsNullOrEmpty(remembered[0].UserName) && !string.IsNullOrEmpty(remembered[0].EntShortName))
 				{
 					TxlConstants.EntId = remembered[0].EntId;
 					TxlConstants.EntName = remembered[0].EntName;
@@ -535,11 +501,9 @@ namespace VELLENO
 					entFromRemembered = true;
 				}
 			}
-			bool flag7 = !entFromRemembered && !(TxlConstants.EntId != 0L && !string.IsNullOrEmpty(TxlConstants.UserName) && !string.IsNullOrEmpty(TxlConstants.EntName));
-			if (flag7)
+			if (!entFromRemembered && !(TxlConstants.EntId != 0L && !string.IsNullOrEmpty(TxlConstants.UserName) && !string.IsNullOrEmpty(TxlConstants.EntName)))
 			{
-				bool flag8 = !this.label4.Visible;
-				if (flag8)
+				if (!this.label4.Visible)
 				{
 					code = TxlNetManager.getInstance().EntIdManager(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text, "0", this, this.cbRemember.Checked);
 				}
@@ -547,16 +511,14 @@ namespace VELLENO
 				{
 					code = TxlNetManager.getInstance().EntIdManager(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text.ToLower(), "1", this, this.cbRemember.Checked);
 				}
-				bool flag9 = code != 1 && code != 3;
-				if (flag9)
+				if (code != 1 && code != 3)
 				{
 					this.doReturn(EnumHelper.GetDescription((LoginEnum)code));
 					TxlNetManager.getInstance().closeConnection();
 					// 控件在界面线程上改
 					base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 					{
-						bool visible = this.label4.Visible;
-						if (visible)
+						if (this.label4.Visible)
 						{
 							this.label5.Visible = true;
 						}
@@ -572,8 +534,7 @@ namespace VELLENO
 			{
 				Thread.Sleep(1000);
 			}
-			bool visible2 = this.label4.Visible;
-			if (visible2)
+			if (this.label4.Visible)
 			{
 				code = TxlNetManager.getInstance().loginCode(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text);
 			}
@@ -582,23 +543,19 @@ namespace VELLENO
 				code = TxlNetManager.getInstance().login(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text);
 			}
 			LoginInfo infoss = LoginDAL.GetBaseInfoByMobile(TxlConstants.ContactId);
-			bool flag10 = infoss.SyncFlag_Con == 1;
-			if (flag10)
+			if (infoss.SyncFlag_Con == 1)
 			{
 				ContactDAL.DeleteContact(infoss.BelongContact);
 			}
-			bool flag11 = infoss.SyncFlag_Dept == 1;
-			if (flag11)
+			if (infoss.SyncFlag_Dept == 1)
 			{
 				DepartmentDAL.DeleteDepartments(infoss.BelongContact);
 			}
-			bool flag12 = infoss.SyncFlag_DeptCon == 1;
-			if (flag12)
+			if (infoss.SyncFlag_DeptCon == 1)
 			{
 				DeptsWithConDAL.DeleteDepartmentCons(infoss.BelongContact);
 			}
-			bool flag13 = code == 1 || code == 3 || code == 0;
-			if (flag13)
+			if (code == 1 || code == 3 || code == 0)
 			{
 				this.Logins = true;
 			}
@@ -609,8 +566,7 @@ namespace VELLENO
 				// 控件在界面线程上改
 				base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 				{
-					bool visible3 = this.label4.Visible;
-					if (visible3)
+					if (this.label4.Visible)
 					{
 						this.label5.Visible = true;
 					}
@@ -621,8 +577,7 @@ namespace VELLENO
 				return;
 			}
 			CommonTxlManager cm = new CommonTxlManager(TxlNetManager.getInstance());
-			bool flag14 = !cm.InitMsgToken();
-			if (flag14)
+			if (!cm.InitMsgToken())
 			{
 				this.doReturn("获取服务器地址失败");
 				TxlNetManager.getInstance().closeConnection();
@@ -631,8 +586,7 @@ namespace VELLENO
 				this.pictureBox5.Enabled = true;
 				return;
 			}
-			bool flag15 = !cm.SyncEntInfo();
-			if (flag15)
+			if (!cm.SyncEntInfo())
 			{
 				this.doReturn("获取企业信息失败");
 				TxlNetManager.getInstance().closeConnection();
@@ -647,12 +601,10 @@ namespace VELLENO
 			bool rememberExists = LoginDAL.IsExitsByMobile(TxlConstants.ContactId);
 			bool baseInfoExists = LoginDAL.IsExistBaseInfo(TxlConstants.ContactId);
 			LoginInfo one = new LoginInfo();
-			bool visible4 = this.label4.Visible;
-			if (visible4)
+			if (this.label4.Visible)
 			{
 				codeLoginReq = loginManager.GetCodeLoginInfo(this.txtUserName.Text.Trim(), this.txtPassword.Text, TxlConstants.ContactId);
-				bool logins = this.Logins;
-				if (logins)
+				if (this.Logins)
 				{
 					one.ProtocolVersion = codeLoginReq.ver;
 					string version = Application.ProductVersion.ToString();
@@ -676,8 +628,7 @@ namespace VELLENO
 			else
 			{
 				loginReq = loginManager.GetLoginInfo(this.txtUserName.Text.Trim(), this.txtPassword.Text, TxlConstants.ContactId);
-				bool logins2 = this.Logins;
-				if (logins2)
+				if (this.Logins)
 				{
 					one.LoginTime = DateTime.Now;
 					one.ProtocolVersion = loginReq.ver;
@@ -698,8 +649,7 @@ namespace VELLENO
 					one.EntId = TxlConstants.EntId;
 				}
 			}
-			bool logins3 = this.Logins;
-			if (logins3)
+			if (this.Logins)
 			{
 				if (baseInfoExists)
 				{
@@ -709,11 +659,9 @@ namespace VELLENO
 				{
 					LoginDAL.AddBaseInfo(one);
 				}
-				bool flag16 = !this.label4.Visible;
-				if (flag16)
+				if (!this.label4.Visible)
 				{
-					bool flag17 = this.cbRemember.Checked && !this.cbAutoLogin.Checked;
-					if (flag17)
+					if (this.cbRemember.Checked && !this.cbAutoLogin.Checked)
 					{
 						one.RbStatus = "1";
 						one.IsAutoLogin = "0";
@@ -756,23 +704,19 @@ namespace VELLENO
 				}));
 				ContactManager contactM = new ContactManager(TxlNetManager.getInstance());
 				contactM.SyncContact();
-				bool flag18 = infoss.IsCloseAudio == null;
-				if (flag18)
+				if (infoss.IsCloseAudio == null)
 				{
 					infoss.IsCloseAudio = "1";
 				}
-				bool flag19 = infoss.IsCloseNoticeAudio == null;
-				if (flag19)
+				if (infoss.IsCloseNoticeAudio == null)
 				{
 					infoss.IsCloseNoticeAudio = "1";
 				}
-				bool flag20 = infoss.Reminder == null;
-				if (flag20)
+				if (infoss.Reminder == null)
 				{
 					infoss.Reminder = "1,1,1,1,1,1,1";
 				}
-				bool flag21 = this.login.Count == 0 && this.loginType != "qyqh";
-				if (flag21)
+				if (this.login.Count == 0 && this.loginType != "qyqh")
 				{
 					this.NoviceTips = true;
 				}
@@ -815,22 +759,19 @@ namespace VELLENO
 				this.txtUserName.Font = new Font("微软雅黑", 10f);
 				this.txtPassword.Font = new Font("微软雅黑", 10f);
 				List<LoginInfo> list = LoginDAL.GetFirstByLoginTime();
-				bool flag = list.Count != 0 && list[0].IsAutoLogin == "1";
-				if (flag)
+				if (list.Count != 0 && list[0].IsAutoLogin == "1")
 				{
 					this.cbAutoLogin.Checked = true;
 					this.cbRemember.Checked = true;
 					this.btnLogin_Click(null, null);
 				}
-				bool flag2 = this.EntStatus == 1 && !string.IsNullOrEmpty(this.PassWord);
-				if (flag2)
+				if (this.EntStatus == 1 && !string.IsNullOrEmpty(this.PassWord))
 				{
 					this.cbRemember.Checked = true;
 					this.btnLogin_Click(null, null);
 				}
 				string text = ConfigurationSettings.AppSettings["type"];
-				bool flag3 = text == "1";
-				if (flag3)
+				if (text == "1")
 				{
 					this.txtPassword.Text = ConfigurationSettings.AppSettings["PassWord"];
 					TxlConstants.EntId = Convert.ToInt64(ConfigurationSettings.AppSettings["EntId"]);
@@ -858,8 +799,7 @@ namespace VELLENO
 		// Token: 0x0600005F RID: 95 RVA: 0x00006714 File Offset: 0x00004914
 		private void pnlTop_MouseMove(object sender, MouseEventArgs e)
 		{
-			bool flag = e.Button == MouseButtons.Left;
-			if (flag)
+			if (e.Button == MouseButtons.Left)
 			{
 				this.Location = new Point(this.Location.X + e.X - this.mPoint.X, this.Location.Y + e.Y - this.mPoint.Y);
 			}
@@ -931,8 +871,7 @@ namespace VELLENO
 		// Token: 0x0600006A RID: 106 RVA: 0x000068BC File Offset: 0x00004ABC
 		private void cbAutoLogin_click(object sender, EventArgs e)
 		{
-			bool @checked = this.cbAutoLogin.Checked;
-			if (@checked)
+			if (this.cbAutoLogin.Checked)
 			{
 				this.cbRemember.Checked = true;
 			}
@@ -941,8 +880,7 @@ namespace VELLENO
 		// Token: 0x0600006B RID: 107 RVA: 0x000068E5 File Offset: 0x00004AE5
 		private void cbRemember_click(object sender, EventArgs e)
 		{
-			bool flag = !this.cbRemember.Checked;
-			if (flag)
+			if (!this.cbRemember.Checked)
 			{
 				this.cbAutoLogin.Checked = false;
 			}
@@ -954,8 +892,7 @@ namespace VELLENO
 			this.label5.Visible = true;
 			this.label4.Visible = true;
 			this.label1.Visible = false;
-			bool focused = this.txtPassword.Focused;
-			if (!focused)
+			if (!this.txtPassword.Focused)
 			{
 				this.txtPassword.Text = "     验证码";
 				this.txtPassword.UseSystemPasswordChar = false;
@@ -988,14 +925,11 @@ namespace VELLENO
 			this.label_error.Visible = false;
 			this.pictureBox9.Visible = false;
 			List<LoginInfo> list = LoginDAL.GetFirstByLoginTime();
-			bool flag = list.Count == 0;
-			if (flag)
+			if (list.Count == 0)
 			{
-				bool focused = this.txtPassword.Focused;
-				if (focused)
+				if (this.txtPassword.Focused)
 				{
-					bool flag2 = this.txtPassword.Text.Trim() == "";
-					if (flag2)
+					if (this.txtPassword.Text.Trim() == "")
 					{
 						this.label6.Focus();
 					}
@@ -1013,8 +947,7 @@ namespace VELLENO
 			}
 			else
 			{
-				bool flag3 = list[0].RbStatus == "1";
-				if (flag3)
+				if (list[0].RbStatus == "1")
 				{
 					this.txtUserName.Text = list[0].Mobile;
 					this.txtPassword.Text = list[0].PasswordMD5;
@@ -1034,8 +967,7 @@ namespace VELLENO
 		// Token: 0x0600006E RID: 110 RVA: 0x00006CC0 File Offset: 0x00004EC0
 		public static void SetControlEnabled(Control c, bool enabled)
 		{
-			bool flag = enabled;
-			if (flag)
+			if (enabled)
 			{
 				Login.SetWindowLong(c.Handle, -16, ~Login.WS_DISABLED & Login.GetWindowLong(c.Handle, -16));
 			}
@@ -1056,8 +988,7 @@ namespace VELLENO
 				base.Invoke(new EventHandler(delegate(object o, EventArgs p)
 				{
 					this.label5.Text = this.mm.ToString() + "s后重新获取";
-					bool flag = this.label_error.Text == "        填写手机号有误！";
-					if (flag)
+					if (this.label_error.Text == "        填写手机号有误！")
 					{
 						this.mm = -1;
 					}
@@ -1086,8 +1017,7 @@ namespace VELLENO
 		// Token: 0x06000071 RID: 113 RVA: 0x00006E08 File Offset: 0x00005008
 		public void ResMethod(string msg)
 		{
-			bool flag = msg == "验证码成功发送！";
-			if (flag)
+			if (msg == "验证码成功发送！")
 			{
 				this.pictureBox9.Image = Resources.正确提示;
 				this.label_error.ForeColor = Color.FromArgb(13, 231, 142);
@@ -1128,8 +1058,7 @@ namespace VELLENO
 			this.label1.Visible = false;
 			this.cbAutoLogin.Visible = false;
 			this.cbRemember.Visible = false;
-			bool focused = this.txtPassword.Focused;
-			if (focused)
+			if (this.txtPassword.Focused)
 			{
 				this.txtPassword.Text = "";
 				this.txtPassword.UseSystemPasswordChar = false;
@@ -1159,8 +1088,7 @@ namespace VELLENO
 		// Token: 0x06000075 RID: 117 RVA: 0x0000704C File Offset: 0x0000524C
 		private void label5_Click_1(object sender, EventArgs e)
 		{
-			bool flag = string.IsNullOrEmpty(this.txtUserName.Text) || this.txtUserName.Text.Trim().Equals("用户名");
-			if (flag)
+			if (string.IsNullOrEmpty(this.txtUserName.Text) || this.txtUserName.Text.Trim().Equals("用户名"))
 			{
 				this.label_error.Visible = true;
 				this.pictureBox9.Visible = true;
@@ -1178,8 +1106,7 @@ namespace VELLENO
 				this.servicer = SetUpDAL.GetAllServicer();
 				string text = "";
 				int port = 0;
-				bool flag2 = this.servicer == null || this.servicer.Count == 0;
-				if (flag2)
+				if (this.servicer == null || this.servicer.Count == 0)
 				{
 					text = ConfigurationSettings.AppSettings["Server"];
 					port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
@@ -1229,8 +1156,7 @@ namespace VELLENO
 			this.servicer = SetUpDAL.GetAllServicer();
 			string text = "";
 			int port = 0;
-			bool flag = this.servicer == null || this.servicer.Count == 0;
-			if (flag)
+			if (this.servicer == null || this.servicer.Count == 0)
 			{
 				text = ConfigurationSettings.AppSettings["Server"];
 				port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
@@ -1245,8 +1171,7 @@ namespace VELLENO
 			CommonTxlManager commonTxlManager = new CommonTxlManager(instance);
 			string twoCode = commonTxlManager.getTwoCode(this, text, port);
 			this.dataCode = twoCode;
-			bool flag2 = twoCode == "";
-			if (flag2)
+			if (twoCode == "")
 			{
 				base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 				{
@@ -1265,11 +1190,9 @@ namespace VELLENO
 					this.Getpic(pic);
 				}));
 				int num = instance.loginTwoCode(text, port, twoCode);
-				bool flag3 = num == 0 || num == 1 || num == 3;
-				if (flag3)
+				if (num == 0 || num == 1 || num == 3)
 				{
-					bool flag4 = !this.btnLogin.Visible;
-					if (flag4)
+					if (!this.btnLogin.Visible)
 					{
 						base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 						{
@@ -1277,16 +1200,14 @@ namespace VELLENO
 						}));
 						this.Logins = true;
 						CommonTxlManager commonTxlManager2 = new CommonTxlManager(instance);
-						bool flag5 = !commonTxlManager2.InitMsgToken();
-						if (flag5)
+						if (!commonTxlManager2.InitMsgToken())
 						{
 							this.doReturn("获取服务器地址失败");
 							instance.closeConnection();
 						}
 						else
 						{
-							bool flag6 = !commonTxlManager2.SyncEntInfo();
-							if (flag6)
+							if (!commonTxlManager2.SyncEntInfo())
 							{
 								this.doReturn("获取企业信息失败");
 								instance.closeConnection();
@@ -1299,8 +1220,7 @@ namespace VELLENO
 								bool baseInfoExists = LoginDAL.IsExistBaseInfo(TxlConstants.ContactId);
 								LoginInfo one = new LoginInfo();
 								loginTwoCodeReq = loginManager.GetTwoCodeLoginInfo(twoCode);
-								bool flag7 = this.Logins;
-								if (flag7)
+								if (this.Logins)
 								{
 									one.ProtocolVersion = loginTwoCodeReq.ver;
 									string text2 = Application.ProductVersion.ToString();
@@ -1320,8 +1240,7 @@ namespace VELLENO
 									one.BelongContact = TxlConstants.ContactId;
 									one.EntId = TxlConstants.EntId;
 								}
-								bool logins = this.Logins;
-								if (logins)
+								if (this.Logins)
 								{
 									if (baseInfoExists)
 									{
@@ -1337,35 +1256,29 @@ namespace VELLENO
 										this.Visible = true;
 									}));
 									LoginInfo infoss = LoginDAL.GetBaseInfoByMobile(TxlConstants.ContactId);
-									bool flag9 = infoss.SyncFlag_Con == 1;
-									if (flag9)
+									if (infoss.SyncFlag_Con == 1)
 									{
 										ContactDAL.DeleteContact(infoss.BelongContact);
 									}
-									bool flag10 = infoss.SyncFlag_Dept == 1;
-									if (flag10)
+									if (infoss.SyncFlag_Dept == 1)
 									{
 										DepartmentDAL.DeleteDepartments(infoss.BelongContact);
 									}
-									bool flag11 = infoss.SyncFlag_DeptCon == 1;
-									if (flag11)
+									if (infoss.SyncFlag_DeptCon == 1)
 									{
 										DeptsWithConDAL.DeleteDepartmentCons(infoss.BelongContact);
 									}
 									ContactManager contactM = new ContactManager(TxlNetManager.getInstance());
 									contactM.SyncContact();
-									bool flag12 = infoss.IsCloseAudio == null;
-									if (flag12)
+									if (infoss.IsCloseAudio == null)
 									{
 										infoss.IsCloseAudio = "1";
 									}
-									bool flag13 = infoss.IsCloseNoticeAudio == null;
-									if (flag13)
+									if (infoss.IsCloseNoticeAudio == null)
 									{
 										infoss.IsCloseNoticeAudio = "1";
 									}
-									bool flag14 = infoss.Reminder == null;
-									if (flag14)
+									if (infoss.Reminder == null)
 									{
 										infoss.Reminder = "1,1,1,1,1,1,1";
 									}
@@ -1385,8 +1298,7 @@ namespace VELLENO
 						return;
 					}
 				}
-				bool flag15 = num == 107 || num == 108;
-				if (flag15)
+				if (num == 107 || num == 108)
 				{
 					base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 					{
@@ -1395,8 +1307,7 @@ namespace VELLENO
 				}
 				else
 				{
-					bool flag17 = num != -100;
-					if (flag17)
+					if (num != -100)
 					{
 						base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 						{
@@ -1411,8 +1322,7 @@ namespace VELLENO
 		// Token: 0x06000078 RID: 120 RVA: 0x00007808 File Offset: 0x00005A08
 		public void Getpic(Image image)
 		{
-			bool flag = !this.btnLogin.Visible;
-			if (flag)
+			if (!this.btnLogin.Visible)
 			{
 				this.pictureBox8.Image = image;
 				this.pictureBox8.Visible = true;
@@ -1423,8 +1333,7 @@ namespace VELLENO
 		// Token: 0x06000079 RID: 121 RVA: 0x00007850 File Offset: 0x00005A50
 		public void failCode()
 		{
-			bool flag = !this.btnLogin.Visible;
-			if (flag)
+			if (!this.btnLogin.Visible)
 			{
 				this.pictureBox8.Image = (Resources.ResourceManager.GetObject("感叹") as Image);
 				this.pictureBox8.Visible = true;
@@ -1435,18 +1344,15 @@ namespace VELLENO
 		// Token: 0x0600007A RID: 122 RVA: 0x000078B0 File Offset: 0x00005AB0
 		public void loginFailCode(int type)
 		{
-			bool flag = !this.btnLogin.Visible;
-			if (flag)
+			if (!this.btnLogin.Visible)
 			{
 				this.pictureBox8.Image = (Resources.ResourceManager.GetObject("感叹") as Image);
 				this.pictureBox8.Visible = true;
-				bool flag2 = type == 107;
-				if (flag2)
+				if (type == 107)
 				{
 					this.label2.Text = "无效的二维码,请点击重新获取！";
 				}
-				bool flag3 = type == 108;
-				if (flag3)
+				if (type == 108)
 				{
 					this.label2.Text = "二维码过期,请点击重新获取！";
 				}
@@ -1456,8 +1362,7 @@ namespace VELLENO
 		// Token: 0x0600007B RID: 123 RVA: 0x00007944 File Offset: 0x00005B44
 		public void loginFailCode()
 		{
-			bool flag = !this.btnLogin.Visible;
-			if (flag)
+			if (!this.btnLogin.Visible)
 			{
 				this.pictureBox8.Image = (Resources.ResourceManager.GetObject("感叹") as Image);
 				this.pictureBox8.Visible = true;
@@ -1489,8 +1394,7 @@ namespace VELLENO
 		// Token: 0x0600007D RID: 125 RVA: 0x00007AC0 File Offset: 0x00005CC0
 		private void pictureBox8_Click(object sender, EventArgs e)
 		{
-			bool flag = this.label2.Text.Trim() == "二维码过期,请点击重新获取！" || this.label2.Text.Trim() == "无效的二维码,请点击重新获取！";
-			if (flag)
+			if (this.label2.Text.Trim() == "二维码过期,请点击重新获取！" || this.label2.Text.Trim() == "无效的二维码,请点击重新获取！")
 			{
 				new Thread(new ThreadStart(this.ThreadTwoCode))
 				{
@@ -1542,8 +1446,7 @@ namespace VELLENO
 		// Token: 0x06000082 RID: 130 RVA: 0x00007C4E File Offset: 0x00005E4E
 		private void Login_Resize(object sender, EventArgs e)
 		{
-			bool flag = base.WindowState == FormWindowState.Normal;
-			if (flag)
+			if (base.WindowState == FormWindowState.Normal)
 			{
 				this.SetWindowRegion();
 			}
@@ -1556,8 +1459,7 @@ namespace VELLENO
 		// Token: 0x06000083 RID: 131 RVA: 0x00007C76 File Offset: 0x00005E76
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
 		{
-			bool flag = keyData == Keys.Return;
-			if (flag)
+			if (keyData == Keys.Return)
 			{
 				this.btnLogin_Click(null, null);
 			}
@@ -1567,8 +1469,7 @@ namespace VELLENO
 		// Token: 0x06000084 RID: 132 RVA: 0x00007CA0 File Offset: 0x00005EA0
 		protected override void WndProc(ref Message e)
 		{
-			bool flag = e.Msg == 74;
-			if (flag)
+			if (e.Msg == 74)
 			{
 				Login.CopyDataStruct copyDataStruct = (Login.CopyDataStruct)e.GetLParam(typeof(Login.CopyDataStruct));
 				this.waitType = 1;
@@ -1579,8 +1480,7 @@ namespace VELLENO
 		// Token: 0x06000085 RID: 133 RVA: 0x00007CF0 File Offset: 0x00005EF0
 		protected override void Dispose(bool disposing)
 		{
-			bool flag = disposing && this.components != null;
-			if (flag)
+			if (disposing && this.components != null)
 			{
 				this.components.Dispose();
 			}
