@@ -349,9 +349,9 @@ namespace VELLENO
 			this.label5.Visible = false;
 			this.pictureBox3.Enabled = false;
 			this.pictureBox5.Enabled = false;
-			string text = this.txtUserName.Text.Trim();
-			string text2 = this.txtPassword.Text.Trim();
-			this.Mobile = text;
+			string mobile = this.txtUserName.Text.Trim();
+			string password = this.txtPassword.Text.Trim();
+			this.Mobile = mobile;
 			this.label_error.Visible = false;
 			this.pictureBox9.Visible = false;
 			if (this.txtPassword.Visible)
@@ -359,7 +359,7 @@ namespace VELLENO
 				this.btnLogin.Enabled = false;
 				if (this.label4.Visible)
 				{
-					if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2) || text.Equals("用户名") || text2.Equals("验证码"))
+					if (string.IsNullOrEmpty(mobile) || string.IsNullOrEmpty(password) || mobile.Equals("用户名") || password.Equals("验证码"))
 					{
 						this.btnLogin.Enabled = true;
 						this.label_error.Visible = true;
@@ -378,7 +378,7 @@ namespace VELLENO
 				}
 				else
 				{
-					if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2) || text.Equals("用户名") || text2.Equals("密码"))
+					if (string.IsNullOrEmpty(mobile) || string.IsNullOrEmpty(password) || mobile.Equals("用户名") || password.Equals("密码"))
 					{
 						this.btnLogin.Enabled = true;
 						this.label_error.Visible = true;
@@ -440,25 +440,25 @@ namespace VELLENO
 				this.btnLogin.BackgroundImage = (Image)Resources.ResourceManager.GetObject("cancel");
 				this.pnlTop.BackgroundImage = (Image)Resources.ResourceManager.GetObject("denglu");
 			}));
-			string text = "";
+			string host = "";
 			int port = 0;
 			if (this.servicer == null || this.servicer.Count == 0)
 			{
-				text = ConfigurationSettings.AppSettings["Server"];
+				host = ConfigurationSettings.AppSettings["Server"];
 				port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
 			}
 			else
 			{
-				text = this.servicer[0].Address;
+				host = this.servicer[0].Address;
 				port = Convert.ToInt32(this.servicer[0].Port);
 			}
 			IPAddress address;
-			if (!IPAddress.TryParse(text, out address))
+			if (!IPAddress.TryParse(host, out address))
 			{
 				try
 				{
-					IPAddress[] addresses = Dns.GetHostAddresses(text);
-					text = addresses[0].ToString();
+					IPAddress[] addresses = Dns.GetHostAddresses(host);
+					host = addresses[0].ToString();
 				}
 				catch (Exception ex)
 				{
@@ -505,11 +505,11 @@ namespace VELLENO
 			{
 				if (!this.label4.Visible)
 				{
-					code = TxlNetManager.getInstance().EntIdManager(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text, "0", this, this.cbRemember.Checked);
+					code = TxlNetManager.getInstance().EntIdManager(host, port, this.txtUserName.Text.Trim(), this.txtPassword.Text, "0", this, this.cbRemember.Checked);
 				}
 				else
 				{
-					code = TxlNetManager.getInstance().EntIdManager(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text.ToLower(), "1", this, this.cbRemember.Checked);
+					code = TxlNetManager.getInstance().EntIdManager(host, port, this.txtUserName.Text.Trim(), this.txtPassword.Text.ToLower(), "1", this, this.cbRemember.Checked);
 				}
 				if (code != 1 && code != 3)
 				{
@@ -536,11 +536,11 @@ namespace VELLENO
 			}
 			if (this.label4.Visible)
 			{
-				code = TxlNetManager.getInstance().loginCode(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text);
+				code = TxlNetManager.getInstance().loginCode(host, port, this.txtUserName.Text.Trim(), this.txtPassword.Text);
 			}
 			else
 			{
-				code = TxlNetManager.getInstance().login(text, port, this.txtUserName.Text.Trim(), this.txtPassword.Text);
+				code = TxlNetManager.getInstance().login(host, port, this.txtUserName.Text.Trim(), this.txtPassword.Text);
 			}
 			LoginInfo infoss = LoginDAL.GetBaseInfoByMobile(TxlConstants.ContactId);
 			if (infoss.SyncFlag_Con == 1)
@@ -770,8 +770,7 @@ namespace VELLENO
 					this.cbRemember.Checked = true;
 					this.btnLogin_Click(null, null);
 				}
-				string text = ConfigurationSettings.AppSettings["type"];
-				if (text == "1")
+				if (ConfigurationSettings.AppSettings["type"] == "1")
 				{
 					this.txtPassword.Text = ConfigurationSettings.AppSettings["PassWord"];
 					TxlConstants.EntId = Convert.ToInt64(ConfigurationSettings.AppSettings["EntId"]);
@@ -1104,19 +1103,19 @@ namespace VELLENO
 					IsBackground = true
 				}.Start();
 				this.servicer = SetUpDAL.GetAllServicer();
-				string text = "";
+				string host = "";
 				int port = 0;
 				if (this.servicer == null || this.servicer.Count == 0)
 				{
-					text = ConfigurationSettings.AppSettings["Server"];
+					host = ConfigurationSettings.AppSettings["Server"];
 					port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
 				}
 				else
 				{
-					text = this.servicer[0].Address;
+					host = this.servicer[0].Address;
 					port = Convert.ToInt32(this.servicer[0].Port);
 				}
-				TxlNetManager.getInstance().Code(text, port);
+				TxlNetManager.getInstance().Code(host, port);
 				new ContactManager(TxlNetManager.getInstance(), this)
 				{
 					loginForm = this
@@ -1154,22 +1153,22 @@ namespace VELLENO
 		public void ThreadTwoCode()
 		{
 			this.servicer = SetUpDAL.GetAllServicer();
-			string text = "";
+			string host = "";
 			int port = 0;
 			if (this.servicer == null || this.servicer.Count == 0)
 			{
-				text = ConfigurationSettings.AppSettings["Server"];
+				host = ConfigurationSettings.AppSettings["Server"];
 				port = Convert.ToInt32(ConfigurationSettings.AppSettings["Port"]);
 			}
 			else
 			{
-				text = this.servicer[0].Address;
+				host = this.servicer[0].Address;
 				port = Convert.ToInt32(this.servicer[0].Port);
 			}
 			TxlNetManager instance = TxlNetManager.getInstance1();
-			instance.Code(text, port);
+			instance.Code(host, port);
 			CommonTxlManager commonTxlManager = new CommonTxlManager(instance);
-			string twoCode = commonTxlManager.getTwoCode(this, text, port);
+			string twoCode = commonTxlManager.getTwoCode(this, host, port);
 			this.dataCode = twoCode;
 			if (twoCode == "")
 			{
@@ -1189,8 +1188,8 @@ namespace VELLENO
 				{
 					this.Getpic(pic);
 				}));
-				int num = instance.loginTwoCode(text, port, twoCode);
-				if (num == 0 || num == 1 || num == 3)
+				int code = instance.loginTwoCode(host, port, twoCode);
+				if (code == 0 || code == 1 || code == 3)
 				{
 					if (!this.btnLogin.Visible)
 					{
@@ -1223,12 +1222,12 @@ namespace VELLENO
 								if (this.Logins)
 								{
 									one.ProtocolVersion = loginTwoCodeReq.ver;
-									string text2 = Application.ProductVersion.ToString();
-									text2 = text2.Replace(".", "");
-									text2 = text2.Substring(0, 2) + "0" + text2.Substring(2, 1);
-									int num2 = int.Parse(text2, NumberStyles.HexNumber);
-									short num3 = (short)num2;
-									loginTwoCodeReq.clientVersion = num3;
+									string version = Application.ProductVersion.ToString();
+									version = version.Replace(".", "");
+									version = version.Substring(0, 2) + "0" + version.Substring(2, 1);
+									int versionValue = int.Parse(version, NumberStyles.HexNumber);
+									short clientVersion = (short)versionValue;
+									loginTwoCodeReq.clientVersion = clientVersion;
 									one.ClientVersion = loginTwoCodeReq.clientVersion;
 									one.LoginTime = DateTime.Now;
 									one.PersonGroupVer = Convert.ToUInt64(loginTwoCodeReq.personGroupVer);
@@ -1298,16 +1297,16 @@ namespace VELLENO
 						return;
 					}
 				}
-				if (num == 107 || num == 108)
+				if (code == 107 || code == 108)
 				{
 					base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 					{
-						this.loginFailCode(num);
+						this.loginFailCode(code);
 					}));
 				}
 				else
 				{
-					if (num != -100)
+					if (code != -100)
 					{
 						base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
 						{
@@ -1429,13 +1428,12 @@ namespace VELLENO
 		// Token: 0x06000081 RID: 129 RVA: 0x00007B88 File Offset: 0x00005D88
 		private GraphicsPath GetRoundedRectPath(Rectangle rect, int radius)
 		{
-			int num = radius;
-			Rectangle rect2 = new Rectangle(rect.Location, new Size(num, num));
+			Rectangle rect2 = new Rectangle(rect.Location, new Size(radius, radius));
 			GraphicsPath graphicsPath = new GraphicsPath();
 			graphicsPath.AddArc(rect2, 180f, 90f);
-			rect2.X = rect.Right - num;
+			rect2.X = rect.Right - radius;
 			graphicsPath.AddArc(rect2, 270f, 90f);
-			rect2.Y = rect.Bottom - num;
+			rect2.Y = rect.Bottom - radius;
 			graphicsPath.AddArc(rect2, 0f, 90f);
 			rect2.X = rect.Left;
 			graphicsPath.AddArc(rect2, 90f, 90f);
