@@ -968,11 +968,11 @@ namespace VELLENO
 		{
 			if (enabled)
 			{
-				Login.SetWindowLong(c.Handle, -16, ~Login.WS_DISABLED & Login.GetWindowLong(c.Handle, -16));
+				Login.SetWindowLong(c.Handle, Login.GWL_STYLE, ~Login.WS_DISABLED & Login.GetWindowLong(c.Handle, Login.GWL_STYLE));
 			}
 			else
 			{
-				Login.SetWindowLong(c.Handle, -16, Login.WS_DISABLED + Login.GetWindowLong(c.Handle, -16));
+				Login.SetWindowLong(c.Handle, Login.GWL_STYLE, Login.WS_DISABLED + Login.GetWindowLong(c.Handle, Login.GWL_STYLE));
 			}
 		}
 
@@ -1467,7 +1467,7 @@ namespace VELLENO
 		// Token: 0x06000084 RID: 132 RVA: 0x00007CA0 File Offset: 0x00005EA0
 		protected override void WndProc(ref Message e)
 		{
-			if (e.Msg == 74)
+			if (e.Msg == Login.WM_COPYDATA)
 			{
 				Login.CopyDataStruct copyDataStruct = (Login.CopyDataStruct)e.GetLParam(typeof(Login.CopyDataStruct));
 				this.waitType = 1;
