@@ -97,21 +97,21 @@ namespace VELLENO.Manager.Net
                 int leg = -1;
                 try
                 {
-                    byte[] thivkake = new byte[RSPMESSAGE_LENGTH];
-                    int re = br.Read(thivkake, 0, RSPMESSAGE_LENGTH); //读取的长度
+                    byte[] header = new byte[RSPMESSAGE_LENGTH];
+                    int re = br.Read(header, 0, RSPMESSAGE_LENGTH); //读取的长度
                     //协议头一次没读满16字节时接着读，直到读满或连接断开
                     int headRead = re;
                     while (re > 0 && headRead < RSPMESSAGE_LENGTH)
                     {
-                        re = br.Read(thivkake, headRead, RSPMESSAGE_LENGTH - headRead);
+                        re = br.Read(header, headRead, RSPMESSAGE_LENGTH - headRead);
                         headRead += re;
                     }
                     if (re > 0)
                     {
                         //解析协议头中的长度
-                        ushort command_Id = NetBits.getushort(thivkake, 2);
-                        uint status = NetBits.getInt(thivkake, 4);
-                        uint sequence_Id = NetBits.getInt(thivkake, 8);
+                        ushort command_Id = NetBits.getushort(header, 2);
+                        uint status = NetBits.getInt(header, 4);
+                        uint sequence_Id = NetBits.getInt(header, 8);
                         leg = ((int)status) & 0x00ffffff;
                         int retBodyLen = leg - RSPMESSAGE_LENGTH;
                         if (retBodyLen < 0)
@@ -121,25 +121,25 @@ namespace VELLENO.Manager.Net
                             break;
                         }
                         byte[] retBodyBytes = new byte[retBodyLen];
-                        byte[] shuju = new byte[retBodyLen];
-                        int ttsRead = 0;
+                        byte[] chunk = new byte[retBodyLen];
+                        int bodyRead = 0;
                         LogHelper.InfoLog("收到数据，命令字：" + command_Id + "，sequence：" + sequence_Id);
-                        while ((re > 0) && (ttsRead < retBodyLen))
+                        while ((re > 0) && (bodyRead < retBodyLen))
                         {
-                            re = br.Read(shuju, 0, shuju.Length);
+                            re = br.Read(chunk, 0, chunk.Length);
 
                             if (re > 0)
                             {
-                                Buffer.BlockCopy(shuju, 0, retBodyBytes, ttsRead, re); //shuju数组拷贝到retBodyBytes，re长度
-                                ttsRead += re;
-                                shuju = new byte[retBodyLen - ttsRead];
+                                Buffer.BlockCopy(chunk, 0, retBodyBytes, bodyRead, re); //chunk数组拷贝到retBodyBytes，re长度
+                                bodyRead += re;
+                                chunk = new byte[retBodyLen - bodyRead];
                             }
                         }
 
-                        if (ttsRead == retBodyLen)
+                        if (bodyRead == retBodyLen)
                         {
                             byte[] allBytes = new byte[leg];
-                            Buffer.BlockCopy(thivkake, 0, allBytes, 0, RSPMESSAGE_LENGTH);
+                            Buffer.BlockCopy(header, 0, allBytes, 0, RSPMESSAGE_LENGTH);
                             Buffer.BlockCopy(retBodyBytes, 0, allBytes, RSPMESSAGE_LENGTH, leg - RSPMESSAGE_LENGTH);
                             dhandler.doDeliver(allBytes);
                         }
