@@ -10,26 +10,26 @@ namespace VELLENO.Manager
     /// </summary>
     class GetCodeHandler : DeliverHandler
     {
-        private Login Loginforms;
+        private Login loginForm;
 
         public GetCodeHandler(Login c)
         {
-            this.Loginforms = c;
+            this.loginForm = c;
         }
         public void doProcess(MessageInfo msgRsp)
         {
             try
             {
-                MessageHeader body = msgRsp.Header;
-                int statu = body.status; string moon = "";
+                MessageHeader header = msgRsp.Header;
+                int status = header.status; string message = "";
                 // Any status other than 0, 55, 180 and 187 leaves the message empty, and that
                 // empty text is still passed to the form.
-                if (statu == 0) { moon = "验证码成功发送！"; }
-                if (statu == 55) { moon = "验证码生成失败！"; }
-                if (statu == 180) { moon = "填写手机号有误！"; }
-                if (statu == 187) { moon = "验证码获取过频,30分钟后重试！"; }
+                if (status == 0) { message = "验证码成功发送！"; }
+                if (status == 55) { message = "验证码生成失败！"; }
+                if (status == 180) { message = "填写手机号有误！"; }
+                if (status == 187) { message = "验证码获取过频,30分钟后重试！"; }
 
-                Loginforms.Threadp(moon);
+                loginForm.Threadp(message);
             }
             catch (Exception ex)
             {
