@@ -73,7 +73,6 @@ namespace VELLENO
                     UpdateDataForm updatedataform = new UpdateDataForm();
                     updatedataform.ShowDialog();
                     updatedataform.Dispose();
-                    string panduan = Application.ProductVersion.ToString();
                     Login login = new Login();
                     Application.Run(login);
                 }
@@ -134,15 +133,15 @@ namespace VELLENO
                     // instance's main window must carry exactly this title, or the handle comes
                     // back as zero.
                     IntPtr h = FindWindow(null, "艾办");
-                    Login.CopyDataStruct lptest = new Login.CopyDataStruct();
+                    Login.CopyDataStruct copyData = new Login.CopyDataStruct();
                     // The tag value 11 in dwData is what the receiving window checks to recognise
                     // this signal.
-                    lptest.dwData = (IntPtr)Convert.ToInt16(11);
-                    lptest.cbData = 5;
-                    lptest.lpData = "zaltenia";
+                    copyData.dwData = (IntPtr)11;
+                    copyData.cbData = 5;
+                    copyData.lpData = "zaltenia";
                     // SendMessage with WM_COPYDATA blocks until the target window has handled the
                     // message. The data is only valid for the length of that call.
-                    int result = SendMessage(h.ToInt32(), WM_COPYDATA, 0, ref lptest);
+                    SendMessage(h.ToInt32(), WM_COPYDATA, 0, ref copyData);
                 }
                 catch (Exception ex)
                 {
