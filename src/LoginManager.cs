@@ -26,9 +26,7 @@ namespace VELLENO
             loginReq.mobileModel = "PC:" + System.Environment.OSVersion.Version;
             loginReq.client = (byte)LoginClientType.CLIENT_MOBILE;
 
-            bool b = false;
-            b = LoginDAL.IsExistBaseInfo(BelongContact);
-            if (!b)
+            if (!LoginDAL.IsExistBaseInfo(BelongContact))
             {
                 loginReq.status = (int)Status.OFFLINE;
                 loginReq.entVer = 0;
@@ -74,9 +72,7 @@ namespace VELLENO
             loginReq.mobileModel = "PC:" + System.Environment.OSVersion.Version;
             loginReq.client = (byte)LoginClientType.CLIENT_MOBILE;
 
-            bool b = false;
-            b = LoginDAL.IsExistBaseInfo(BelongContact);
-            if (!b)
+            if (!LoginDAL.IsExistBaseInfo(BelongContact))
             {
                 loginReq.status = (int)Status.OFFLINE;
                 loginReq.entVer = 0;

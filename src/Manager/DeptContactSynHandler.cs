@@ -119,9 +119,7 @@ namespace VELLENO.Manager
         /// </summary>
         public void DeptContactFull(List<DepartWithContactModel> lst_DepartCon, DeptsWithConRsp deptCon)
         {
-            bool flag = false;
-            flag = DeptsWithConDAL.AddDeptContactFull(lst_DepartCon);
-            if (flag)
+            if (DeptsWithConDAL.AddDeptContactFull(lst_DepartCon))
             {
                 int type = 2;
                 LoginDAL.UpdateDeptContactDataVersion(deptCon.dataVersion, type,TxlConstants.ContactId);
