@@ -280,8 +280,8 @@ namespace VELLENO
                 {
                     switch (which)
                     {
-                        case 0: OALinkUtil.openHeard(m); break;
-                        case 1: OALinkUtil.openWorkExadmine(m, this); break;
+                        case 0: OALinkUtil.openHome(m); break;
+                        case 1: OALinkUtil.openWorkExamine(m, this); break;
                         case 2: OALinkUtil.openMail(m, this); break;
                         case 3: OALinkUtil.openCloudDisk(m); break;
                         default: OALinkUtil.openWorkCircle(m, this); break;

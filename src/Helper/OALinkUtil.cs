@@ -20,7 +20,7 @@ namespace VELLENO.Helper
         /// Opens the pending-items page. Unlike the other openers, a browser launch failure is
         /// swallowed silently here instead of asking for a default browser.
         /// </summary>
-        public static void openWorkExadmine(MsgSendManager ctm, MainForm form)
+        public static void openWorkExamine(MsgSendManager ctm, MainForm form)
         {
             try
             {
@@ -51,7 +51,7 @@ namespace VELLENO.Helper
         /// Opens the home page with all three menu levels empty; it takes no form, so no timer is
         /// started.
         /// </summary>
-        public static void openHeard(MsgSendManager ctm)
+        public static void openHome(MsgSendManager ctm)
         {
             try
             {

@@ -61,7 +61,7 @@ namespace VELLENO.Helper
         /// Returns the first port at or above startport with no active TCP listener, e.g. 8080 and
         /// 8081 taken gives 8082.
         /// </summary>
-        public static int getAvaliablePort(int startport)
+        public static int getAvailablePort(int startport)
         {
             int port = startport;
             IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();

@@ -135,7 +135,7 @@ namespace VELLENO.Manager.FileTransfer
             {
                 if (server.islisten == false)
                 {
-                    port = SystemUtil.getAvaliablePort(port);//获取可用端口
+                    port = SystemUtil.getAvailablePort(port);//获取可用端口
                     String ip = SystemUtil.GetLocalIpv4();
                     server.Start(ip, port, formM, sourceid);
                     serverinfo = ip + ":" + port;
