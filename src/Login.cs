@@ -1165,7 +1165,7 @@ namespace VELLENO
 				host = this.servicer[0].Address;
 				port = Convert.ToInt32(this.servicer[0].Port);
 			}
-			TxlNetManager instance = TxlNetManager.getInstance1();
+			TxlNetManager instance = TxlNetManager.getInstanceUnlocked();
 			instance.Code(host, port);
 			CommonTxlManager commonTxlManager = new CommonTxlManager(instance);
 			string twoCode = commonTxlManager.getTwoCode(this, host, port);

@@ -67,7 +67,7 @@ namespace VELLENO.Manager
                 msgHeader.zip = 0;
                 MessageInfo msg = new MessageInfo(msgHeader, msgReq); 
                
-                MessageInfo retmsg = sc.sendSync1(msg,Server,Port);
+                MessageInfo retmsg = sc.sendSyncTo(msg,Server,Port);
 
                 if (retmsg != null)
                 {

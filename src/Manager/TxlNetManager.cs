@@ -42,7 +42,7 @@ namespace VELLENO.Manager
             return instance;
         }
 
-        public static TxlNetManager getInstance1()
+        public static TxlNetManager getInstanceUnlocked()
         {
             if (instance == null)
             {
@@ -640,7 +640,7 @@ namespace VELLENO.Manager
 
 
         }
-        public MessageInfo sendSync1(MessageInfo msg, string Server, int Port)
+        public MessageInfo sendSyncTo(MessageInfo msg, string Server, int Port)
         {
             try
             {

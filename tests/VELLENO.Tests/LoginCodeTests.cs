@@ -164,7 +164,7 @@ namespace VELLENO.Tests
         public void ForcedUpdateAfterAQrLoginSavesTheServersPasswordAndStartsTheUpdater()
         {
             Seed(s => s["update"] = JObject.FromObject(new { status = 3, version = "9.9.0.0", url = "http://127.0.0.1/up date.zip", desc = "新版本 9.9" }));
-            string qr = new CommonTxlManager(TxlNetManager.getInstance1()).getTwoCode(null, "127.0.0.1", server.TxlPort);
+            string qr = new CommonTxlManager(TxlNetManager.getInstanceUnlocked()).getTwoCode(null, "127.0.0.1", server.TxlPort);
             new Thread(() => { Thread.Sleep(500); server.Get("/qr/confirm?mobile=13800000003&qr=" + Uri.EscapeDataString(qr)); }).Start();
             Assert.Equal(1, TxlNetManager.getInstance().loginTwoCode("127.0.0.1", server.TxlPort, qr));
             CommonTxlManager cm = new CommonTxlManager(TxlNetManager.getInstance());
@@ -211,7 +211,7 @@ namespace VELLENO.Tests
         [Fact]
         public void AnUnknownQrCodeShowsTheInvalidText()
         {
-            int code = TxlNetManager.getInstance1().loginTwoCode("127.0.0.1", server.TxlPort, "ZALTENIA-QR:NOSUCHCODE");
+            int code = TxlNetManager.getInstanceUnlocked().loginTwoCode("127.0.0.1", server.TxlPort, "ZALTENIA-QR:NOSUCHCODE");
             Assert.Equal((int)LoginEnum.TWOCODE_INVALID, code);
             using (Login login = Open(new Login()))
             {
