@@ -21,25 +21,25 @@ namespace VELLENO.Manager
         /// <summary>
         /// 收到,完成群列表的接受工作
         /// </summary>
-        /// param name="gspany"></param>
+        /// param name="groupSyncRsp"></param>
         public void doProcess(MessageInfo msgRsp)
         {
             try
             {
-                StaticGroupSyncRsp gspany = msgRsp.Mbody as StaticGroupSyncRsp;
+                StaticGroupSyncRsp groupSyncRsp = msgRsp.Mbody as StaticGroupSyncRsp;
 
-                List<TempGroupMsg> lst = gspany.TempGroupMsg;
+                List<TempGroupMsg> lst = groupSyncRsp.TempGroupMsg;
                 List<VELLENO.Model.StaticGroupMsg> listStaticGroupMsg = new List<VELLENO.Model.StaticGroupMsg>();
                 TxlConstants.MsgServerToken.ToString();
                 #region 全量
 
                 // The chat contact rows are cleared only when the server sends at least one group,
                 // so an empty reply leaves them as they were.
-                if (gspany != null && gspany.TempGroupMsg.Count > 0)
+                if (groupSyncRsp != null && groupSyncRsp.TempGroupMsg.Count > 0)
                 {
                     VELLENO.DAL.ChatContactsDAL.DeleteChatContactsTemp(TxlConstants.ContactId);
                     List<VELLENO.Model.ChatContacts> listC = new List<VELLENO.Model.ChatContacts>();
-                    for (int i = 0; i < gspany.TempGroupMsg.Count; i++)
+                    for (int i = 0; i < groupSyncRsp.TempGroupMsg.Count; i++)
                     {
                         VELLENO.Model.StaticGroupMsg static1 = new VELLENO.Model.StaticGroupMsg();
                         static1.groupId = lst[i].groupId;
@@ -88,29 +88,29 @@ namespace VELLENO.Manager
                     ChatContactsDAL.AddChatContacts(listC);
                 }
 
-                List<StaticGroupFullMsg> gourpListNow = new List<StaticGroupFullMsg>();
-                List<StaticGroupFullMsg> gourpListSource = new List<StaticGroupFullMsg>();
+                List<StaticGroupFullMsg> groupListNow = new List<StaticGroupFullMsg>();
+                List<StaticGroupFullMsg> groupListSource = new List<StaticGroupFullMsg>();
 
-                gourpListNow = MsgChatDAL.GetMembersGroupList(TxlConstants.ContactId);
+                groupListNow = MsgChatDAL.GetMembersGroupList(TxlConstants.ContactId);
                 // Both names refer to the same list, so removing an item also shortens the list
                 // being scanned and the next element is skipped.
-                gourpListSource = gourpListNow;
+                groupListSource = groupListNow;
                 for (int i = 0; i < listStaticGroupMsg.Count; i++)
                 {
-                    for (int k = 0; k < gourpListNow.Count; k++)
+                    for (int k = 0; k < groupListNow.Count; k++)
                     {
-                        if (listStaticGroupMsg[i].groupId.ToString() == gourpListNow[k].ConversationId)//匹配上 不删除
+                        if (listStaticGroupMsg[i].groupId.ToString() == groupListNow[k].ConversationId)//匹配上 不删除
                         {
-                            gourpListSource.Remove(gourpListNow[k]);
+                            groupListSource.Remove(groupListNow[k]);
                         }
                     }
 
                 }
                 // Whatever was not matched to a received group is a conversation the user no
                 // longer belongs to, and its chat is deleted.
-                if (gourpListSource.Count > 0)
+                if (groupListSource.Count > 0)
                 {
-                    MsgChatDAL.DeleteMsgChat(gourpListSource, TxlConstants.ContactId);
+                    MsgChatDAL.DeleteMsgChat(groupListSource, TxlConstants.ContactId);
                 }
                 //更新MsgList中昵称 对应的groupId，groupName
                 MsgChatDAL.UpdateTempChatName(listStaticGroupMsg, TxlConstants.ContactId);
