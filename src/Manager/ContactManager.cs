@@ -88,9 +88,9 @@ namespace VELLENO.Manager
                         string path = Application.StartupPath;
                         string str = Path.Combine(path, "ImgHeard");
                         MemoryStream ms = new MemoryStream(loginRsp.Photo);
-                        Image Hormeimage = Image.FromStream(ms);
-                        Graphics gp = Graphics.FromImage(Hormeimage);
-                        Hormeimage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg); 
+                        Image headImage = Image.FromStream(ms);
+                        Graphics gp = Graphics.FromImage(headImage);
+                        headImage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg); 
                         // The bytes stored in the database are the ones received, not the
                         // re-encoded JPEG written to disk.
                         VELLENO.DAL.ContactDAL.UpdatePhoto(loginReq.contactId, loginRsp.Photo, TxlConstants.ContactId);
@@ -136,9 +136,9 @@ namespace VELLENO.Manager
                     string path = Application.StartupPath;
                     string str = Path.Combine(path, "ImgHeard");
                     MemoryStream ms = new MemoryStream(loginRsp.Photo);
-                    Image Hormeimage = Image.FromStream(ms);
-                    Graphics gp = Graphics.FromImage(Hormeimage);
-                    Hormeimage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+                    Image headImage = Image.FromStream(ms);
+                    Graphics gp = Graphics.FromImage(headImage);
+                    headImage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
                     VELLENO.DAL.ContactDAL.UpdatePhoto(loginReq.contactId, loginRsp.Photo, TxlConstants.ContactId);
                     forms.CurrentUser.Photo = loginRsp.Photo; //确保个人头像有更换都会刷新值
                     // The settings form is refreshed here, not the main form. The main form still
@@ -189,9 +189,9 @@ namespace VELLENO.Manager
                             string path = Application.StartupPath;
                             string str = Path.Combine(path, "ImgHeard");
                             MemoryStream ms = new MemoryStream(loginRsp.Photo);
-                            System.Drawing.Image Hormeimage = Image.FromStream(ms);
-                            Graphics gp = Graphics.FromImage(Hormeimage);
-                            Hormeimage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), ImageFormat.Jpeg);
+                            System.Drawing.Image headImage = Image.FromStream(ms);
+                            Graphics gp = Graphics.FromImage(headImage);
+                            headImage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), ImageFormat.Jpeg);
                             //更新数据库
                             if (loginReq != null && loginRsp != null && loginRsp.Photo != null)
                             {
