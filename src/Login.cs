@@ -979,17 +979,17 @@ namespace VELLENO
 		// Token: 0x0600006F RID: 111 RVA: 0x00006D14 File Offset: 0x00004F14
 		public void Interval()
 		{
-			while (this.mm > 0)
+			while (this.codeCountdown > 0)
 			{
 				Thread.Sleep(1000);
-				this.mm--;
+				this.codeCountdown--;
 				// 标签在界面线程上读写
 				base.Invoke(new EventHandler(delegate(object o, EventArgs p)
 				{
-					this.label5.Text = this.mm.ToString() + "s后重新获取";
+					this.label5.Text = this.codeCountdown.ToString() + "s后重新获取";
 					if (this.label_error.Text == "        填写手机号有误！")
 					{
-						this.mm = -1;
+						this.codeCountdown = -1;
 					}
 				}));
 			}
@@ -1000,7 +1000,7 @@ namespace VELLENO
 				this.label5.Enabled = true;
 				this.label5.ForeColor = SystemColors.Highlight;
 			}));
-			this.mm = 120;
+			this.codeCountdown = 120;
 		}
 
 		// Token: 0x06000070 RID: 112 RVA: 0x00006DD4 File Offset: 0x00004FD4
@@ -1800,7 +1800,7 @@ namespace VELLENO
 		private const int WM_COPYDATA = 74;
 
 		// Token: 0x0400007F RID: 127
-		public int mm = 120;
+		public int codeCountdown = 120;
 
 		// Token: 0x0400008A RID: 138
 		public int num;

@@ -109,7 +109,7 @@ namespace VELLENO.Tests
                 Assert.Equal(VersionCode(), Convert.ToInt64(SqliteHelper.Scalar("SELECT ClientVersion FROM APPBaseInfo WHERE BelongContact=104")));
                 login.formM.Dispose();
 
-                typeof(Login).GetField("mm", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(login, 0);
+                typeof(Login).GetField("codeCountdown", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(login, 0);
                 Assert.True(Pump(() => label5.Text == "获取动态码", 3));   // 倒计时线程结束后再关窗
             }
         }
