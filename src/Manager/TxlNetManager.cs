@@ -89,7 +89,6 @@ namespace VELLENO.Manager
         {
             try
             { 
-                Boolean ret = true;
                 if (con != null)
                 {
                     if (con.IsConnect)
@@ -103,7 +102,7 @@ namespace VELLENO.Manager
 
                 if (!con.IsConnect)
                 {
-                    ret = con.ConnectionTo();
+                    con.ConnectionTo();
                 }
             }
             catch (Exception e)
