@@ -41,8 +41,8 @@ namespace VELLENO.Helper
             IPHostEntry localhost = Dns.GetHostByName(name);
             // Takes the first resolved address, which is not guaranteed to be IPv4 or the
             // outward-facing interface.
-            IPAddress addrIp2 = localhost.AddressList[0];
-            return addrIp2.ToString();
+            IPAddress address = localhost.AddressList[0];
+            return address.ToString();
         }
         public static string encodeUrl(string url) {
         

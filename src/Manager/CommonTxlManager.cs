@@ -239,8 +239,8 @@ namespace VELLENO.Manager
             String currentVer = Application.ProductVersion.ToString();
             currentVer = currentVer.Replace(".", "");//去除点
             currentVer = currentVer.Substring(0, 2) + '0' + currentVer.Substring(2, 1);//第3位用0备注
-            int int1 = int.Parse(currentVer, System.Globalization.NumberStyles.HexNumber);//转换成U16
-            msgReq.clientVersion = Convert.ToUInt16(int1);
+            int versionValue = int.Parse(currentVer, System.Globalization.NumberStyles.HexNumber);//转换成U16
+            msgReq.clientVersion = Convert.ToUInt16(versionValue);
             ushort val = GetOsVersion(Environment.OSVersion.Version);//WindowsXP |Windows 7
             msgReq.computerOperating = val;
             MessageInfo retmsg = sc.sendSync(msg); //这里阻塞等待接收返回的消息     
