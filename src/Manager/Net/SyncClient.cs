@@ -94,7 +94,7 @@ namespace VELLENO.Manager.Net
         {
             while (true)
             {
-                int leg = -1;
+                int msgLength = -1;
                 try
                 {
                     byte[] header = new byte[RSPMESSAGE_LENGTH];
@@ -112,11 +112,11 @@ namespace VELLENO.Manager.Net
                         ushort command_Id = NetBits.getushort(header, 2);
                         uint status = NetBits.getInt(header, 4);
                         uint sequence_Id = NetBits.getInt(header, 8);
-                        leg = ((int)status) & 0x00ffffff;
-                        int retBodyLen = leg - RSPMESSAGE_LENGTH;
+                        msgLength = ((int)status) & 0x00ffffff;
+                        int retBodyLen = msgLength - RSPMESSAGE_LENGTH;
                         if (retBodyLen < 0)
                         {
-                            LogHelper.ErrorLog("接收数据失败，消息长度无效：" + leg);
+                            LogHelper.ErrorLog("接收数据失败，消息长度无效：" + msgLength);
                             this.Close();
                             break;
                         }
@@ -138,9 +138,9 @@ namespace VELLENO.Manager.Net
 
                         if (bodyRead == retBodyLen)
                         {
-                            byte[] allBytes = new byte[leg];
+                            byte[] allBytes = new byte[msgLength];
                             Buffer.BlockCopy(header, 0, allBytes, 0, RSPMESSAGE_LENGTH);
-                            Buffer.BlockCopy(retBodyBytes, 0, allBytes, RSPMESSAGE_LENGTH, leg - RSPMESSAGE_LENGTH);
+                            Buffer.BlockCopy(retBodyBytes, 0, allBytes, RSPMESSAGE_LENGTH, msgLength - RSPMESSAGE_LENGTH);
                             dhandler.doDeliver(allBytes);
                         }
                         else
@@ -164,7 +164,7 @@ namespace VELLENO.Manager.Net
                 }
                 catch (Exception e)
                 {
-                    LogHelper.ErrorLog("文件接收服务端处理接收数据失败,消息长度：" + leg, e);
+                    LogHelper.ErrorLog("文件接收服务端处理接收数据失败,消息长度：" + msgLength, e);
                     this.Close();
                     break;
                 }
