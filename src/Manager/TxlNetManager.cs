@@ -176,8 +176,7 @@ namespace VELLENO.Manager
                     else
                     {
                         IPIProtocol.LoginRsp rsp = new IPIProtocol.LoginRsp();
-                        IPIProtocol.LoginEnum loginSta = IPIProtocol.LoginEnum.NULL;
-                        loginSta = (LoginEnum)reply.Header.status;
+                        IPIProtocol.LoginEnum loginSta = (LoginEnum)reply.Header.status;
                         ret = reply.Header.status;
                         if (loginSta.Equals(IPIProtocol.LoginEnum.SUCCESS) || loginSta.Equals(IPIProtocol.LoginEnum.CHANGE_INFO_REQ) || loginSta.Equals(IPIProtocol.LoginEnum.FIRST_LOGIN))
                         {
@@ -268,8 +267,7 @@ namespace VELLENO.Manager
                 else
                 {
                     IPIProtocol.txl.LoginTwoCodeRsp rsp = new IPIProtocol.txl.LoginTwoCodeRsp();
-                    IPIProtocol.LoginEnum loginSta = IPIProtocol.LoginEnum.NULL;
-                    loginSta = (LoginEnum)reply.Header.status;
+                    IPIProtocol.LoginEnum loginSta = (LoginEnum)reply.Header.status;
                     ret = reply.Header.status;
                     if (loginSta.Equals(IPIProtocol.LoginEnum.SUCCESS) || loginSta.Equals(IPIProtocol.LoginEnum.CHANGE_INFO_REQ) || loginSta.Equals(IPIProtocol.LoginEnum.FIRST_LOGIN))
                     {
@@ -363,8 +361,7 @@ namespace VELLENO.Manager
                 else
                 {
                     IPIProtocol.txl.GetDeptIdRsp rsp = new IPIProtocol.txl.GetDeptIdRsp();
-                    IPIProtocol.LoginEnum loginSta = IPIProtocol.LoginEnum.NULL;
-                    loginSta = (LoginEnum)reply.Header.status;
+                    IPIProtocol.LoginEnum loginSta = (LoginEnum)reply.Header.status;
                     ret = reply.Header.status;
                     if (loginSta.Equals(IPIProtocol.LoginEnum.SUCCESS) || loginSta.Equals(IPIProtocol.LoginEnum.CHANGE_INFO_REQ))
                     {
@@ -483,8 +480,7 @@ namespace VELLENO.Manager
                 else
                 {
                     IPIProtocol.LoginRsp rsp = new IPIProtocol.LoginRsp();
-                    IPIProtocol.LoginEnum loginSta = IPIProtocol.LoginEnum.NULL;
-                    loginSta = (LoginEnum)reply.Header.status;
+                    IPIProtocol.LoginEnum loginSta = (LoginEnum)reply.Header.status;
                     ret = reply.Header.status;
                     if (loginSta.Equals(IPIProtocol.LoginEnum.SUCCESS) || loginSta.Equals(IPIProtocol.LoginEnum.CHANGE_INFO_REQ) || loginSta.Equals(IPIProtocol.LoginEnum.FIRST_LOGIN))
                     {
@@ -561,8 +557,7 @@ namespace VELLENO.Manager
                 {
                     LogHelper.InfoLog("自动登录完成....");
                     IPIProtocol.LoginRsp rsp = new IPIProtocol.LoginRsp();
-                    IPIProtocol.LoginEnum loginSta = IPIProtocol.LoginEnum.NULL;
-                    loginSta = (LoginEnum)reply.Header.status;
+                    IPIProtocol.LoginEnum loginSta = (LoginEnum)reply.Header.status;
                     if (loginSta.Equals(IPIProtocol.LoginEnum.SUCCESS) || loginSta.Equals(IPIProtocol.LoginEnum.CHANGE_INFO_REQ) || loginSta.Equals(IPIProtocol.LoginEnum.FIRST_LOGIN))
                     {
                         LogHelper.InfoLog("自动登录成功....");
