@@ -269,7 +269,7 @@ namespace VELLENO.Manager
                     ConfigurationManager.RefreshSection("appSettings");
                     if (updateType == 3) //强制更新
                     {
-                        string myPara = TxlConstants.updateUrl + "&|&" + getStringText2(lRsp.Desc) + "&|&3";
+                        string myPara = TxlConstants.updateUrl + "&|&" + escapeUpdateDesc(lRsp.Desc) + "&|&3";
                         Process.Start(Application.StartupPath + "\\AutoUpdateNew.exe", myPara);
                         while (form.waitType == 0)
                         {
@@ -282,7 +282,7 @@ namespace VELLENO.Manager
 
                     if (updateType == 4) //静默更新
                     {
-                        string myPara = TxlConstants.updateUrl + "&|&" + getStringText2(lRsp.Desc) + "&|&4";
+                        string myPara = TxlConstants.updateUrl + "&|&" + escapeUpdateDesc(lRsp.Desc) + "&|&4";
                         Process.Start(Application.StartupPath + "\\AutoUpdateNew.exe", myPara);
                         Process me = Process.GetCurrentProcess();
                         if (me != null)
@@ -292,7 +292,7 @@ namespace VELLENO.Manager
             }
         }
 
-        public string getStringText2(string s)
+        public string escapeUpdateDesc(string s)
         {
             if (s == null || s == "")
             {

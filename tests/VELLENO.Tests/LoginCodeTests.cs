@@ -246,9 +246,9 @@ namespace VELLENO.Tests
         [Fact]
         public void UpdaterArgumentKeepsTheDescriptionOneCommandLineWord()
         {
-            string text = new CommonTxlManager(null).getStringText2("新版本 2.2：\"修复\"\r\n'a'\tb\\c");
+            string text = new CommonTxlManager(null).escapeUpdateDesc("新版本 2.2：\"修复\"\r\n'a'\tb\\c");
             Assert.Equal("新版本&nbsp;2.2：\\\"修复\\\"<br><br>@@@[abc]a@@@[abc]&nbsp;b\\\\c", text);
-            Assert.Equal("", new CommonTxlManager(null).getStringText2(null));
+            Assert.Equal("", new CommonTxlManager(null).escapeUpdateDesc(null));
         }
 
         [Fact]
