@@ -51,7 +51,7 @@ namespace VELLENO.Manager.FileTransfer
         {
             FileTransmissionReq fileReq = new FileTransmissionReq();
             fileReq.seq = (int)Global.MakeSequence();
-            fileReq.cmd = 291;
+            fileReq.cmd = (int)Enumeration.MessageID.FileTransmissionReqCmdID;
             fileReq.recipientIds = tar;
             fileReq.opttype = type;
             fileReq.sourceid = Convert.ToInt64(sourceid);
@@ -153,17 +153,17 @@ namespace VELLENO.Manager.FileTransfer
             {
                 switch (cmd)
                 {
-                    case 103: //下载
+                    case FileUpLoadRequest.CMD: //下载
                         FileUpLoadRequest fumsg = new FileUpLoadRequest(cmd);
                         fumsg.readObject(data);
                         dealfiletrans(clientID, fumsg);
                         break;
-                    case 101://文件传输开始
+                    case FileInfoRequest.CMD://文件传输开始
                         FileInfoRequest fimsg = new FileInfoRequest(cmd);
                         fimsg.readObject(data);
                         dealInitFileTrans(clientID, fimsg);
                         break;
-                    case 32872:
+                    case FileDownloadResponse.CMD:
                         FileDownloadResponse fdrmsg = new FileDownloadResponse(cmd);
                         fdrmsg.readObject(data);
                         dealfiledownloadrsp(clientID, fdrmsg);
@@ -215,7 +215,7 @@ namespace VELLENO.Manager.FileTransfer
             LogHelper.InfoLog("收到数据，CMD:" + fumsg.cmd + "，块ID：" + fumsg.blockId);
             long filesouceid = fumsg.sourceid;//获取文件ID
             FileReceiveMemCache mem = null;
-            FileUpLoadResponse fuMsg = new FileUpLoadResponse(32871u);
+            FileUpLoadResponse fuMsg = new FileUpLoadResponse(FileUpLoadResponse.CMD);
             fuMsg.seq = fumsg.seq;
             fuMsg.blockId = fumsg.blockId;
             fuMsg.sourceid = fumsg.sourceid;
@@ -387,7 +387,7 @@ namespace VELLENO.Manager.FileTransfer
                 LogHelper.InfoLog("收到文件续传请求");
                 blockList = mem.toBlockList();
             }
-            FileInfoResponse fiRsp = new FileInfoResponse(32869u);
+            FileInfoResponse fiRsp = new FileInfoResponse(FileInfoResponse.CMD);
             fiRsp.seq = fiMsg.seq;
             fiRsp.blockCount = mem.blocknum;
             fiRsp.blockLength = mem.blocksize;

@@ -22,7 +22,7 @@ namespace VELLENO.Manager.FileTransfer
         /// </summary>
         private const int UP_THREAD_NUM = 5; //上传同时线程数量
 
-        private static Semaphore semaphore = new Semaphore(0, 5); //允许五个线程同时线程并发
+        private static Semaphore semaphore = new Semaphore(0, UP_THREAD_NUM); //允许五个线程同时线程并发
 
         /// <summary>
         /// The read block size is also the block length reported to the server. Changing it changes
@@ -182,7 +182,7 @@ namespace VELLENO.Manager.FileTransfer
             // This cache exists only to describe the file's blocks in the request. It is already
             // closed when it returns.
             FileSendMemCache fsmm = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIEE, UP_THREAD_NUM,"0");
-            FileInfoRequest req = new FileInfoRequest(101);
+            FileInfoRequest req = new FileInfoRequest(FileInfoRequest.CMD);
             req.sourceid = sourceid;
             req.fileLength = fsmm.filesize;
             req.fileName = filename;
@@ -202,7 +202,7 @@ namespace VELLENO.Manager.FileTransfer
                     if (type == 1)
                     {
                         FileServerTransmissionReq req1 = new FileServerTransmissionReq();
-                        req1.cmd = 292;
+                        req1.cmd = (int)Enumeration.MessageID.FileServerTransmissionReqCmdID;
                         req1.seq = Global.MakeSequence();
                         req1.token = TxlConstants.MsgServerToken;
                         // Picks the last target that is not the current contact. If every target
@@ -252,7 +252,7 @@ namespace VELLENO.Manager.FileTransfer
             status = 1;
             LogHelper.InfoLog("开始向服务器发送文件上传请求....");
             FileSendMemCache fsmm = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIEE, UP_THREAD_NUM,"0");
-            FileInfoRequest req = new FileInfoRequest(101);
+            FileInfoRequest req = new FileInfoRequest(FileInfoRequest.CMD);
             req.sourceid = sourceid;
             req.fileLength = fsmm.filesize;
             req.fileName = filename;
@@ -300,7 +300,7 @@ namespace VELLENO.Manager.FileTransfer
             //验证五个以内线程
             int num = UP_THREAD_NUM; //同时上传的线程数
             //如果文件块小于5个
-            if (fsm.blocknum < 5)
+            if (fsm.blocknum < UP_THREAD_NUM)
             {
                 num = fsm.blocknum;
             }
@@ -347,7 +347,7 @@ namespace VELLENO.Manager.FileTransfer
                 }
                 else
                 {
-                    FileUpLoadRequest req = new FileUpLoadRequest(103);
+                    FileUpLoadRequest req = new FileUpLoadRequest(FileUpLoadRequest.CMD);
                     req.sourceid = (long)sourceid;
                     req.blockId = fb.blockindex;
                     req.position = fb.transindex;
@@ -460,10 +460,10 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     // Only file-info and upload replies are handled. Any other command is logged
                     // and dropped.
-                    case 32869:
+                    case FileInfoResponse.CMD:
                         req = new FileInfoResponse(cmd);
                         break;
-                    case 32871:
+                    case FileUpLoadResponse.CMD:
                         req = new FileUpLoadResponse(cmd);
                         break;
                     default:

@@ -70,7 +70,7 @@ namespace VELLENO.Manager.FileTransfer
             // clicks in seq and sendTime.
             FileTransmissionReq fileTran = new FileTransmissionReq();
             fileTran.seq = (int)Global.MakeSequence();
-            fileTran.cmd = 291;
+            fileTran.cmd = (int)Enumeration.MessageID.FileTransmissionReqCmdID;
             fileTran.recipientIds = new string[] { "2222", "121" };
             fileTran.senderId = 12121;
             fileTran.sendTime = DateTime.Now.ToLocalTime().ToString();
