@@ -193,7 +193,7 @@ namespace VELLENO.Manager.FileTransfer
         /// 判断是否已经下载完成
         /// </summary>
         /// <returns></returns>
-        public bool filecomplate()
+        public bool fileComplete()
         {
             if (restList.Count == 0)
             {
@@ -258,7 +258,7 @@ namespace VELLENO.Manager.FileTransfer
         /// <param name="filesize">文件大小</param>
         /// <param name="blocksize">文件切割块大小</param>
         /// <returns></returns>
-        public static ArrayList caculateFileBlock(int filesize,int blocksize)
+        public static ArrayList calculateFileBlock(int filesize,int blocksize)
         {
             int blocknum = filesize / blocksize;
             int lastblocksize = filesize % blocksize;

@@ -213,27 +213,27 @@ namespace VELLENO.Manager.FileTransfer
         public void dealfiletrans(string clientid, FileUpLoadRequest fumsg)
         {
             LogHelper.InfoLog("收到数据，CMD:" + fumsg.cmd + "，块ID：" + fumsg.blockId);
-            long filesouceid = fumsg.sourceid;//获取文件ID
+            long filesourceid = fumsg.sourceid;//获取文件ID
             FileReceiveMemCache mem = null;
             FileUpLoadResponse fuMsg = new FileUpLoadResponse(FileUpLoadResponse.CMD);
             fuMsg.seq = fumsg.seq;
             fuMsg.blockId = fumsg.blockId;
             fuMsg.sourceid = fumsg.sourceid;
             fuMsg.msgLength = fumsg.msgLength;
-            if (!memMap.ContainsKey(filesouceid.ToString()))
+            if (!memMap.ContainsKey(filesourceid.ToString()))
             {
                 fuMsg.result = 3;
                 sendResponse(fuMsg, clientid);
-                formM.ThreadpWEBFileFail("0", "0", filesouceid, "");
+                formM.ThreadpWEBFileFail("0", "0", filesourceid, "");
                 LogHelper.ErrorLog("接收字典不存在filesourceid");
             }
             else
             {
-                mem = (FileReceiveMemCache)memMap.getValue(filesouceid.ToString());
+                mem = (FileReceiveMemCache)memMap.getValue(filesourceid.ToString());
                 if (mem == null)
                 {
                     LogHelper.ErrorLog("处理接收数据失败NULL");
-                    formM.ThreadpWEBFileFail("0", "0", filesouceid, "");
+                    formM.ThreadpWEBFileFail("0", "0", filesourceid, "");
                     return;
                 }
                 bool recordRst = mem.addBlockData(fumsg.blockId, fumsg.filedata);
@@ -242,9 +242,9 @@ namespace VELLENO.Manager.FileTransfer
                 sendResponse(fuMsg, clientid);
                 if (recordRst)
                 {
-                    if (mem.filecomplate())
+                    if (mem.fileComplete())
                     {
-                        complated(fumsg.sourceid, clientid);
+                        completed(fumsg.sourceid, clientid);
                         formM.ThreadpWEBFileFail("8", "1", fumsg.sourceid, "");
                         IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
                         Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(fumsg.sourceid), TxlConstants.ContactId)[0];
@@ -268,7 +268,7 @@ namespace VELLENO.Manager.FileTransfer
             FileReceiveMemCache memcache = (FileReceiveMemCache)memMap.getValue(filesourceid + "");
             if (memcache == null)
             {
-                ArrayList blockTable = FileReceiveMemCache.caculateFileBlock((int)fileprotocol.fileLength, (int)fileprotocol.blockLength);
+                ArrayList blockTable = FileReceiveMemCache.calculateFileBlock((int)fileprotocol.fileLength, (int)fileprotocol.blockLength);
                 FileReceiveMemCache file = new FileReceiveMemCache();
                 this.initReceiveFile(filesourceid, blockTable, fileprotocol.fileName, fileprotocol.blockLength, fileprotocol.fileLength, "");
             }
@@ -297,7 +297,7 @@ namespace VELLENO.Manager.FileTransfer
             FileReceiveMemCache memcache = (FileReceiveMemCache)memMap.getValue(filesourceid + "");
             if (memcache == null)
             {
-                ArrayList blockTable = FileReceiveMemCache.caculateFileBlock((int)fileprotocol.fileLength, (int)fileprotocol.blockLength);
+                ArrayList blockTable = FileReceiveMemCache.calculateFileBlock((int)fileprotocol.fileLength, (int)fileprotocol.blockLength);
                 FileReceiveMemCache file = new FileReceiveMemCache();
                 this.initReceiveFile(filesourceid, blockTable, fileprotocol.fileName, fileprotocol.blockLength, fileprotocol.fileLength, type);
             }
@@ -336,24 +336,24 @@ namespace VELLENO.Manager.FileTransfer
          * */
         public void dealInitFileTrans(string clientid, FileInfoRequest fiMsg)
         {
-            long filesouceid = fiMsg.sourceid;//获取文件ID
-            if (formM.fileId.ContainsKey(filesouceid.ToString()))
+            long filesourceid = fiMsg.sourceid;//获取文件ID
+            if (formM.fileId.ContainsKey(filesourceid.ToString()))
             {
-                formM.fileId[filesouceid.ToString()] = 1;
+                formM.fileId[filesourceid.ToString()] = 1;
             }
-            if (!dicSour.ContainsKey(filesouceid.ToString()))
+            if (!dicSour.ContainsKey(filesourceid.ToString()))
             {
-                dicSour.Add(filesouceid.ToString(), clientid);
+                dicSour.Add(filesourceid.ToString(), clientid);
             }
             else
             {
                 //重新连上来续传：换成这次的连接
-                dicSour[filesouceid.ToString()] = clientid;
+                dicSour[filesourceid.ToString()] = clientid;
             }
             FileReceiveMemCache mem = null;
             String fileName = fiMsg.fileName;
             ArrayList blockList = null;
-            if (!memMap.ContainsKey(filesouceid.ToString()))
+            if (!memMap.ContainsKey(filesourceid.ToString()))
             {
                 LogHelper.InfoLog("收到文件初始化请求");
                 blockList = new ArrayList();
@@ -365,7 +365,7 @@ namespace VELLENO.Manager.FileTransfer
                     block.downloadPosition = 0;
                     blockList.Add(block);
                 }
-                filereceivepath = formM.dicPath[filesouceid.ToString()];
+                filereceivepath = formM.dicPath[filesourceid.ToString()];
                 if (!Directory.Exists(filereceivepath))
                 {
                     Directory.CreateDirectory(filereceivepath);
@@ -373,17 +373,17 @@ namespace VELLENO.Manager.FileTransfer
                 mem = new FileReceiveMemCache();
                 if (formM.FileType == "5")
                 {
-                    mem.initReceiveMemFile(filereceivepath, formM.newFileName[filesouceid.ToString()], (int)fiMsg.blockLength, blockList, fiMsg.fileLength, filesouceid, formM, "");
+                    mem.initReceiveMemFile(filereceivepath, formM.newFileName[filesourceid.ToString()], (int)fiMsg.blockLength, blockList, fiMsg.fileLength, filesourceid, formM, "");
                 }
                 else
                 {
-                    mem.initReceiveMemFile(filereceivepath, Path.GetFileName(fiMsg.fileName), (int)fiMsg.blockLength, blockList, fiMsg.fileLength, filesouceid, formM, "");
+                    mem.initReceiveMemFile(filereceivepath, Path.GetFileName(fiMsg.fileName), (int)fiMsg.blockLength, blockList, fiMsg.fileLength, filesourceid, formM, "");
                 }
-                memMap.Add(filesouceid.ToString(), mem);
+                memMap.Add(filesourceid.ToString(), mem);
             }
             else
             {
-                mem = (FileReceiveMemCache)memMap.getValue(filesouceid.ToString());
+                mem = (FileReceiveMemCache)memMap.getValue(filesourceid.ToString());
                 LogHelper.InfoLog("收到文件续传请求");
                 blockList = mem.toBlockList();
             }
@@ -394,7 +394,7 @@ namespace VELLENO.Manager.FileTransfer
             fiRsp.blockTable = blockList;
             fiRsp.sourceid = mem.sourceid;
             fiRsp.position = 0;
-            fiRsp.conversationid = VELLENO.DAL.MsgRecordsDAL.SelectConOnRecord(TxlConstants.ContactId, filesouceid);
+            fiRsp.conversationid = VELLENO.DAL.MsgRecordsDAL.SelectConOnRecord(TxlConstants.ContactId, filesourceid);
             this.sendResponse(fiRsp, clientid);
         }
         public void sendResponse(FileBaseMsg msg, String clientid)
@@ -409,7 +409,7 @@ namespace VELLENO.Manager.FileTransfer
                 client.SendToClient(msg);
             }
         }
-        public void complated(long filesourceid, String clientid)
+        public void completed(long filesourceid, String clientid)
         {
             LogHelper.InfoLog("文件接收完成：" + filesourceid);
             FileReceiveMemCache mem = (FileReceiveMemCache)memMap.getValue(filesourceid.ToString());

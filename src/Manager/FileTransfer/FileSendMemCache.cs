@@ -293,7 +293,7 @@ namespace VELLENO.Manager.FileTransfer
             lock (fileBlockMap)
             {
                 FileBlock temp = null;
-                if (fileBlockMap.Count() == 0 && isloadcomplate())
+                if (fileBlockMap.Count() == 0 && isLoadComplete())
                 {
                     return null;
                 }
@@ -319,7 +319,7 @@ namespace VELLENO.Manager.FileTransfer
         /// <summary>
         /// 文件加载完成
         /// </summary>
-        public bool isloadcomplate()
+        public bool isLoadComplete()
         {
             // This is true once every block has been read into memory, even if some are still
             // being sent.
@@ -329,7 +329,7 @@ namespace VELLENO.Manager.FileTransfer
         /// <summary>
         /// 文件传输完成
         /// </summary>
-        public bool istranscomplate()
+        public bool isTransComplete()
         {
             lock (transMap)
             {

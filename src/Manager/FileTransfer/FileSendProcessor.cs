@@ -28,11 +28,11 @@ namespace VELLENO.Manager.FileTransfer
         /// The read block size is also the block length reported to the server. Changing it changes
         /// the block table that both sides agree on.
         /// </summary>
-        private const int BLOCK_SIEE = 1024 * 1024;  //文件读块大小1M
+        private const int BLOCK_SIZE = 1024 * 1024;  //文件读块大小1M
         /// <summary>
         /// Each upload request carries at most this many bytes from the current block.
         /// </summary>
-        private const int TRANS_SIEE = 1024 * 10;  //文件传输块大小10K
+        private const int TRANS_SIZE = 1024 * 10;  //文件传输块大小10K
 
         /// <summary>
         /// 主窗体
@@ -181,7 +181,7 @@ namespace VELLENO.Manager.FileTransfer
             LogHelper.InfoLog("开始向服务器发送文件上传请求....");
             // This cache exists only to describe the file's blocks in the request. It is already
             // closed when it returns.
-            FileSendMemCache fsmm = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIEE, UP_THREAD_NUM,"0");
+            FileSendMemCache fsmm = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIZE, UP_THREAD_NUM,"0");
             FileInfoRequest req = new FileInfoRequest(FileInfoRequest.CMD);
             req.sourceid = sourceid;
             req.fileLength = fsmm.filesize;
@@ -227,7 +227,7 @@ namespace VELLENO.Manager.FileTransfer
                     }
                     // The server's block table decides which blocks and offsets are resumed, not
                     // the local layout.
-                    fsm.initSendMemFile(filepath + "\\" + filename, filename, BLOCK_SIEE, UP_THREAD_NUM, rsp2.blockTable);
+                    fsm.initSendMemFile(filepath + "\\" + filename, filename, BLOCK_SIZE, UP_THREAD_NUM, rsp2.blockTable);
                     status = 2;
                 }
                 else
@@ -251,7 +251,7 @@ namespace VELLENO.Manager.FileTransfer
         {
             status = 1;
             LogHelper.InfoLog("开始向服务器发送文件上传请求....");
-            FileSendMemCache fsmm = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIEE, UP_THREAD_NUM,"0");
+            FileSendMemCache fsmm = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIZE, UP_THREAD_NUM,"0");
             FileInfoRequest req = new FileInfoRequest(FileInfoRequest.CMD);
             req.sourceid = sourceid;
             req.fileLength = fsmm.filesize;
@@ -275,7 +275,7 @@ namespace VELLENO.Manager.FileTransfer
                         LogHelper.InfoLog("收到文件初始化请求");
                         fsm = new FileSendMemCache();
                     }
-                    fsm.initSendMemFile(filepath + "\\" + filename, filename, BLOCK_SIEE, UP_THREAD_NUM, rsp2.blockTable);
+                    fsm.initSendMemFile(filepath + "\\" + filename, filename, BLOCK_SIZE, UP_THREAD_NUM, rsp2.blockTable);
                     status = 2;
                 }
                 else
@@ -334,7 +334,7 @@ namespace VELLENO.Manager.FileTransfer
                 }
                 if (fb == null)
                 {
-                    if (cache.isloadcomplate())
+                    if (cache.isLoadComplete())
                     {
                         break;
                     }
@@ -352,8 +352,8 @@ namespace VELLENO.Manager.FileTransfer
                     req.blockId = fb.blockindex;
                     req.position = fb.transindex;
                     req.result = 0;
-                    int off = TRANS_SIEE;
-                    if (fb.size - fb.transindex < TRANS_SIEE)
+                    int off = TRANS_SIZE;
+                    if (fb.size - fb.transindex < TRANS_SIZE)
                     {
                         // The final chunk of a block is shorter. Example: 1,048,576 bytes sent in
                         // 10,240-byte pieces leaves 4,096 bytes for the last request.
@@ -405,7 +405,7 @@ namespace VELLENO.Manager.FileTransfer
             {
                 if (fsm != null)
                 {
-                    if (fsm.istranscomplate())
+                    if (fsm.isTransComplete())
                     {
                         form.ThreadpWEBFileFail("5", "1", (long)sourceid, "");
 
@@ -486,7 +486,7 @@ namespace VELLENO.Manager.FileTransfer
             return;
         }
 
-        public void complated(long filesourceid, String clientid)
+        public void completed(long filesourceid, String clientid)
         {
 
         }

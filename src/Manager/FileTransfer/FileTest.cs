@@ -18,11 +18,11 @@ namespace VELLENO.Manager.FileTransfer
         /// <summary>
         /// 块大小为1MB
         /// </summary>
-        private const int BLOCK_SIEE = 1 * 1024 * 1024;
+        private const int BLOCK_SIZE = 1 * 1024 * 1024;
         /// <summary>
         /// 传输块大小10k
         /// </summary>
-        private const int TRANS_SIEE = 10 * 1024;
+        private const int TRANS_SIZE = 10 * 1024;
 
         private System.ComponentModel.IContainer components = null;
         private Button button1;
