@@ -180,7 +180,7 @@ namespace VELLENO.Manager.FileTransfer
                 restList.Remove(blockid+"");
                 LogHelper.InfoLog("开始写文件，Block:" + fblock.blockindex + "，大小：" + fblock.size + "，剩余大小：" + restList.Count);
 
-                transPer = ((float)restList.Count / (float)blocknum);
+                transPer = ((float)restList.Count / blocknum);
                 //回收数据块
                 fblock.data = null;
                 fblock = null;
@@ -274,8 +274,8 @@ namespace VELLENO.Manager.FileTransfer
             for (int i = 0; i < blocknum; i++)
             {
                 BlockList block = new BlockList();
-                block.blockId = Convert.ToInt32(i);
-                block.uploadPosition = Convert.ToInt64(0);
+                block.blockId = i;
+                block.uploadPosition = 0;
                 blocklist.Add(block);
             }
             return blocklist;

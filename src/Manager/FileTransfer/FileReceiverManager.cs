@@ -189,20 +189,20 @@ namespace VELLENO.Manager.FileTransfer
             else if (result == 3)
             {
                 IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
-                Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(fdMsg.sourceid), TxlConstants.ContactId)[0];
+                Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(fdMsg.sourceid, TxlConstants.ContactId)[0];
                 chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                 chatc.status=16;
                 byte[] contentbyte = NetBits.ObjectToBytes(chatc);
-                VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(fdMsg.sourceid),TxlConstants.ContactId, contentbyte);
+                VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(fdMsg.sourceid,TxlConstants.ContactId, contentbyte);
                 LogHelper.InfoLog("请求服务端下载响应失败，暂不处理：" + result);
                 return;
             }
             IPILib.Controls.ChatBoxContent chatc1 = new IPILib.Controls.ChatBoxContent();
-            Model.MsgRecord mr1 = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(fdMsg.sourceid), TxlConstants.ContactId)[0];
+            Model.MsgRecord mr1 = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(fdMsg.sourceid, TxlConstants.ContactId)[0];
             chatc1 = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr1.Content);
             chatc1.status = 0;
             byte[] contentbyte1 = NetBits.ObjectToBytes(chatc1);
-            VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(fdMsg.sourceid), TxlConstants.ContactId, contentbyte1);
+            VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(fdMsg.sourceid, TxlConstants.ContactId, contentbyte1);
             LogHelper.InfoLog("请求服务端下载响应失败，暂不处理：" + result);
         }
 
@@ -247,12 +247,12 @@ namespace VELLENO.Manager.FileTransfer
                         completed(fumsg.sourceid, clientid);
                         formM.ThreadpWEBFileFail("8", "1", fumsg.sourceid, "");
                         IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
-                        Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(fumsg.sourceid), TxlConstants.ContactId)[0];
+                        Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(fumsg.sourceid, TxlConstants.ContactId)[0];
                         chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
-                        chatc.transper = (float)1;
+                        chatc.transper = 1;
                         chatc.status =8;
                         byte[] contentbyte = NetBits.ObjectToBytes(chatc);
-                        VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(fumsg.sourceid),TxlConstants.ContactId,contentbyte);
+                        VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(fumsg.sourceid,TxlConstants.ContactId,contentbyte);
                     }
                     else
                     {
@@ -269,7 +269,6 @@ namespace VELLENO.Manager.FileTransfer
             if (memcache == null)
             {
                 ArrayList blockTable = FileReceiveMemCache.calculateFileBlock((int)fileprotocol.fileLength, (int)fileprotocol.blockLength);
-                FileReceiveMemCache file = new FileReceiveMemCache();
                 this.initReceiveFile(filesourceid, blockTable, fileprotocol.fileName, fileprotocol.blockLength, fileprotocol.fileLength, "");
             }
             this.startDownLoad(TxlConstants.FileServerIP, Convert.ToInt32(TxlConstants.FileServerPort), filesourceid, conversationid);
@@ -298,7 +297,6 @@ namespace VELLENO.Manager.FileTransfer
             if (memcache == null)
             {
                 ArrayList blockTable = FileReceiveMemCache.calculateFileBlock((int)fileprotocol.fileLength, (int)fileprotocol.blockLength);
-                FileReceiveMemCache file = new FileReceiveMemCache();
                 this.initReceiveFile(filesourceid, blockTable, fileprotocol.fileName, fileprotocol.blockLength, fileprotocol.fileLength, type);
             }
             this.startDownLoad(TxlConstants.FileServerIP, Convert.ToInt32(TxlConstants.FileServerPort), filesourceid, conversationid);

@@ -266,7 +266,7 @@ namespace VELLENO.Manager.FileTransfer
                     }
                     chat.NameType = 1;
                     chat.MsgToken = Convert.ToInt32(TxlConstants.MsgServerToken);
-                    chat.ManagerId = System.Convert.ToInt64(TxlConstants.ContactId);
+                    chat.ManagerId = TxlConstants.ContactId;
                     long count;
                     // Only a conversation not already known gets created. An id without "_" that
                     // is not group "2" gets a new MD5 id built from the phone number and a
@@ -304,7 +304,7 @@ namespace VELLENO.Manager.FileTransfer
                     // file. stopsendfile later changes it to 11.
                     trim.status = 10;
                     trim.filename = filename;
-                    trim.ManagerId = (long)senderId;
+                    trim.ManagerId = senderId;
                     trim.UserName = VELLENO.DAL.ContactDAL.GetNameById(TxlConstants.ContactId, TxlConstants.ContactId.ToString());
                     //向会话窗体中追加一个文件
                     MsgRecord record = new MsgRecord();
@@ -329,12 +329,12 @@ namespace VELLENO.Manager.FileTransfer
                     // conversation keeps a single row that shows the latest record.
                     VELLENO.DAL.MsgChatDAL.DeleteMsgChatReByConversationId(record.ConversationId, mform.CurrentUser.ContactId);
                     VELLENO.DAL.MsgChatDAL.AddChatRe(record, chat, mform.CurrentUser.ContactId, mform.CurrentUser.Name, chatDisturb);
-                    sendTempFileTransmissionMsg(conversationId, recipientIds, senderId, fsm.blocksize, Convert.ToInt64(fsm.filesize), fsm.filename, 0, record.msgid, filePathName, record.Type, "0", "", Convert.ToInt32(IsStaticGroup));
+                    sendTempFileTransmissionMsg(conversationId, recipientIds, senderId, fsm.blocksize, fsm.filesize, fsm.filename, 0, record.msgid, filePathName, record.Type, "0", "", Convert.ToInt32(IsStaticGroup));
                     sendFileModel file = new sendFileModel();
                     file.result = result.ToString().ToLower();
                     // The sourceid is still 0 here. The server request also goes out with sourceid
                     // 0, so the web side matches the file by msgid.
-                    file.sourceid = (0).ToString();
+                    file.sourceid = "0";
                     file.filename = filename;
                     file.fileext = fileext;
                     file.filepathname = mform.stringToJson(filePathName);
@@ -343,11 +343,9 @@ namespace VELLENO.Manager.FileTransfer
                     file.msgid = record.msgid;
                     sendlist.Add(file);
                 }
-                string sendList = Newtonsoft.Json.JsonConvert.SerializeObject(sendlist);
-                return sendList;
+                return Newtonsoft.Json.JsonConvert.SerializeObject(sendlist);
             }
 
-            result = false;
             return "";
         }
 
@@ -450,13 +448,13 @@ namespace VELLENO.Manager.FileTransfer
                         strbuild.Append(contid + ",");
                     }
 
-                    chat.Members = strbuild.ToString().Substring(0, strbuild.Length - 1); ;
+                    chat.Members = strbuild.ToString().Substring(0, strbuild.Length - 1);
                     chat.Type = 0;
                     chat.Name = VELLENO.DAL.ContactDAL.GetContactById(Convert.ToInt32(id), TxlConstants.ContactId).Name;
                     chat.IsStaticGroup = false;
                     chat.NameType = 1;
                     chat.MsgToken = Convert.ToInt32(TxlConstants.MsgServerToken);
-                    chat.ManagerId = System.Convert.ToInt64(TxlConstants.ContactId);
+                    chat.ManagerId = TxlConstants.ContactId;
                     long count;
                     // Here the conversationId is never replaced. A new conversation is saved under
                     // the id passed in.
@@ -475,7 +473,7 @@ namespace VELLENO.Manager.FileTransfer
                     trim.transtype = 0;
                     trim.status = 10;
                     trim.filename = filename;
-                    trim.ManagerId = (long)senderId;
+                    trim.ManagerId = senderId;
                     trim.UserName = VELLENO.DAL.ContactDAL.GetNameById(TxlConstants.ContactId, TxlConstants.ContactId.ToString());
                     //向会话窗体中追加一个文件
                     MsgRecord record = new MsgRecord();
@@ -494,10 +492,10 @@ namespace VELLENO.Manager.FileTransfer
                     string chatDisturb = VELLENO.DAL.LoginDAL.GetDisturbStatus(TxlConstants.ContactId, record.ConversationId);
                     VELLENO.DAL.MsgChatDAL.DeleteMsgChatReByConversationId(record.ConversationId, mform.CurrentUser.ContactId);
                     VELLENO.DAL.MsgChatDAL.AddChatRe(record, chat, mform.CurrentUser.ContactId, mform.CurrentUser.Name, chatDisturb);
-                    sendFileTransmissionMsg(conversationId, recipientIds, senderId, fsm.blocksize, Convert.ToInt64(fsm.filesize), fsm.filename, 0,record.msgid);
+                    sendFileTransmissionMsg(conversationId, recipientIds, senderId, fsm.blocksize, fsm.filesize, fsm.filename, 0,record.msgid);
                     sendFileModel file = new sendFileModel();
                     file.result = result.ToString().ToLower();
-                    file.sourceid = (0).ToString();
+                    file.sourceid = "0";
                     file.filename = filename;
                     file.fileext = fileext;
                     file.filepathname = mform.stringToJson(filePathName);
@@ -506,11 +504,9 @@ namespace VELLENO.Manager.FileTransfer
                     file.msgid = record.msgid;
                     sendlist.Add(file);
                 }
-                string sendList = Newtonsoft.Json.JsonConvert.SerializeObject(sendlist);
-                return sendList;
+                return Newtonsoft.Json.JsonConvert.SerializeObject(sendlist);
             }
 
-            result = false;
             return "";
         }
 
@@ -525,10 +521,10 @@ namespace VELLENO.Manager.FileTransfer
             // The argument is first matched as a sourceid. If no record matches, it is treated as
             // a msgid, and the record's real sourceid replaces filesourceid and obj.Sourceid.
             // Either lookup must return at least one record.
-            List<MsgRecord> recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(filesourceid), TxlConstants.ContactId);
+            List<MsgRecord> recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(filesourceid, TxlConstants.ContactId);
             if (recordList.Count <= 0)
             {
-                recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePathForMsgid(Convert.ToInt64(filesourceid), TxlConstants.ContactId);
+                recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePathForMsgid(filesourceid, TxlConstants.ContactId);
                 obj.Sourceid = recordList[0].sourceid.ToString();
                 filesourceid = recordList[0].sourceid;
 
@@ -547,7 +543,7 @@ namespace VELLENO.Manager.FileTransfer
                 
                 prop.status = 11;
                 byte[] buf = NetBits.ObjectToBytes(prop);
-                VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(filesourceid), TxlConstants.ContactId, buf);
+                VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(filesourceid, TxlConstants.ContactId, buf);
             }
             
             // The stop is done by sourceid. On the msgid path this only finds the processor after
@@ -572,13 +568,13 @@ namespace VELLENO.Manager.FileTransfer
             if (fp!=null)fp.stop();
             this.sendMap.Remove(filesourceid + "");
             ChatBoxContent prop = new ChatBoxContent();
-            List<MsgRecord> recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(filesourceid), TxlConstants.ContactId);
+            List<MsgRecord> recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(filesourceid, TxlConstants.ContactId);
             MsgRecord record = recordList[0];
             prop = (ChatBoxContent)NetBits.BytesToObject(record.Content);
            
             prop.status = 11;
             byte[] buf = NetBits.ObjectToBytes(prop);
-            VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(Convert.ToInt64(filesourceid), TxlConstants.ContactId, buf);
+            VELLENO.DAL.MsgRecordsDAL.UpdateRecordContent(filesourceid, TxlConstants.ContactId, buf);
 
             mform.ThreadpWEBFileFail("11", "0", filesourceid, "");
         }
@@ -622,7 +618,7 @@ namespace VELLENO.Manager.FileTransfer
             }
             else
             {
-                fsl = (float)filesizelong;
+                fsl = filesizelong;
                 filesize = Math.Round(fsl, 2) + "字节";
             }
             sendFileTransmissionMsg(conversationId, recipientIds, senderId, fsm.blocksize, fsm.filesize, fsm.filename, sourceid, "");
@@ -630,8 +626,7 @@ namespace VELLENO.Manager.FileTransfer
 
             // The reply is a hand-built single-quoted object, not JSON. result is "True" once the
             // request is sent. Name and path are escaped, so a quote or backslash in them stays text.
-            string restr = "{result:'" + result + "',sourceid:'" + sourceid + "',filename:'" + mform.stringToJson(filename) + "',fileext:'" + mform.stringToJson(fileext) + "',filepathname:'" + mform.stringToJson(filepathname) + "',filelength:'" + filesize + "',status:'" + status + "'}";
-            return restr;
+            return "{result:'" + result + "',sourceid:'" + sourceid + "',filename:'" + mform.stringToJson(filename) + "',fileext:'" + mform.stringToJson(fileext) + "',filepathname:'" + mform.stringToJson(filepathname) + "',filelength:'" + filesize + "',status:'" + status + "'}";
         }
 
         /// <summary>
@@ -660,7 +655,7 @@ namespace VELLENO.Manager.FileTransfer
             reqObj.sendTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
             reqObj.blockLength = blocklength;
             reqObj.conversationId = conversationId;
-            reqObj.fileLength = (long)filelength;
+            reqObj.fileLength = filelength;
             reqObj.fileName = filename;
             reqObj.opttype = 0;//0其他1  图片类型2音频类型 （语音）3视频类型
             reqObj.serverInfo = "";

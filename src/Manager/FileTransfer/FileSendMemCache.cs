@@ -172,7 +172,7 @@ namespace VELLENO.Manager.FileTransfer
             }
             // Example: 3 of 4 blocks complete gives 0.75. If blocknum is 0 (an empty file), this
             // divides zero by zero and gives NaN.
-            transPer = (float)i / (float)blocknum;
+            transPer = (float)i / blocknum;
             return transPer;
         }
 

@@ -370,7 +370,7 @@ namespace VELLENO.Manager.FileTransfer
                         {
                             // The position moves forward only on a successful reply. A missing or
                             // failed reply leaves it unchanged for a resume.
-                            fb.transindex = fb.transindex + (int)off;
+                            fb.transindex = fb.transindex + off;
                             cache.updateTransMap(fb.blockindex, fb.transindex);
                             if (fb.transindex == fb.size)
                             {

@@ -145,7 +145,6 @@ namespace VELLENO.Manager.FileTransfer
             while (islisten)
             {
                 Thread.Sleep(60000);
-                ArrayList removelist = new ArrayList();
                 if (clientMap.Count() <= 0)
                 {
                     continue;
