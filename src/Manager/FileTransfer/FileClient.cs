@@ -135,7 +135,7 @@ namespace VELLENO.Manager.FileTransfer
 
         public bool ConnectionTo()
         {
-            bool flag = false;
+            bool connected = false;
             try
             {
                 this.client = TcpClientConnector.Connect(serverip, serverport, 3000);
@@ -143,7 +143,7 @@ namespace VELLENO.Manager.FileTransfer
                 if (client.Connected)
                 {
                     LogHelper.InfoLog("建立到文件接收端的连接成功，IP：" + serverip + "，端口：" + serverport);
-                    flag = true;
+                    connected = true;
                     this.isactive = true;
                     NetworkStream ns = client.GetStream();
                     this.br = new BinaryReader(ns);
@@ -151,11 +151,11 @@ namespace VELLENO.Manager.FileTransfer
                     Thread t = new Thread(new ThreadStart(ReceiveData));
                     t.Start();
                 }
-                return flag;
+                return connected;
             }
             catch
             {
-                return flag;
+                return connected;
             }
         }
 

@@ -122,8 +122,8 @@ namespace VELLENO.Manager.FileTransfer
             cbContent.filename = tempfilename;
             byte[] content = NetBits.ObjectToBytes(cbContent);
             MsgRecordsDAL.UpdateRecordContent(sourceid, TxlConstants.ContactId, content);
-            string FileName = "{sourceid:'" + sourceid + "',FileName:'" + Mform.stringToJson(tempfilename) + "'}";
-            Mform.ThreadpFileName(FileName);
+            string fileNameJson = "{sourceid:'" + sourceid + "',FileName:'" + Mform.stringToJson(tempfilename) + "'}";
+            Mform.ThreadpFileName(fileNameJson);
             fs = new FileStream(filePathName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
             bs = new BufferedStream(fs, blocksize);
         }

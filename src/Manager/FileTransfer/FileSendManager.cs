@@ -31,7 +31,7 @@ namespace VELLENO.Manager.FileTransfer
         /// Holds the processor from the last startTempsend call. startTransDate always acts on this
         /// one, so a later startTempsend call replaces the one that startTransDate will drive.
         /// </summary>
-        private FileSendProcessor fptem;
+        private FileSendProcessor tempProcessor;
 
         /// <summary>
         /// Creates a manager without form or sender. Methods that use mform or msm need the
@@ -107,15 +107,15 @@ namespace VELLENO.Manager.FileTransfer
         /// <returns>bool</returns>
         public bool startTempsend(string serverip, int port, string filePathName, int type, long sourceid, string conversationId, MainForm form)
         {
-            // This works like startsend, but keeps the processor in fptem and does not start the
+            // This works like startsend, but keeps the processor in tempProcessor and does not start the
             // data transfer.
             bool result = false;
-            this.fptem = new FileSendProcessor(form, msm);
-            string beginresult = fptem.initFileSend(serverip, port, filePathName, type, sourceid);
+            this.tempProcessor = new FileSendProcessor(form, msm);
+            string beginresult = tempProcessor.initFileSend(serverip, port, filePathName, type, sourceid);
             if (beginresult != null)
             {
-                this.sendMap.Add(sourceid + "", fptem);
-                result = fptem.initTempFileUpload(sourceid, 0, DateTime.Now.ToString("yyyyMMddHHmmss"), type, conversationId);   //0表示重头传送
+                this.sendMap.Add(sourceid + "", tempProcessor);
+                result = tempProcessor.initTempFileUpload(sourceid, 0, DateTime.Now.ToString("yyyyMMddHHmmss"), type, conversationId);   //0表示重头传送
                 if (result == true)
                 {
                     LogHelper.InfoLog("文件上传请求成功.....");                   
@@ -133,8 +133,8 @@ namespace VELLENO.Manager.FileTransfer
         /// <param name="sourceid">文件对应sourceid的ID</param>
         public void startTransDate(long sourceid)
         {
-            // This needs a prior startTempsend call. Before that, fptem is unset.
-            this.fptem.transData(sourceid);
+            // This needs a prior startTempsend call. Before that, tempProcessor is unset.
+            this.tempProcessor.transData(sourceid);
         }
 
         /// <summary>
@@ -292,23 +292,23 @@ namespace VELLENO.Manager.FileTransfer
                     // The conversation's deleted flag is updated before the file record is added
                     // to it.
                     MsgChatDAL.UpdateIsDeleteCon(TxlConstants.ContactId, conversationId);
-                    ChatBoxContent trim = new ChatBoxContent();
-                    trim.Text = fsm.filePathName.Substring(0, fsm.filePathName.LastIndexOf("\\"));
-                    trim.transper = fsm.transPer;
-                    trim.filesize = filesize;
-                    trim.statusdesc = status;
-                    trim.SendTime = DateTime.Now;
-                    trim.usertype = 0;
-                    trim.transtype = 0;
+                    ChatBoxContent content = new ChatBoxContent();
+                    content.Text = fsm.filePathName.Substring(0, fsm.filePathName.LastIndexOf("\\"));
+                    content.transper = fsm.transPer;
+                    content.filesize = filesize;
+                    content.statusdesc = status;
+                    content.SendTime = DateTime.Now;
+                    content.usertype = 0;
+                    content.transtype = 0;
                     // Status 10 together with the text "等待接收" is the starting state of a sent
                     // file. stopsendfile later changes it to 11.
-                    trim.status = 10;
-                    trim.filename = filename;
-                    trim.ManagerId = senderId;
-                    trim.UserName = VELLENO.DAL.ContactDAL.GetNameById(TxlConstants.ContactId, TxlConstants.ContactId.ToString());
+                    content.status = 10;
+                    content.filename = filename;
+                    content.ManagerId = senderId;
+                    content.UserName = VELLENO.DAL.ContactDAL.GetNameById(TxlConstants.ContactId, TxlConstants.ContactId.ToString());
                     //向会话窗体中追加一个文件
                     MsgRecord record = new MsgRecord();
-                    record.Content = NetBits.ObjectToBytes(trim);
+                    record.Content = NetBits.ObjectToBytes(content);
                     record.ConversationId = conversationId;
                     record.SpeakerId = TxlConstants.ContactId.ToString();
                     record.OccureTime = System.DateTime.Now;
@@ -463,21 +463,21 @@ namespace VELLENO.Manager.FileTransfer
                         MsgChatDAL.AddConversation(chat, TxlConstants.ContactId);
                     }
 
-                    ChatBoxContent trim = new ChatBoxContent();
-                    trim.Text = fsm.filePathName.Substring(0, fsm.filePathName.LastIndexOf("\\"));
-                    trim.transper = fsm.transPer;
-                    trim.filesize = filesize;
-                    trim.statusdesc = status;
-                    trim.SendTime = DateTime.Now;
-                    trim.usertype = 0;
-                    trim.transtype = 0;
-                    trim.status = 10;
-                    trim.filename = filename;
-                    trim.ManagerId = senderId;
-                    trim.UserName = VELLENO.DAL.ContactDAL.GetNameById(TxlConstants.ContactId, TxlConstants.ContactId.ToString());
+                    ChatBoxContent content = new ChatBoxContent();
+                    content.Text = fsm.filePathName.Substring(0, fsm.filePathName.LastIndexOf("\\"));
+                    content.transper = fsm.transPer;
+                    content.filesize = filesize;
+                    content.statusdesc = status;
+                    content.SendTime = DateTime.Now;
+                    content.usertype = 0;
+                    content.transtype = 0;
+                    content.status = 10;
+                    content.filename = filename;
+                    content.ManagerId = senderId;
+                    content.UserName = VELLENO.DAL.ContactDAL.GetNameById(TxlConstants.ContactId, TxlConstants.ContactId.ToString());
                     //向会话窗体中追加一个文件
                     MsgRecord record = new MsgRecord();
-                    record.Content = NetBits.ObjectToBytes(trim);
+                    record.Content = NetBits.ObjectToBytes(content);
                     record.ConversationId = conversationId;
                     record.SpeakerId = TxlConstants.ContactId.ToString();
                     record.OccureTime = System.DateTime.Now;

@@ -135,7 +135,7 @@ namespace VELLENO.Manager.FileTransfer
         /// </summary>
         public string initFileSend(string fileserverip, int fileserverport, string transfileName,int type,long sourceid)
         {
-            bool sendstatus=false;
+            bool connected=false;
             // The path must contain a backslash. Without one, LastIndexOf returns -1 and
             // Substring(0, -1) throws.
             filepath = transfileName.Substring(0, transfileName.LastIndexOf("\\"));
@@ -143,8 +143,8 @@ namespace VELLENO.Manager.FileTransfer
 
             clientID = System.Guid.NewGuid().ToString("N");
             client = new FileClient(fileserverip, fileserverport, clientID, this,form,sourceid);
-            sendstatus = client.ConnectionTo();
-            if (sendstatus == true)
+            connected = client.ConnectionTo();
+            if (connected == true)
             {
                 LogHelper.InfoLog("建立到服务器的连接完成");
             }
@@ -206,16 +206,16 @@ namespace VELLENO.Manager.FileTransfer
                         req1.seq = Global.MakeSequence();
                         req1.token = TxlConstants.MsgServerToken;
                         // Picks the last target that is not the current contact. If every target
-                        // is the current contact, t[0] stays null and Convert.ToInt32 gives 0.
-                        string[] t = new string[1];
+                        // is the current contact, recipient[0] stays null and Convert.ToInt32 gives 0.
+                        string[] recipient = new string[1];
                         for (int i = 0; i < tar.Length; i++)
                         {
                             if (tar[i] != TxlConstants.ContactId.ToString())
                             {
-                                t[0] = tar[i];
+                                recipient[0] = tar[i];
                             }
                         }
-                        req1.recipientId = Convert.ToInt32(t[0]);
+                        req1.recipientId = Convert.ToInt32(recipient[0]);
                         req1.sourceid = req.sourceid;
                         msm.sendFileServerTransmissionReq(req1);
                     }
@@ -314,7 +314,7 @@ namespace VELLENO.Manager.FileTransfer
         public void upload(object sourceid)
         {
             FileBlock fb = null;
-            string filesize;
+            string progress;
             // Each thread keeps its own reference, because the thread that finishes the file sets
             // fsm to null below.
             FileSendMemCache cache = fsm;
@@ -324,12 +324,12 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     // Progress is refreshed only when a thread is between blocks, not after every
                     // chunk.
-                    filesize = cache.calculateTransPer().ToString();
-                    form.ThreadpWEBFileFail("4", filesize, filesourceid, "");
+                    progress = cache.calculateTransPer().ToString();
+                    form.ThreadpWEBFileFail("4", progress, filesourceid, "");
                     fb = cache.getFileBlock();
                     if (fb != null)
                     {
-                        LogHelper.InfoLog("开始上传文件块，BLOCKID：" + fb.blockindex+"上传百分比："+filesize);
+                        LogHelper.InfoLog("开始上传文件块，BLOCKID：" + fb.blockindex+"上传百分比："+progress);
                     }
                 }
                 if (fb == null)
@@ -352,16 +352,16 @@ namespace VELLENO.Manager.FileTransfer
                     req.blockId = fb.blockindex;
                     req.position = fb.transindex;
                     req.result = 0;
-                    int off = TRANS_SIZE;
+                    int chunkLength = TRANS_SIZE;
                     if (fb.size - fb.transindex < TRANS_SIZE)
                     {
                         // The final chunk of a block is shorter. Example: 1,048,576 bytes sent in
                         // 10,240-byte pieces leaves 4,096 bytes for the last request.
-                        off = (int)(fb.size - fb.transindex);
+                        chunkLength = (int)(fb.size - fb.transindex);
                     }
-                    byte[] filep = new byte[off];
-                    Buffer.BlockCopy(fb.data, fb.transindex, filep, 0, off);
-                    req.filedata = filep;
+                    byte[] chunk = new byte[chunkLength];
+                    Buffer.BlockCopy(fb.data, fb.transindex, chunk, 0, chunkLength);
+                    req.filedata = chunk;
                     FileBaseMsg rsp = sendMsg(req);
                     if (rsp != null)
                     {
@@ -370,7 +370,7 @@ namespace VELLENO.Manager.FileTransfer
                         {
                             // The position moves forward only on a successful reply. A missing or
                             // failed reply leaves it unchanged for a resume.
-                            fb.transindex = fb.transindex + off;
+                            fb.transindex = fb.transindex + chunkLength;
                             cache.updateTransMap(fb.blockindex, fb.transindex);
                             if (fb.transindex == fb.size)
                             {
@@ -475,9 +475,9 @@ namespace VELLENO.Manager.FileTransfer
                 // A reply that comes after the wait has timed out finds no entry and is discarded.
                 if (sendMaps.ContainsKey(key))
                 {
-                    FileBaseMsg sendMsg = (FileBaseMsg)sendMaps.getValue(key);
-                    sendMsg.response = req;
-                    sendMsg.noitfy();
+                    FileBaseMsg pending = (FileBaseMsg)sendMaps.getValue(key);
+                    pending.response = req;
+                    pending.noitfy();
                 }
             }catch(Exception ex)
             {

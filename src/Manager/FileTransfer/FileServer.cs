@@ -77,8 +77,8 @@ namespace VELLENO.Manager.FileTransfer
                 }
                 this.sourceid = sourceid;
                 form = formM;
-                IPAddress add = IPAddress.Parse(serverIp);
-                myListener = new TcpListener(add, port);
+                IPAddress address = IPAddress.Parse(serverIp);
+                myListener = new TcpListener(address, port);
                 myListener.Start();
                 islisten = true;
                 LogHelper.InfoLog("启动文件服务监听端口："+serverIp+":"+port);
