@@ -197,8 +197,7 @@ namespace VELLENO.Manager.common
 
         public string aroundMsg(string conversationid, string msgid)
         {
-            string m_return = MsgRecordsDAL.SearchAroundMsg(conversationid, msgid, TxlConstants.ContactId);
-            return m_return;
+            return MsgRecordsDAL.SearchAroundMsg(conversationid, msgid, TxlConstants.ContactId);
         }
 
         public string getIsTop(string ConversationId)
@@ -220,7 +219,6 @@ namespace VELLENO.Manager.common
             string m_return = "";
             try
             {
-                m_return = "";
                 List<ConModel> conList = new List<ConModel>();
                 conList = ChatContactsDAL.SearchConversationId(py, TxlConstants.ContactId);
                 listConvert = MsgChatDAL.GetAllConversations(formM.CurrentUser.ContactId);
@@ -381,8 +379,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                string aa = "";
-                return aa;
+                return "";
             }
             catch
             {
@@ -835,7 +832,7 @@ namespace VELLENO.Manager.common
             {
                 Thread thread = new Thread(new ParameterizedThreadStart(thChangeIsRead));
                 thread.IsBackground = true;
-                thread.Start((object)msgid);
+                thread.Start(msgid);
             }
             catch
             {
@@ -1130,16 +1127,12 @@ namespace VELLENO.Manager.common
 
         public string sendHeardPhoto()
         {
-            string applicationPath = Application.StartupPath;
-            string path = applicationPath + @"\ImgHeard";
-            return path;
+            return Application.StartupPath + @"\ImgHeard";
         }
 
         public string sendImagePath()
         {
-            string applicationPath = Application.StartupPath;
-            string path = applicationPath;
-            return path;
+            return Application.StartupPath;
         }
 
         public void saveText(string text, string ConversationId)
@@ -1749,7 +1742,7 @@ namespace VELLENO.Manager.common
                         this.formM.webBrower.ExecuteScriptAsync("propBoxShow", new object[] { "文件不存在！" });
                         return;
                     }
-                    formM.fsManager.sendTempFileTransmissionMsg(conversationId, mems, Convert.ToInt32(TxlConstants.ContactId), mc.blocksize, Convert.ToInt64(mc.filesize), mc.filename, 0, (string)msgid, this.objFileName, type, "0","",Convert.ToInt32(isStaticGroup));
+                    formM.fsManager.sendTempFileTransmissionMsg(conversationId, mems, Convert.ToInt32(TxlConstants.ContactId), mc.blocksize, mc.filesize, mc.filename, 0, msgid, this.objFileName, type, "0","",isStaticGroup);
                 }
             }
             catch (Exception ex)
@@ -1914,7 +1907,7 @@ namespace VELLENO.Manager.common
                     }
                     mc1.NameType = 1;
                     mc1.MsgToken = Convert.ToInt32(TxlConstants.MsgServerToken);
-                    mc1.ManagerId = Convert.ToInt64(TxlConstants.ContactId);
+                    mc1.ManagerId = TxlConstants.ContactId;
                     MsgChatDAL.UpdateIsDeleteCon(TxlConstants.ContactId, conversationId);
                     MsgRecord mr = new MsgRecord();
                     ChatBoxContent content = new ChatBoxContent();//文件内容
@@ -1953,8 +1946,7 @@ namespace VELLENO.Manager.common
                         model = obj.model;
                         mr.model = Convert.ToInt32(model);
                         mr.Type = "12";
-                        string FilePath = DragFileName;
-                        FileStream filestream = new FileStream(FilePath, FileMode.Open);
+                        FileStream filestream = new FileStream(DragFileName, FileMode.Open);
                         byte[] filebyte = new byte[filestream.Length];
                         filestream.Read(filebyte, 0, filebyte.Length);
                         filestream.Close();
@@ -1996,15 +1988,15 @@ namespace VELLENO.Manager.common
                     if (conversationId.Contains("_") && isOnLine == 1 && type != "8" && type != "12")
                     {
                         //发送
-                        this.formM.fsManager.sendFileTransmissionMsg(conversationId, mems, Convert.ToInt32(TxlConstants.ContactId), mc.blocksize, (int)mc.filesize, mc.filename, 0, (string)msgId);
+                        this.formM.fsManager.sendFileTransmissionMsg(conversationId, mems, Convert.ToInt32(TxlConstants.ContactId), mc.blocksize, (int)mc.filesize, mc.filename, 0, msgId);
                     }
                     else if (type == "12")
                     {
-                        formM.fsManager.sendTempFileTransmissionMsg(conversationId, mems, Convert.ToInt32(TxlConstants.ContactId), mc.blocksize, Convert.ToInt64(mc.filesize), mc.filename, 0, (string)msgId, imgaddress, type, id, AudioFile, isStaticGroup);
+                        formM.fsManager.sendTempFileTransmissionMsg(conversationId, mems, Convert.ToInt32(TxlConstants.ContactId), mc.blocksize, mc.filesize, mc.filename, 0, msgId, imgaddress, type, id, AudioFile, isStaticGroup);
                     }
                     else
                     {
-                        formM.fsManager.sendTempFileTransmissionMsg(conversationId, mems, Convert.ToInt32(TxlConstants.ContactId), mc.blocksize, Convert.ToInt64(mc.filesize), mc.filename, 0, (string)msgId, DragFileName, type, id, AudioFile, isStaticGroup);
+                        formM.fsManager.sendTempFileTransmissionMsg(conversationId, mems, Convert.ToInt32(TxlConstants.ContactId), mc.blocksize, mc.filesize, mc.filename, 0, msgId, DragFileName, type, id, AudioFile, isStaticGroup);
                     }
                     if (mr.model == 1)
                     {
@@ -2197,7 +2189,7 @@ namespace VELLENO.Manager.common
 
         public string proJectMsg()
         {
-            string version = Application.ProductVersion.ToString();
+            string version = Application.ProductVersion;
             return version;
         }
 
