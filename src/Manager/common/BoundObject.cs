@@ -202,15 +202,15 @@ namespace VELLENO.Manager.common
 
         public string getIsTop(string ConversationId)
         {
-            string getIsTop = "0";
+            string isTop = "0";
             try
             {
-                getIsTop = MsgChatDAL.GetIsTopByConversationId(TxlConstants.ContactId, ConversationId);
-                return getIsTop;
+                isTop = MsgChatDAL.GetIsTopByConversationId(TxlConstants.ContactId, ConversationId);
+                return isTop;
             }
             catch
             {
-                return getIsTop;
+                return isTop;
             }
         }
 
@@ -462,13 +462,13 @@ namespace VELLENO.Manager.common
 
         public void recallMsg(string conId, string msgId, string members)
         {
-            string[] tc = members.Split(new char[] { ',' });
-            long[] tLsc = new long[tc.Length];
-            for (int i = 0; i < tc.Length; i++)
+            string[] memberIds = members.Split(new char[] { ',' });
+            long[] contactIds = new long[memberIds.Length];
+            for (int i = 0; i < memberIds.Length; i++)
             {
-                tLsc[i] = Convert.ToInt64(tc[i]);
+                contactIds[i] = Convert.ToInt64(memberIds[i]);
             }
-            this.formM.msgManager.recallSend(conId, msgId, tLsc);
+            this.formM.msgManager.recallSend(conId, msgId, contactIds);
         }
 
         public void deleteFile(string path, string msgid, string sourceid, string ConversationId)
@@ -527,8 +527,8 @@ namespace VELLENO.Manager.common
             }
             else
             {
-                string[] arry = this.deleteMsgId.Split(new char[] { ',' });
-                MsgRecordsDAL.DeleteRecordbymsgid(TxlConstants.ContactId, arry);
+                string[] msgIds = this.deleteMsgId.Split(new char[] { ',' });
+                MsgRecordsDAL.DeleteRecordbymsgid(TxlConstants.ContactId, msgIds);
                 List<MsgRecord> tListt = MsgRecordsDAL.GetBeforeMsgByConId(this.deleteConid, TxlConstants.ContactId);
                 string tSpeakerIdt = "";
                 string tTextt = "";
@@ -741,8 +741,8 @@ namespace VELLENO.Manager.common
         public void openOrCloseDisturb(string type, string ConversationId)
         {
             LoginDAL.UpdateAPPBaseDisturb(TxlConstants.ContactId, type, ConversationId);
-            string Type = "{type:'" + type + "',ConversationId:'" + ConversationId + "'}";
-            this.formM.webBrower.ExecuteScriptAsync("callbackOpenDis", new object[] { Type });
+            string json = "{type:'" + type + "',ConversationId:'" + ConversationId + "'}";
+            this.formM.webBrower.ExecuteScriptAsync("callbackOpenDis", new object[] { json });
             if (type == "1")
             {
                 this.formM.msgManager.sendIsTop(ConversationId, "2");
@@ -967,14 +967,14 @@ namespace VELLENO.Manager.common
 
         public string getAllPeoMsg(string Id)
         {
-            string Ids = DepartmentDAL.GetAllDepartmentsId(TxlConstants.ContactId, Id);
-            return formM.GetDepAllPeo(Ids);
+            string depIds = DepartmentDAL.GetAllDepartmentsId(TxlConstants.ContactId, Id);
+            return formM.GetDepAllPeo(depIds);
         }
 
         public string getAllCount(string Id)
         {
-            string Ids = DepartmentDAL.GetAllDepartmentsId(TxlConstants.ContactId, Id);
-            return formM.GetDepAllPeoCount(Ids);
+            string depIds = DepartmentDAL.GetAllDepartmentsId(TxlConstants.ContactId, Id);
+            return formM.GetDepAllPeoCount(depIds);
         }
 
         public string getPeoName(string Contactid)
@@ -1373,9 +1373,9 @@ namespace VELLENO.Manager.common
 
         public void playAudio(string audioPath)
         {
-            CbGeneric<string> ConvertFile_CB = new CbGeneric<string>(ConvertFile);
+            CbGeneric<string> convertFile = new CbGeneric<string>(ConvertFile);
 
-            ConvertFile_CB.BeginInvoke(audioPath, null, null);
+            convertFile.BeginInvoke(audioPath, null, null);
         }
 
         private void ConvertFile(string audioPath)
@@ -1387,9 +1387,9 @@ namespace VELLENO.Manager.common
                 //转换格式
                 wavPath = audioPath.Replace("amr", "wav");
 
-                WavConvertAmr.WavConvertToAmr WavConvertToAmr = new WavConvertToAmr();
+                WavConvertAmr.WavConvertToAmr converter = new WavConvertToAmr();
 
-                WavConvertToAmr.ConvertToWav(AppDomain.CurrentDomain.BaseDirectory, audioPath, wavPath);
+                converter.ConvertToWav(AppDomain.CurrentDomain.BaseDirectory, audioPath, wavPath);
             }
         }
 
@@ -1771,7 +1771,7 @@ namespace VELLENO.Manager.common
                     int isStaticGroup = (int)obj.IsStaticGroup;
                     int isOnLine = (int)obj.IsOnLine;
                     string name = DragFileName.Substring(DragFileName.LastIndexOf(@"\") + 1);
-                    string occureTime = "";
+                    string fileSizeText = "";
                     FileSendMemCache mc = FileSendMemCache.calculateFileTempCache(DragFileName, name, 1 * 1024 * 1024, 5, "1");
                     long filesize = mc.filesize;
                     if (filesize <= 0)
@@ -1783,19 +1783,19 @@ namespace VELLENO.Manager.common
                     {
                         if (filesize < 1024)
                         {
-                            occureTime = filesize.ToString("F2") + " B";
+                            fileSizeText = filesize.ToString("F2") + " B";
                         }
                         else if (filesize >= 1024 && filesize < 1024 * 1024)
                         {
-                            occureTime = (filesize / 1024.0).ToString("F2") + " K";
+                            fileSizeText = (filesize / 1024.0).ToString("F2") + " K";
                         }
                         else if (filesize >= 1024 * 1024 && filesize < 1024 * 1024 * 1024)
                         {
-                            occureTime = (filesize / 1024.0 / 1024.0).ToString("F2") + " M";
+                            fileSizeText = (filesize / 1024.0 / 1024.0).ToString("F2") + " M";
                         }
                         else if (filesize >= 1024 * 1024 * 1024)
                         {
-                            occureTime = (filesize / 1024.0 / 1024.0 / 1024.0).ToString("F2") + " G";
+                            fileSizeText = (filesize / 1024.0 / 1024.0 / 1024.0).ToString("F2") + " G";
                         }
                     }
 
@@ -1913,7 +1913,7 @@ namespace VELLENO.Manager.common
                     ChatBoxContent content = new ChatBoxContent();//文件内容
                     content.Text = mc.filePathName.Substring(0, mc.filePathName.LastIndexOf(@"\"));
                     content.transper = mc.transPer;
-                    content.filesize = occureTime;
+                    content.filesize = fileSizeText;
                     content.statusdesc = "等待接收";
                     content.SendTime = DateTime.Now;
                     content.usertype = 0;
@@ -1982,9 +1982,9 @@ namespace VELLENO.Manager.common
                     mr.AudioIsRead = "1";
                     MsgRecordsDAL.AddRecord(mr, TxlConstants.ContactId);
                     mc1.IsTop = MsgChatDAL.GetIsTop(formM.CurrentUser.ContactId, mr.ConversationId);
-                    string JLflashstatus = LoginDAL.GetDisturbStatus(TxlConstants.ContactId, mr.ConversationId);
+                    string disturbStatus = LoginDAL.GetDisturbStatus(TxlConstants.ContactId, mr.ConversationId);
                     MsgChatDAL.DeleteMsgChatReByConversationId(mr.ConversationId, formM.CurrentUser.ContactId);
-                    MsgChatDAL.AddChatRe(mr, mc1, this.formM.CurrentUser.ContactId, this.formM.CurrentUser.Name, JLflashstatus);
+                    MsgChatDAL.AddChatRe(mr, mc1, this.formM.CurrentUser.ContactId, this.formM.CurrentUser.Name, disturbStatus);
                     if (conversationId.Contains("_") && isOnLine == 1 && type != "8" && type != "12")
                     {
                         //发送
@@ -2005,9 +2005,9 @@ namespace VELLENO.Manager.common
                     if (status == "0")
                     {
                         imgaddress = imgaddress.Replace(@"\", @"\\");
-                        string coversationInfo = "{sourceid:'" + 0 + "',filename:'" + name + "',filepathname:'" + formM.stringToJson1(DragFileName) + "',filelength:'" + occureTime +
+                        string conversationInfo = "{sourceid:'" + 0 + "',filename:'" + name + "',filepathname:'" + formM.stringToJson1(DragFileName) + "',filelength:'" + fileSizeText +
                             "',msgid:'" + msgId + "',conversation:'" + conversationId + "',type:'" + mr.Type + "',ytaddress:'" + imgaddress + "',ManagerId:'" + TxlConstants.ContactId.ToString() + "',model:'" + model + "'}";
-                        this.formM.webBrower.ExecuteScriptAsync("WEBdraFileMsg", new object[] { coversationInfo });
+                        this.formM.webBrower.ExecuteScriptAsync("WEBdraFileMsg", new object[] { conversationInfo });
 
                     }
                 }
@@ -2103,53 +2103,53 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                string getDB = MsgChatDAL.GetReminder(TxlConstants.ContactId);
-                string[] dd;
-                if (getDB == "")
+                string stored = MsgChatDAL.GetReminder(TxlConstants.ContactId);
+                string[] reminders;
+                if (stored == "")
                 {
-                    dd = new string[] { "1", "1", "1", "1", "1", "1", "1" };
+                    reminders = new string[] { "1", "1", "1", "1", "1", "1", "1" };
                 }
                 else
                 {
-                    dd = getDB.Split(new char[] { ',' });
+                    reminders = stored.Split(new char[] { ',' });
                 }
                 if (MsgType == "1")
                 {
-                    dd[0] = Type;
+                    reminders[0] = Type;
                     this.formM.WEBDB = Type;
                 }
                 if (MsgType == "2")
                 {
-                    dd[1] = Type;
+                    reminders[1] = Type;
                     this.formM.WEBYJ = Type;
                 }
                 if (MsgType == "3")
                 {
-                    dd[2] = Type;
+                    reminders[2] = Type;
                     this.formM.WEBGG = Type;
                 }
                 if (MsgType == "4")
                 {
-                    dd[3] = Type;
+                    reminders[3] = Type;
                     this.formM.WEBGZQ = Type;
                 }
                 if (MsgType == "5")
                 {
-                    dd[4] = Type;
+                    reminders[4] = Type;
                     this.formM.WEBRC = Type;
                 }
                 if (MsgType == "6")
                 {
-                    dd[5] = Type;
+                    reminders[5] = Type;
                     this.formM.WEBTP = Type;
                 }
                 if (MsgType == "7")
                 {
-                    dd[6] = Type;
+                    reminders[6] = Type;
                     this.formM.WEBHD = Type;
                 }
                 string dbMsg = "";
-                foreach (string s in dd)
+                foreach (string s in reminders)
                 {
                     dbMsg = dbMsg + s + ",";
                 }
@@ -2171,9 +2171,9 @@ namespace VELLENO.Manager.common
 
         public string webparameter()
         {
-            string mesaage = "{Name:'" + this.Sfrom.Name + "',Phone:'" + this.Sfrom.Phone + "',IsPhoto:'" + this.Sfrom.Isphoto +
+            string message = "{Name:'" + this.Sfrom.Name + "',Phone:'" + this.Sfrom.Phone + "',IsPhoto:'" + this.Sfrom.Isphoto +
                 "',contactid:'" + this.Sfrom.ContactId + "',HttpUrl:'" + this.Sfrom.HttpUrl + "'}";
-            return mesaage;
+            return message;
         }
 
         public void setFormType()
@@ -2278,10 +2278,10 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                string to_start = AppDomain.CurrentDomain.BaseDirectory + "SystemOperator.exe";
-                string set_str = AppDomain.CurrentDomain.BaseDirectory + "ZALTENIA.exe";
-                string str_z = " setautostart 艾办 " + set_str;
-                Sfrom.startSysSet(to_start, str_z);
+                string operatorPath = AppDomain.CurrentDomain.BaseDirectory + "SystemOperator.exe";
+                string exePath = AppDomain.CurrentDomain.BaseDirectory + "ZALTENIA.exe";
+                string arguments = " setautostart 艾办 " + exePath;
+                Sfrom.startSysSet(operatorPath, arguments);
             }
             catch (Exception ex)
             {
@@ -2293,9 +2293,9 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                string to_starts = AppDomain.CurrentDomain.BaseDirectory + "SystemOperator.exe";
-                string str_z = " removeautostart 艾办";
-                Sfrom.startSysSet(to_starts, str_z);
+                string operatorPath = AppDomain.CurrentDomain.BaseDirectory + "SystemOperator.exe";
+                string arguments = " removeautostart 艾办";
+                Sfrom.startSysSet(operatorPath, arguments);
             }
             catch (Exception ex)
             {
@@ -2594,19 +2594,19 @@ namespace VELLENO.Manager.common
             try
             {
                 this.formM.formPunch.close();
-                int seconds = Convert.ToInt32(mm) * 60 * 1000;
-                bool cu = false;
-                Thread.Sleep(seconds);
+                int milliseconds = Convert.ToInt32(mm) * 60 * 1000;
+                bool punchFormOpen = false;
+                Thread.Sleep(milliseconds);
                 if ((this.formM.commonM.lisp[0].TXBeginStatus == "1" && this.formM.commonM.lisp[0].oneStartTime == TXtime) || (this.formM.commonM.lisp[0].TXEndStatus == "1" && this.formM.commonM.lisp[0].twoEndTime == TXtime))
                 {
                     foreach (Form f in System.Windows.Forms.Application.OpenForms)
                     {
                         if (f.Text == "punchForm")
                         {
-                            cu = true;
+                            punchFormOpen = true;
                         }
                     }
-                    if (!cu)
+                    if (!punchFormOpen)
                     {
                         this.formM.BeginInvoke(new EventHandler(delegate
                         {
