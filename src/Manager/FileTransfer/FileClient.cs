@@ -167,45 +167,45 @@ namespace VELLENO.Manager.FileTransfer
         {
             do
             {
-                int mlen = -1;
+                int messageLength = -1;
                 try
                 {
-                    byte[] bbuf = new byte[RSPMESSAGE_LENGTH];
-                    int rd = br.Read(bbuf, 0, RSPMESSAGE_LENGTH);
+                    byte[] header = new byte[RSPMESSAGE_LENGTH];
+                    int rd = br.Read(header, 0, RSPMESSAGE_LENGTH);
                     // 帧头可能分几段到达：读满12字节（连接断了按读失败处理）
                     while (rd > 0 && rd < RSPMESSAGE_LENGTH)
                     {
-                        int more = br.Read(bbuf, rd, RSPMESSAGE_LENGTH - rd);
+                        int more = br.Read(header, rd, RSPMESSAGE_LENGTH - rd);
                         rd = more > 0 ? rd + more : 0;
                     }
                     if (rd > 0)
                     {
-                        mlen = (int)IPIUtility.NetBits.getInt(bbuf, 0);
-                        uint msgtype = IPIUtility.NetBits.getInt(bbuf, 4);
-                        IPIUtility.NetBits.getInt(bbuf, 8);
-                        int lout = mlen - RSPMESSAGE_LENGTH;
-                        byte[] bp = new byte[lout];
-                        byte[] temp = new byte[lout];
+                        messageLength = (int)IPIUtility.NetBits.getInt(header, 0);
+                        uint msgtype = IPIUtility.NetBits.getInt(header, 4);
+                        IPIUtility.NetBits.getInt(header, 8);
+                        int bodyLength = messageLength - RSPMESSAGE_LENGTH;
+                        byte[] body = new byte[bodyLength];
+                        byte[] temp = new byte[bodyLength];
                         //每次实际读取出来的字节数
-                        int tloc = 0;
-                        while (rd > 0 && tloc < lout)
+                        int bodyRead = 0;
+                        while (rd > 0 && bodyRead < bodyLength)
                         {
                             rd = br.Read(temp, 0, temp.Length);
                             //文件接收
                             if (rd > 0)
                             {
-                                Buffer.BlockCopy(temp, 0, bp, tloc, rd);
-                                tloc += rd;
-                                temp = new byte[lout - tloc];
+                                Buffer.BlockCopy(temp, 0, body, bodyRead, rd);
+                                bodyRead += rd;
+                                temp = new byte[bodyLength - bodyRead];
                             }
                         }
-                        if (tloc == lout)
+                        if (bodyRead == bodyLength)
                         {
                             //重新组织完整的数据包
-                            byte[] resp = new byte[mlen];
-                            Buffer.BlockCopy(bbuf, 0, resp, 0, RSPMESSAGE_LENGTH);
-                            Buffer.BlockCopy(bp, 0, resp, RSPMESSAGE_LENGTH, mlen - RSPMESSAGE_LENGTH);
-                            handler.doDeliver(resp, msgtype, clientID);
+                            byte[] message = new byte[messageLength];
+                            Buffer.BlockCopy(header, 0, message, 0, RSPMESSAGE_LENGTH);
+                            Buffer.BlockCopy(body, 0, message, RSPMESSAGE_LENGTH, messageLength - RSPMESSAGE_LENGTH);
+                            handler.doDeliver(message, msgtype, clientID);
                             lifeTimes = System.DateTime.Now.Ticks;
                         }
                         else
@@ -229,7 +229,7 @@ namespace VELLENO.Manager.FileTransfer
                 }
                 catch (Exception e)
                 {
-                    LogHelper.ErrorLog("文件接收服务端处理接收数据失败,消息长度：" + mlen, e);
+                    LogHelper.ErrorLog("文件接收服务端处理接收数据失败,消息长度：" + messageLength, e);
                     Close();
                     break;
                 }

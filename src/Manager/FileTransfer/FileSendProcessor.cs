@@ -181,17 +181,17 @@ namespace VELLENO.Manager.FileTransfer
             LogHelper.InfoLog("开始向服务器发送文件上传请求....");
             // This cache exists only to describe the file's blocks in the request. It is already
             // closed when it returns.
-            FileSendMemCache fsmm = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIZE, UP_THREAD_NUM,"0");
+            FileSendMemCache blockLayout = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIZE, UP_THREAD_NUM,"0");
             FileInfoRequest req = new FileInfoRequest(FileInfoRequest.CMD);
             req.sourceid = sourceid;
-            req.fileLength = fsmm.filesize;
+            req.fileLength = blockLayout.filesize;
             req.fileName = filename;
             req.senderId = senderid;
             req.sendTime = stime;
             req.type = type;
-            req.blockLength = fsmm.blocksize;
-            req.blockCount = fsmm.blocknum;
-            req.blockTable = fsmm.toBlockList();
+            req.blockLength = blockLayout.blocksize;
+            req.blockCount = blockLayout.blocknum;
+            req.blockTable = blockLayout.toBlockList();
             req.conversationid = conversationId;
             FileBaseMsg rsp = sendMsg(req);
             if (rsp != null)
@@ -251,17 +251,17 @@ namespace VELLENO.Manager.FileTransfer
         {
             status = 1;
             LogHelper.InfoLog("开始向服务器发送文件上传请求....");
-            FileSendMemCache fsmm = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIZE, UP_THREAD_NUM,"0");
+            FileSendMemCache blockLayout = FileSendMemCache.calculateFileTempCache(filepath + "\\" + filename, filename, BLOCK_SIZE, UP_THREAD_NUM,"0");
             FileInfoRequest req = new FileInfoRequest(FileInfoRequest.CMD);
             req.sourceid = sourceid;
-            req.fileLength = fsmm.filesize;
+            req.fileLength = blockLayout.filesize;
             req.fileName = filename;
             req.senderId = senderid;
             req.sendTime = stime;
             req.type = type;
-            req.blockLength = fsmm.blocksize;
-            req.blockCount = fsmm.blocknum;
-            req.blockTable = fsmm.toBlockList();
+            req.blockLength = blockLayout.blocksize;
+            req.blockCount = blockLayout.blocknum;
+            req.blockTable = blockLayout.toBlockList();
             req.conversationid = conversationId;
             FileBaseMsg rsp = sendMsg(req);
             if (rsp != null)
