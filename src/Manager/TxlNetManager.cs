@@ -838,7 +838,7 @@ namespace VELLENO.Manager
                     {
                         // 保存响应
                         req.setResponse(info);
-                        req.noitfy();
+                        req.notify();
                     }
                     else
                     {

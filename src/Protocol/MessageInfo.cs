@@ -5,7 +5,7 @@ namespace IPIProtocol
 {
     /// <summary>
     /// 一条TXL消息（头 + 消息体），同时是同步请求的等待槽：
-    /// 发送方wait，接收线程setResponse + noitfy（通知可能先于wait到达；同一对象可重发）。
+    /// 发送方wait，接收线程setResponse + notify（通知可能先于wait到达；同一对象可重发）。
     /// </summary>
     public class MessageInfo
     {
@@ -42,7 +42,7 @@ namespace IPIProtocol
             response = rsp;
         }
 
-        public void noitfy()
+        public void notify()
         {
             signal.Set();
         }

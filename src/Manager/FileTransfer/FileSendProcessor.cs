@@ -477,7 +477,7 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     FileBaseMsg pending = (FileBaseMsg)sendMaps.getValue(key);
                     pending.response = req;
-                    pending.noitfy();
+                    pending.notify();
                 }
             }catch(Exception ex)
             {

@@ -597,7 +597,7 @@ namespace VELLENO.Manager.websocket
                                     HeartBeatReq req = dicReqheat[seq];
                                     dicReqheat.Remove(seq);
                                     req.result = true;
-                                    req.noitfy();
+                                    req.notify();
                                 }
                             }
                         }
@@ -645,7 +645,7 @@ namespace VELLENO.Manager.websocket
                                 HeartBeatReq req = dicReqheat[seq];
                                 dicReqheat.Remove(seq);
                                 req.result = true;
-                                req.noitfy();
+                                req.notify();
                             }
                         }
                     }
@@ -686,7 +686,7 @@ namespace VELLENO.Manager.websocket
                             {
                                 //解决服务器收到了返回消息，代理消息重传出现问题
                                 wreq = dicReq[replySeq];
-                                wreq.noitfy();
+                                wreq.notify();
                                 dicReq.Remove(replySeq);
                             }
                         }
@@ -701,7 +701,7 @@ namespace VELLENO.Manager.websocket
                                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                                 GetMsgTokenRsp rsp = serializer.Deserialize<GetMsgTokenRsp>(jsonData);
                                 greq.setResponse(rsp);
-                                greq.noitfy();
+                                greq.notify();
                             }
                         }
                         if (dicMsgReceiver.ContainsKey(cmd + ""))//通知

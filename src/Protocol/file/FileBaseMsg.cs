@@ -43,7 +43,7 @@ namespace IPIProtocol.file
             return signal.WaitOne(ms);
         }
 
-        public void noitfy()
+        public void notify()
         {
             signal.Set();
         }

@@ -28,7 +28,7 @@ namespace IPIProtocol.msg
             return signal.WaitOne(ms);
         }
 
-        public void noitfy()
+        public void notify()
         {
             signal.Set();
         }
