@@ -93,18 +93,18 @@ namespace VELLENO.DAL
         }
 
         /// <summary>文件记录（按文件 sourceid）</summary>
-        public static List<MsgRecord> SelectFailePath(long sourceid, long belongContact)
+        public static List<MsgRecord> SelectFilePath(long sourceid, long belongContact)
         {
             return Db.Query<MsgRecord>("SELECT *" + Where + "sourceid=@p1" + Newest, belongContact, sourceid);
         }
 
-        public static List<MsgRecord> SelectFaileName(long sourceid, long belongContact)
+        public static List<MsgRecord> SelectFileName(long sourceid, long belongContact)
         {
-            return SelectFailePath(sourceid, belongContact);
+            return SelectFilePath(sourceid, belongContact);
         }
 
         /// <summary>文件记录（按 msgid，这里 msgid 是数字）</summary>
-        public static List<MsgRecord> SelectFailePathForMsgid(long msgid, long belongContact)
+        public static List<MsgRecord> SelectFilePathForMsgid(long msgid, long belongContact)
         {
             return Db.Query<MsgRecord>("SELECT *" + Where + "msgid=@p1" + Newest, belongContact, msgid.ToString());
         }

@@ -66,7 +66,7 @@ namespace VELLENO.Tests
 
         private static ChatBoxContent Content(long sourceid)
         {
-            return (ChatBoxContent)NetBits.BytesToObject(MsgRecordsDAL.SelectFailePath(sourceid, Me)[0].Content);
+            return (ChatBoxContent)NetBits.BytesToObject(MsgRecordsDAL.SelectFilePath(sourceid, Me)[0].Content);
         }
 
         private static string Jpeg(string name, Color c)

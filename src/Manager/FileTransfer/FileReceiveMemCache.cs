@@ -116,7 +116,7 @@ namespace VELLENO.Manager.FileTransfer
                 tempfilename = filePathName.Replace(filepath + "\\", "");
                 i++;
             }
-            List<MsgRecord> msgRecordsList = MsgRecordsDAL.SelectFaileName(sourceid,TxlConstants.ContactId);
+            List<MsgRecord> msgRecordsList = MsgRecordsDAL.SelectFileName(sourceid,TxlConstants.ContactId);
             ChatBoxContent cbContent = (ChatBoxContent)NetBits.BytesToObject(msgRecordsList[0].Content);
             if(Type != "12")
             cbContent.filename = tempfilename;

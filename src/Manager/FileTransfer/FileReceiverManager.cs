@@ -189,7 +189,7 @@ namespace VELLENO.Manager.FileTransfer
             else if (result == 3)
             {
                 IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
-                Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(fdMsg.sourceid, TxlConstants.ContactId)[0];
+                Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(fdMsg.sourceid, TxlConstants.ContactId)[0];
                 chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                 chatc.status=16;
                 byte[] contentbyte = NetBits.ObjectToBytes(chatc);
@@ -198,7 +198,7 @@ namespace VELLENO.Manager.FileTransfer
                 return;
             }
             IPILib.Controls.ChatBoxContent chatc1 = new IPILib.Controls.ChatBoxContent();
-            Model.MsgRecord mr1 = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(fdMsg.sourceid, TxlConstants.ContactId)[0];
+            Model.MsgRecord mr1 = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(fdMsg.sourceid, TxlConstants.ContactId)[0];
             chatc1 = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr1.Content);
             chatc1.status = 0;
             byte[] contentbyte1 = NetBits.ObjectToBytes(chatc1);
@@ -247,7 +247,7 @@ namespace VELLENO.Manager.FileTransfer
                         completed(fumsg.sourceid, clientid);
                         formM.ThreadpWEBFileFail("8", "1", fumsg.sourceid, "");
                         IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
-                        Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(fumsg.sourceid, TxlConstants.ContactId)[0];
+                        Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(fumsg.sourceid, TxlConstants.ContactId)[0];
                         chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                         chatc.transper = 1;
                         chatc.status =8;
@@ -278,7 +278,7 @@ namespace VELLENO.Manager.FileTransfer
             FileTransmissionReq fileprotocol = (FileTransmissionReq)receiveMap.getValue(filesourceid + "");
             if (fileprotocol == null)
             {
-                List<Model.MsgRecord> FailePath = VELLENO.DAL.MsgRecordsDAL.SelectFaileName(filesourceid, TxlConstants.ContactId);
+                List<Model.MsgRecord> FailePath = VELLENO.DAL.MsgRecordsDAL.SelectFileName(filesourceid, TxlConstants.ContactId);
                 fileprotocol = new FileTransmissionReq();
                 IPILib.Controls.ChatBoxContent chat = new IPILib.Controls.ChatBoxContent();
                 chat = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(FailePath[0].Content);
@@ -428,7 +428,7 @@ namespace VELLENO.Manager.FileTransfer
                 String clientID = dicSour[sourceid];
                 LogHelper.InfoLog("关闭文件传输客户端连接" + clientID);
                 IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
-                Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), TxlConstants.ContactId)[0];
+                Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(Convert.ToInt64(sourceid), TxlConstants.ContactId)[0];
                 chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                 chatc.status = 11;
                 byte[] contentbyte = NetBits.ObjectToBytes(chatc);
@@ -470,7 +470,7 @@ namespace VELLENO.Manager.FileTransfer
                 {
                     return;
                 }
-                Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), TxlConstants.ContactId)[0];
+                Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(Convert.ToInt64(sourceid), TxlConstants.ContactId)[0];
                 chatc = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(mr.Content);
                 if (chatc.status != 11 && chatc.status != 8 && chatc.status != 5 && chatc.status != 16)
                 {

@@ -521,10 +521,10 @@ namespace VELLENO.Manager.FileTransfer
             // The argument is first matched as a sourceid. If no record matches, it is treated as
             // a msgid, and the record's real sourceid replaces filesourceid and obj.Sourceid.
             // Either lookup must return at least one record.
-            List<MsgRecord> recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(filesourceid, TxlConstants.ContactId);
+            List<MsgRecord> recordList = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(filesourceid, TxlConstants.ContactId);
             if (recordList.Count <= 0)
             {
-                recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePathForMsgid(filesourceid, TxlConstants.ContactId);
+                recordList = VELLENO.DAL.MsgRecordsDAL.SelectFilePathForMsgid(filesourceid, TxlConstants.ContactId);
                 obj.Sourceid = recordList[0].sourceid.ToString();
                 filesourceid = recordList[0].sourceid;
 
@@ -568,7 +568,7 @@ namespace VELLENO.Manager.FileTransfer
             if (fp!=null)fp.stop();
             this.sendMap.Remove(filesourceid + "");
             ChatBoxContent prop = new ChatBoxContent();
-            List<MsgRecord> recordList = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(filesourceid, TxlConstants.ContactId);
+            List<MsgRecord> recordList = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(filesourceid, TxlConstants.ContactId);
             MsgRecord record = recordList[0];
             prop = (ChatBoxContent)NetBits.BytesToObject(record.Content);
            

@@ -410,7 +410,7 @@ namespace VELLENO.Manager.FileTransfer
                         form.ThreadpWEBFileFail("5", "1", (long)sourceid, "");
 
                         ChatBoxContent cc = new ChatBoxContent();
-                        List<MsgRecord> l = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), TxlConstants.ContactId);
+                        List<MsgRecord> l = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(sourceid), TxlConstants.ContactId);
                         // fsm is cleared only when a record is found. Otherwise a later thread
                         // repeats the check.
                         if (l.Count > 0)
@@ -529,7 +529,7 @@ namespace VELLENO.Manager.FileTransfer
                     ChatBoxContent cc = new ChatBoxContent();
                     if (key != "")
                     {
-                        List<MsgRecord> reList = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(key), TxlConstants.ContactId);
+                        List<MsgRecord> reList = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(key), TxlConstants.ContactId);
                         // This assumes at least one record exists. With an empty list the
                         // exception is swallowed by the catch below.
                         MsgRecord m = reList[0];

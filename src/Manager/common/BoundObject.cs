@@ -769,7 +769,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                List<MsgRecord> failePath = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), TxlConstants.ContactId);
+                List<MsgRecord> failePath = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(sourceid), TxlConstants.ContactId);
                 if (failePath.Count > 0)
                 {
                     this.formM.commonM.ComsendAgain(sourceid, conversationId, members, failePath, this.formM);
@@ -1931,7 +1931,7 @@ namespace VELLENO.Manager.common
                     if (type == "8")
                     {
                         mr.Type = "8";
-                        List<MsgRecord> listr = MsgRecordsDAL.SelectFaileName(Convert.ToInt64(sourceid), TxlConstants.ContactId);
+                        List<MsgRecord> listr = MsgRecordsDAL.SelectFileName(Convert.ToInt64(sourceid), TxlConstants.ContactId);
                         ChatBoxContent contentr = (ChatBoxContent)NetBits.BytesToObject(listr[0].Content);
                         contentr.ManagerId = TxlConstants.ContactId;
                         contentr.UserName = ContactDAL.GetNameById(TxlConstants.ContactId, TxlConstants.ContactId.ToString());

@@ -521,7 +521,7 @@ namespace VELLENO.Manager.common
         /// <summary>改本地记录里的文件内容（状态、目录等）</summary>
         private static MsgRecord UpdateContent(string sourceid, Action<ChatBoxContent> change)
         {
-            List<MsgRecord> rs = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), Me);
+            List<MsgRecord> rs = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(sourceid), Me);
             if (rs == null || rs.Count == 0)
             {
                 return null;
@@ -542,7 +542,7 @@ namespace VELLENO.Manager.common
             FileTransmissionReq req = f.frManager.receiveMap.getValue(sourceid) as FileTransmissionReq;
             if (req == null)
             {
-                List<MsgRecord> rs = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(sourceid), Me);
+                List<MsgRecord> rs = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(sourceid), Me);
                 if (rs != null && rs.Count > 0)
                 {
                     ChatBoxContent c = (ChatBoxContent)NetBits.BytesToObject(rs[0].Content);
@@ -641,7 +641,7 @@ namespace VELLENO.Manager.common
                     return;
                 }
                 Prepare(f, sourceid, dir, name);
-                List<MsgRecord> rs = MsgRecordsDAL.SelectFaileName(Convert.ToInt64(sourceid), Me);
+                List<MsgRecord> rs = MsgRecordsDAL.SelectFileName(Convert.ToInt64(sourceid), Me);
                 string recType = rs != null && rs.Count > 0 ? rs[0].Type : "";
                 long sid = Convert.ToInt64(sourceid);
                 new Thread(() =>

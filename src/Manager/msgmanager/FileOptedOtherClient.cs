@@ -49,7 +49,7 @@ namespace VELLENO.Manager.msgmanager
                 ChatBoxContent st =new ChatBoxContent();
                 // If no record matches, indexing [0] throws and the exception is only logged. The
                 // acknowledgement has already gone out.
-                MsgRecord ms = MsgRecordsDAL.SelectFailePath(sourceId, CurrentUser.ContactId)[0];
+                MsgRecord ms = MsgRecordsDAL.SelectFilePath(sourceId, CurrentUser.ContactId)[0];
                 st = (ChatBoxContent)NetBits.BytesToObject(ms.Content);
                 // Status 14 is stored here, and "14" is passed to the form below; the two should
                 // stay equal.

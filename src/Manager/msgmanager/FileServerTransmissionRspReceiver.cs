@@ -33,7 +33,7 @@ namespace VELLENO.Manager.msgmanager
                         ChatBoxContent o = new ChatBoxContent();
                         // Indexing [0] throws when no saved record matches; the catch below logs
                         // it, and the main window is never told.
-                        MsgRecord record = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(Convert.ToInt64(obj.filesourceid), CurrentUser.ContactId)[0];
+                        MsgRecord record = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(Convert.ToInt64(obj.filesourceid), CurrentUser.ContactId)[0];
 
                         o = (ChatBoxContent)NetBits.BytesToObject(record.Content);
                         // Status 6 marks the saved message as failed, matching the "6" passed to

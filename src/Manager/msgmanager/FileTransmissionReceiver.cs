@@ -310,7 +310,7 @@ namespace VELLENO.Manager.msgmanager
                     {
                         // The local record for this sourceid gives the folder and file name. If no
                         // record is found, indexing throws and the notice is only logged.
-                        List<MsgRecord> records = MsgRecordsDAL.SelectFailePath(req.sourceid, TxlConstants.ContactId);
+                        List<MsgRecord> records = MsgRecordsDAL.SelectFilePath(req.sourceid, TxlConstants.ContactId);
 
                         ChatBoxContent content = (ChatBoxContent)NetBits.BytesToObject(records[0].Content);
 
@@ -327,7 +327,7 @@ namespace VELLENO.Manager.msgmanager
                         {
                             ChatBoxContent contentget = new ChatBoxContent();
 
-                            MsgRecord msgrecord = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
+                            MsgRecord msgrecord = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
                             contentget = (ChatBoxContent)NetBits.BytesToObject(msgrecord.Content);
                             contentget.status = 2;
                             byte[] body = NetBits.ObjectToBytes(contentget);
@@ -345,7 +345,7 @@ namespace VELLENO.Manager.msgmanager
                             {
                                 ChatBoxContent contentget2 = new ChatBoxContent();
 
-                                MsgRecord msgrecord2 = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
+                                MsgRecord msgrecord2 = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
                                 contentget2 = (ChatBoxContent)NetBits.BytesToObject(msgrecord2.Content);
                                 contentget2.status = 3;
                                 byte[] body2 = NetBits.ObjectToBytes(contentget2);
@@ -360,7 +360,7 @@ namespace VELLENO.Manager.msgmanager
                     {
                         ChatBoxContent contentget = new ChatBoxContent();
 
-                        MsgRecord msgrecord = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
+                        MsgRecord msgrecord = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(req.sourceid), CurrentUser.ContactId)[0];
                         contentget = (ChatBoxContent)NetBits.BytesToObject(msgrecord.Content);
                         // Status 7 marks the file as received in the stored record and in the
                         // view.

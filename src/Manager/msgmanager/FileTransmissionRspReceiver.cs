@@ -58,7 +58,7 @@ namespace VELLENO.Manager.msgmanager
                         ChatBoxContent ct = new ChatBoxContent();
                         // Taking [0] throws when no stored record matches; the catch only logs, so
                         // the main window is not told.
-                        MsgRecord msgrecords = MsgRecordsDAL.SelectFailePath(sourceid, CurrentUser.ContactId)[0];
+                        MsgRecord msgrecords = MsgRecordsDAL.SelectFilePath(sourceid, CurrentUser.ContactId)[0];
                         ct = (ChatBoxContent)NetBits.BytesToObject(msgrecords.Content);
                         ct.status = 14;
                         byte[] bs = NetBits.ObjectToBytes(ct);
@@ -69,7 +69,7 @@ namespace VELLENO.Manager.msgmanager
                     {
                         //获取更改文件状态
                         ChatBoxContent ct = new ChatBoxContent();
-                        MsgRecord msgrecords = MsgRecordsDAL.SelectFailePath(sourceid, CurrentUser.ContactId)[0];
+                        MsgRecord msgrecords = MsgRecordsDAL.SelectFilePath(sourceid, CurrentUser.ContactId)[0];
                         ct = (ChatBoxContent)NetBits.BytesToObject(msgrecords.Content);
                         ct.status = 15;
                         byte[] bs = NetBits.ObjectToBytes(ct);
@@ -79,7 +79,7 @@ namespace VELLENO.Manager.msgmanager
                     else
                     {
                         ChatBoxContent ct = new ChatBoxContent();
-                        MsgRecord msgrecords = MsgRecordsDAL.SelectFailePath(Convert.ToInt64(obj.sourceid), CurrentUser.ContactId)[0];
+                        MsgRecord msgrecords = MsgRecordsDAL.SelectFilePath(Convert.ToInt64(obj.sourceid), CurrentUser.ContactId)[0];
                         ct = (ChatBoxContent)NetBits.BytesToObject(msgrecords.Content);
                         ct.status = 0;
                         byte[] bs = NetBits.ObjectToBytes(ct);

@@ -54,7 +54,7 @@ namespace VELLENO.Manager.msgmanager
                         ChatBoxContent content = new ChatBoxContent();
                         // The status lives inside the serialized content, so the first matching
                         // record is decoded, set to 3 and written back.
-                        var record = VELLENO.DAL.MsgRecordsDAL.SelectFailePath(sourceid, CurrentUser.ContactId)[0];
+                        var record = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(sourceid, CurrentUser.ContactId)[0];
                         content = (ChatBoxContent)NetBits.BytesToObject(record.Content);
                         content.status = 3;
                         byte[] data = NetBits.ObjectToBytes(content);
