@@ -738,7 +738,7 @@ namespace VELLENO
 
 		public void showMainForm()
 		{
-			while (this.formM.JZover == 0)
+			while (this.formM.pageLoaded == 0)
 			{
 				Thread.Sleep(1000);
 			}

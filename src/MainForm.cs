@@ -59,7 +59,7 @@ namespace VELLENO
         public string FileType = "";
 
         /// <summary>网页加载完成（bound.firstLoad 置 1），Login 与各接收线程都在等它</summary>
-        public volatile int JZover;
+        public volatile int pageLoaded;
         public int VideoStatus;
         public int MapStatus;
         public int audioTime;
@@ -198,7 +198,7 @@ namespace VELLENO
                 {
                     WindowState = FormWindowState.Normal;
                 }
-                if (JZover != 0)
+                if (pageLoaded != 0)
                 {
                     Opacity = 1.0;
                 }
@@ -419,7 +419,7 @@ namespace VELLENO
         /// <summary>第一次登录的用户：网页加载后显示新手提示</summary>
         public void NoviceTips()
         {
-            while (JZover == 0)
+            while (pageLoaded == 0)
             {
                 Thread.Sleep(500);
             }
@@ -437,7 +437,7 @@ namespace VELLENO
                 try
                 {
                     // 等网页加载完（getHeard 已关掉 TXL 连接、首次同步已入库）再取，自己的资料从库里重读
-                    while (JZover == 0) Thread.Sleep(500);
+                    while (pageLoaded == 0) Thread.Sleep(500);
                     List<Contract> mine = ContactDAL.GetAllById(CurrentUser.ContactId, CurrentUser.ContactId.ToString());
                     if (mine.Count > 0)
                     {

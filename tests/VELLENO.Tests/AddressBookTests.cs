@@ -137,7 +137,7 @@ namespace VELLENO.Tests
                 // 排在最前的 100 服务器上没有头像：跳过他，其余照取
                 ContactDAL.AddContactFull(me, new List<Contract> { new Contract { ContactId = 100, Name = "无头像", IsExistsPhoto = true } });
                 form.THgetPhotoMsg();
-                form.JZover = 1;
+                form.pageLoaded = 1;
                 WaitFor("True,True,True,True|True", () => string.Join(",", ids.Select(id => File.Exists(Path.Combine(dir, id + ".jpg")) && ContactDAL.GetContactById(long.Parse(id), me).Photo != null))
                     + "|" + page.Has("page: updateHeaderImg(\"102\")"));
             }

@@ -135,7 +135,7 @@ namespace VELLENO.Tests
                 // 首次同步入库、网页加载完调 getHeard、firstLoad 之后，标题有企业简称和自己的名字
                 Assert.True(Pump(() => ContactDAL.GetAllById(103, "103").Count > 0 && DepartmentDAL.GetAllDepartments(103).Count > 0, 10));
                 login.formM.THgetPhotoMsg();
-                login.formM.JZover = 1;
+                login.formM.pageLoaded = 1;
                 Assert.True(Pump(() => login.formM.lblTitle.Text == "艾办  星河科技  王芳" && !login.Visible, 10), login.formM.lblTitle.Text);   // 登录窗口随之隐去
                 login.formM.Dispose();
             }

@@ -1682,7 +1682,7 @@ namespace VELLENO.Manager.common
         {
             try
             {
-                if (formM.JZover == 0)
+                if (formM.pageLoaded == 0)
                 {
                     MsgChatDAL.UpdateChatReTop(TxlConstants.ContactId);//修改出会话关闭情况下置顶为1的置顶现象
                     this.formM.THgetPhotoMsg();
@@ -1705,9 +1705,9 @@ namespace VELLENO.Manager.common
 
         public void firstLoad()
         {
-            if (this.formM.JZover == 0)
+            if (this.formM.pageLoaded == 0)
             {
-                this.formM.JZover = 1;
+                this.formM.pageLoaded = 1;
             }
         }
 

@@ -27,9 +27,9 @@ namespace VELLENO.Manager.msgmanager
         {
             try
             {
-                // Blocks this thread while formM.JZover is 0, checking once a second, then waits
+                // Blocks this thread while formM.pageLoaded is 0, checking once a second, then waits
                 // one more second, so this method must not run on the UI thread.
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                     Thread.Sleep(1000);
                 }

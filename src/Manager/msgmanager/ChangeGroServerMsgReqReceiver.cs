@@ -28,9 +28,9 @@ namespace VELLENO.Manager.msgmanager
         {
             try
             {
-                // Blocks this worker thread, polling once a second, until formM.JZover is nonzero,
+                // Blocks this worker thread, polling once a second, until formM.pageLoaded is nonzero,
                 // then waits one more second. If it stays 0 the loop never ends.
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }

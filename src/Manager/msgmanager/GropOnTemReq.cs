@@ -22,9 +22,9 @@ namespace VELLENO.Manager.msgmanager
         {
             try
             {
-                // Nothing below runs until formM.JZover turns nonzero; this thread polls it once a
+                // Nothing below runs until formM.pageLoaded turns nonzero; this thread polls it once a
                 // second.
-                while(formM.JZover == 0)
+                while(formM.pageLoaded == 0)
                 {
                     Thread.Sleep(1000);
                 }
@@ -82,7 +82,7 @@ namespace VELLENO.Manager.msgmanager
         {
             try
             {
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                     Thread.Sleep(1000);
                 }

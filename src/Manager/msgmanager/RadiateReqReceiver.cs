@@ -31,9 +31,9 @@ namespace VELLENO.Manager.msgmanager
                 wsm.send(sendRadiateRsp);
                 
 
-                // Blocks this thread, checking once a second, until formM.JZover is nonzero; if it
+                // Blocks this thread, checking once a second, until formM.pageLoaded is nonzero; if it
                 // never changes, this call never returns.
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                     Thread.Sleep(1000);
                 }

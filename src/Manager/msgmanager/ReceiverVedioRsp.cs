@@ -19,7 +19,7 @@ namespace VELLENO.Manager.msgmanager
        
         public override void doDeliver(dynamic obj, IMWaitReq msg)
         {
-            while (formM.JZover == 0)
+            while (formM.pageLoaded == 0)
             {
                 System.Threading.Thread.Sleep(1000);
             }

@@ -46,9 +46,9 @@ namespace VELLENO.Manager.msgmanager
                 // the batch is still acknowledged.
                 msgAck.result = 1;
                 this.wsm.send(msgAck);
-                // Blocks this thread, polling once a second, until the main form sets JZover to a
+                // Blocks this thread, polling once a second, until the main form sets pageLoaded to a
                 // nonzero value. If it never does, the batch is never shown.
-                while (this.formM.JZover == 0)
+                while (this.formM.pageLoaded == 0)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }

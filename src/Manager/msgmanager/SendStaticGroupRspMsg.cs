@@ -33,9 +33,9 @@ namespace VELLENO.Manager.msgmanager
         {
             try 
             {
-                // Blocks this thread, polling once a second, until formM.JZover is non-zero. The
+                // Blocks this thread, polling once a second, until formM.pageLoaded is non-zero. The
                 // handler never returns while it stays 0.
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }

@@ -54,11 +54,11 @@ namespace VELLENO.Manager.msgmanager
                 // it.
                 wsm.send(m);
 
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }
-                // After JZover becomes non-zero, a further 2 seconds pass before anything is
+                // After pageLoaded becomes non-zero, a further 2 seconds pass before anything is
                 // shown.
                 System.Threading.Thread.Sleep(2000);
                 if (msg.imCount > 0 && msg.list != null)

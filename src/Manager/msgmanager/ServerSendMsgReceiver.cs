@@ -38,7 +38,7 @@ namespace VELLENO.Manager.msgmanager
                 wsm.send(sc);
                 // Blocks this thread, polling every second, until the main window reports loading
                 // finished.
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }

@@ -32,9 +32,9 @@ namespace VELLENO.Manager.msgmanager
         {
             try
             {
-                // Blocks this thread, polling once a second, until JZover is non-zero. There is no
+                // Blocks this thread, polling once a second, until pageLoaded is non-zero. There is no
                 // timeout.
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                    Thread.Sleep(1000);
                 }

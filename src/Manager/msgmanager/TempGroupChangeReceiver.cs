@@ -39,9 +39,9 @@ namespace VELLENO.Manager.msgmanager
 
             try
             {
-                // Blocks this thread, polling once a second, until formM.JZover becomes nonzero.
+                // Blocks this thread, polling once a second, until formM.pageLoaded becomes nonzero.
                 // If it never does, this notice is never acknowledged or applied.
-                while (formM.JZover == 0)
+                while (formM.pageLoaded == 0)
                 {
                     System.Threading.Thread.Sleep(1000);
                 }
