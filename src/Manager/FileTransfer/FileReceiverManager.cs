@@ -73,7 +73,7 @@ namespace VELLENO.Manager.FileTransfer
                 args.Add(fp);
                 fileReq.fileTransPointers = args;
             }
-            msm.sendFileFileTransmission(fileReq, "");
+            msm.sendFileTransmission(fileReq, "");
 
         }
         public bool startDownLoad(string fileserverip, int fileserverport, long filesourceid, string conversationid)

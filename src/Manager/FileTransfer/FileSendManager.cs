@@ -683,7 +683,7 @@ namespace VELLENO.Manager.FileTransfer
             }
             // The request is registered in dicFileMsg before it is sent, so any handling that
             // looks it up by msgid can find it.
-            msm.sendFileFileTransmission(reqObj, msgid);
+            msm.sendFileTransmission(reqObj, msgid);
         }
 
         /// <summary>
@@ -759,7 +759,7 @@ namespace VELLENO.Manager.FileTransfer
                     mform.dicFileMsg[msgid] = reqObj;
                 }
             }
-            msm.sendFileFileTransmission(reqObj, msgid);
+            msm.sendFileTransmission(reqObj, msgid);
         }
     }
 }

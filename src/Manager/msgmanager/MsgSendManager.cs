@@ -98,9 +98,9 @@ namespace VELLENO.Manager.msgmanager
                 this.wsm.sendTempDataGroMsg(databyte, req, "", Qcontacts,"","","");
             }
         }
-        public void sendFileFileTransmission(FileTransmissionReq req, string msgid)
+        public void sendFileTransmission(FileTransmissionReq req, string msgid)
         {
-            this.wsm.sendFileFileTransmission(req, msgid);
+            this.wsm.sendFileTransmission(req, msgid);
         }
         /// <summary>
         /// Returns the token the WSManager holds. When it is still empty, this waits one second and

@@ -227,7 +227,7 @@ namespace VELLENO.Manager.websocket
         }
 
         /// <summary>从offset起以二进制帧发送；未连接时记日志后丢弃，不抛异常</summary>
-        public void send1(byte[] buffer, int offset)
+        public void sendBinary(byte[] buffer, int offset)
         {
             WebSocket w = ws;
             if (w == null || w.State != WebSocketState.Open || buffer == null)

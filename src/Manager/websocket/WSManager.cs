@@ -139,7 +139,7 @@ namespace VELLENO.Manager.websocket
                     {
                         this.dicReqheat.Add(req.seq.ToString(), req);
                     }
-                    conn.send1(buffer, 0);
+                    conn.sendBinary(buffer, 0);
                     // The wait ends early only when a 33057 reply with this seq comes back. An
                     // unanswered entry stays in dicReqheat.
                     req.wait(heartbeatTimeout);
@@ -189,7 +189,7 @@ namespace VELLENO.Manager.websocket
         /*
          * 即时会话请求
          */
-        public void sendFileFileTransmission(FileTransmissionReq req, string msgid)
+        public void sendFileTransmission(FileTransmissionReq req, string msgid)
         {
             IMWaitReq wreq = new IMWaitReq();
             wreq.filereq = req;
@@ -355,7 +355,7 @@ namespace VELLENO.Manager.websocket
             {
                 this.dicReq.Add(req.seq.ToString(), wreq);
             }
-            conn.send1(buffer, 0);
+            conn.sendBinary(buffer, 0);
         }
 
         public void sendDataGroMsg(byte[] buffer, MediaImClientReq req, string ImageAddress, string[] Qcontacts, string FriendName, string DiscussGroupName, string WEBguid)
@@ -375,7 +375,7 @@ namespace VELLENO.Manager.websocket
             {
                 this.dicReq.Add(req.seq.ToString(), wreq);
             }
-            conn.send1(buffer, 0);
+            conn.sendBinary(buffer, 0);
         }
 
         public void sendTempDataGroMsg(byte[] buffer, MediaImClientReq req, string ImageAddress, string[] Qcontacts, string FriendName, string DiscussGroupName, string WEBguid)
@@ -395,7 +395,7 @@ namespace VELLENO.Manager.websocket
             {
                 this.dicReq.Add(req.seq.ToString(), wreq);
             }
-            conn.send1(buffer, 0);
+            conn.sendBinary(buffer, 0);
         }
 
 
@@ -417,7 +417,7 @@ namespace VELLENO.Manager.websocket
             {
                 this.dicReq.Add(sendMsg.list[0].seq.ToString(), wreq);
             }
-            conn.send1(buffer, 0);  //包含文件上传和文字发送（返回图片地址）
+            conn.sendBinary(buffer, 0);  //包含文件上传和文字发送（返回图片地址）
         }
 
         public void sendGroupItemChangeMsg(TempGroupChangeReq req, TempGroupChangeItem groupitem, string type)
@@ -808,7 +808,7 @@ namespace VELLENO.Manager.websocket
             {
                 this.dicReq.Add(req.seq.ToString(), wreq);
             }
-            conn.send1(buffer, 0);
+            conn.sendBinary(buffer, 0);
         }
 
         public void sendDataGroMsgAudio(byte[] buffer, MediaImClientReq req, string ImageAddress, string[] Qcontacts, string FriendName, string DiscussGroupName, string WEBguid)
@@ -829,7 +829,7 @@ namespace VELLENO.Manager.websocket
             {
                 this.dicReq.Add(req.seq.ToString(), wreq);
             }
-            conn.send1(buffer, 0);
+            conn.sendBinary(buffer, 0);
         }
     }
 }
