@@ -131,7 +131,8 @@ namespace VELLENO.Tests
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             string exe = dir + "SystemOperator.exe", log = exe + ".log";
             // 外部程序 SystemOperator.exe 的替身：记下参数
-            File.WriteAllText(exe, "#!/bin/sh\nprintf '%s|' \"$@\" >> \"$0.log\"; echo >> \"$0.log\"\n");
+            // 一次写下一整行：设置和取消自启动的两个进程同时运行时，各自的行不交错
+            File.WriteAllText(exe, "#!/bin/sh\necho \"$(printf '%s|' \"$@\")\" >> \"$0.log\"\n");
             Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
             File.Delete(log);
             try
