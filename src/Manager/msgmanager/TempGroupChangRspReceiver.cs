@@ -53,7 +53,7 @@ namespace VELLENO.Manager.msgmanager
                     string ADType = msg.ADtype;
                     TempGroupChangeItem tempGroup = msg.tempGroupChangeReq.list[0];
                     int result = (int)obj.result.Value;
-                    string strId = "";
+                    string targetIds = "";
                     // Only a result of 1 updates anything. Other results return silently.
                     if (result == 1 && tempGroup != null)
                     {
@@ -62,13 +62,13 @@ namespace VELLENO.Manager.msgmanager
                         for (int i = 0; i < ArrayIds.Length; i++)
                         {
                             newIds[i] = ArrayIds[i].ToString();
-                            strId += ArrayIds[i].ToString() + ",";
+                            targetIds += ArrayIds[i].ToString() + ",";
                         }
                         // Drops the trailing comma. For example, targetId {5,12} gives "5,12". An
                         // empty targetId makes the length -1 and throws.
-                        strId = strId.Substring(0, strId.Length - 1);
+                        targetIds = targetIds.Substring(0, targetIds.Length - 1);
                         // targetNames holds the names of the targeted contacts and is used only in
-                        // the notice text; nameold below is the group's own name.
+                        // the notice text; groupName below is the group's own name.
                         string targetNames = VELLENO.DAL.ContactDAL.GetDiscussionGroupNameByIds(newIds, CurrentUser.ContactId);
 
                         //3_1去3_，取出1
@@ -124,32 +124,33 @@ namespace VELLENO.Manager.msgmanager
                         // "12","3_7" and gives "12,7". If no id is kept, the Substring length is
                         // -1 and it throws.
                         string name = memberIds.ToString().Substring(0, memberIds.Length - 1); //最新成员
-                        // Both values are read before any update below. Where NameType is "2", the
+                        // Both values are read before any update below. Where oldNameType is "2", the
                         // invite and removal branches leave the name and pinyin unchanged.
-                        string nameold = VELLENO.DAL.MsgChatDAL.GetName(TxlConstants.ContactId, tempGroup.conversationId);//会话群名称
-                        string NameType = VELLENO.DAL.MsgChatDAL.GetNameType(TxlConstants.ContactId, tempGroup.conversationId);//群名称类型
+                        string groupName = VELLENO.DAL.MsgChatDAL.GetName(TxlConstants.ContactId, tempGroup.conversationId);//会话群名称
+                        string oldNameType = VELLENO.DAL.MsgChatDAL.GetNameType(TxlConstants.ContactId, tempGroup.conversationId);//群名称类型
                         getPYHelper py = new getPYHelper();
                         string namepy = "";
                         string namepyFull = "";
 
                         // A member left. The leaver's rows are deleted, and the name and pinyin
                         // are rebuilt from the remaining members. This branch and the next share
-                        // one body and together cover an empty name or a NameType other than "2".
-                        if (ADType == "3" && nameold == "")
+                        // one body and together cover an empty name or an oldNameType other than
+                        // "2".
+                        if (ADType == "3" && groupName == "")
                         {
-                            nameold = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
-                            VELLENO.DAL.ChatContactsDAL.DeleteChatContacts(tempGroup.conversationId, strId, TxlConstants.ContactId);
-                            namepy = py.GetChineseSpell(nameold);
-                            namepyFull = py.Convert(nameold);
-                            VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, nameold);
+                            groupName = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
+                            VELLENO.DAL.ChatContactsDAL.DeleteChatContacts(tempGroup.conversationId, targetIds, TxlConstants.ContactId);
+                            namepy = py.GetChineseSpell(groupName);
+                            namepyFull = py.Convert(groupName);
+                            VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, groupName);
                         }
-                        if (ADType == "3" && NameType != "2" &&  nameold != "")
+                        if (ADType == "3" && oldNameType != "2" &&  groupName != "")
                         {
-                            nameold = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
-                            VELLENO.DAL.ChatContactsDAL.DeleteChatContacts(tempGroup.conversationId, strId, TxlConstants.ContactId);
-                            namepy = py.GetChineseSpell(nameold);
-                            namepyFull = py.Convert(nameold);
-                            VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, nameold);
+                            groupName = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
+                            VELLENO.DAL.ChatContactsDAL.DeleteChatContacts(tempGroup.conversationId, targetIds, TxlConstants.ContactId);
+                            namepy = py.GetChineseSpell(groupName);
+                            namepyFull = py.Convert(groupName);
+                            VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, groupName);
                         }
 
 
@@ -157,13 +158,13 @@ namespace VELLENO.Manager.msgmanager
 
                         // Invite. A search row is added for each invited contact, carrying the
                         // rebuilt group name and its pinyin.
-                        if (ADType == "1" && NameType != "2" && nameold != "")
+                        if (ADType == "1" && oldNameType != "2" && groupName != "")
                         {
-                            nameold = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
-                            List<Contract> contractlist = VELLENO.DAL.ContactDAL.GetAllById(TxlConstants.ContactId, strId);
-                             namepy = py.GetChineseSpell(nameold);
-                             namepyFull = py.Convert(nameold);
-                             VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, nameold);
+                            groupName = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
+                            List<Contract> contractlist = VELLENO.DAL.ContactDAL.GetAllById(TxlConstants.ContactId, targetIds);
+                             namepy = py.GetChineseSpell(groupName);
+                             namepyFull = py.Convert(groupName);
+                             VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, groupName);
                              List<ChatContacts> list = new List<ChatContacts>();
                              for (int i = 0; i < contractlist.Count; i++)
                              {
@@ -177,7 +178,7 @@ namespace VELLENO.Manager.msgmanager
                                  chatContacts.ChatPyFullName = namepyFull;
                                  chatContacts.Type = "1";
                                  chatContacts.ChineseName = contractlist[i].Name;
-                                 chatContacts.ChineseGroupName = nameold;
+                                 chatContacts.ChineseGroupName = groupName;
                                  list.Add(chatContacts);
                              }
 
@@ -185,13 +186,13 @@ namespace VELLENO.Manager.msgmanager
                         }
 
 
-                        if (ADType == "1" && nameold == "")
+                        if (ADType == "1" && groupName == "")
                         {
-                            nameold = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
-                            List<Contract> contractlist = VELLENO.DAL.ContactDAL.GetAllById(TxlConstants.ContactId, strId);
-                            namepy = py.GetChineseSpell(nameold);
-                            namepyFull = py.Convert(nameold);
-                            VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, nameold);
+                            groupName = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
+                            List<Contract> contractlist = VELLENO.DAL.ContactDAL.GetAllById(TxlConstants.ContactId, targetIds);
+                            namepy = py.GetChineseSpell(groupName);
+                            namepyFull = py.Convert(groupName);
+                            VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, groupName);
                             List<ChatContacts> list = new List<ChatContacts>();
                             for (int i = 0; i < contractlist.Count; i++)
                             {
@@ -205,7 +206,7 @@ namespace VELLENO.Manager.msgmanager
                                 chatContacts.ChatPyFullName = namepyFull;
                                 chatContacts.Type = "1";
                                 chatContacts.ChineseName = contractlist[i].Name;
-                                chatContacts.ChineseGroupName = nameold;
+                                chatContacts.ChineseGroupName = groupName;
                                 list.Add(chatContacts);
                             }
 
@@ -215,20 +216,20 @@ namespace VELLENO.Manager.msgmanager
 
                         // Removal. The removed contact's rows are deleted, and the group name is
                         // rebuilt from the remaining members.
-                        if (ADType == "2" && NameType != "2")
+                        if (ADType == "2" && oldNameType != "2")
                         {
-                            nameold = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
-                            VELLENO.DAL.ChatContactsDAL.DeleteChatContacts(tempGroup.conversationId, strId, TxlConstants.ContactId);
-                            namepy = py.GetChineseSpell(nameold);
-                            namepyFull = py.Convert(nameold);
-                            VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, nameold);
+                            groupName = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
+                            VELLENO.DAL.ChatContactsDAL.DeleteChatContacts(tempGroup.conversationId, targetIds, TxlConstants.ContactId);
+                            namepy = py.GetChineseSpell(groupName);
+                            namepyFull = py.Convert(groupName);
+                            VELLENO.DAL.ChatContactsDAL.UpdateChatContacts(tempGroup.conversationId, namepy, namepyFull, TxlConstants.ContactId, groupName);
                         }
 
                         // When no branch above set a name, one is derived from the member list so
                         // the conversation is never stored unnamed.
-                        if (nameold == "")
+                        if (groupName == "")
                         {
-                            nameold = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
+                            groupName = VELLENO.DAL.ContactDAL.GetNameBybelongContact(CurrentUser.ContactId, name);
                         }
 
 
@@ -243,7 +244,7 @@ namespace VELLENO.Manager.msgmanager
                             if (!isExist)
                             {
                                 VELLENO.Model.MsgChat model = new VELLENO.Model.MsgChat();
-                                model.Name = nameold;
+                                model.Name = groupName;
                                 model.ConversationId = tempGroup.conversationId;
                                 model.Members = name;
                                 model.Type = 1;
@@ -257,12 +258,12 @@ namespace VELLENO.Manager.msgmanager
                         }
                        // This must run after the insert above so that a newly created conversation
                        // also gets the new name and members.
-                       VELLENO.DAL.MsgChatDAL.UpdateChatByConversationId(tempGroup.conversationId, CurrentUser.ContactId, nameold, name);
+                       VELLENO.DAL.MsgChatDAL.UpdateChatByConversationId(tempGroup.conversationId, CurrentUser.ContactId, groupName, name);
                         //群主
                         string managerid = VELLENO.DAL.MsgChatDAL.GetManagerId(TxlConstants.ContactId, tempGroup.conversationId);
-                        // Re-read after the update. This value can differ from NameType read
+                        // Re-read after the update. This value can differ from oldNameType read
                         // earlier.
-                        string nametype = VELLENO.DAL.MsgChatDAL.GetNameType(TxlConstants.ContactId, tempGroup.conversationId);  //取群名称类型
+                        string storedNameType = VELLENO.DAL.MsgChatDAL.GetNameType(TxlConstants.ContactId, tempGroup.conversationId);  //取群名称类型
                         VELLENO.Model.MsgRecord record = new VELLENO.Model.MsgRecord();
                         record.ConversationId = tempGroup.conversationId;
                         record.SpeakerId = TxlConstants.ContactId.ToString();
@@ -290,15 +291,15 @@ namespace VELLENO.Manager.msgmanager
 
                         // Convert.ToInt32 throws on an empty string, so an empty value falls back
                         // to type 1.
-                        if (nametype == "")
+                        if (storedNameType == "")
                         {
-                            nametype = "1";
+                            storedNameType = "1";
                         }
-                        VELLENO.DAL.MsgChatDAL.UpdateChatRe(record, Convert.ToInt32(nametype), nameold, content.Text, TxlConstants.ContactId, name);  //因修改会话与记录表关系，故更新会话表最新消息记录
+                        VELLENO.DAL.MsgChatDAL.UpdateChatRe(record, Convert.ToInt32(storedNameType), groupName, content.Text, TxlConstants.ContactId, name);  //因修改会话与记录表关系，故更新会话表最新消息记录
                       
                         // The conversation id is passed twice. targetNames is the targets' names
-                        // and nameold is the group name.
-                        formM.TempGroupChangeRsp(targetNames, tempGroup.conversationId, ADType, tempGroup.conversationId, strId, managerid, nameold, nametype, content.Text);
+                        // and groupName is the group name.
+                        formM.TempGroupChangeRsp(targetNames, tempGroup.conversationId, ADType, tempGroup.conversationId, targetIds, managerid, groupName, storedNameType, content.Text);
                     }
                 }
             }
