@@ -246,7 +246,7 @@ namespace VELLENO.Manager.msgmanager
                             }
                             ctx.Text = pathTem;
                             ctx.ManagerId = msg.senderId;
-                            ctx.UserName = ContactDAL.GetContactById((long)msg.senderId, CurrentUser.ContactId).Name;
+                            ctx.UserName = ContactDAL.GetContactById(msg.senderId, CurrentUser.ContactId).Name;
                             ctx.SendTime = DateTime.Now;
                             ctx.msgid = msg.msgid;
                             // Short videos are always pushed with model 0, whatever msg.model says, so
@@ -350,7 +350,7 @@ namespace VELLENO.Manager.msgmanager
                             ctx.Text = vm.PicFileName;
                             ctx.filePath = pathTem;
                             ctx.ManagerId = msg.senderId;
-                            ctx.UserName = ContactDAL.GetContactById((long)msg.senderId, CurrentUser.ContactId).Name;
+                            ctx.UserName = ContactDAL.GetContactById(msg.senderId, CurrentUser.ContactId).Name;
                             ctx.SendTime = DateTime.Now;
                             ctx.msgid = msg.msgid;
                             ctx.model = (int)msg.model;
@@ -432,7 +432,7 @@ namespace VELLENO.Manager.msgmanager
                             vm.filepath = pathTem;
                             ctx.Text = "";
                             ctx.ManagerId = msg.senderId;
-                            ctx.UserName = ContactDAL.GetContactById((long)msg.senderId, CurrentUser.ContactId).Name;
+                            ctx.UserName = ContactDAL.GetContactById(msg.senderId, CurrentUser.ContactId).Name;
                             ctx.SendTime = DateTime.Now;
                             ctx.msgid = msg.msgid;
                             ctx.model = (int)msg.model;
