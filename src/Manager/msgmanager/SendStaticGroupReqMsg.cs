@@ -218,9 +218,9 @@ namespace VELLENO.Manager.msgmanager
                             ctx.AudioTime = msg.second.ToString();
                             ctx.Type = "10";
 
-                            string strul = System.Text.Encoding.Default.GetString(msg.content);
+                            string json = System.Text.Encoding.Default.GetString(msg.content);
                             JavaScriptSerializer jss = new JavaScriptSerializer();
-                            VideoModel vm = jss.Deserialize<VideoModel>(strul);
+                            VideoModel vm = jss.Deserialize<VideoModel>(json);
                             string filesize = "";
                             // The size label uses 1024 steps with two decimals. For example, 512 gives
                             // "512.00 B", 1536 gives "1.50 K" and 5242880 gives "5.00 M".
@@ -315,9 +315,9 @@ namespace VELLENO.Manager.msgmanager
                             ctx.AudioTime = msg.second.ToString();
                             // A type 7 message is stored with Type "8".
                             ctx.Type = "8";
-                            string strul = System.Text.Encoding.Default.GetString(msg.content);
+                            string json = System.Text.Encoding.Default.GetString(msg.content);
                             JavaScriptSerializer jss = new JavaScriptSerializer();
-                            VideoModel vm = jss.Deserialize<VideoModel>(strul);
+                            VideoModel vm = jss.Deserialize<VideoModel>(json);
                             // Takes the video's file name without folder or extension as the thumbnail
                             // name, so "clips\abc.mp4" gives "abc" and "abc" stays "abc".
                             vm.PicFileName = Path.GetFileNameWithoutExtension(vm.fileName);
@@ -405,9 +405,9 @@ namespace VELLENO.Manager.msgmanager
 
                             ctx.AudioTime = "0";
                             ctx.Type = "12";
-                            string strul = System.Text.Encoding.Default.GetString(msg.content);
+                            string json = System.Text.Encoding.Default.GetString(msg.content);
                             JavaScriptSerializer jss = new JavaScriptSerializer();
-                            VideoModel vm = jss.Deserialize<VideoModel>(strul);
+                            VideoModel vm = jss.Deserialize<VideoModel>(json);
                             vm.PicFileName = Path.GetFileNameWithoutExtension(vm.fileName);
                             vm.bContant = DecodeBase64(vm.contant);
                             ctx.sourceid = vm.sourceid;
