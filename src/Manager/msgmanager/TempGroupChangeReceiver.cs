@@ -71,14 +71,14 @@ namespace VELLENO.Manager.msgmanager
                         string nameGroup = data.list[i].imGroupName;//群名称
                         int send = data.list[i].senderId;//修改者ID
                         string nameType = data.list[i].imGroupNameType;//群名称权限状态 2代表群管理员可以修改 1 代表默认状态群所有人可以修改
-                        TempGroupChangeRsp tgcg = new TempGroupChangeRsp();
-                        tgcg.seq = seq; //请求编号
-                        tgcg.seqs = new int[] { (int)data.list[i].seq };//请求编号
-                        tgcg.cmd = 0x8113;//请求命令
-                        tgcg.result = 1;  //失败
+                        TempGroupChangeRsp rsp = new TempGroupChangeRsp();
+                        rsp.seq = seq; //请求编号
+                        rsp.seqs = new int[] { (int)data.list[i].seq };//请求编号
+                        rsp.cmd = 0x8113;//请求命令
+                        rsp.result = 1;  //失败
                         // The acknowledgement goes out before any local update, so a failure
                         // further down still leaves the server holding this entry as answered.
-                        wsm.send(tgcg);
+                        wsm.send(rsp);
                         // Waits one second after each acknowledgement, so a notice with n entries
                         // takes at least n seconds.
                         System.Threading.Thread.Sleep(1000);
@@ -388,7 +388,7 @@ namespace VELLENO.Manager.msgmanager
                         MsgRecord mr = new MsgRecord();
                         ChatBoxContent systemMessage = new ChatBoxContent();
                         systemMessage.SendTime = DateTime.Now;
-                        string cid1 = cid;
+                        string realCid = cid;
                         mr.Type = "4";
                         mr.SpeakerId = TxlConstants.ContactId.ToString();
 
@@ -409,7 +409,7 @@ namespace VELLENO.Manager.msgmanager
                             {
                                 // When we are the one removed, the system record, its read status
                                 // and the chat update below are all filed under "-1" instead of
-                                // the real conversation. The real id is restored from cid1 before
+                                // the real conversation. The real id is restored from realCid before
                                 // the main window is told.
                                 cid = "-1";
                                 systemMessage.Text = "您被管理员移出了讨论组:" + nameGroup;
@@ -486,9 +486,9 @@ namespace VELLENO.Manager.msgmanager
                         MsgRecordsDAL.AddRecord(mr,TxlConstants.ContactId);
                         MsgChatDAL.UpdateChatRe(mr, Convert.ToInt32(nameType), spy, systemMessage.Text, TxlConstants.ContactId, cName);
 
-                        // Looked up under the real conversation (cid1), since cid is still "-1"
+                        // Looked up under the real conversation (realCid), since cid is still "-1"
                         // here when we were removed. A missing name type falls back to "1".
-                        string storedNameType = MsgChatDAL.GetNameType(CurrentUser.ContactId, cid1);
+                        string storedNameType = MsgChatDAL.GetNameType(CurrentUser.ContactId, realCid);
                         if (storedNameType == "")
                         {
                             storedNameType = "1";
@@ -500,7 +500,7 @@ namespace VELLENO.Manager.msgmanager
                         {
                             if (Array.IndexOf(list, TxlConstants.ContactId.ToString()) >= 0)
                             {
-                                cid = cid1;
+                                cid = realCid;
 
                             }
                         }
