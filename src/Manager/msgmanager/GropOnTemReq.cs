@@ -120,12 +120,12 @@ namespace VELLENO.Manager.msgmanager
                 message.IsStaticGroup = "1";
                 // Encoding.Default is the machine's ANSI code page, so these bytes vary with
                 // system locale.
-                byte[] bodyPro = Encoding.Default.GetBytes(message.Text);
+                byte[] body = Encoding.Default.GetBytes(message.Text);
 
                 // Read after InsertGroupPeoMsg so the list includes the members just added.
                 string groupMembers = GroupDAL.GetMembersById(TxlConstants.ContactId, message.ConversationId);
                 string[] recipients = groupMembers.Split(',');
-                formM.PushContactMessage(message.ManagerId.ToString(), 1, bodyPro, message, recipients, CurrentUser.ContactId, "1");
+                formM.PushContactMessage(message.ManagerId.ToString(), 1, body, message, recipients, CurrentUser.ContactId, "1");
             }
             catch (Exception ex)
             {
