@@ -67,7 +67,7 @@ namespace VELLENO.Manager.msgmanager
                     // is empty, so Substring throws and the catch below ends the loop.
                     memberIds = memberIds.Substring(0, memberIds.Length - 1).Replace("3_", "");
 
-                    string choice = "2";
+                    string nameType = "2";
 
 
                     string senderId = obj.list[i].senderId.ToString();
@@ -83,12 +83,12 @@ namespace VELLENO.Manager.msgmanager
                     // gets a chat record plus one ChatContacts row per member found locally.
                     if (isConversation)
                     {
-                        MsgChatDAL.UpdateChatName(groId, TxlConstants.ContactId, groName, choice);
+                        MsgChatDAL.UpdateChatName(groId, TxlConstants.ContactId, groName, nameType);
                         ChatContactsDAL.UpdateChatContacts(groId, groPyFirst, groPyFull, TxlConstants.ContactId, groName);
                     }
                     else
                     {
-                        MsgChatDAL.AddChatName(groId, TxlConstants.ContactId, groName, choice, memberIds, msgToken, nowTime, Convert.ToInt32(senderId));
+                        MsgChatDAL.AddChatName(groId, TxlConstants.ContactId, groName, nameType, memberIds, msgToken, nowTime, Convert.ToInt32(senderId));
                         List<Contract> contacts = ContactDAL.GetAllById(TxlConstants.ContactId, memberIds);
                         List<ChatContacts> chatContactsList = new List<ChatContacts>();
                         for (int r = 0; r < contacts.Count; r++)
@@ -137,7 +137,7 @@ namespace VELLENO.Manager.msgmanager
                     model.OccureTime = string.Format("{0:u}", mrd.OccureTime.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                     model.Content = ((IPILib.Controls.ChatBoxContent)IPIUtility.NetBits.BytesToObject(mrd.Content)).Text;
                     model.Type = mrd.Type;
-                    model.NameType = Convert.ToInt32(choice);
+                    model.NameType = Convert.ToInt32(nameType);
                     model.ManagerId = Convert.ToInt64(senderId);
                     model.IsStaticGroup = "false";
                     model.model = mrd.model;
