@@ -103,11 +103,11 @@ namespace VELLENO.Manager.msgmanager
                                     // recipients.Length.
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
-                                    List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
+                                    List<Contract> contacts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
                                     string nameStr = "";
-                                    for (int gi = 0; gi < tempGrcts.Count; gi++)
+                                    for (int gi = 0; gi < contacts.Count; gi++)
                                     {
-                                        nameStr += tempGrcts[gi].Name + ",";
+                                        nameStr += contacts[gi].Name + ",";
                                     }
                                     // Same trim on names. GetAllById can return no contacts (members
                                     // not in the local address book); the name then stays empty.
@@ -162,11 +162,11 @@ namespace VELLENO.Manager.msgmanager
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
-                                    List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
+                                    List<Contract> contacts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
                                     string nameStr = "";
-                                    for (int gi = 0; gi < tempGrcts.Count; gi++)
+                                    for (int gi = 0; gi < contacts.Count; gi++)
                                     {
-                                        nameStr += tempGrcts[gi].Name + ",";
+                                        nameStr += contacts[gi].Name + ",";
                                     }
                                     if (nameStr.Length > 0)
                                         nameStr = nameStr.Substring(0, nameStr.Length - 1);
@@ -186,10 +186,10 @@ namespace VELLENO.Manager.msgmanager
                                 // catch then drops this message.
                                 q.bContant = DecodeBase64(q.contant);
                                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory + "img\\" + q.PicFileName);
-                                string yTimgFileName = ImageHelper.CreateImageFromBytes(path, q.bContant);
+                                string imagePath = ImageHelper.CreateImageFromBytes(path, q.bContant);
                                 ImageHelper.CreateImageFromBytes1(q.PicFileName, q.bContant);
 
-                                ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
+                                ImageHelper.zoomauto(imagePath, Path.GetDirectoryName(imagePath), 250, 400);
                                 // Clears the picture from q once it is on disk. cb.Bcontent still
                                 // holds the full JSON bytes, picture included.
                                 q.contant = "";
@@ -249,11 +249,11 @@ namespace VELLENO.Manager.msgmanager
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
-                                    List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
+                                    List<Contract> contacts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
                                     string nameStr = "";
-                                    for (int gi = 0; gi < tempGrcts.Count; gi++)
+                                    for (int gi = 0; gi < contacts.Count; gi++)
                                     {
-                                        nameStr += tempGrcts[gi].Name + ",";
+                                        nameStr += contacts[gi].Name + ",";
                                     }
                                     if (nameStr.Length > 0)
                                         nameStr = nameStr.Substring(0, nameStr.Length - 1);
@@ -273,13 +273,13 @@ namespace VELLENO.Manager.msgmanager
                                 cb.contant = q.contant;
 
                                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory + "img\\" + q.PicFileName);
-                                string yTimgFileName = ImageHelper.CreateImageFromBytes(path, q.bContant);
+                                string imagePath = ImageHelper.CreateImageFromBytes(path, q.bContant);
                                 // Keeps the part after the last backslash, e.g. "C:\app\img\a.jpg"
                                 // gives "a.jpg". With no backslash, LastIndexOf is -1 and the whole
                                 // string is kept.
-                                int index = yTimgFileName.LastIndexOf("\\");
-                                cb.filename = yTimgFileName.Substring(index + 1, yTimgFileName.Length - index - 1);
-                                ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
+                                int index = imagePath.LastIndexOf("\\");
+                                cb.filename = imagePath.Substring(index + 1, imagePath.Length - index - 1);
+                                ImageHelper.zoomauto(imagePath, Path.GetDirectoryName(imagePath), 250, 400);
                                 string filepath = LoginDAL.GetFilePathById(TxlConstants.ContactId);
                                 if (string.IsNullOrEmpty(filepath))
                                     filepath = AppDomain.CurrentDomain.BaseDirectory + "img";
@@ -326,11 +326,11 @@ namespace VELLENO.Manager.msgmanager
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
-                                    List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
+                                    List<Contract> contacts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
                                     string nameStr = "";
-                                    for (int gi = 0; gi < tempGrcts.Count; gi++)
+                                    for (int gi = 0; gi < contacts.Count; gi++)
                                     {
-                                        nameStr += tempGrcts[gi].Name + ",";
+                                        nameStr += contacts[gi].Name + ",";
                                     }
                                     if (nameStr.Length > 0)
                                         nameStr = nameStr.Substring(0, nameStr.Length - 1);
@@ -424,13 +424,13 @@ namespace VELLENO.Manager.msgmanager
                             {
                                 string fileName = DateTime.Now.ToString("yyyyMMddHHmmss") + Global.MakeSequence1() + "";
                                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory + "img\\" + mb.SenderId + fileName);
-                                string yTimgFileName = ImageHelper.CreateImageFromBytes(path, mb.Content);
+                                string imagePath = ImageHelper.CreateImageFromBytes(path, mb.Content);
                                 string picPath = ImageHelper.CreateImageFromBytes1(mb.SenderId + fileName, mb.Content);
                                 // The thumbnail path returned here is not kept. Only the file it
                                 // writes remains.
-                                ImageHelper.zoomauto(yTimgFileName, Path.GetDirectoryName(yTimgFileName), 250, 400);
+                                ImageHelper.zoomauto(imagePath, Path.GetDirectoryName(imagePath), 250, 400);
                                 ChatBoxContent cb = new ChatBoxContent();
-                                Image imgs = System.Drawing.Image.FromFile(yTimgFileName.Replace('\\', Path.DirectorySeparatorChar));
+                                Image imgs = System.Drawing.Image.FromFile(imagePath.Replace('\\', Path.DirectorySeparatorChar));
                                 // Image.FromFile keeps the file locked until it is disposed. Copying
                                 // into a new Bitmap and disposing the original releases the file while
                                 // the entry keeps the picture.
@@ -458,11 +458,11 @@ namespace VELLENO.Manager.msgmanager
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
-                                    List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
+                                    List<Contract> contacts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
                                     string nameStr = "";
-                                    for (int gi = 0; gi < tempGrcts.Count; gi++)
+                                    for (int gi = 0; gi < contacts.Count; gi++)
                                     {
-                                        nameStr += tempGrcts[gi].Name + ",";
+                                        nameStr += contacts[gi].Name + ",";
                                     }
                                     if (nameStr.Length > 0)
                                         nameStr = nameStr.Substring(0, nameStr.Length - 1);
@@ -512,11 +512,11 @@ namespace VELLENO.Manager.msgmanager
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
-                                    List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
+                                    List<Contract> contacts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
                                     string nameStr = "";
-                                    for (int gi = 0; gi < tempGrcts.Count; gi++)
+                                    for (int gi = 0; gi < contacts.Count; gi++)
                                     {
-                                        nameStr += tempGrcts[gi].Name + ",";
+                                        nameStr += contacts[gi].Name + ",";
                                     }
                                     if (nameStr.Length > 0)
                                         nameStr = nameStr.Substring(0, nameStr.Length - 1);
@@ -567,11 +567,11 @@ namespace VELLENO.Manager.msgmanager
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
-                                    List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
+                                    List<Contract> contacts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
                                     string nameStr = "";
-                                    for (int gi = 0; gi < tempGrcts.Count; gi++)
+                                    for (int gi = 0; gi < contacts.Count; gi++)
                                     {
-                                        nameStr += tempGrcts[gi].Name + ",";
+                                        nameStr += contacts[gi].Name + ",";
                                     }
                                     if (nameStr.Length > 0)
                                         nameStr = nameStr.Substring(0, nameStr.Length - 1);
@@ -621,11 +621,11 @@ namespace VELLENO.Manager.msgmanager
                                     }
                                     grContactStr = grContactStr.Substring(0, grContactStr.Length - 1);
                                     grContactStr = grContactStr.Replace("3_", "");
-                                    List<Contract> tempGrcts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
+                                    List<Contract> contacts = ContactDAL.GetAllById(CurrentUser.ContactId, grContactStr);
                                     string nameStr = "";
-                                    for (int gi = 0; gi < tempGrcts.Count; gi++)
+                                    for (int gi = 0; gi < contacts.Count; gi++)
                                     {
-                                        nameStr += tempGrcts[gi].Name + ",";
+                                        nameStr += contacts[gi].Name + ",";
                                     }
                                     if (nameStr.Length > 0)
                                         nameStr = nameStr.Substring(0, nameStr.Length - 1);
