@@ -274,11 +274,10 @@ namespace VELLENO.Manager.msgmanager
                 item.cmd = 264;
                 item.content = content;
                 item.seq = Convert.ToInt32(Global.MakeSequence());
-                string[] Qcontacts = null; string[] recipientIds = null;
-                Qcontacts = new string[]{ MycontactId, contactId};
+                string[] Qcontacts = new string[]{ MycontactId, contactId};
                 // Recipients carry a "3_" prefix, while Qcontacts keeps the bare ids for local
                 // use.
-                recipientIds = new string[] {"3_"+this.CurrentUser.ContactId.ToString(),"3_" + contactId};
+                string[] recipientIds = new string[] {"3_"+this.CurrentUser.ContactId.ToString(),"3_" + contactId};
                 string conversation = "";
                 // The one-to-one conversation id puts the smaller numeric id first, so both sides
                 // derive the same id. For ids 42 and 7 the result is "7_42". The comparison is
@@ -326,9 +325,8 @@ namespace VELLENO.Manager.msgmanager
             item.cmd = 264;
             item.content = content;
             item.seq = Convert.ToInt32(Global.MakeSequence());
-            string[] Qcontacts = null; string[] recipientIds = null;
-            Qcontacts = contactId.Split(',');
-            recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
+            string[] Qcontacts = contactId.Split(',');
+            string[] recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
             long conversationCurrentId;
             if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
             {
@@ -363,9 +361,8 @@ namespace VELLENO.Manager.msgmanager
             item.cmd = 311;
             item.content = ImageHelper.ImageToBytes(image);
             item.seq =Convert.ToUInt32(Global.MakeSequence());
-            string[] Qcontacts = null; string[] recipientIds = null;
-            Qcontacts = new string[] { MycontactId, contactId };
-            recipientIds = new string[] { "3_" + this.CurrentUser.ContactId.ToString(),"3_" + contactId };
+            string[] Qcontacts = new string[] { MycontactId, contactId };
+            string[] recipientIds = new string[] { "3_" + this.CurrentUser.ContactId.ToString(),"3_" + contactId };
             string conversation = "";
             if (Convert.ToInt32(MycontactId) < Convert.ToInt32(contactId))
             {
@@ -419,9 +416,8 @@ namespace VELLENO.Manager.msgmanager
             item.cmd = 311;
             item.content = ImageHelper.ImageToBytes(image);
             item.seq = Convert.ToUInt32(Global.MakeSequence());
-            string[] Qcontacts = null; string[] recipientIds = null;
-            Qcontacts = contactId.Split(',');
-            recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
+            string[] Qcontacts = contactId.Split(',');
+            string[] recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
             long conversationCurrentId;
             if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
             {
@@ -755,9 +751,8 @@ namespace VELLENO.Manager.msgmanager
             item.content = buffer;
             item.cmd = 311;
             item.seq = Convert.ToUInt32(Global.MakeSequence());
-            string[] Qcontacts = null; string[] recipientIds = null;
-            Qcontacts = new string[] { MycontactId, contactId };
-            recipientIds = new string[] {"3_"+this.CurrentUser.ContactId.ToString(), "3_"+contactId };
+            string[] Qcontacts = new string[] { MycontactId, contactId };
+            string[] recipientIds = new string[] {"3_"+this.CurrentUser.ContactId.ToString(), "3_"+contactId };
             string conversation = "";
             if (Convert.ToInt32(MycontactId) < Convert.ToInt32(contactId))
             {
@@ -806,9 +801,8 @@ namespace VELLENO.Manager.msgmanager
             item.content = buffer;
             item.cmd = 311;
             item.seq = Convert.ToUInt32(Global.MakeSequence());
-            string[] Qcontacts = null; string[] recipientIds = null;
-            Qcontacts = contactId.Split(',');
-            recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
+            string[] Qcontacts = contactId.Split(',');
+            string[] recipientIds = Qcontacts.Select(x => "3_" + x).ToArray();
             long conversationCurrentId;
             if (MsgSessionHelper.IsExistConversation(conversation, out conversationCurrentId, Qcontacts, this.CurrentUser))
             {
