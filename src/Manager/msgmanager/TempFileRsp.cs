@@ -64,15 +64,15 @@ namespace VELLENO.Manager.msgmanager
                     }
                     MediaImClientReq req = new MediaImClientReq();
                     req.cmd = 311u;
-                    ContantMsg m1 = new ContantMsg();
-                    m1.contant = msg.filereq.contant;
-                    m1.fileName = msg.filename;
-                    m1.sendTime = DateTime.Now.ToString("yyyyMMddHHmmss");
-                    m1.fileLength = msg.filereq.fileLength;
-                    m1.sourceid = sourceid;
-                    m1.blockLength = (int)msg.filereq.blockLength;
+                    ContantMsg contentMsg = new ContantMsg();
+                    contentMsg.contant = msg.filereq.contant;
+                    contentMsg.fileName = msg.filename;
+                    contentMsg.sendTime = DateTime.Now.ToString("yyyyMMddHHmmss");
+                    contentMsg.fileLength = msg.filereq.fileLength;
+                    contentMsg.sourceid = sourceid;
+                    contentMsg.blockLength = (int)msg.filereq.blockLength;
                     JavaScriptSerializer js = new JavaScriptSerializer();
-                    string jsonStr = js.Serialize(m1);
+                    string jsonStr = js.Serialize(contentMsg);
                     // On .NET Framework, Encoding.Default is the machine's ANSI code page.
                     req.content = Encoding.Default.GetBytes(jsonStr);
                     req.seq = Convert.ToUInt32(Global.MakeSequence());
