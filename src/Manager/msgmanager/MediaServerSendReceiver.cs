@@ -25,8 +25,6 @@ namespace VELLENO.Manager.msgmanager
 {
     public class MediaServerSendReceiver : BaseDataDeliver
     {
-        private object locker = new object();
-
         public MediaServerSendReceiver(MainForm form, WSManager ws, CommonTxlManager ctm, Contract user) : base(form, ws, ctm, user)
         {
 

@@ -24,13 +24,6 @@ namespace VELLENO.Manager.websocket
      */
     public class WSManager : WSReceiveHandler
     {
-        /// <summary>
-        /// Lock objects and a singleton field. Nothing shown in this class takes these locks.
-        /// </summary>
-        private static object thislock = new object();
-
-        private static WSManager instance = null;
-
         private WSConnection conn;
 
         private CommonTxlManager txlmanager;
