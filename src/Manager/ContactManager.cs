@@ -66,37 +66,37 @@ namespace VELLENO.Manager
             {
                 if (CurrentUser.IsExistsPhoto)
                 {
-                    ContactPhotoReq loginReq = new ContactPhotoReq();
-                    loginReq.contactId = (int)CurrentUser.ContactId;
+                    ContactPhotoReq photoReq = new ContactPhotoReq();
+                    photoReq.contactId = (int)CurrentUser.ContactId;
                     // Header 257 with zip 0 asks for one contact's photo. ConPhoto and
                     // SyncUserImages1 build the same request.
-                    MessageInfo msgReq = new MessageInfo(new MessageHeader((ushort)257) { zip = (ushort)0 }, loginReq);
+                    MessageInfo msgReq = new MessageInfo(new MessageHeader((ushort)257) { zip = (ushort)0 }, photoReq);
                     MessageInfo msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
                     if (msgRsp != null)
                     {
-                        ContactPhotoRsp loginRsp = msgRsp.Mbody as ContactPhotoRsp;
+                        ContactPhotoRsp photoRsp = msgRsp.Mbody as ContactPhotoRsp;
                         // If the reply body is not a photo response, the request is sent once more
                         // and that second reply is used.
-                        if (loginRsp == null)
+                        if (photoRsp == null)
                         {
                             msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
-                            loginRsp = msgRsp.Mbody as ContactPhotoRsp;
+                            photoRsp = msgRsp.Mbody as ContactPhotoRsp;
                         }
                         // Photos are saved as <contactId>.jpg in the ImgHeard folder under the
                         // startup path. Image.Save throws if that folder does not exist, and the
                         // catch below then returns false.
                         string path = Application.StartupPath;
                         string str = Path.Combine(path, "ImgHeard");
-                        MemoryStream ms = new MemoryStream(loginRsp.Photo);
+                        MemoryStream ms = new MemoryStream(photoRsp.Photo);
                         Image headImage = Image.FromStream(ms);
                         Graphics gp = Graphics.FromImage(headImage);
-                        headImage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg); 
+                        headImage.Save(Path.Combine(str, photoReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg); 
                         // The bytes stored in the database are the ones received, not the
                         // re-encoded JPEG written to disk.
-                        VELLENO.DAL.ContactDAL.UpdatePhoto(loginReq.contactId, loginRsp.Photo, TxlConstants.ContactId);
+                        VELLENO.DAL.ContactDAL.UpdatePhoto(photoReq.contactId, photoRsp.Photo, TxlConstants.ContactId);
                         // forms must be assigned before this call. Otherwise a
                         // NullReferenceException is thrown, caught, and reported as false.
-                        forms.CurrentUser.Photo = loginRsp.Photo; //确保个人头像有更换都会刷新值
+                        forms.CurrentUser.Photo = photoRsp.Photo; //确保个人头像有更换都会刷新值
                         forms.ThreadPhoto(CurrentUser.ContactId.ToString());
                         gp.Dispose();
                     }
@@ -121,26 +121,26 @@ namespace VELLENO.Manager
             try
             {
 
-                ContactPhotoReq loginReq = new ContactPhotoReq();
-                loginReq.contactId = (int)TxlConstants.ContactId;
-                MessageInfo msgReq = new MessageInfo(new MessageHeader((ushort)257) { zip = (ushort)0 }, loginReq);
+                ContactPhotoReq photoReq = new ContactPhotoReq();
+                photoReq.contactId = (int)TxlConstants.ContactId;
+                MessageInfo msgReq = new MessageInfo(new MessageHeader((ushort)257) { zip = (ushort)0 }, photoReq);
                 MessageInfo msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
                 if (msgRsp != null)
                 {
-                    ContactPhotoRsp loginRsp = msgRsp.Mbody as ContactPhotoRsp;
-                    if (loginRsp == null)
+                    ContactPhotoRsp photoRsp = msgRsp.Mbody as ContactPhotoRsp;
+                    if (photoRsp == null)
                     {
                         msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
-                        loginRsp = msgRsp.Mbody as ContactPhotoRsp;
+                        photoRsp = msgRsp.Mbody as ContactPhotoRsp;
                     }
                     string path = Application.StartupPath;
                     string str = Path.Combine(path, "ImgHeard");
-                    MemoryStream ms = new MemoryStream(loginRsp.Photo);
+                    MemoryStream ms = new MemoryStream(photoRsp.Photo);
                     Image headImage = Image.FromStream(ms);
                     Graphics gp = Graphics.FromImage(headImage);
-                    headImage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
-                    VELLENO.DAL.ContactDAL.UpdatePhoto(loginReq.contactId, loginRsp.Photo, TxlConstants.ContactId);
-                    forms.CurrentUser.Photo = loginRsp.Photo; //确保个人头像有更换都会刷新值
+                    headImage.Save(Path.Combine(str, photoReq.contactId.ToString() + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+                    VELLENO.DAL.ContactDAL.UpdatePhoto(photoReq.contactId, photoRsp.Photo, TxlConstants.ContactId);
+                    forms.CurrentUser.Photo = photoRsp.Photo; //确保个人头像有更换都会刷新值
                     // The settings form is refreshed here, not the main form. The main form still
                     // gets the new bytes through forms.CurrentUser.
                     Sform.ThreadPhoto(TxlConstants.ContactId.ToString());
@@ -166,37 +166,37 @@ namespace VELLENO.Manager
                 {
                     foreach (Contract contract in lstContract)
                     {
-                        ContactPhotoReq loginReq = new ContactPhotoReq();
-                        loginReq.contactId = (int)contract.ContactId;
-                        MessageInfo msgReq = new MessageInfo(new MessageHeader((ushort)257) { zip = (ushort)0 }, loginReq);
+                        ContactPhotoReq photoReq = new ContactPhotoReq();
+                        photoReq.contactId = (int)contract.ContactId;
+                        MessageInfo msgReq = new MessageInfo(new MessageHeader((ushort)257) { zip = (ushort)0 }, photoReq);
                         // The first request goes through this manager's sc. The retry below goes
                         // through the shared TxlNetManager instance.
                         MessageInfo msgRsp = sc.sendSync(msgReq);
                         if (msgRsp != null)
                         {
-                            ContactPhotoRsp loginRsp = msgRsp.Mbody as ContactPhotoRsp;
-                            if (loginRsp == null)
+                            ContactPhotoRsp photoRsp = msgRsp.Mbody as ContactPhotoRsp;
+                            if (photoRsp == null)
                             {
                                 msgRsp = TxlNetManager.getInstance().sendSync(msgReq);
-                                loginRsp = msgRsp.Mbody as ContactPhotoRsp;
+                                photoRsp = msgRsp.Mbody as ContactPhotoRsp;
                             }
                             // A reply without photo bytes skips this contact; the others are still
                             // fetched.
-                            if (loginRsp == null || loginRsp.Photo == null)
+                            if (photoRsp == null || photoRsp.Photo == null)
                             {
                                 continue;
                             }
                             string path = Application.StartupPath;
                             string str = Path.Combine(path, "ImgHeard");
-                            MemoryStream ms = new MemoryStream(loginRsp.Photo);
+                            MemoryStream ms = new MemoryStream(photoRsp.Photo);
                             System.Drawing.Image headImage = Image.FromStream(ms);
                             Graphics gp = Graphics.FromImage(headImage);
-                            headImage.Save(Path.Combine(str, loginReq.contactId.ToString() + ".jpg"), ImageFormat.Jpeg);
+                            headImage.Save(Path.Combine(str, photoReq.contactId.ToString() + ".jpg"), ImageFormat.Jpeg);
                             //更新数据库
-                            if (loginReq != null && loginRsp != null && loginRsp.Photo != null)
+                            if (photoReq != null && photoRsp != null && photoRsp.Photo != null)
                             {
                                 //这里的msgRsp有时候为空，图片无法下载
-                                VELLENO.DAL.ContactDAL.UpdatePhoto(Convert.ToInt32(loginRsp.contactId), loginRsp.Photo, TxlConstants.ContactId);
+                                VELLENO.DAL.ContactDAL.UpdatePhoto(Convert.ToInt32(photoRsp.contactId), photoRsp.Photo, TxlConstants.ContactId);
                                 // The UI is refreshed only after the database has the new bytes.
                                 forms.ThreadPhoto(contract.ContactId.ToString());
                             }
@@ -584,7 +584,7 @@ namespace VELLENO.Manager
             {
                 List<DeptBase> lstDeptInfo = deptAddRsp.DeptList;
                 List<Department> lstDept = new List<Department>();
-                List<Department> lstDept1 = new List<Department>();
+                List<Department> lstNewDept = new List<Department>();
                 Department deptinfo = null;
                 //删除
                 if (deptAddRsp.DeletedDeptId != null && deptAddRsp.DeletedDeptId.Length > 0)
@@ -606,7 +606,7 @@ namespace VELLENO.Manager
                             }
                             else
                             {
-                                lstDept1.Add(deptinfo);
+                                lstNewDept.Add(deptinfo);
                             }
                             // lstDept is never cleared. Each pass rewrites every department
                             // updated so far. For example, with 3 existing departments, the third
@@ -615,12 +615,12 @@ namespace VELLENO.Manager
                             {
                                 VELLENO.DAL.DepartmentDAL.UpdateDepartments(lstDept, TxlConstants.ContactId);
                             }
-                            if (lstDept1.Count > 0 && lstDept1 != null)
+                            if (lstNewDept.Count > 0 && lstNewDept != null)
                             {
-                                VELLENO.DAL.DepartmentDAL.AddDepartment(lstDept1, TxlConstants.ContactId);
-                                // Removing the department just inserted keeps lstDept1 at no more
+                                VELLENO.DAL.DepartmentDAL.AddDepartment(lstNewDept, TxlConstants.ContactId);
+                                // Removing the department just inserted keeps lstNewDept at no more
                                 // than one item, so each new department is inserted exactly once.
-                                lstDept1.Remove(deptinfo);
+                                lstNewDept.Remove(deptinfo);
                             }
                         }
                     }
