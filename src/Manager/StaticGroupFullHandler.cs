@@ -41,47 +41,47 @@ namespace VELLENO.Manager
                     List<VELLENO.Model.ChatContacts> listC = new List<VELLENO.Model.ChatContacts>();
                     for (int i = 0; i < groupSyncRsp.TempGroupMsg.Count; i++)
                     {
-                        VELLENO.Model.StaticGroupMsg static1 = new VELLENO.Model.StaticGroupMsg();
-                        static1.groupId = lst[i].groupId;
-                        static1.groupName = lst[i].groupName;
-                        static1.managerId = lst[i].managerId;
+                        VELLENO.Model.StaticGroupMsg staticGroup = new VELLENO.Model.StaticGroupMsg();
+                        staticGroup.groupId = lst[i].groupId;
+                        staticGroup.groupName = lst[i].groupName;
+                        staticGroup.managerId = lst[i].managerId;
                         // createTime must be exactly 14 digits in the form yyyyMMddHHmmss, e.g.
                         // "20240131093000"; any other format throws and the remaining steps are
                         // skipped.
-                        static1.createTime = DateTime.ParseExact(lst[i].createTime, "yyyyMMddHHmmss", CultureInfo.CurrentCulture);
-                        List<long> b = lst[i].TempMembers;
-                        static1.tar = new long[lst[i].TempMembers.Count];
+                        staticGroup.createTime = DateTime.ParseExact(lst[i].createTime, "yyyyMMddHHmmss", CultureInfo.CurrentCulture);
+                        List<long> memberIds = lst[i].TempMembers;
+                        staticGroup.tar = new long[lst[i].TempMembers.Count];
                         for (int j = 0; j < lst[i].TempMembers.Count; j++)
                         {
-                            static1.members = static1.members + b[j].ToString() + ",";
-                            static1.tar[j] = b[j];
+                            staticGroup.members = staticGroup.members + memberIds[j].ToString() + ",";
+                            staticGroup.tar[j] = memberIds[j];
 
                         }
                         // Removes the trailing comma. A group with no members gets an empty string,
                         // as other conversations without members do.
-                        static1.members = static1.members == null ? "" : static1.members.Substring(0, static1.members.Length - 1);
-                        listStaticGroupMsg.Add(static1);
+                        staticGroup.members = staticGroup.members == null ? "" : staticGroup.members.Substring(0, staticGroup.members.Length - 1);
+                        listStaticGroupMsg.Add(staticGroup);
                         //向C_ChatContacts表添加群聊数据
-                        List<VELLENO.Model.Contract> listC_1 = ContactDAL.GetAllById(TxlConstants.ContactId, static1.members);
+                        List<VELLENO.Model.Contract> listC_1 = ContactDAL.GetAllById(TxlConstants.ContactId, staticGroup.members);
 
                         getPYHelper getPH = new getPYHelper();
-                        string chatNamePyFirst = getPH.GetChineseSpell(static1.groupName);//群聊首姓名简拼 
-                        string chatNamePyFull = getPH.Convert(static1.groupName);//群聊名字简拼全拼
+                        string chatNamePyFirst = getPH.GetChineseSpell(staticGroup.groupName);//群聊首姓名简拼 
+                        string chatNamePyFull = getPH.Convert(staticGroup.groupName);//群聊名字简拼全拼
                         // One chat contact row is written for each group member found locally;
                         // members missing from the contact table get no row.
-                        for (int b_ = 0; b_ < listC_1.Count; b_++)
+                        for (int j = 0; j < listC_1.Count; j++)
                         {
                             VELLENO.Model.ChatContacts c = new VELLENO.Model.ChatContacts();
                             c.BelongContact = TxlConstants.ContactId;
-                            c.ConversationId = static1.groupId.ToString();
-                            c.ContactId = listC_1[b_].ContactId.ToString();
-                            c.NamePyFirst = listC_1[b_].FirstNamePy;
-                            c.NamePyFull = listC_1[b_].FullNamePy;
+                            c.ConversationId = staticGroup.groupId.ToString();
+                            c.ContactId = listC_1[j].ContactId.ToString();
+                            c.NamePyFirst = listC_1[j].FirstNamePy;
+                            c.NamePyFull = listC_1[j].FullNamePy;
                             c.ChatPyFirstName = chatNamePyFirst;
                             c.ChatPyFullName = chatNamePyFull;
                             c.Type = "2";
-                            c.ChineseName = listC_1[b_].Name;
-                            c.ChineseGroupName = static1.groupName;
+                            c.ChineseName = listC_1[j].Name;
+                            c.ChineseGroupName = staticGroup.groupName;
                             listC.Add(c);
                         }
                     }
