@@ -258,14 +258,14 @@ namespace VELLENO.Manager
                         TxlConstants.updateUrl = TxlConstants.updateUrl.Replace(" ", "$");
                     }
 
-                    Configuration cfa = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                    cfa.AppSettings.Settings["EntId"].Value = TxlConstants.EntId.ToString();
-                    cfa.AppSettings.Settings["type"].Value = "1";
-                    cfa.AppSettings.Settings["PassWord"].Value = TxlConstants.MD5PassWord ?? form.txtPassword.Text;//验证码、二维码登录时框里不是密码，存服务器返回的密码MD5
-                    cfa.AppSettings.Settings["EntName"].Value = TxlConstants.EntName.ToString();
-                    cfa.AppSettings.Settings["EntShortName"].Value = TxlConstants.EntShortName ?? "";
-                    cfa.AppSettings.Settings["UserName"].Value = TxlConstants.UserName ?? "";
-                    cfa.Save();
+                    Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                    config.AppSettings.Settings["EntId"].Value = TxlConstants.EntId.ToString();
+                    config.AppSettings.Settings["type"].Value = "1";
+                    config.AppSettings.Settings["PassWord"].Value = TxlConstants.MD5PassWord ?? form.txtPassword.Text;//验证码、二维码登录时框里不是密码，存服务器返回的密码MD5
+                    config.AppSettings.Settings["EntName"].Value = TxlConstants.EntName.ToString();
+                    config.AppSettings.Settings["EntShortName"].Value = TxlConstants.EntShortName ?? "";
+                    config.AppSettings.Settings["UserName"].Value = TxlConstants.UserName ?? "";
+                    config.Save();
                     ConfigurationManager.RefreshSection("appSettings");
                     if (updateType == 3) //强制更新
                     {
@@ -275,8 +275,8 @@ namespace VELLENO.Manager
                         {
                             Thread.Sleep(1000);
                         }
-                        cfa.AppSettings.Settings["type"].Value = "0";
-                        cfa.Save();
+                        config.AppSettings.Settings["type"].Value = "0";
+                        config.Save();
                         ConfigurationManager.RefreshSection("appSettings");
                     }
 
