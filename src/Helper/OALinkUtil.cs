@@ -27,12 +27,12 @@ namespace VELLENO.Helper
                 
                 // A null or empty token only logs an error; no page opens and ThTimer is not
                 // called.
-                String URLTOKEN = ctm.getMsgToken();
-                if (URLTOKEN != null && URLTOKEN != "")
+                String urlToken = ctm.getMsgToken();
+                if (urlToken != null && urlToken != "")
                 {
                     // The model path is Base64 then URL encoded, so its own ? and & stay inside
                     // one parameter instead of splitting the outer query.
-                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_work&c2l=c2l_work_dbsx&c3l="));
+                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + urlToken + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_work&c2l=c2l_work_dbsx&c3l="));
                     // ThTimer runs only after SystemUtil.OpenUrl returns without throwing.
                     form.ThTimer();
                     return;
@@ -55,12 +55,12 @@ namespace VELLENO.Helper
         {
             try
             {
-                String URLTOKEN = ctm.getMsgToken();
-                if (URLTOKEN != null && URLTOKEN != "")
+                String urlToken = ctm.getMsgToken();
+                if (urlToken != null && urlToken != "")
                 {
                     try
                     {
-                        SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=&c2l=&c3l="));
+                        SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + urlToken + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=&c2l=&c3l="));
 
                     }
                     catch
@@ -85,12 +85,12 @@ namespace VELLENO.Helper
         {
             try
             {
-                String URLTOKEN = ctm.getMsgToken();
-                if (URLTOKEN != null && URLTOKEN != "")
+                String urlToken = ctm.getMsgToken();
+                if (urlToken != null && urlToken != "")
                 {
                     try
                     {
-                        SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_gzq&c2l=&c3l="));
+                        SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + urlToken + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_gzq&c2l=&c3l="));
                         form.ThTimer();
                     }
                     catch
@@ -114,12 +114,12 @@ namespace VELLENO.Helper
         /// </summary>
         public static void openMail(MsgSendManager ctm, MainForm form)
         {
-            String URLTOKEN = ctm.getMsgToken();
-            if (URLTOKEN != null && URLTOKEN != "")
+            String urlToken = ctm.getMsgToken();
+            if (urlToken != null && urlToken != "")
             {
                 try
                 {
-                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_mail&c2l=&c3l=c3l_main_sjx"));
+                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + urlToken + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_mail&c2l=&c3l=c3l_main_sjx"));
                     form.ThTimer();
                 }
                 catch
@@ -138,12 +138,12 @@ namespace VELLENO.Helper
         /// </summary>
         public static void openCloudDisk(MsgSendManager ctm)
         {
-            String URLTOKEN = ctm.getMsgToken();
-            if (URLTOKEN != null && URLTOKEN != "")
+            String urlToken = ctm.getMsgToken();
+            if (urlToken != null && urlToken != "")
             {
                 try
                 {
-                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + URLTOKEN + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_office&c2l=c2l_office_qyyp&c3l="));
+                    SystemUtil.OpenUrl(TxlConstants.httpurl + "/sso.action?token=" + urlToken + "&source=oapc&model=" + SystemUtil.encodeUrl("mainFrameAction.do?c1l=c1l_office&c2l=c2l_office_qyyp&c3l="));
                 }
                 catch
                 {
