@@ -1802,17 +1802,8 @@ namespace VELLENO
 		// Token: 0x0400007F RID: 127
 		public int codeCountdown = 120;
 
-		// Token: 0x0400008A RID: 138
-		public int num;
-
-		// Token: 0x0400008B RID: 139
-		public bool result;
-
 		// Token: 0x0400008C RID: 140
 		public bool Logins = false;
-
-		// Token: 0x0400008D RID: 141
-		public int isMD5;
 
 		// Token: 0x0400008E RID: 142
 		public int waitType;
@@ -1855,9 +1846,6 @@ namespace VELLENO
 
 		// Token: 0x040000CC RID: 204
 		private Point mPoint;
-
-		// Token: 0x040000D1 RID: 209
-		public PictureBox picTwoCode;
 
 		// Token: 0x040000D5 RID: 213
 		public string dataCode;
