@@ -175,7 +175,7 @@ namespace VELLENO.Manager
                     }
                     else
                     {
-                        IPIProtocol.LoginRsp rsp = new IPIProtocol.LoginRsp();
+                        IPIProtocol.LoginRsp rsp;
                         IPIProtocol.LoginEnum loginSta = (LoginEnum)reply.Header.status;
                         ret = reply.Header.status;
                         if (loginSta.Equals(IPIProtocol.LoginEnum.SUCCESS) || loginSta.Equals(IPIProtocol.LoginEnum.CHANGE_INFO_REQ) || loginSta.Equals(IPIProtocol.LoginEnum.FIRST_LOGIN))
@@ -479,7 +479,7 @@ namespace VELLENO.Manager
                 }
                 else
                 {
-                    IPIProtocol.LoginRsp rsp = new IPIProtocol.LoginRsp();
+                    IPIProtocol.LoginRsp rsp;
                     IPIProtocol.LoginEnum loginSta = (LoginEnum)reply.Header.status;
                     ret = reply.Header.status;
                     if (loginSta.Equals(IPIProtocol.LoginEnum.SUCCESS) || loginSta.Equals(IPIProtocol.LoginEnum.CHANGE_INFO_REQ) || loginSta.Equals(IPIProtocol.LoginEnum.FIRST_LOGIN))
@@ -556,7 +556,7 @@ namespace VELLENO.Manager
                 else
                 {
                     LogHelper.InfoLog("自动登录完成....");
-                    IPIProtocol.LoginRsp rsp = new IPIProtocol.LoginRsp();
+                    IPIProtocol.LoginRsp rsp;
                     IPIProtocol.LoginEnum loginSta = (LoginEnum)reply.Header.status;
                     if (loginSta.Equals(IPIProtocol.LoginEnum.SUCCESS) || loginSta.Equals(IPIProtocol.LoginEnum.CHANGE_INFO_REQ) || loginSta.Equals(IPIProtocol.LoginEnum.FIRST_LOGIN))
                     {
