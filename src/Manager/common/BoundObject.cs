@@ -1761,8 +1761,8 @@ namespace VELLENO.Manager.common
                     string conversationId = obj.conversationId;
                     string members = obj.members;
                     string[] mems = members.Split(new char[] { ',' });
-                    string[] mems1 = new string[mems.Length];
-                    string[] mem = new string[1];
+                    string[] memberIds = new string[mems.Length];
+                    string[] otherMember = new string[1];
                     for (int i = 0; i < mems.Length; i++)
                     {
                         mems[i] = "3_" + mems[i];
@@ -1799,115 +1799,115 @@ namespace VELLENO.Manager.common
                         }
                     }
 
-                    MsgChat mc1 = new MsgChat();
-                    StringBuilder idss = new StringBuilder();
-                    string mm = "";
-                    string mmt = "";
+                    MsgChat chat = new MsgChat();
+                    StringBuilder idList = new StringBuilder();
+                    string memberId = "";
+                    string otherMemberId = "";
                     int j = 0;
                     long existFlag;
-                    mc1.Type = 0;
+                    chat.Type = 0;
                     //查询是否已经存在关系
                     if (!formM.IsExistConversation(conversationId, out existFlag, mems))
                     {
                         if (!conversationId.Contains("_") && isStaticGroup != 1)
                         {
-                            mc1.ConversationId = EncryptHelper.UseMd5("I" + formM.CurrentUser.Phone + DateTime.Now.ToString("YYYY-MM-dd hh:mm:ss:SSS"));
+                            chat.ConversationId = EncryptHelper.UseMd5("I" + formM.CurrentUser.Phone + DateTime.Now.ToString("YYYY-MM-dd hh:mm:ss:SSS"));
                         }
                         else
                         {
-                            mc1.ConversationId = conversationId;
+                            chat.ConversationId = conversationId;
                         }
                         foreach (string m in mems)
                         {
                             if (m.StartsWith("3_"))
                             {
-                                mm = m.Replace("3_", "");
-                                if (mm != TxlConstants.ContactId.ToString())
+                                memberId = m.Replace("3_", "");
+                                if (memberId != TxlConstants.ContactId.ToString())
                                 {
-                                    mmt = mm;
+                                    otherMemberId = memberId;
                                 }
                             }
                             else
                             {
-                                mm = m;
-                                if (mm != TxlConstants.ContactId.ToString())
+                                memberId = m;
+                                if (memberId != TxlConstants.ContactId.ToString())
                                 {
-                                    mmt = mm;
+                                    otherMemberId = memberId;
                                 }
                             }
-                            mems1[j] = mm;
-                            if (mc1.ConversationId.Contains("_"))
+                            memberIds[j] = memberId;
+                            if (chat.ConversationId.Contains("_"))
                             {
-                                mem[0] = mmt;
+                                otherMember[0] = otherMemberId;
                             }
-                            idss.Append(mm + ",");
+                            idList.Append(memberId + ",");
                             j++;
                         }
-                        mc1.Members = idss.ToString().Substring(0, idss.Length - 1);
-                        if (mc1.ConversationId.Contains("_"))
+                        chat.Members = idList.ToString().Substring(0, idList.Length - 1);
+                        if (chat.ConversationId.Contains("_"))
                         {
-                            mc1.Name = ContactDAL.GetDiscussionGroupNameByIds(mem, TxlConstants.ContactId);
+                            chat.Name = ContactDAL.GetDiscussionGroupNameByIds(otherMember, TxlConstants.ContactId);
                         }
                         else
                         {
-                            mc1.Name = ContactDAL.GetDiscussionGroupNameByIds(mems1, TxlConstants.ContactId);
+                            chat.Name = ContactDAL.GetDiscussionGroupNameByIds(memberIds, TxlConstants.ContactId);
                         }
-                        mc1.ConversationIdNew = "";
-                        MsgChatDAL.AddConversation(mc1, TxlConstants.ContactId);
-                        this.formM.ThreadpSendSuccess(conversationId, mc1.ConversationId, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), msgId);
-                        conversationId = mc1.ConversationId;
+                        chat.ConversationIdNew = "";
+                        MsgChatDAL.AddConversation(chat, TxlConstants.ContactId);
+                        this.formM.ThreadpSendSuccess(conversationId, chat.ConversationId, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), msgId);
+                        conversationId = chat.ConversationId;
                     }
                     else
                     {
-                        mc1.ConversationId = conversationId;
+                        chat.ConversationId = conversationId;
                         foreach (string m in mems)
                         {
                             if (m.StartsWith("3_"))
                             {
-                                mm = m.Replace("3_", "");
-                                if (mm != TxlConstants.ContactId.ToString())
+                                memberId = m.Replace("3_", "");
+                                if (memberId != TxlConstants.ContactId.ToString())
                                 {
-                                    mmt = mm;
+                                    otherMemberId = memberId;
                                 }
                             }
                             else
                             {
-                                mm = m;
-                                if (mm != TxlConstants.ContactId.ToString())
+                                memberId = m;
+                                if (memberId != TxlConstants.ContactId.ToString())
                                 {
-                                    mmt = mm;
+                                    otherMemberId = memberId;
                                 }
                             }
-                            mems1[j] = mm;
-                            if (mc1.ConversationId.Contains("_"))
+                            memberIds[j] = memberId;
+                            if (chat.ConversationId.Contains("_"))
                             {
-                                mem[0] = mmt;
+                                otherMember[0] = otherMemberId;
                             }
-                            idss.Append(mm + ",");
+                            idList.Append(memberId + ",");
                             j++;
                         }
-                        mc1.Members = idss.ToString().Substring(0, idss.Length - 1);
-                        if (mc1.ConversationId.Contains("_"))
+                        chat.Members = idList.ToString().Substring(0, idList.Length - 1);
+                        if (chat.ConversationId.Contains("_"))
                         {
-                            mc1.Name = ContactDAL.GetDiscussionGroupNameByIds(mem, TxlConstants.ContactId);
+                            chat.Name = ContactDAL.GetDiscussionGroupNameByIds(otherMember, TxlConstants.ContactId);
                         }
                         else
                         {
-                            mc1.Name = ContactDAL.GetDiscussionGroupNameByIds(mems1, TxlConstants.ContactId);
+                            chat.Name = ContactDAL.GetDiscussionGroupNameByIds(memberIds, TxlConstants.ContactId);
                         }
                     }
                     if (isStaticGroup == 1)
                     {
-                        mc1.IsStaticGroup = true;
-                        mc1.Name = obj.Name;
+                        chat.IsStaticGroup = true;
+                        chat.Name = obj.Name;
                     }
                     else
                     {
-                        mc1.IsStaticGroup = false;
+                        chat.IsStaticGroup = false;
                     }
-                    mc1.NameType = 1;
-                    mc1.MsgToken = Convert.ToInt32(TxlConstants.MsgServerToken);
-                    mc1.ManagerId = TxlConstants.ContactId;
+                    chat.NameType = 1;
+                    chat.MsgToken = Convert.ToInt32(TxlConstants.MsgServerToken);
+                    chat.ManagerId = TxlConstants.ContactId;
                     MsgChatDAL.UpdateIsDeleteCon(TxlConstants.ContactId, conversationId);
                     MsgRecord mr = new MsgRecord();
                     ChatBoxContent content = new ChatBoxContent();//文件内容
@@ -1981,10 +1981,10 @@ namespace VELLENO.Manager.common
                     mr.Text = "";
                     mr.AudioIsRead = "1";
                     MsgRecordsDAL.AddRecord(mr, TxlConstants.ContactId);
-                    mc1.IsTop = MsgChatDAL.GetIsTop(formM.CurrentUser.ContactId, mr.ConversationId);
+                    chat.IsTop = MsgChatDAL.GetIsTop(formM.CurrentUser.ContactId, mr.ConversationId);
                     string disturbStatus = LoginDAL.GetDisturbStatus(TxlConstants.ContactId, mr.ConversationId);
                     MsgChatDAL.DeleteMsgChatReByConversationId(mr.ConversationId, formM.CurrentUser.ContactId);
-                    MsgChatDAL.AddChatRe(mr, mc1, this.formM.CurrentUser.ContactId, this.formM.CurrentUser.Name, disturbStatus);
+                    MsgChatDAL.AddChatRe(mr, chat, this.formM.CurrentUser.ContactId, this.formM.CurrentUser.Name, disturbStatus);
                     if (conversationId.Contains("_") && isOnLine == 1 && type != "8" && type != "12")
                     {
                         //发送
