@@ -18,7 +18,7 @@ namespace VELLENO.Manager.FileTransfer
         public MsgSendManager msm;
         private HashMap downClientMap = new HashMap();  //文件分片下载列表
         private string serverinfo;
-        private Dictionary<string, string> dicSour = new Dictionary<string, string>();
+        private Dictionary<string, string> sourceClientIds = new Dictionary<string, string>();
         private static FileReceiverManager instance = null;
         private static object thislock = new object();
         private FileServer server { get; set; }
@@ -85,14 +85,14 @@ namespace VELLENO.Manager.FileTransfer
             {
                 initDownload(client, filesourceid, conversationid);
                 downClientMap.Add(clientID, client);
-                if (!dicSour.ContainsKey(filesourceid.ToString()))
+                if (!sourceClientIds.ContainsKey(filesourceid.ToString()))
                 {
-                    dicSour.Add(filesourceid.ToString(), clientID);
+                    sourceClientIds.Add(filesourceid.ToString(), clientID);
                 }
                 else
                 {
                     //重新下载：换成这次的连接
-                    dicSour[filesourceid.ToString()] = clientID;
+                    sourceClientIds[filesourceid.ToString()] = clientID;
                 }
             }
             return flag;
@@ -278,10 +278,10 @@ namespace VELLENO.Manager.FileTransfer
             FileTransmissionReq fileprotocol = (FileTransmissionReq)receiveMap.getValue(filesourceid + "");
             if (fileprotocol == null)
             {
-                List<Model.MsgRecord> FailePath = VELLENO.DAL.MsgRecordsDAL.SelectFileName(filesourceid, TxlConstants.ContactId);
+                List<Model.MsgRecord> records = VELLENO.DAL.MsgRecordsDAL.SelectFileName(filesourceid, TxlConstants.ContactId);
                 fileprotocol = new FileTransmissionReq();
                 IPILib.Controls.ChatBoxContent chat = new IPILib.Controls.ChatBoxContent();
-                chat = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(FailePath[0].Content);
+                chat = (IPILib.Controls.ChatBoxContent)NetBits.BytesToObject(records[0].Content);
                 fileprotocol.fileLength = chat.len;
                 fileprotocol.blockLength = chat.blockLength;
                 if (type == "12")
@@ -339,14 +339,14 @@ namespace VELLENO.Manager.FileTransfer
             {
                 formM.fileId[filesourceid.ToString()] = 1;
             }
-            if (!dicSour.ContainsKey(filesourceid.ToString()))
+            if (!sourceClientIds.ContainsKey(filesourceid.ToString()))
             {
-                dicSour.Add(filesourceid.ToString(), clientid);
+                sourceClientIds.Add(filesourceid.ToString(), clientid);
             }
             else
             {
                 //重新连上来续传：换成这次的连接
-                dicSour[filesourceid.ToString()] = clientid;
+                sourceClientIds[filesourceid.ToString()] = clientid;
             }
             FileReceiveMemCache mem = null;
             String fileName = fiMsg.fileName;
@@ -423,9 +423,9 @@ namespace VELLENO.Manager.FileTransfer
          * */
         public void closed(String sourceid)
         {
-            if (dicSour.ContainsKey(sourceid))
+            if (sourceClientIds.ContainsKey(sourceid))
             {
-                String clientID = dicSour[sourceid];
+                String clientID = sourceClientIds[sourceid];
                 LogHelper.InfoLog("关闭文件传输客户端连接" + clientID);
                 IPILib.Controls.ChatBoxContent chatc = new IPILib.Controls.ChatBoxContent();
                 Model.MsgRecord mr = VELLENO.DAL.MsgRecordsDAL.SelectFilePath(Convert.ToInt64(sourceid), TxlConstants.ContactId)[0];
@@ -451,7 +451,7 @@ namespace VELLENO.Manager.FileTransfer
             try
             {
                 string sourceid = "";
-                foreach (KeyValuePair<string, string> p in dicSour)
+                foreach (KeyValuePair<string, string> p in sourceClientIds)
                 {
                     if (p.Value.Equals(clientID))
                     {
