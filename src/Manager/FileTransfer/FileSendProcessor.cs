@@ -106,7 +106,7 @@ namespace VELLENO.Manager.FileTransfer
         /// </summary>
         public int serverport { get; set; }
 
-        Dictionary<string, string> dicSour = new Dictionary<string, string>();
+        Dictionary<string, string> sourceClientIds = new Dictionary<string, string>();
 
         /// <summary>
         /// 文件底层ID
@@ -150,13 +150,13 @@ namespace VELLENO.Manager.FileTransfer
             }
             else
             {
-                // A failed connection returns null. dicSour may still map the source id to null;
+                // A failed connection returns null. sourceClientIds may still map the source id to null;
                 // closednotify compares with ==, so such an entry just never matches.
                 clientID = null;
             }
-            if (!(dicSour.ContainsKey(sourceid.ToString())))
+            if (!(sourceClientIds.ContainsKey(sourceid.ToString())))
             {
-                dicSour.Add(sourceid.ToString(), clientID);
+                sourceClientIds.Add(sourceid.ToString(), clientID);
             }
             return clientID;
         }
@@ -512,7 +512,7 @@ namespace VELLENO.Manager.FileTransfer
             try
             {
                 string key = "";
-                foreach (KeyValuePair<string, string> kvp in dicSour)
+                foreach (KeyValuePair<string, string> kvp in sourceClientIds)
                 {
                     // This finds the source id for the closed connection. The key stays empty when
                     // there is no match.
