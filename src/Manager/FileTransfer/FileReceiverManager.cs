@@ -273,7 +273,7 @@ namespace VELLENO.Manager.FileTransfer
             }
             this.startDownLoad(TxlConstants.FileServerIP, Convert.ToInt32(TxlConstants.FileServerPort), filesourceid, conversationid);
         }
-        public void downloadFromFileServer1(long filesourceid, string conversationid,string type,string filename)
+        public void downloadAcceptedFromFileServer(long filesourceid, string conversationid,string type,string filename)
         {
             FileTransmissionReq fileprotocol = (FileTransmissionReq)receiveMap.getValue(filesourceid + "");
             if (fileprotocol == null)

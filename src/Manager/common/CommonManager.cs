@@ -648,7 +648,7 @@ namespace VELLENO.Manager.common
                 {
                     try
                     {
-                        f.frManager.downloadFromFileServer1(sid, conversationid, recType, filename);
+                        f.frManager.downloadAcceptedFromFileServer(sid, conversationid, recType, filename);
                     }
                     catch (Exception ex)
                     {
