@@ -26,7 +26,6 @@ using ThoughtWorks.QRCode.Codec;
 
 namespace VELLENO
 {
-	// Token: 0x02000008 RID: 8
 	public class Login : Form
 	{
 		[DllImport("user32.dll ", EntryPoint = "SetWindowLong")]
@@ -39,7 +38,6 @@ namespace VELLENO
 
 		public string Mobile { get; set; }
 
-		// Token: 0x0600004F RID: 79 RVA: 0x00005484 File Offset: 0x00003684
 		public Login()
 		{
 			this.InitializeComponent();
@@ -96,7 +94,6 @@ namespace VELLENO
 			this.Logins = false;
 		}
 
-		// Token: 0x06000050 RID: 80 RVA: 0x00005830 File Offset: 0x00003A30
 		public void txtLoad()
 		{
 			this.txtUserName.BorderStyle = BorderStyle.None;
@@ -121,7 +118,6 @@ namespace VELLENO
 			this.txtPassword.BackColor = Color.FromArgb(215, 215, 215);
 		}
 
-		// Token: 0x06000051 RID: 81 RVA: 0x000059A4 File Offset: 0x00003BA4
 		public Login(string json)
 		{
 			if (json != "3#")
@@ -211,17 +207,12 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x1700000F RID: 15
-		// (get) Token: 0x06000052 RID: 82 RVA: 0x00005DD8 File Offset: 0x00003FD8
-		// (set) Token: 0x06000053 RID: 83 RVA: 0x00005DF0 File Offset: 0x00003FF0
 		public int EntId { get; set; }
 
-		// Token: 0x06000054 RID: 84 RVA: 0x00005DF9 File Offset: 0x00003FF9
 		private void LogOn_Closed(object sender, EventArgs e)
 		{
 		}
 
-		// Token: 0x06000055 RID: 85 RVA: 0x00005DFC File Offset: 0x00003FFC
 		private void textUserNameBox_GotFocus(object sender, EventArgs e)
 		{
 			if (this.txtUserName.Focused && this.txtUserName.Text.Equals("     用户名"))
@@ -230,7 +221,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000056 RID: 86 RVA: 0x00005E48 File Offset: 0x00004048
 		private void textPasswordBox_GotFocus(object sender, EventArgs e)
 		{
 			try
@@ -254,7 +244,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000057 RID: 87 RVA: 0x00005EF0 File Offset: 0x000040F0
 		private void textPasswordBox_LostFocus(object sender, EventArgs e)
 		{
 			if (this.label4.Visible)
@@ -275,7 +264,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000058 RID: 88 RVA: 0x00005F98 File Offset: 0x00004198
 		private void textUserNameBox_LostFocus(object sender, EventArgs e)
 		{
 			if (this.txtUserName.Text.Trim().Equals(""))
@@ -284,7 +272,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000059 RID: 89 RVA: 0x00005FD8 File Offset: 0x000041D8
 		private void pictureBox4_Click(object sender, EventArgs e)
 		{
 			Process currentProcess = Process.GetCurrentProcess();
@@ -294,7 +281,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600005A RID: 90 RVA: 0x00005FFC File Offset: 0x000041FC
 		private void doReturn(string txt)
 		{
 			if (base.IsHandleCreated)
@@ -330,7 +316,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600005B RID: 91 RVA: 0x00006028 File Offset: 0x00004228
 		private void btnLogin_Click(object sender, EventArgs e)
 		{
 			if (this.login.Count > 0)
@@ -423,7 +408,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600005C RID: 92 RVA: 0x000024C1 File Offset: 0x000006C1
 		private void Validate_Thread()
 		{
 			base.BeginInvoke(new EventHandler(delegate(object o, EventArgs p)
@@ -749,7 +733,6 @@ namespace VELLENO
 			}));
 		}
 
-		// Token: 0x0600005D RID: 93 RVA: 0x00006424 File Offset: 0x00004624
 		private void Login_Load(object sender, EventArgs e)
 		{
 			try
@@ -785,7 +768,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600005E RID: 94 RVA: 0x000066A4 File Offset: 0x000048A4
 		private void pnlTop_MouseDown(object sender, MouseEventArgs e)
 		{
 			this.mPoint = new Point(e.X, e.Y);
@@ -795,7 +777,6 @@ namespace VELLENO
 			this.pictureBox9.Image = Resources.错误提示;
 		}
 
-		// Token: 0x0600005F RID: 95 RVA: 0x00006714 File Offset: 0x00004914
 		private void pnlTop_MouseMove(object sender, MouseEventArgs e)
 		{
 			if (e.Button == MouseButtons.Left)
@@ -804,55 +785,47 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000060 RID: 96 RVA: 0x00006788 File Offset: 0x00004988
 		private void pictureBox4_MouseEnter(object sender, EventArgs e)
 		{
 			PictureBox pictureBox = (PictureBox)sender;
 			pictureBox.BackgroundImage = Resources.关闭5;
 		}
 
-		// Token: 0x06000061 RID: 97 RVA: 0x000067B0 File Offset: 0x000049B0
 		private void pictureBox4_MouseLeave(object sender, EventArgs e)
 		{
 			PictureBox pictureBox = (PictureBox)sender;
 			pictureBox.BackgroundImage = Resources.关闭33;
 		}
 
-		// Token: 0x06000062 RID: 98 RVA: 0x000067D8 File Offset: 0x000049D8
 		private void pictureBox1_MouseEnter(object sender, EventArgs e)
 		{
 			PictureBox pictureBox = (PictureBox)sender;
 			pictureBox.BackgroundImage = Resources.最小化5;
 		}
 
-		// Token: 0x06000063 RID: 99 RVA: 0x00006800 File Offset: 0x00004A00
 		private void pictureBox1_MouseLeave(object sender, EventArgs e)
 		{
 			PictureBox pictureBox = (PictureBox)sender;
 			pictureBox.BackgroundImage = Resources.最小化33;
 		}
 
-		// Token: 0x06000064 RID: 100 RVA: 0x00006828 File Offset: 0x00004A28
 		private void pictureBox2_MouseEnter(object sender, EventArgs e)
 		{
 			PictureBox pictureBox = (PictureBox)sender;
 			pictureBox.BackgroundImage = Resources.设置5;
 		}
 
-		// Token: 0x06000065 RID: 101 RVA: 0x00006850 File Offset: 0x00004A50
 		private void pictureBox2_MouseLeave(object sender, EventArgs e)
 		{
 			PictureBox pictureBox = (PictureBox)sender;
 			pictureBox.BackgroundImage = Resources.设置33;
 		}
 
-		// Token: 0x06000067 RID: 103 RVA: 0x00003C10 File Offset: 0x00001E10
 		public ulong generateFactor()
 		{
 			return 8896391982563141749UL;
 		}
 
-		// Token: 0x06000068 RID: 104 RVA: 0x00006888 File Offset: 0x00004A88
 		private void Set_Load(object sender, EventArgs e)
 		{
 			new SetUp
@@ -861,13 +834,11 @@ namespace VELLENO
 			}.ShowDialog();
 		}
 
-		// Token: 0x06000069 RID: 105 RVA: 0x000068B2 File Offset: 0x00004AB2
 		private void pictureBox1_Click(object sender, EventArgs e)
 		{
 			base.WindowState = FormWindowState.Minimized;
 		}
 
-		// Token: 0x0600006A RID: 106 RVA: 0x000068BC File Offset: 0x00004ABC
 		private void cbAutoLogin_click(object sender, EventArgs e)
 		{
 			if (this.cbAutoLogin.Checked)
@@ -876,7 +847,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600006B RID: 107 RVA: 0x000068E5 File Offset: 0x00004AE5
 		private void cbRemember_click(object sender, EventArgs e)
 		{
 			if (!this.cbRemember.Checked)
@@ -885,7 +855,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600006C RID: 108 RVA: 0x00006904 File Offset: 0x00004B04
 		private void label1_Click(object sender, EventArgs e)
 		{
 			this.label5.Visible = true;
@@ -898,7 +867,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600006D RID: 109 RVA: 0x00006964 File Offset: 0x00004B64
 		private void label4_Click(object sender, EventArgs e)
 		{
 			this.label4.Enabled = true;
@@ -963,7 +931,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600006E RID: 110 RVA: 0x00006CC0 File Offset: 0x00004EC0
 		public static void SetControlEnabled(Control c, bool enabled)
 		{
 			if (enabled)
@@ -976,7 +943,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600006F RID: 111 RVA: 0x00006D14 File Offset: 0x00004F14
 		public void Interval()
 		{
 			while (this.codeCountdown > 0)
@@ -1003,7 +969,6 @@ namespace VELLENO
 			this.codeCountdown = 120;
 		}
 
-		// Token: 0x06000070 RID: 112 RVA: 0x00006DD4 File Offset: 0x00004FD4
 		public void Threadp(string msg)
 		{
 			Login.setText method = new Login.setText(this.ResMethod);
@@ -1013,7 +978,6 @@ namespace VELLENO
 			});
 		}
 
-		// Token: 0x06000071 RID: 113 RVA: 0x00006E08 File Offset: 0x00005008
 		public void ResMethod(string msg)
 		{
 			if (msg == "验证码成功发送！")
@@ -1026,7 +990,6 @@ namespace VELLENO
 			this.label_error.Text = "        " + msg;
 		}
 
-		// Token: 0x06000072 RID: 114 RVA: 0x00006E78 File Offset: 0x00005078
 		private void label6_Click(object sender, EventArgs e)
 		{
 			try
@@ -1040,7 +1003,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000073 RID: 115 RVA: 0x00006EC4 File Offset: 0x000050C4
 		private void label1_Click_1(object sender, EventArgs e)
 		{
 			this.label_error.Visible = false;
@@ -1069,7 +1031,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000074 RID: 116 RVA: 0x00007000 File Offset: 0x00005200
 		private void pictureBox5_Click(object sender, EventArgs e)
 		{
 			try
@@ -1084,7 +1045,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000075 RID: 117 RVA: 0x0000704C File Offset: 0x0000524C
 		private void label5_Click_1(object sender, EventArgs e)
 		{
 			if (string.IsNullOrEmpty(this.txtUserName.Text) || this.txtUserName.Text.Trim().Equals("用户名"))
@@ -1123,7 +1083,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000076 RID: 118 RVA: 0x000071C4 File Offset: 0x000053C4
 		private void pictureBox3_Click(object sender, EventArgs e)
 		{
 			this.label4.Enabled = true;
@@ -1149,7 +1108,6 @@ namespace VELLENO
 			}.Start();
 		}
 
-		// Token: 0x06000077 RID: 119 RVA: 0x000072D4 File Offset: 0x000054D4
 		public void ThreadTwoCode()
 		{
 			this.servicer = SetUpDAL.GetAllServicer();
@@ -1318,7 +1276,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000078 RID: 120 RVA: 0x00007808 File Offset: 0x00005A08
 		public void Getpic(Image image)
 		{
 			if (!this.btnLogin.Visible)
@@ -1329,7 +1286,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000079 RID: 121 RVA: 0x00007850 File Offset: 0x00005A50
 		public void failCode()
 		{
 			if (!this.btnLogin.Visible)
@@ -1340,7 +1296,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600007A RID: 122 RVA: 0x000078B0 File Offset: 0x00005AB0
 		public void loginFailCode(int type)
 		{
 			if (!this.btnLogin.Visible)
@@ -1358,7 +1313,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600007B RID: 123 RVA: 0x00007944 File Offset: 0x00005B44
 		public void loginFailCode()
 		{
 			if (!this.btnLogin.Visible)
@@ -1369,7 +1323,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600007C RID: 124 RVA: 0x000079A4 File Offset: 0x00005BA4
 		public void loginThread()
 		{
 			this.label4.Visible = false;
@@ -1390,7 +1343,6 @@ namespace VELLENO
 			this.label4.Visible = false;
 		}
 
-		// Token: 0x0600007D RID: 125 RVA: 0x00007AC0 File Offset: 0x00005CC0
 		private void pictureBox8_Click(object sender, EventArgs e)
 		{
 			if (this.label2.Text.Trim() == "二维码过期,请点击重新获取！" || this.label2.Text.Trim() == "无效的二维码,请点击重新获取！")
@@ -1402,21 +1354,18 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x0600007E RID: 126 RVA: 0x00007B33 File Offset: 0x00005D33
 		private void txtPassword_MouseDown(object sender, MouseEventArgs e)
 		{
 			this.label_error.Visible = false;
 			this.pictureBox9.Visible = false;
 		}
 
-		// Token: 0x0600007F RID: 127 RVA: 0x00007B33 File Offset: 0x00005D33
 		private void txtUserName_MouseDown(object sender, MouseEventArgs e)
 		{
 			this.label_error.Visible = false;
 			this.pictureBox9.Visible = false;
 		}
 
-		// Token: 0x06000080 RID: 128 RVA: 0x00007B50 File Offset: 0x00005D50
 		public void SetWindowRegion()
 		{
 			GraphicsPath graphicsPath = new GraphicsPath();
@@ -1425,7 +1374,6 @@ namespace VELLENO
 			base.Region = new Region(graphicsPath);
 		}
 
-		// Token: 0x06000081 RID: 129 RVA: 0x00007B88 File Offset: 0x00005D88
 		private GraphicsPath GetRoundedRectPath(Rectangle rect, int radius)
 		{
 			Rectangle rect2 = new Rectangle(rect.Location, new Size(radius, radius));
@@ -1441,7 +1389,6 @@ namespace VELLENO
 			return graphicsPath;
 		}
 
-		// Token: 0x06000082 RID: 130 RVA: 0x00007C4E File Offset: 0x00005E4E
 		private void Login_Resize(object sender, EventArgs e)
 		{
 			if (base.WindowState == FormWindowState.Normal)
@@ -1454,7 +1401,6 @@ namespace VELLENO
 			}
 		}
 
-		// Token: 0x06000083 RID: 131 RVA: 0x00007C76 File Offset: 0x00005E76
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
 		{
 			if (keyData == Keys.Return)
@@ -1464,7 +1410,6 @@ namespace VELLENO
 			return base.ProcessCmdKey(ref msg, keyData);
 		}
 
-		// Token: 0x06000084 RID: 132 RVA: 0x00007CA0 File Offset: 0x00005EA0
 		protected override void WndProc(ref Message e)
 		{
 			if (e.Msg == Login.WM_COPYDATA)
@@ -1475,7 +1420,6 @@ namespace VELLENO
 			base.WndProc(ref e);
 		}
 
-		// Token: 0x06000085 RID: 133 RVA: 0x00007CF0 File Offset: 0x00005EF0
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing && this.components != null)
@@ -1485,7 +1429,6 @@ namespace VELLENO
 			base.Dispose(disposing);
 		}
 
-		// Token: 0x06000086 RID: 134 RVA: 0x00007D28 File Offset: 0x00005F28
 		private void InitializeComponent()
 		{
 			ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof(Login));
@@ -1791,153 +1734,104 @@ namespace VELLENO
 			base.ResumeLayout(false);
 		}
 
-		// Token: 0x0400006E RID: 110
 		public const int GWL_STYLE = -16;
 
 		public const int WS_DISABLED = 134217728;
 
-		// Token: 0x0400006F RID: 111
 		private const int WM_COPYDATA = 74;
 
-		// Token: 0x0400007F RID: 127
 		public int codeCountdown = 120;
 
-		// Token: 0x0400008C RID: 140
 		public bool Logins = false;
 
-		// Token: 0x0400008E RID: 142
 		public int waitType;
 
-		// Token: 0x0400008F RID: 143
 		private List<Servicer> servicer = new List<Servicer>();
 
-		// Token: 0x040000AD RID: 173
 		public string loginType;
 
-		// Token: 0x040000AE RID: 174
 		private Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
-		// Token: 0x040000AF RID: 175
 		public string peeling;
 
-		// Token: 0x040000B0 RID: 176
 		public bool NoviceTips = false;
 
-		// Token: 0x040000C2 RID: 194
 		public MainForm formM;
 
-		// Token: 0x040000C3 RID: 195
 		public int EntStatus;
 
-		// Token: 0x040000C4 RID: 196
 		private string UserName = string.Empty;
 
-		// Token: 0x040000C5 RID: 197
 		private string PassWord = string.Empty;
 
-		// Token: 0x040000C6 RID: 198
 		private string RbStatus = string.Empty;
 
-		// Token: 0x040000C7 RID: 199
 		private List<LoginInfo> loginInfo = new List<LoginInfo>();
 
-		// Token: 0x040000C8 RID: 200
 		private List<LoginInfo> login = new List<LoginInfo>();
 
-		// Token: 0x040000CC RID: 204
 		private Point mPoint;
 
-		// Token: 0x040000D5 RID: 213
 		public string dataCode;
 
-		// Token: 0x040000E0 RID: 224
 		private IContainer components = null;
 
-		// Token: 0x040000E1 RID: 225
 		private Panel pnlTop;
 
-		// Token: 0x040000E2 RID: 226
 		private PictureBox pictureBox4;
 
-		// Token: 0x040000E3 RID: 227
 		private PictureBox pictureBox2;
 
-		// Token: 0x040000E4 RID: 228
 		private PictureBox pictureBox1;
 
-		// Token: 0x040000E5 RID: 229
 		private CheckBox cbAutoLogin;
 
-		// Token: 0x040000E6 RID: 230
 		private CheckBox cbRemember;
 
-		// Token: 0x040000E7 RID: 231
 		private Label label_error;
 
-		// Token: 0x040000EA RID: 234
 		public TextBox txtPassword;
 
-		// Token: 0x040000EB RID: 235
 		public TextBox txtUserName;
 
-		// Token: 0x040000F9 RID: 249
 		private PictureBox pbLoadImg;
 
-		// Token: 0x040000FA RID: 250
 		private Label lblLoadtxt;
 
-		// Token: 0x040000FB RID: 251
 		private Label label4;
 
-		// Token: 0x040000FC RID: 252
 		public Label label6;
 
-		// Token: 0x040000FD RID: 253
 		private PictureBox label1;
 
-		// Token: 0x040000FE RID: 254
 		private PictureBox pictureBox5;
 
-		// Token: 0x040000FF RID: 255
 		private PictureBox pictureBox3;
 
-		// Token: 0x04000100 RID: 256
 		private PictureBox pictureBox7;
 
-		// Token: 0x04000101 RID: 257
 		private PictureBox pictureBox6;
 
-		// Token: 0x04000102 RID: 258
 		private Label label5;
 
-		// Token: 0x04000103 RID: 259
 		private Label label2;
 
-		// Token: 0x04000104 RID: 260
 		private PictureBox pictureBox8;
 
-		// Token: 0x04000105 RID: 261
 		private PictureBox pictureBox9;
 
-		// Token: 0x04000106 RID: 262
 		private Button btnLogin;
 
-		// Token: 0x0200000A RID: 10
 		public struct CopyDataStruct
 		{
-			// Token: 0x0400010F RID: 271
 			public IntPtr dwData;
 
-			// Token: 0x04000110 RID: 272
 			public int cbData;
 
-			// Token: 0x04000111 RID: 273
 			[MarshalAs(UnmanagedType.LPStr)]
 			public string lpData;
 		}
 
-		// Token: 0x0200000B RID: 11
-		// (Invoke) Token: 0x0600008A RID: 138
 		private delegate void setText(string msg);
 	}
 }
