@@ -17,7 +17,7 @@ namespace VELLENO.Manager
     {
         private static TxlNetManager instance = null;
 
-        private Queue<byte[]> ListQueue = new Queue<byte[]>();
+        private Queue<byte[]> dataQueue = new Queue<byte[]>();
 
         private static object thislock = new object();
 
@@ -770,20 +770,20 @@ namespace VELLENO.Manager
 
         public void doDeliver(byte[] data)
         {
-            lock (ListQueue) ListQueue.Enqueue(data);
+            lock (dataQueue) dataQueue.Enqueue(data);
         }
 
         public void Start()
         {
-            Thread thread = new Thread(threadStart);
+            Thread thread = new Thread(dataLoop);
             thread.IsBackground = true;
             thread.Start();
         }
-        private void threadStart()
+        private void dataLoop()
         {
             while (true)
             {
-                if (ListQueue.Count > 0)
+                if (dataQueue.Count > 0)
                 {
                     try
                     {
@@ -805,12 +805,12 @@ namespace VELLENO.Manager
         private void DealDeliverMsg()
         {
             
-            while (ListQueue.Count > 0)
+            while (dataQueue.Count > 0)
             {
                 try
                 {
                     Byte[] rspMsg;
-                    lock (ListQueue) rspMsg = ListQueue.Dequeue();
+                    lock (dataQueue) rspMsg = dataQueue.Dequeue();
 
                     MessageMapping mapping = MessageMapping.getInstance();
 
